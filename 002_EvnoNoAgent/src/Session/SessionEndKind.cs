@@ -1,0 +1,6 @@
+namespace EvnoNo.Agent.Session;
+
+/// <summary>
+/// Records who or what ended a support session; Unknown is the default value.
+/// </summary>
+public enum SessionEndKind { Unknown, Local, Remote, Server, ConnectionLost }

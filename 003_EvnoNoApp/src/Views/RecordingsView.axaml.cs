@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace EvnoNo.App.Views;
+
+public partial class RecordingsView : UserControl
+{
+    public RecordingsView()
+    {
+        // Loads the XAML; its compiled bindings expect a RecordingsViewModel DataContext.
+        InitializeComponent();
+    }
+}
