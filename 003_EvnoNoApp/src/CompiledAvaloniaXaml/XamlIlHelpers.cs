@@ -8,10 +8,70 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Styling;
-namespace CompiledAvaloniaXaml 
+namespace EvnoNo.App.CompiledAvaloniaXaml
 {
     partial class XamlIlHelpers
     {
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor1;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor2;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor3;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor4;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor5;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor6;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor7;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor8;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor9;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor10;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor11;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor12;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor13;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor14;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor15;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor16;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor17;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor18;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor19;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor20;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor21;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor22;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor23;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor24;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor25;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor26;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor27;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor28;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor29;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor30;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor31;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor32;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor33;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor34;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor35;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor36;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor37;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor38;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor39;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor40;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor41;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor42;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor43;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor44;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor45;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor46;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor47;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor48;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor49;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor50;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor51;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor52;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor53;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor54;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor55;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor56;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor57;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor58;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor59;
+        private static Avalonia.Data.Core.IPropertyInfo? s_BindingAccessor60;
         /// <summary>
         /// Accessor that lets a binding read and write Setter.Value. The first call builds it and
         /// stores it in s_BindingAccessor1. Every later call returns that same instance, so all
@@ -123,8 +183,8 @@ namespace CompiledAvaloniaXaml
             // the announcement accessors. The cast fails unless the source is a ModalViewModel or
             // derives from it.
             s_BindingAccessor8 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "CloseModalCommand",
-                        static a => ((global::EvnoNo.App.ViewModels.ModalViewModel)a).CloseModalCommand,
+                        "DismissCommand",
+                        static a => ((global::EvnoNo.App.ViewModels.ModalViewModel)a).DismissCommand,
                         null,
                                 typeof(global::CommunityToolkit.Mvvm.Input.IRelayCommand));
             return s_BindingAccessor8;
@@ -261,12 +321,12 @@ namespace CompiledAvaloniaXaml
         {
             if (s_BindingAccessor19 != null)
                 return s_BindingAccessor19;
-            // On ChatEntry, Sender and Text are writable but TimeLabel is not, so a template can
-            // edit the first two and only display the label.
+            // ChatEntry is an init-only record, so Sender, TimeLabel and Text are all read-only
+            // here and a template can only display them.
             s_BindingAccessor19 = new Avalonia.Data.Core.ClrPropertyInfo(
                         "Sender",
                         static a => ((global::EvnoNo.App.ViewModels.ChatEntry)a).Sender,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.ChatEntry)a).Sender = (string)v,
+                        null,
                                 typeof(string));
             return s_BindingAccessor19;
         }
@@ -288,7 +348,7 @@ namespace CompiledAvaloniaXaml
             s_BindingAccessor21 = new Avalonia.Data.Core.ClrPropertyInfo(
                         "Text",
                         static a => ((global::EvnoNo.App.ViewModels.ChatEntry)a).Text,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.ChatEntry)a).Text = (string)v,
+                        null,
                                 typeof(string));
             return s_BindingAccessor21;
         }
@@ -299,8 +359,8 @@ namespace CompiledAvaloniaXaml
             // Initials, ViewerName and Body are read-only on the consent prompt. The view can show
             // them but cannot write them back.
             s_BindingAccessor22 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "Initials",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).Initials,
+                        "Initial",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).Initial,
                         null,
                                 typeof(string));
             return s_BindingAccessor22;
@@ -310,8 +370,8 @@ namespace CompiledAvaloniaXaml
             if (s_BindingAccessor23 != null)
                 return s_BindingAccessor23;
             s_BindingAccessor23 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "ViewerName",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).ViewerName,
+                        "Name",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).Name,
                         null,
                                 typeof(string));
             return s_BindingAccessor23;
@@ -321,8 +381,8 @@ namespace CompiledAvaloniaXaml
             if (s_BindingAccessor24 != null)
                 return s_BindingAccessor24;
             s_BindingAccessor24 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "Body",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).Body,
+                        "WhoLine",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).WhoLine,
                         null,
                                 typeof(string));
             return s_BindingAccessor24;
@@ -360,9 +420,9 @@ namespace CompiledAvaloniaXaml
             // Profile is writable so a choice made in the view is stored on the prompt. A null
             // selection is stored as null, because casting null to string succeeds.
             s_BindingAccessor27 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "Profile",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).Profile,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).Profile = (string)v,
+                        "SelectedProfile",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).SelectedProfile,
+                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).SelectedProfile = (string)v,
                                 typeof(string));
             return s_BindingAccessor27;
         }
@@ -374,9 +434,9 @@ namespace CompiledAvaloniaXaml
             // share the unboxing rule: only a boxed bool can be written, and null or any other
             // type throws.
             s_BindingAccessor28 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "AllowControl",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowControl,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowControl = (bool)v,
+                        "GrantKeyboard",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantKeyboard,
+                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantKeyboard = (bool)v,
                                 typeof(bool));
             return s_BindingAccessor28;
         }
@@ -385,9 +445,9 @@ namespace CompiledAvaloniaXaml
             if (s_BindingAccessor29 != null)
                 return s_BindingAccessor29;
             s_BindingAccessor29 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "AllowClipboard",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowClipboard,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowClipboard = (bool)v,
+                        "GrantClipboard",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantClipboard,
+                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantClipboard = (bool)v,
                                 typeof(bool));
             return s_BindingAccessor29;
         }
@@ -396,9 +456,9 @@ namespace CompiledAvaloniaXaml
             if (s_BindingAccessor30 != null)
                 return s_BindingAccessor30;
             s_BindingAccessor30 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "AllowFiles",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowFiles,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowFiles = (bool)v,
+                        "GrantFiles",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantFiles,
+                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantFiles = (bool)v,
                                 typeof(bool));
             return s_BindingAccessor30;
         }
@@ -407,9 +467,9 @@ namespace CompiledAvaloniaXaml
             if (s_BindingAccessor31 != null)
                 return s_BindingAccessor31;
             s_BindingAccessor31 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "AllowAudio",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowAudio,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowAudio = (bool)v,
+                        "GrantAudio",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantAudio,
+                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantAudio = (bool)v,
                                 typeof(bool));
             return s_BindingAccessor31;
         }
@@ -420,9 +480,9 @@ namespace CompiledAvaloniaXaml
             // AllowElevation uses the same unboxing setter as the other permission flags. A write
             // that is not a bool leaves the flag unchanged because the cast throws first.
             s_BindingAccessor32 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "AllowElevation",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowElevation,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowElevation = (bool)v,
+                        "GrantElevation",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantElevation,
+                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantElevation = (bool)v,
                                 typeof(bool));
             return s_BindingAccessor32;
         }
@@ -431,9 +491,9 @@ namespace CompiledAvaloniaXaml
             if (s_BindingAccessor33 != null)
                 return s_BindingAccessor33;
             s_BindingAccessor33 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "AllowPower",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowPower,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowPower = (bool)v,
+                        "GrantPower",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantPower,
+                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantPower = (bool)v,
                                 typeof(bool));
             return s_BindingAccessor33;
         }
@@ -442,9 +502,9 @@ namespace CompiledAvaloniaXaml
             if (s_BindingAccessor34 != null)
                 return s_BindingAccessor34;
             s_BindingAccessor34 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "AllowTunnels",
-                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowTunnels,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).AllowTunnels = (bool)v,
+                        "GrantTunnel",
+                        static a => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantTunnel,
+                        static (a, v) => ((global::EvnoNo.App.ViewModels.ConsentPromptViewModel)a).GrantTunnel = (bool)v,
                                 typeof(bool));
             return s_BindingAccessor34;
         }
@@ -577,8 +637,8 @@ namespace CompiledAvaloniaXaml
         {
             if (s_BindingAccessor45 != null)
                 return s_BindingAccessor45;
-            // IsOnline, UnattendedEnabled and IsSelf unbox to bool on write. A null or non-bool
-            // value throws rather than clearing the flag.
+            // IsOnline and UnattendedEnabled unbox to bool on write (IsSelf is init-only). A null
+            // or non-bool value throws rather than clearing the flag.
             s_BindingAccessor45 = new Avalonia.Data.Core.ClrPropertyInfo(
                         "IsOnline",
                         static a => ((global::EvnoNo.App.ViewModels.DeviceRowViewModel)a).IsOnline,
@@ -604,7 +664,7 @@ namespace CompiledAvaloniaXaml
             s_BindingAccessor47 = new Avalonia.Data.Core.ClrPropertyInfo(
                         "IsSelf",
                         static a => ((global::EvnoNo.App.ViewModels.DeviceRowViewModel)a).IsSelf,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.DeviceRowViewModel)a).IsSelf = (bool)v,
+                        null,
                                 typeof(bool));
             return s_BindingAccessor47;
         }
@@ -714,9 +774,9 @@ namespace CompiledAvaloniaXaml
             // Total unboxes to int, and unboxing needs the exact type. A boxed long 5 or a null
             // throws InvalidCastException or NullReferenceException instead of being stored.
             s_BindingAccessor56 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "Total",
-                        static a => ((global::EvnoNo.App.ViewModels.HistoryViewModel)a).Total,
-                        static (a, v) => ((global::EvnoNo.App.ViewModels.HistoryViewModel)a).Total = (int)v,
+                        "ItemCount",
+                        static a => ((global::EvnoNo.App.ViewModels.HistoryViewModel)a).ItemCount,
+                        static (a, v) => ((global::EvnoNo.App.ViewModels.HistoryViewModel)a).ItemCount = (int)v,
                                 typeof(int));
             return s_BindingAccessor56;
         }
@@ -763,11 +823,96 @@ namespace CompiledAvaloniaXaml
             // Sessions exposes only the collection reference, with no setter. Session rows added
             // or removed reach the view through the ObservableCollection's notifications.
             s_BindingAccessor60 = new Avalonia.Data.Core.ClrPropertyInfo(
-                        "Sessions",
-                        static a => ((global::EvnoNo.App.ViewModels.HistoryViewModel)a).Sessions,
+                        "Rows",
+                        static a => ((global::EvnoNo.App.ViewModels.HistoryViewModel)a).Rows,
                         null,
                                 typeof(global::System.Collections.ObjectModel.ObservableCollection<global::EvnoNo.App.ViewModels.SessionRowViewModel>));
             return s_BindingAccessor60;
+        }
+            // Read-only accessors for the outgoing-session card HomeView builds (HomeView.5).
+        private static Avalonia.Data.Core.IPropertyInfo? s_bxl;
+        public static Avalonia.Data.Core.IPropertyInfo bxl()
+        {
+            if (s_bxl != null)
+                return s_bxl;
+            s_bxl = new Avalonia.Data.Core.ClrPropertyInfo(
+                        "Initials",
+                        static a => ((global::EvnoNo.App.ViewModels.OutgoingSessionViewModel)a).Initials,
+                        null,
+                                typeof(string));
+            return s_bxl;
+        }
+        private static Avalonia.Data.Core.IPropertyInfo? s_bxn;
+        public static Avalonia.Data.Core.IPropertyInfo bxn()
+        {
+            if (s_bxn != null)
+                return s_bxn;
+            s_bxn = new Avalonia.Data.Core.ClrPropertyInfo(
+                        "Title",
+                        static a => ((global::EvnoNo.App.ViewModels.OutgoingSessionViewModel)a).Title,
+                        null,
+                                typeof(string));
+            return s_bxn;
+        }
+        private static Avalonia.Data.Core.IPropertyInfo? s_bxp;
+        public static Avalonia.Data.Core.IPropertyInfo bxp()
+        {
+            if (s_bxp != null)
+                return s_bxp;
+            s_bxp = new Avalonia.Data.Core.ClrPropertyInfo(
+                        "Target",
+                        static a => ((global::EvnoNo.App.ViewModels.OutgoingSessionViewModel)a).Target,
+                        null,
+                                typeof(string));
+            return s_bxp;
+        }
+        private static Avalonia.Data.Core.IPropertyInfo? s_bxs;
+        public static Avalonia.Data.Core.IPropertyInfo bxs()
+        {
+            if (s_bxs != null)
+                return s_bxs;
+            s_bxs = new Avalonia.Data.Core.ClrPropertyInfo(
+                        "StatusLine",
+                        static a => ((global::EvnoNo.App.ViewModels.OutgoingSessionViewModel)a).StatusLine,
+                        null,
+                                typeof(string));
+            return s_bxs;
+        }
+        private static Avalonia.Data.Core.IPropertyInfo? s_bxv;
+        public static Avalonia.Data.Core.IPropertyInfo bxv()
+        {
+            if (s_bxv != null)
+                return s_bxv;
+            s_bxv = new Avalonia.Data.Core.ClrPropertyInfo(
+                        "Duration",
+                        static a => ((global::EvnoNo.App.ViewModels.OutgoingSessionViewModel)a).Duration,
+                        null,
+                                typeof(string));
+            return s_bxv;
+        }
+        private static Avalonia.Data.Core.IPropertyInfo? s_bxx;
+        public static Avalonia.Data.Core.IPropertyInfo bxx()
+        {
+            if (s_bxx != null)
+                return s_bxx;
+            s_bxx = new Avalonia.Data.Core.ClrPropertyInfo(
+                        "ShowCommand",
+                        static a => ((global::EvnoNo.App.ViewModels.OutgoingSessionViewModel)a).ShowCommand,
+                        null,
+                                typeof(global::CommunityToolkit.Mvvm.Input.IRelayCommand));
+            return s_bxx;
+        }
+        private static Avalonia.Data.Core.IPropertyInfo? s_bxz;
+        public static Avalonia.Data.Core.IPropertyInfo bxz()
+        {
+            if (s_bxz != null)
+                return s_bxz;
+            s_bxz = new Avalonia.Data.Core.ClrPropertyInfo(
+                        "DisconnectCommand",
+                        static a => ((global::EvnoNo.App.ViewModels.OutgoingSessionViewModel)a).DisconnectCommand,
+                        null,
+                                typeof(global::CommunityToolkit.Mvvm.Input.IRelayCommand));
+            return s_bxz;
         }
     }
 }

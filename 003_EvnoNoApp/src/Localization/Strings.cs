@@ -539,6 +539,10 @@ internal static class Strings
         ["SetOpenDataFolder"] = "Open data folder",
         ["SetUpdateChannel"] = "Channel: {0}",
         ["SetContact"] = "Contact",
+        ["Disconnected"] = "Disconnected",
+        ["CouldNotConnect"] = "Could not connect",
+        ["NavRemote"] = "REMOTE",
+        ["NavArchive"] = "ARCHIVE",
     };
 
     private static IReadOnlyDictionary<string, string> Turkish { get; } = new Dictionary<string, string>
@@ -1064,6 +1068,10 @@ internal static class Strings
         ["SetOpenDataFolder"] = "Veri klasörünü aç",
         ["SetUpdateChannel"] = "Kanal: {0}",
         ["SetContact"] = "İletişim",
+        ["Disconnected"] = "Bağlantı kesildi",
+        ["CouldNotConnect"] = "Bağlanılamadı",
+        ["NavRemote"] = "UZAK",
+        ["NavArchive"] = "ARŞİV",
     };
 
     private static IReadOnlyDictionary<string, string> German { get; } = new Dictionary<string, string>
@@ -1590,6 +1598,10 @@ internal static class Strings
         ["SetUpdateChannel"] = "Kanal: {0}",
         ["SetContact"] = "Kontakt",
 
+        ["Disconnected"] = "Verbindung getrennt",
+        ["CouldNotConnect"] = "Verbindung fehlgeschlagen",
+        ["NavRemote"] = "FERNZUGRIFF",
+        ["NavArchive"] = "ARCHIV",
     };
 
     private static IReadOnlyDictionary<string, string> Russian { get; } = new Dictionary<string, string>
@@ -2116,6 +2128,10 @@ internal static class Strings
         ["SetUpdateChannel"] = "Канал: {0}",
         ["SetContact"] = "Контакты",
 
+        ["Disconnected"] = "Соединение разорвано",
+        ["CouldNotConnect"] = "Не удалось подключиться",
+        ["NavRemote"] = "УДАЛЁННО",
+        ["NavArchive"] = "АРХИВ",
     };
 
     public static IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> Tables { get; } =

@@ -20,6 +20,16 @@ public sealed partial class HomeViewModel : ViewModelBase
         _shell = shell;
     }
 
+    /// <summary>The shell, for the page's identity card, session cards and banners.</summary>
+    public ShellViewModel Shell => _shell;
+
+    /// <summary>Re-reads this machine's ID and fingerprint from the agent once it has registered.</summary>
+    public void RefreshIdentity()
+    {
+        _shell.NumericId = _shell.Agent.NumericId;
+        _shell.Fingerprint = _shell.Agent.Identity.Fingerprint;
+    }
+
     /// <summary>The quick-connect box: type another machine's ID and connect.</summary>
     [ObservableProperty] private string _targetId = string.Empty;
 

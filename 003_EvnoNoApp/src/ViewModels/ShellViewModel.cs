@@ -5,6 +5,7 @@ using EvnoNo.Agent.Client;
 using EvnoNo.Agent.Session;
 using EvnoNo.Agent.Transport;
 using EvnoNo.App.Localization;
+using EvnoNo.App.Services;
 using EvnoNo.Protocol;
 using EvnoNo.Protocol.Contracts;
 using EvnoNo.Protocol.Messages;
@@ -127,6 +128,12 @@ public sealed partial class ShellViewModel : ViewModelBase
         Agent.OnlineStateChanged += online => Avalonia.Threading.Dispatcher.UIThread.Post(() => IsOnline = online);
         Agent.PolicyChanged += policy => Avalonia.Threading.Dispatcher.UIThread.Post(() => OnPolicyApplied(policy));
         Agent.ConsentPrompt = PromptForConsentAsync;
+        Agent.PasswordPrompt = PromptForPasswordAsync;
+        // While not connected, a nudge starts the retry loop at once rather than waiting.
+        Connectivity = new Connectivity(() =>
+        {
+            if (!IsBusy && !IsSignedIn && !IsAnonymous) StartRetrying();
+        });
         // Post cannot await, so the invitation task is discarded. Its prompt and connect run on
         // the UI thread.
         Agent.SessionInvited += invitation => Avalonia.Threading.Dispatcher.UIThread.Post(() => _ = HandleInvitationAsync(invitation));
@@ -198,6 +205,7 @@ public sealed partial class ShellViewModel : ViewModelBase
     public DeploymentConfig Deployment { get; }
     public EvnoNo.App.Models.AddressBook AddressBook { get; }
     public LanDiscovery Discovery => _discovery;
+    public Connectivity Connectivity { get; }
 
     public HomeViewModel Home { get; }
     public SignInViewModel SignIn { get; }
@@ -331,6 +339,19 @@ public sealed partial class ShellViewModel : ViewModelBase
         {
             IsBusy = false;
         }
+    }
+
+    /// <summary>
+    /// Once the server has been contacted, offers this machine for connections when the settings
+    /// ask for that at launch and the agent has not already started.
+    /// </summary>
+    public void StartRegistration()
+    {
+        if (Settings.StartHostOnLaunch && (IsSignedIn || IsAnonymous) && !Agent.IsHosting)
+        {
+            _ = ToggleHostingAsync();
+        }
+        IsHosting = Agent.IsHosting;
     }
 
     /// <summary>

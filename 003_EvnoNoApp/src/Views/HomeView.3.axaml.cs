@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using EvnoNo.App.Converters;
 using EvnoNo.App.Localization;
+using EvnoNo.App.ViewModels;
 
 namespace EvnoNo.App.Views;
 
@@ -21,21 +22,16 @@ public partial class HomeView : UserControl
     internal static readonly IDataTemplate HostRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildHostRow(), supportsRecycling: true);
 
-    public HomeView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Double-tap connects only when the view model exists and the tapped card carries a Host, and
     /// only if the command currently allows it, matching the enabled state of the connect button.
     /// </summary>
     private void OnCardDoubleTapped(object? sender, TappedEventArgs e)
     {
-        if (DataContext is ViewModels.HomeViewModel vm && sender is Control { DataContext: Models.Host h })
+        if (DataContext is ViewModels.HomeViewModel vm && sender is Control { DataContext: RemoteMachineViewModel h })
         {
-            if (vm.ConnectCommand.CanExecute(h))
-                vm.ConnectCommand.Execute(h);
+            if (vm.ConnectToMachineCommand.CanExecute(h))
+                vm.ConnectToMachineCommand.Execute(h);
         }
     }
 
@@ -96,7 +92,7 @@ public partial class HomeView : UserControl
         // The image sits above the placeholder glyph in the same panel, so the glyph shows through
         // while Thumbnail converts to no image.
         var thumbnail = new Image { Stretch = Stretch.UniformToFill };
-        thumbnail.Bind(Image.SourceProperty, new Binding("Thumbnail") { Converter = AppConverters.Thumbnail });
+        thumbnail.Bind(Image.SourceProperty, new Binding("ThumbnailPath") { Converter = AppConverters.Thumbnail });
         thumbnailPanel.Children.Add(thumbnail);
         thumbnailFrame.Child = thumbnailPanel;
         grid.Children.Add(thumbnailFrame);
@@ -175,7 +171,7 @@ public partial class HomeView : UserControl
         connectButton.Classes.Add("primary");
         connectButton.Classes.Add("small");
         Grid.SetColumn(connectButton, 3);
-        connectButton.Bind(Button.CommandProperty, ViewModelBinding("ConnectCommand"));
+        connectButton.Bind(Button.CommandProperty, ViewModelBinding("ConnectToMachineCommand"));
         // Same as the favourite button: the command receives the Host bound to this row.
         connectButton.Bind(Button.CommandParameterProperty, new Binding());
         AutomationProperties.SetName(connectButton, "Bu makineye bağlan");

@@ -9,7 +9,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using CompiledAvaloniaXaml;
+using EvnoNo.App.CompiledAvaloniaXaml;
 using EvnoNo.App.Localization;
 
 namespace EvnoNo.App.Views;

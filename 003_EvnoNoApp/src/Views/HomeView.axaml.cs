@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
+using EvnoNo.App.CompiledAvaloniaXaml;
 using EvnoNo.App.ViewModels;
 
 namespace EvnoNo.App.Views;
@@ -31,6 +33,19 @@ public partial class HomeView : UserControl
     {
         // Forward to the view-model's install-flow signal.
         if (DataContext is HomeViewModel vm) vm.ShowInstallRequested?.Invoke();
+    }
+
+    /// <summary>The card for each viewer connected to this machine (HomeView.4).</summary>
+    internal static readonly IDataTemplate IncomingSessionTemplate =
+        new FuncDataTemplate<IncomingSessionViewModel>((_, _) => BuildActiveSessionCard(null!), supportsRecycling: true);
+
+    /// <summary>The card for each session this machine has open to another one (HomeView.5).</summary>
+    internal static readonly IDataTemplate OutgoingSessionTemplate =
+        new FuncDataTemplate<OutgoingSessionViewModel>((_, _) => (Control)XamlClosure_5.Build_4(null!), supportsRecycling: true);
+
+    private partial class XamlClosure_5
+    {
+        private static XamlIlContext.Context<HomeView> CreateContext(IServiceProvider? serviceProvider) => new(serviceProvider);
     }
 
     public HomeView()

@@ -22,6 +22,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // Hands this window's storage provider to the static UiErrorHandling class.
+        UiErrorHandling.StorageProvider = StorageProvider;
         DataContextChanged += OnDataContextChanged;
         Opened += OnOpened;
         Closing += OnClosing;
@@ -202,7 +204,7 @@ public partial class MainWindow : Window
         // Registration and the identity refresh wait until the server has been contacted.
         if (_shell is not null)
         {
-            await _shell.ContactServerAsync();
+            await _shell.InitialiseAsync();
             _shell.StartRegistration();
             _shell.Home.RefreshIdentity();
         }
@@ -368,9 +370,9 @@ public partial class MainWindow : Window
             _shell?.Home.ReconnectAsync(target);
         });
         _shell.TrackOutgoing(model, _shell.Home.LastConnectedTarget);
-        model.SessionEnded += _ => Dispatcher.UIThread.Post(() =>
+        model.SessionEnded += reason => Dispatcher.UIThread.Post(() =>
         {
-            _shell?.RemoveOutgoing(model);
+            _shell?.UntrackOutgoing(model);
             StopUnderstandingTransfers(model);
             // The remote side may have replaced its own screen for this session; put it back.
             _ = model.Session.SetBlankAsync(blank: false, text: "");

@@ -1,12 +1,44 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Platform.Storage;
 using EvnoNo.App.Converters;
+using EvnoNo.App.ViewModels;
 
 namespace EvnoNo.App.Views;
 
 public partial class SettingsView : UserControl
 {
+    private readonly Func<Task<string?>> _picker;
+
+    public SettingsView()
+    {
+        InitializeComponent();
+        // The recording-folder command asks through this picker while the page is shown.
+        _picker = PickFolderAsync;
+        AttachedToVisualTree += (_, _) => SettingsViewModel.FolderPicker = _picker;
+        DetachedFromVisualTree += (_, _) =>
+        {
+            if (SettingsViewModel.FolderPicker == _picker)
+            {
+                SettingsViewModel.FolderPicker = null;
+            }
+        };
+    }
+
+    private async Task<string?> PickFolderAsync()
+    {
+        // With no storage provider, return null as for a cancelled pick.
+        if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } storage)
+        {
+            return null;
+        }
+
+        var folders = await storage.OpenFolderPickerAsync(new FolderPickerOpenOptions { AllowMultiple = false })
+            .ConfigureAwait(true);
+        return folders.Count > 0 ? folders[0].TryGetLocalPath() : null;
+    }
+
     /// <summary>
     /// The "Name" path is resolved on each item at runtime, so renaming that property breaks this
     /// binding.
