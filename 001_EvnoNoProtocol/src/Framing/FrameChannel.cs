@@ -42,12 +42,14 @@ public sealed class FrameChannel : IAsyncDisposable
     /// key is present), in that order: ciphertext is incompressible, so reversing the order would
     /// silently defeat compression.
     /// </summary>
+    /// <param name="flushHint">Marks a frame the peer waits on; every frame is flushed as it is written, so this changes nothing.</param>
     public async ValueTask SendAsync(
         ChannelId channel,
         ReadOnlyMemory<byte> payload,
         ushort streamId = 0,
         bool allowCompression = true,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        bool flushHint = false)
     {
         FrameFlags flags = FrameFlags.None;
         // Declared outside the locked section so the outer finally returns it even when

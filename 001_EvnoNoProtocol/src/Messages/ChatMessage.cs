@@ -1,5 +1,4 @@
 using System;
-using EvnoNo.Protocol.Serialization;
 namespace EvnoNo.Protocol.Messages;
 /// <summary>
 /// A short text message exchanged over the control stream.

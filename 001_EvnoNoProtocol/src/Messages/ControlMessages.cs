@@ -1,4 +1,3 @@
-using EvnoNo.Protocol.Serialization;
 namespace EvnoNo.Protocol.Messages;
 /// <summary>
 /// One sample of host resource utilization, sent by the agent about once per

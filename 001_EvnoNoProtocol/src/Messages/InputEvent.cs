@@ -56,8 +56,8 @@ public readonly record struct InputEvent
     public static InputEvent Wheel(short deltaX, short deltaY, float x, float y)
         => new InputEvent { Type = InputEventType.MouseWheel, WheelDeltaX = deltaX, WheelDeltaY = deltaY, X = x, Y = y };
 
-    public static InputEvent Key(uint keyCode, bool pressed, KeyModifiers modifiers)
-        => new InputEvent { Type = InputEventType.Key, KeyCode = keyCode, IsPressed = pressed, Modifiers = modifiers };
+    public static InputEvent Key(uint keyCode, bool down, KeyModifiers modifiers)
+        => new InputEvent { Type = InputEventType.Key, KeyCode = keyCode, IsPressed = down, Modifiers = modifiers };
 
     public static InputEvent TypeText(string text)
         => new InputEvent { Type = InputEventType.Text, Text = text };

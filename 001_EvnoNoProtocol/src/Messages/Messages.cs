@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using System.Text.Json;
-using EvnoNo.Common.Models;
 
 namespace EvnoNo.Protocol.Messages;
 

@@ -8,6 +8,6 @@ public sealed record MountDriveResponse : FileMessage
     /// </summary>
     public required bool Success { get; init; }
     public uint MountId { get; init; }
-    public string LocalPath { get; init; }
-    public string Error { get; init; }
+    public string? LocalPath { get; init; }
+    public string? Error { get; init; }
 }

@@ -53,6 +53,28 @@ public readonly record struct TunnelFrame(
         return new TunnelFrame(opcode, streamId, frame.Slice(HeaderSize));
     }
 
+    /// <summary>
+    /// Splits an <see cref="TunnelOpcode.Open"/> target of the form <c>host:port</c> at its last
+    /// colon, so an IPv6 host may come bare or in brackets (<c>[::1]:22</c>).
+    /// </summary>
+    public static bool TryParseEndpoint(string target, out string host, out int port)
+    {
+        host = string.Empty;
+        port = 0;
+        var colon = target.LastIndexOf(':');
+        if (colon <= 0 || !int.TryParse(target.AsSpan(colon + 1), System.Globalization.NumberStyles.None,
+                System.Globalization.CultureInfo.InvariantCulture, out port) || port is < 1 or > 65535)
+        {
+            port = 0;
+            return false;
+        }
+
+        host = target[..colon];
+        if (host.StartsWith('[') && host.EndsWith(']'))
+            host = host[1..^1];
+        return host.Length > 0;
+    }
+
     /// <summary>Payload as UTF-8 text.</summary>
     public string Text => Encoding.UTF8.GetString(Payload.Span);
 }

@@ -163,7 +163,7 @@ public sealed class H264FrameEncoder : IVideoEncoder
 
         _output.Clear();
         var flags = keyframe ? VideoFrameFlags.KeyFrame : VideoFrameFlags.None;
-        if (privacyMode) flags |= VideoFrameFlags.PrivacyMode;
+        if (privacyMode) flags |= VideoFrameFlags.PrivacyModeActive;
 
         var header = new VideoFrameHeader
         {

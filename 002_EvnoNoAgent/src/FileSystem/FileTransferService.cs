@@ -198,7 +198,7 @@ public sealed class FileTransferService : IAsyncDisposable
     private async Task HandleChunkAsync(ReadOnlyMemory<byte> payload)
     {
         FileChunkHeader header = FileChunkHeader.Parse(payload.Span);
-        ReadOnlyMemory<byte> data = payload[FileChunkHeader.Length..];
+        ReadOnlyMemory<byte> data = payload[FileChunkHeader.Size..];
 
         if (_downloads.TryGetValue(header.TransferId, out ActiveDownload? download) && download.Writer is not null)
         {
@@ -312,7 +312,7 @@ public sealed class FileTransferService : IAsyncDisposable
                 Name = entry.Name,
                 FullPath = entry.FullName,
                 Kind = isDirectory ? FileEntryKind.Directory : FileEntryKind.File,
-                SizeBytes = isDirectory ? 0 : ((FileInfo)entry).Length,
+                Size = isDirectory ? 0 : ((FileInfo)entry).Length,
                 ModifiedUnixMs = new DateTimeOffset(entry.LastWriteTimeUtc).ToUnixTimeMilliseconds(),
                 IsHidden = entry.Attributes.HasFlag(FileAttributes.Hidden)
             });
@@ -525,7 +525,7 @@ public sealed class FileTransferService : IAsyncDisposable
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
-            await SendAsync(new FileOperationResult { RequestId = requestId, Success = false, Message = ex.Message }, cancellationToken).ConfigureAwait(false);
+            await SendAsync(new FileOperationResult { RequestId = requestId, Success = false, Error = ex.Message }, cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -536,19 +536,19 @@ public sealed class FileTransferService : IAsyncDisposable
         try
         {
             source.Seek(offset, SeekOrigin.Begin);
-            byte[] buffer = ArrayPool<byte>.Shared.Rent(FileChunkHeader.Length + (1 << 18));
+            byte[] buffer = ArrayPool<byte>.Shared.Rent(FileChunkHeader.Size + (1 << 18));
             using SHA256 hash = SHA256.Create();
             try
             {
                 long position = offset;
 
                 int read;
-                while ((read = await source.ReadAsync(buffer.AsMemory(FileChunkHeader.Length, 1 << 18), cancellationToken).ConfigureAwait(false)) > 0)
+                while ((read = await source.ReadAsync(buffer.AsMemory(FileChunkHeader.Size, 1 << 18), cancellationToken).ConfigureAwait(false)) > 0)
                 {
                     new FileChunkHeader(id, position).WriteTo(buffer);
-                    hash.TransformBlock(buffer, FileChunkHeader.Length, read, null, 0);
+                    hash.TransformBlock(buffer, FileChunkHeader.Size, read, null, 0);
 
-                    await _channel.SendAsync(ChannelId.File, buffer.AsMemory(0, FileChunkHeader.Length + read), 0, true, cancellationToken).ConfigureAwait(false);
+                    await _channel.SendAsync(ChannelId.FileTransfer, buffer.AsMemory(0, FileChunkHeader.Size + read), 0, true, cancellationToken).ConfigureAwait(false);
                     position += read;
                     status.BytesTransferred = position;
                     TransferChanged?.Invoke(status);
@@ -627,7 +627,7 @@ public sealed class FileTransferService : IAsyncDisposable
         byte[] framed = new byte[json.Length + 1];
         framed[0] = (byte)FileFrameKind.Control;
         json.CopyTo(framed.AsSpan(1));
-        return _channel.SendAsync(ChannelId.File, framed, 0, true, cancellationToken);
+        return _channel.SendAsync(ChannelId.FileTransfer, framed, 0, true, cancellationToken);
     }
 
     public async ValueTask DisposeAsync()

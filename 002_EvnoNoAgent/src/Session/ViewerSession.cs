@@ -121,7 +121,7 @@ public sealed class ViewerSession : IAsyncDisposable
         AuthProof proof;
 
         if (unattendedPassword is not null
-            && challenge.AcceptedMethods.Contains(AuthMethod.Password)
+            && challenge.AcceptedMethods.Contains(AuthMethod.SessionPassword)
             && challenge.PasswordSalt is { } salt)
         {
             // The host accepts a proof made against its earlier salts too.
@@ -145,7 +145,7 @@ public sealed class ViewerSession : IAsyncDisposable
                 System.Security.Cryptography.CryptographicOperations.ZeroMemory(derived);
             }
 
-            proof = new AuthProof { Method = AuthMethod.Password, Proofs = proofs.ToArray() };
+            proof = new AuthProof { Method = AuthMethod.SessionPassword, Proofs = proofs.ToArray() };
         }
         else
         {
