@@ -19,9 +19,12 @@ public sealed class FileTransferService : IAsyncDisposable
     private readonly ConcurrentDictionary<uint, TaskCompletionSource<FileMessage>> _pending = new();
     private uint _nextRequestId;
 
-    public FileTransferService(FrameChannel channel)
+    public FileTransferService(FrameChannel channel, bool isHost = false)
     {
         _channel = channel;
+        // Each side numbers its requests in its own half of the id space, so a request the peer
+        // starts is never taken for the reply to one of ours, nor its transfer for one of ours.
+        _nextRequestId = isHost ? 0x8000_0000u : 0;
     }
 
     /// <summary>Whether file-system browsing is currently enabled.</summary>
@@ -42,23 +45,23 @@ public sealed class FileTransferService : IAsyncDisposable
         }
     }
 
-    public Task<ListDrivesResponse> ListDrivesAsync(CancellationToken cancellationToken)
+    public Task<ListDrivesResponse> ListDrivesAsync(CancellationToken cancellationToken = default)
         => RequestAsync<ListDrivesResponse>(id => new ListDrivesRequest { RequestId = id }, cancellationToken);
 
-    public Task<ListDirectoryResponse> ListDirectoryAsync(string path, bool includeHidden, CancellationToken cancellationToken)
+    public Task<ListDirectoryResponse> ListDirectoryAsync(string path, bool includeHidden = false, CancellationToken cancellationToken = default)
         => RequestAsync<ListDirectoryResponse>(id => new ListDirectoryRequest { RequestId = id, Path = path, IncludeHidden = includeHidden }, cancellationToken);
 
-    public Task<FileOperationResult> CreateDirectoryAsync(string path, CancellationToken cancellationToken)
+    public Task<FileOperationResult> CreateDirectoryAsync(string path, CancellationToken cancellationToken = default)
         => RequestAsync<FileOperationResult>(id => new CreateDirectoryRequest { RequestId = id, Path = path }, cancellationToken);
 
-    public Task<FileOperationResult> DeleteAsync(string path, bool recursive, CancellationToken cancellationToken)
+    public Task<FileOperationResult> DeleteAsync(string path, bool recursive, CancellationToken cancellationToken = default)
         => RequestAsync<FileOperationResult>(id => new DeleteRequest { RequestId = id, Path = path, Recursive = recursive }, cancellationToken);
 
-    public Task<FileOperationResult> RenameAsync(string path, string newPath, CancellationToken cancellationToken)
+    public Task<FileOperationResult> RenameAsync(string path, string newPath, CancellationToken cancellationToken = default)
         => RequestAsync<FileOperationResult>(id => new RenameRequest { RequestId = id, Path = path, NewPath = newPath }, cancellationToken);
 
     /// <summary>Downloads a remote file, resuming from any partial local copy.</summary>
-    public async Task DownloadAsync(string remotePath, string localPath, CancellationToken cancellationToken)
+    public async Task DownloadAsync(string remotePath, string localPath, CancellationToken cancellationToken = default)
     {
         uint id = NextRequestId();
         string partialPath = localPath + ".evnono-partial";
@@ -90,7 +93,7 @@ public sealed class FileTransferService : IAsyncDisposable
     }
 
     /// <summary>Uploads a local file, resuming from wherever the remote copy left off.</summary>
-    public async Task UploadAsync(string localPath, string remotePath, CancellationToken cancellationToken)
+    public async Task UploadAsync(string localPath, string remotePath, CancellationToken cancellationToken = default)
     {
         FileInfo info = new(localPath);
         if (!info.Exists)
@@ -169,7 +172,15 @@ public sealed class FileTransferService : IAsyncDisposable
                 await ServeListDrivesAsync(drives, cancellationToken).ConfigureAwait(false);
                 break;
             case ListDirectoryRequest listing:
-                await ServeListDirectoryAsync(listing, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await ServeListDirectoryAsync(listing, cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or System.Security.SecurityException)
+                {
+                    // The requester is waiting for this reply, so a refusal is answered, not thrown.
+                    await SendAsync(new ListDirectoryResponse { RequestId = listing.RequestId, Path = listing.Path, Entries = [], Error = ex.Message }, cancellationToken).ConfigureAwait(false);
+                }
                 break;
             case DownloadRequest download:
                 _ = ServeDownloadAsync(download, cancellationToken);
@@ -312,7 +323,7 @@ public sealed class FileTransferService : IAsyncDisposable
                 Name = entry.Name,
                 FullPath = entry.FullName,
                 Kind = isDirectory ? FileEntryKind.Directory : FileEntryKind.File,
-                SizeBytes = isDirectory ? 0 : ((FileInfo)entry).Length,
+                Size = isDirectory ? 0 : ((FileInfo)entry).Length,
                 ModifiedUnixMs = new DateTimeOffset(entry.LastWriteTimeUtc).ToUnixTimeMilliseconds(),
                 IsHidden = entry.Attributes.HasFlag(FileAttributes.Hidden)
             });
@@ -525,7 +536,7 @@ public sealed class FileTransferService : IAsyncDisposable
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
-            await SendAsync(new FileOperationResult { RequestId = requestId, Success = false, Message = ex.Message }, cancellationToken).ConfigureAwait(false);
+            await SendAsync(new FileOperationResult { RequestId = requestId, Success = false, Error = ex.Message }, cancellationToken).ConfigureAwait(false);
         }
     }
 

@@ -1,0 +1,7 @@
+namespace EvnoNo.Agent.Tunnels;
+
+/// <summary>
+/// One tunnel rule: connections to <paramref name="LocalPort"/> on this machine are carried to
+/// <paramref name="RemoteHost"/>:<paramref name="RemotePort"/> as the other agent sees it.
+/// </summary>
+public sealed record TunnelDefinition(int LocalPort, string RemoteHost, int RemotePort);
