@@ -42,7 +42,8 @@ public sealed class TileDiffer
             _full = true;
         }
 
-        if (!_full && !frame.HasContent)
+        // A stale buffer says nothing new; a key frame waits for a frame that has content.
+        if (!frame.HasContent || frame.Pixels.Length < (frame.Height - 1) * frame.Stride + rowBytes)
         {
             return regions;
         }
