@@ -65,7 +65,7 @@ public sealed class FrameEncoder : IVideoEncoder
             }
 
             var flags = _keyFrame ? VideoFrameFlags.KeyFrame : VideoFrameFlags.None;
-            if (privacyMode) flags |= VideoFrameFlags.PrivacyMode;
+            if (privacyMode) flags |= VideoFrameFlags.PrivacyModeActive;
             _keyFrame = false;
 
             new VideoFrameHeader

@@ -1,0 +1,91 @@
+using EvnoNo.Agent.Client;
+using EvnoNo.Agent.FileSystem;
+using EvnoNo.Agent.Session;
+using EvnoNo.Protocol.Framing;
+using EvnoNo.Protocol.Messages;
+using EvnoNo.Protocol.Security;
+
+namespace EvnoNo.Tests.Agent;
+
+public sealed class FileTransferTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("evnono-files-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [Fact(Timeout = 30_000)]
+    public async Task AFileGoesUpToTheHostAndComesBackDown()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var pair = await SessionPair.OpenAsync(
+            new AgentSettings(), PasswordHasher.Hash("pw"), "pw", _ => new SessionPermissions(), token);
+        pair.Run(token);
+
+        var original = Path.Combine(_root, "original.bin");
+        var content = new byte[600_000];
+        new Random(7).NextBytes(content);
+        await File.WriteAllBytesAsync(original, content, token);
+
+        var onHost = Path.Combine(_root, "host", "uploaded.bin");
+        await pair.Viewer.Files.UploadAsync(original, onHost, token);
+        // The upload is committed on the host once its last chunk and completion have arrived.
+        while (!File.Exists(onHost)) await Task.Delay(20, token);
+
+        var back = Path.Combine(_root, "viewer", "downloaded.bin");
+        await pair.Viewer.Files.DownloadAsync(onHost, back, token);
+
+        Assert.Equal(content, await File.ReadAllBytesAsync(back, token));
+        var listing = await pair.Viewer.Files.ListDirectoryAsync(Path.Combine(_root, "host"), cancellationToken: token);
+        Assert.Equal("uploaded.bin", Assert.Single(listing.Entries).Name);
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task AListingThatFailsIsAnsweredWithTheError()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var pair = await SessionPair.OpenAsync(
+            new AgentSettings(), PasswordHasher.Hash("pw"), "pw", _ => new SessionPermissions(), token);
+        pair.Run(token);
+
+        var listing = await pair.Viewer.Files.ListDirectoryAsync(Path.Combine(_root, "missing"), cancellationToken: token);
+
+        Assert.NotNull(listing.Error);
+        Assert.Empty(listing.Entries);
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task RequestsFromBothEndsAtOnceGetTheirOwnReplies()
+    {
+        var token = TestContext.Current.CancellationToken;
+        var (viewerChannel, hostChannel) = await SessionPair.ConnectAsync();
+        await using var viewer = new FileTransferService(viewerChannel);
+        await using var host = new FileTransferService(hostChannel, isHost: true);
+        var pumps = new[] { Pump(viewerChannel, viewer, token), Pump(hostChannel, host, token) };
+
+        Directory.CreateDirectory(Path.Combine(_root, "a"));
+        Directory.CreateDirectory(Path.Combine(_root, "b"));
+        var fromViewer = viewer.ListDirectoryAsync(Path.Combine(_root, "a"), cancellationToken: token);
+        var fromHost = host.ListDirectoryAsync(Path.Combine(_root, "b"), cancellationToken: token);
+
+        Assert.EndsWith("a", (await fromViewer).Path);
+        Assert.EndsWith("b", (await fromHost).Path);
+
+        await viewerChannel.DisposeAsync();
+        await hostChannel.DisposeAsync();
+        await Task.WhenAll(pumps);
+    }
+
+    private static async Task Pump(FrameChannel channel, FileTransferService files, CancellationToken token)
+    {
+        try
+        {
+            while (await channel.ReceiveAsync(token) is { } frame)
+            {
+                using (frame) await files.HandleFrameAsync(frame.ToArray(), token);
+            }
+        }
+        catch (Exception exception) when (exception is IOException or ObjectDisposedException or OperationCanceledException)
+        {
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using EvnoNo.Agent.Client;
+using EvnoNo.Agent.Session;
+using EvnoNo.Protocol.Messages;
+using EvnoNo.Protocol.Security;
+
+namespace EvnoNo.Tests.Agent;
+
+public sealed class HostSessionTests
+{
+    private static readonly string PasswordHash = PasswordHasher.Hash("correct horse");
+
+    private static AgentSettings Settings() => new() { DisplayName = "Host PC" };
+
+    private static SessionPermissions? GrantOnPassword(HostSession.ViewerProof proof) =>
+        proof == HostSession.ViewerProof.SessionPassword ? new SessionPermissions() : null;
+
+    [Fact(Timeout = 30_000)]
+    public async Task ViewerWithTheSessionPasswordGetsInAndBothEndsSeeTheSession()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var pair = await SessionPair.OpenAsync(Settings(), PasswordHash, "correct horse", GrantOnPassword, token);
+
+        Assert.Null(pair.Failure);
+        Assert.Equal("Host PC", pair.Viewer.Ready!.HostName);
+        Assert.Equal(HostSession.DescribePlatform(), pair.Viewer.Ready.Platform);
+        Assert.True(pair.Viewer.Permissions.ControlInput);
+
+        // Chat runs both ways once the sessions run.
+        var received = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pair.Host.ChatReceived += message => received.TrySetResult(message);
+        pair.Run(token);
+        await pair.Viewer.SendChatAsync("Viewer", "hello", token);
+        Assert.Equal("hello", (await received.Task.WaitAsync(TimeSpan.FromSeconds(10), token)).Text);
+
+        await pair.Viewer.EndAsync("Done.");
+        Assert.Equal("Done.", await pair.HostRun!.WaitAsync(TimeSpan.FromSeconds(10), token));
+        Assert.Equal(SessionEndKind.Remote, pair.Host.EndKind);
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task AWrongPasswordIsRefused()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var pair = await SessionPair.OpenAsync(Settings(), PasswordHash, "battery staple", GrantOnPassword, token);
+
+        Assert.Equal("Wrong password.", pair.Failure);
+        Assert.Null(pair.Viewer.Ready);
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task AViewerWithoutPasswordIsRefusedWhenConsentIsRefused()
+    {
+        var token = TestContext.Current.CancellationToken;
+        var asked = HostSession.ViewerProof.Wrong;
+        await using var pair = await SessionPair.OpenAsync(Settings(), PasswordHash, null, proof =>
+        {
+            asked = proof;
+            return null;
+        }, token);
+
+        Assert.Equal(HostSession.ViewerProof.None, asked);
+        Assert.Equal("The user declined.", pair.Failure);
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task TheUnattendedPasswordIsProvenAgainstItsOwnSalt()
+    {
+        var token = TestContext.Current.CancellationToken;
+        var settings = Settings();
+        settings.UnattendedAccessEnabled = true;
+        settings.UnattendedPasswordHash = PasswordHasher.Hash("unattended");
+        var proven = HostSession.ViewerProof.None;
+        await using var pair = await SessionPair.OpenAsync(settings, PasswordHash, "unattended", proof =>
+        {
+            proven = proof;
+            return new SessionPermissions();
+        }, token);
+
+        Assert.Null(pair.Failure);
+        Assert.Equal(HostSession.ViewerProof.UnattendedPassword, proven);
+    }
+}
