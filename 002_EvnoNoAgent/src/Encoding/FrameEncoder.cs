@@ -122,7 +122,11 @@ public sealed class FrameEncoder : IVideoEncoder
             {
                 using var part = whole.ExtractSubset(SKRectI.Create(region.X, region.Y, region.Width, region.Height));
                 SKData? data;
-                if (step == 1)
+                if (part is null)
+                {
+                    data = null;
+                }
+                else if (step == 1)
                 {
                     data = part.Encode(options);
                 }
