@@ -121,6 +121,37 @@ internal static class Mf
     }
 
     /// <summary>
+    /// Sets one ICodecAPI property as VT_UI4. Encoders differ in what they accept, so a refusal is
+    /// only thrown when <paramref name="throwOnError"/> asks for it.
+    /// </summary>
+    public static unsafe void SetCodecValue(IMFTransform transform, Guid key, uint value, bool throwOnError)
+    {
+        SharpGen.Runtime.Result hr = transform.QueryInterface(CodecApiIid, out nint api);
+        if (hr.Success)
+        {
+            try
+            {
+                // ICodecAPI::SetValue is the tenth vtable slot (IUnknown, then IsSupported … GetValue).
+                var variant = new Variant { Type = VtUi4, Value = value };
+                var setValue = (delegate* unmanaged[Stdcall]<nint, Guid*, Variant*, int>)(*(void***)api)[9];
+                hr = setValue(api, &key, &variant);
+            }
+            finally { Marshal.Release(api); }
+        }
+        if (throwOnError) hr.CheckError();
+    }
+
+    private const ushort VtUi4 = 19;
+
+    // VARIANT: the type tag at offset 0, the value union at 8; 24 bytes covers 64-bit processes.
+    [StructLayout(LayoutKind.Explicit, Size = 24)]
+    private struct Variant
+    {
+        [FieldOffset(0)] public ushort Type;
+        [FieldOffset(8)] public uint Value;
+    }
+
+    /// <summary>
     /// Packs two 32-bit values into one 64-bit attribute with the high part first, e.g. width 1920
     /// and height 1080 become 0x0000078000000438.
     /// </summary>
