@@ -14,17 +14,31 @@ public static class AudioFactory
     /// <summary>Samples per channel in one 20 ms Opus frame.</summary>
     public const int FrameSamples = SampleRate / 50;
 
-    public static bool IsSupported => false;
+    /// <remarks>
+    /// Where the agent has no sound device of its own (not Windows), WAV files stand in for one:
+    /// see <see cref="WavFileAudioCapture"/> and <see cref="WavFileAudioPlayback"/>.
+    /// </remarks>
+    public static bool IsSupported => !OperatingSystem.IsWindows();
 
     /// <summary>Speaker output, or null when this machine has none.</summary>
     public static IAudioPlayback? TryCreatePlayback()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            return new WavFileAudioPlayback();
+        }
+
         return null;
     }
 
     /// <summary>Capture of what this machine plays, or null when it cannot.</summary>
     public static IAudioCapture? TryCreateCapture()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            return new WavFileAudioCapture(Environment.GetEnvironmentVariable(WavFileAudioCapture.SourceVariable));
+        }
+
         return null;
     }
 }

@@ -1,3 +1,5 @@
+using EvnoNo.Agent.Capture.X11;
+
 namespace EvnoNo.Agent.Capture;
 
 /// <summary>
@@ -9,6 +11,13 @@ public static class ScreenCaptureFactory
     /// <summary>The capture backend for this machine, or null with the reason there is none.</summary>
     public static IScreenCapture? TryCreate(out string? reason)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // The X display in $DISPLAY; without one the capture reports itself blocked and why.
+            reason = null;
+            return new X11ScreenCapture();
+        }
+
         reason = "This machine has no screen capture the session can use.";
         return null;
     }
@@ -16,6 +25,11 @@ public static class ScreenCaptureFactory
     /// <summary>The input backend for this machine, paired with the capture it is shown through.</summary>
     public static IInputInjector? TryCreateInjector(IScreenCapture? capture)
     {
+        if (capture is X11ScreenCapture { IsBlocked: false })
+        {
+            return new X11InputInjector();
+        }
+
         return null;
     }
 }

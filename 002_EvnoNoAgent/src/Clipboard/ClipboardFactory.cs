@@ -8,6 +8,12 @@ public static class ClipboardFactory
 {
     public static IClipboardAccess? TryCreate()
     {
+        // Off Windows the clipboard is the X display's, through xclip.
+        if (!OperatingSystem.IsWindows() && !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+        {
+            return new X11Clipboard();
+        }
+
         return null;
     }
 }

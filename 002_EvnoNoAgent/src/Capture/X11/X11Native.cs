@@ -1,0 +1,148 @@
+using System.Runtime.InteropServices;
+
+namespace EvnoNo.Agent.Capture.X11;
+
+/// <summary>
+/// The few Xlib and XTest calls the X11 capture and input injection use.
+/// </summary>
+/// <remarks>
+/// Xlib ends the process on any protocol error unless a handler says otherwise, and a screen
+/// that changed size under an XGetImage is such an error; so a handler that ignores them is put
+/// in before the first display is opened, and callers check return values instead.
+/// </remarks>
+internal static unsafe class X11Native
+{
+    private const string LibX11 = "libX11.so.6";
+    private const string LibXtst = "libXtst.so.6";
+
+    public const int ZPixmap = 2;
+    public static readonly nuint AllPlanes = nuint.MaxValue;
+
+    private static readonly Lock HandlerGate = new();
+    private static bool _handlerSet;
+
+    /// <summary>The head of Xlib's XImage, up to the fields read here.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct XImage
+    {
+        public int Width;
+        public int Height;
+        public int XOffset;
+        public int Format;
+        public nint Data;
+        public int ByteOrder;
+        public int BitmapUnit;
+        public int BitmapBitOrder;
+        public int BitmapPad;
+        public int Depth;
+        public int BytesPerLine;
+        public int BitsPerPixel;
+    }
+
+    /// <summary>
+    /// Opens <paramref name="name"/>, or $DISPLAY as this process sees it; 0 when there is no
+    /// display or it cannot be reached.
+    /// </summary>
+    public static nint OpenDisplay(string? name)
+    {
+        // The managed environment is read rather than Xlib's own getenv, which does not see
+        // variables set from .NET.
+        name ??= Environment.GetEnvironmentVariable("DISPLAY");
+        if (string.IsNullOrEmpty(name))
+        {
+            return 0;
+        }
+
+        try
+        {
+            lock (HandlerGate)
+            {
+                if (!_handlerSet)
+                {
+                    XSetErrorHandler(&IgnoreError);
+                    _handlerSet = true;
+                }
+            }
+            return XOpenDisplay(name);
+        }
+        catch (DllNotFoundException)
+        {
+            // No libX11 on this machine is the same as no display.
+            return 0;
+        }
+    }
+
+    [UnmanagedCallersOnly]
+    private static int IgnoreError(nint display, nint errorEvent) => 0;
+
+    [DllImport(LibX11)]
+    private static extern nint XSetErrorHandler(delegate* unmanaged<nint, nint, int> handler);
+
+    [DllImport(LibX11)]
+    private static extern nint XOpenDisplay(string name);
+
+    [DllImport(LibX11)]
+    public static extern int XCloseDisplay(nint display);
+
+    [DllImport(LibX11)]
+    public static extern int XScreenCount(nint display);
+
+    [DllImport(LibX11)]
+    public static extern int XDefaultScreen(nint display);
+
+    [DllImport(LibX11)]
+    public static extern nuint XRootWindow(nint display, int screen);
+
+    [DllImport(LibX11)]
+    public static extern int XDisplayWidth(nint display, int screen);
+
+    [DllImport(LibX11)]
+    public static extern int XDisplayHeight(nint display, int screen);
+
+    [DllImport(LibX11)]
+    public static extern XImage* XGetImage(nint display, nuint drawable, int x, int y, uint width, uint height, nuint planeMask, int format);
+
+    [DllImport(LibX11)]
+    public static extern int XDestroyImage(XImage* image);
+
+    [DllImport(LibX11)]
+    public static extern int XQueryPointer(nint display, nuint window, out nuint root, out nuint child,
+        out int rootX, out int rootY, out int windowX, out int windowY, out uint mask);
+
+    [DllImport(LibX11)]
+    public static extern int XWarpPointer(nint display, nuint sourceWindow, nuint destinationWindow, int sourceX, int sourceY,
+        uint sourceWidth, uint sourceHeight, int destinationX, int destinationY);
+
+    [DllImport(LibX11)]
+    public static extern int XSync(nint display, int discard);
+
+    [DllImport(LibX11)]
+    public static extern int XFree(nint data);
+
+    [DllImport(LibX11)]
+    public static extern byte XKeysymToKeycode(nint display, nuint keysym);
+
+    [DllImport(LibX11)]
+    public static extern nuint XkbKeycodeToKeysym(nint display, byte keycode, int group, int level);
+
+    [DllImport(LibX11)]
+    public static extern int XDisplayKeycodes(nint display, out int minKeycode, out int maxKeycode);
+
+    [DllImport(LibX11)]
+    public static extern nuint* XGetKeyboardMapping(nint display, byte firstKeycode, int count, out int keysymsPerKeycode);
+
+    [DllImport(LibX11)]
+    public static extern int XChangeKeyboardMapping(nint display, int firstKeycode, int keysymsPerKeycode, nuint* keysyms, int count);
+
+    [DllImport(LibXtst)]
+    public static extern int XTestQueryExtension(nint display, out int eventBase, out int errorBase, out int major, out int minor);
+
+    [DllImport(LibXtst)]
+    public static extern int XTestFakeMotionEvent(nint display, int screen, int x, int y, nuint delay);
+
+    [DllImport(LibXtst)]
+    public static extern int XTestFakeButtonEvent(nint display, uint button, int isPress, nuint delay);
+
+    [DllImport(LibXtst)]
+    public static extern int XTestFakeKeyEvent(nint display, uint keycode, int isPress, nuint delay);
+}
