@@ -155,6 +155,7 @@ public sealed class LanDiscovery : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        if (_lifetime.IsCancellationRequested) return;
         await _lifetime.CancelAsync().ConfigureAwait(false);
         _socket?.Dispose();
         foreach (var loop in new[] { _receiveLoop, _announceLoop })
