@@ -4,6 +4,7 @@ using EvnoNo.Agent.Session;
 using EvnoNo.Protocol.Framing;
 using EvnoNo.Protocol.Messages;
 using EvnoNo.Protocol.Security;
+using Xunit;
 
 namespace EvnoNo.Tests.Agent;
 

@@ -1,6 +1,7 @@
 using EvnoNo.Agent.Capture;
 using EvnoNo.Agent.Encoding;
 using EvnoNo.Protocol.Messages;
+using Xunit;
 
 namespace EvnoNo.Tests.Agent;
 
@@ -49,14 +50,15 @@ public sealed class FrameEncoderTests
         }
     }
 
-    private static int MaxDifference(byte[] expected, byte[] actual)
+    /// <summary>Mean difference per colour byte: JPEG loses a little everywhere, a wrong tile a lot.</summary>
+    private static double MeanDifference(byte[] expected, byte[] actual)
     {
-        int max = 0;
+        long sum = 0;
         for (int i = 0; i < expected.Length; i++)
         {
-            if (i % 4 != 3) max = Math.Max(max, Math.Abs(expected[i] - actual[i]));
+            if (i % 4 != 3) sum += Math.Abs(expected[i] - actual[i]);
         }
-        return max;
+        return sum / (expected.Length * 0.75);
     }
 
     private static ReadOnlyMemory<byte> EncodeOnce(FrameEncoder encoder, IScreenCapture capture)
@@ -78,7 +80,7 @@ public sealed class FrameEncoderTests
         Assert.True(VideoFrameHeader.Parse(key.Span).IsKeyFrame);
         Assert.True(decoder.Decode(key));
         Assert.True(decoder.CopyTo(decoded));
-        Assert.InRange(MaxDifference(capture.Pixels, decoded), 0, 24);
+        Assert.InRange(MeanDifference(capture.Pixels, decoded), 0, 3);
 
         // An unchanged desktop sends nothing.
         Assert.True(EncodeOnce(encoder, capture).IsEmpty);
@@ -95,7 +97,8 @@ public sealed class FrameEncoderTests
         Assert.Equal(1, encoder.LastRegionCount);
         Assert.True(decoder.Decode(delta));
         Assert.True(decoder.CopyTo(decoded));
-        Assert.InRange(MaxDifference(capture.Pixels, decoded), 0, 40);
+        Assert.InRange(MeanDifference(capture.Pixels, decoded), 0, 3);
+        Assert.All(decoded.AsSpan((105 * width + 155) * 4, 3).ToArray(), value => Assert.InRange(value, 220, 255));
     }
 
     [Fact]
@@ -110,6 +113,6 @@ public sealed class FrameEncoderTests
         Assert.Equal((width, height), (decoder.Width, decoder.Height));
         var decoded = new byte[width * height * 4];
         Assert.True(decoder.CopyTo(decoded));
-        Assert.InRange(MaxDifference(capture.Pixels, decoded), 0, 48);
+        Assert.InRange(MeanDifference(capture.Pixels, decoded), 0, 6);
     }
 }

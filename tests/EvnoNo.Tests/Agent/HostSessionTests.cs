@@ -2,6 +2,7 @@ using EvnoNo.Agent.Client;
 using EvnoNo.Agent.Session;
 using EvnoNo.Protocol.Messages;
 using EvnoNo.Protocol.Security;
+using Xunit;
 
 namespace EvnoNo.Tests.Agent;
 

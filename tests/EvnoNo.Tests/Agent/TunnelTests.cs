@@ -4,6 +4,7 @@ using EvnoNo.Agent.Client;
 using EvnoNo.Agent.Tunnels;
 using EvnoNo.Protocol.Messages;
 using EvnoNo.Protocol.Security;
+using Xunit;
 
 namespace EvnoNo.Tests.Agent;
 
