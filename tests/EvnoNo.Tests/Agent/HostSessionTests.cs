@@ -35,7 +35,7 @@ public sealed class HostSessionTests
 
         await pair.Viewer.EndAsync("Done.");
         Assert.Equal("Done.", await pair.HostRun!.WaitAsync(TimeSpan.FromSeconds(10), token));
-        Assert.Equal(SessionEndKind.Remote, pair.Host.EndKind);
+        Assert.Equal(SessionEndKind.PeerHungUp, pair.Host.EndKind);
     }
 
     [Fact(Timeout = 30_000)]
