@@ -1,0 +1,86 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace EvnoNo.Tests.Desktop;
+
+/// <summary>
+/// A private X display for a test: Xvfb picks a free display number itself (-displayfd), and is
+/// killed again on dispose. Also draws on it and reads its pointer, as a person at it would see.
+/// </summary>
+public sealed class Xvfb : IDisposable
+{
+    private readonly Process _process;
+    private readonly nint _connection;
+
+    private Xvfb(Process process, string display)
+    {
+        _process = process;
+        Display = display;
+        _connection = XOpenDisplay(display);
+    }
+
+    public string Display { get; }
+
+    public static Xvfb Start(int width = 320, int height = 240)
+    {
+        var start = new ProcessStartInfo("Xvfb")
+        {
+            ArgumentList = { "-displayfd", "1", "-screen", "0", $"{width}x{height}x24", "-nolisten", "tcp", "-noreset" },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        var process = Process.Start(start)!;
+        _ = process.StandardError.ReadToEndAsync();
+        var number = process.StandardOutput.ReadLineAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+        return new Xvfb(process, ":" + number!.Trim());
+    }
+
+    /// <summary>Paints a rectangle of colour 0xRRGGBB straight onto the root window.</summary>
+    public void FillRectangle(int x, int y, int width, int height, uint rgb)
+    {
+        var gc = XDefaultGC(_connection, 0);
+        XSetForeground(_connection, gc, rgb);
+        XFillRectangle(_connection, XDefaultRootWindow(_connection), gc, x, y, (uint)width, (uint)height);
+        XSync(_connection, 0);
+    }
+
+    /// <summary>Where the pointer is, and which buttons are down (Button1Mask is 0x100).</summary>
+    public (int X, int Y, uint Buttons) QueryPointer()
+    {
+        XQueryPointer(_connection, XDefaultRootWindow(_connection), out _, out _, out int x, out int y, out _, out _, out uint mask);
+        return (x, y, mask);
+    }
+
+    public void Dispose()
+    {
+        XCloseDisplay(_connection);
+        _process.Kill();
+        _process.WaitForExit(5000);
+        _process.Dispose();
+    }
+
+    [DllImport("libX11.so.6")]
+    private static extern nint XOpenDisplay(string name);
+
+    [DllImport("libX11.so.6")]
+    private static extern int XCloseDisplay(nint display);
+
+    [DllImport("libX11.so.6")]
+    private static extern nuint XDefaultRootWindow(nint display);
+
+    [DllImport("libX11.so.6")]
+    private static extern nint XDefaultGC(nint display, int screen);
+
+    [DllImport("libX11.so.6")]
+    private static extern int XSetForeground(nint display, nint gc, nuint pixel);
+
+    [DllImport("libX11.so.6")]
+    private static extern int XFillRectangle(nint display, nuint drawable, nint gc, int x, int y, uint width, uint height);
+
+    [DllImport("libX11.so.6")]
+    private static extern int XSync(nint display, int discard);
+
+    [DllImport("libX11.so.6")]
+    private static extern int XQueryPointer(nint display, nuint window, out nuint root, out nuint child,
+        out int rootX, out int rootY, out int windowX, out int windowY, out uint mask);
+}
