@@ -215,13 +215,15 @@ public static class AccountEndpoints
             }
         });
 
-        // The app fetches the picture from here with a client of its own; the token may come in
-        // the query (access_token) as well as the header.
+        // The app fetches the picture from here with a plain client of its own, without a token:
+        // then it is the picture of the account last active from the same address.
         app.MapGet("/v1/auth/account/avatar", (HttpContext context, ServerStore store) =>
         {
             lock (store.Gate)
             {
-                return CallerOf(context)?.Account is { Avatar: { } avatar } owner
+                var owner = CallerOf(context)?.Account
+                            ?? store.LastAccountFrom.GetValueOrDefault(context.Connection.RemoteIpAddress?.ToString() ?? "");
+                return owner is { Avatar: { } avatar }
                     ? Results.File(avatar, owner.AvatarType)
                     : Results.NotFound();
             }

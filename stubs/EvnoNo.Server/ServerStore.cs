@@ -184,6 +184,9 @@ public sealed class ServerStore
     public Dictionary<string, BrokeredSession> Sessions { get; } = new(StringComparer.OrdinalIgnoreCase);
     public List<Invitation> Invitations { get; } = new();
     public List<Notification> Notifications { get; } = new();
+
+    /// <summary>Remote address → the account whose token was last used from it.</summary>
+    public Dictionary<string, Account> LastAccountFrom { get; } = new();
     private long _nextNotificationId;
 
     public static string NewToken() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))
