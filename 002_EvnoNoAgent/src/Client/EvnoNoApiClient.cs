@@ -41,6 +41,9 @@ public sealed class EvnoNoApiClient : IDisposable
 
     public string BaseUrl => _http.BaseAddress!.ToString().TrimEnd('/');
 
+    /// <summary>The absolute address of a server path, for callers that fetch it themselves.</summary>
+    public string BuildUrl(string path) => BaseUrl + "/" + path.TrimStart('/');
+
     public string? AccessToken { get; private set; }
 
     private string? _refreshToken;

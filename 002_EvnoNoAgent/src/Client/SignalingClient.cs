@@ -11,7 +11,7 @@ public sealed class SignalingClient : IAsyncDisposable
 {
     private readonly HubConnection _connection;
 
-    public SignalingClient(string baseUrl, string deviceId, Func<string> accessTokenProvider)
+    public SignalingClient(string baseUrl, string deviceId, Func<string?> accessTokenProvider)
     {
         var url = baseUrl.TrimEnd('/') + "/hubs/signaling?deviceId=" + Uri.EscapeDataString(deviceId);
 

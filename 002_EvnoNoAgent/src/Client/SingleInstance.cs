@@ -34,7 +34,7 @@ public sealed class SingleInstance : IDisposable
     public static SingleInstance Acquire(TimeSpan waitFor = default)
     {
         // One agent per data directory: the mutex and pipe names are keyed on it.
-        var scope = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(AgentSettings.DataDirectory.ToLowerInvariant())))[..16];
+        var scope = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(AgentSettings.DataDirectory.ToLowerInvariant())))[..16];
         // With the default waitFor the deadline is now, so only one attempt is made; 2 seconds
         // allows about ten attempts 200 ms apart. The data directory is lowercased so paths that
         // differ only in case share one instance.
@@ -78,7 +78,7 @@ public sealed class SingleInstance : IDisposable
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await server.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
 
-                using var reader = new StreamReader(server, Encoding.UTF8);
+                using var reader = new StreamReader(server, System.Text.Encoding.UTF8);
                 // A message ends when the sender closes its end, so each connection carries
                 // exactly one message.
                 var message = await reader.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
@@ -108,7 +108,7 @@ public sealed class SingleInstance : IDisposable
             using var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out);
             // Returns false when no instance accepts within 2 seconds.
             client.Connect(timeout: 2000);
-            using var writer = new StreamWriter(client, Encoding.UTF8);
+            using var writer = new StreamWriter(client, System.Text.Encoding.UTF8);
             writer.Write(message);
             writer.Flush();
             return true;

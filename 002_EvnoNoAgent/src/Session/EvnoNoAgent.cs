@@ -894,6 +894,9 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
             await _turn.PermitAsync(offer.ViewerAddresses, _lifetime.Token).ConfigureAwait(false);
         }
 
+        // The viewer presents this offer's ticket on whichever path it arrives.
+        RememberOffer(offer);
+
         // Accepting hands back the candidates current at this moment: direct listener addresses
         // first, then the relay candidate if one is allocated.
         await _signaling!.AnswerSessionAsync(offer.SessionId, accepted: true, reason: null, CurrentCandidates()).ConfigureAwait(false);
@@ -957,11 +960,12 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
         try
         {
             var ticket = SessionTicket.Verify(hello.SessionTicket, Convert.FromBase64String(key));
-            // The ticket must verify against the server's key and name both this machine's
-            // identity key and the viewer's claimed key. A malformed base64 key or identity key
-            // lands in the FormatException branch and refuses.
+            // The ticket must verify against the server's key and name a session offered to this
+            // machine, this machine's identity key and the viewer's claimed key. A malformed base64
+            // key or identity key lands in the FormatException branch and refuses.
             return ticket is not null
-                && ticket.Authorises(ticket.SessionId, _identity.PublicKey, Convert.FromBase64String(hello.IdentityKey));
+                && _offers.TryGetValue(hello.SessionTicket ?? string.Empty, out var offer)
+                && ticket.Authorises(offer.SessionId, _identity.PublicKey, Convert.FromBase64String(hello.IdentityKey));
         }
         catch (FormatException)
         {
@@ -1158,7 +1162,7 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
         {
             await session.DisposeAsync().ConfigureAwait(false);
 
-            var retry = await PasswordPrompt(new PasswordRequest(handshake.HostDisplayName, targetDevice, WrongPassword: true), cancellationToken).ConfigureAwait(false);
+            var retry = await PasswordPrompt(new PasswordRequest(handshake.HostDisplayName, targetDevice, Retry: true), cancellationToken).ConfigureAwait(false);
             if (string.IsNullOrEmpty(retry))
             {
                 break;
@@ -1187,7 +1191,7 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
             // this session. The entry removes itself when the session ends.
             var key = sessionId.Replace("-", string.Empty);
             _viewerSessions[key] = session;
-            session.Ended += _ => _viewerSessions.TryRemove(key, out _);
+            session.Ended += reason => _viewerSessions.TryRemove(key, out _);
 
             var mode = transport.Mode == TransportMode.Direct ? "p2p" : transport.Mode == TransportMode.Turn ? "turn" : "relay";
             // An opening report with zero bytes records the transport mode as soon as the session

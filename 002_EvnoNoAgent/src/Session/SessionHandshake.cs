@@ -207,17 +207,17 @@ public static class SessionHandshake
     public static async Task<T> ReceiveControlAsync<T>(FrameChannel channel, CancellationToken cancellationToken)
         where T : ControlMessage
     {
-        var frame = await channel.ReceiveAsync(cancellationToken).ConfigureAwait(false);
+        var frame = await channel.ReceiveAsync(cancellationToken).ConfigureAwait(false)
+            ?? throw new IOException("The connection closed during the handshake.");
         // During the handshake, any frame outside the control channel is refused.
         if (frame.Channel != ChannelId.Control)
             throw new InvalidOperationException($"Expected the control channel, got {frame.Channel}.");
 
-        var payload = frame.Payload;
         try
         {
             // The payload is read before the finally disposes the frame, and the frame is disposed
             // even when parsing throws.
-            return EvnoNoJson.Deserialize<T>(payload.Span, () => $"a {typeof(T).Name}");
+            return EvnoNoJson.Deserialize<T>(frame.Payload, () => $"a {typeof(T).Name}");
         }
         finally
         {

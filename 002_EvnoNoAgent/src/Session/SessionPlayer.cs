@@ -22,6 +22,11 @@ public sealed class SessionPlayer : IAsyncDisposable
     /// Starts completed so DisposeAsync can await it even if playback never ran.
     /// </summary>
     private Task _run = Task.CompletedTask;
+    /// <summary>Cancels the playback running now; Stop uses it so that a stopped player can play again.</summary>
+    private CancellationTokenSource? _playing;
+    /// <summary>A record read but not yet shown, kept across a pause.</summary>
+    private (TimeSpan At, byte[] Packet)? _next;
+    private const int MaxPacketLength = 64 * 1024 * 1024;
 
     private SessionPlayer(FileStream file, GZipStream decompressed, RecordingInfo info)
     {
@@ -71,8 +76,85 @@ public sealed class SessionPlayer : IAsyncDisposable
         return new SessionPlayer(file, decompressed, info);
     }
 
+    /// <summary>Starts or resumes playback from <see cref="Position"/>; completes when it stops or the recording ends.</summary>
+    public Task PlayAsync(CancellationToken cancellationToken)
+    {
+        if (IsPlaying)
+            return _run;
+
+        var playing = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _lifetime.Token);
+        _playing = playing;
+        IsPlaying = true;
+        return _run = Task.Run(() => RunAsync(playing), CancellationToken.None);
+    }
+
+    private async Task RunAsync(CancellationTokenSource playing)
+    {
+        var token = playing.Token;
+        var header = new byte[8];
+        var ended = false;
+        try
+        {
+            while (!token.IsCancellationRequested)
+            {
+                if (_next is null)
+                {
+                    // Records are [u32 ms since start][u32 length][packet], as SessionRecorder writes them.
+                    if (await _decompressed.ReadAtLeastAsync(header, header.Length, throwOnEndOfStream: false, token).ConfigureAwait(false) < header.Length)
+                    {
+                        ended = true;
+                        break;
+                    }
+
+                    var length = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4));
+                    // Nothing the recorder writes comes near this; more is a damaged file.
+                    if (length > MaxPacketLength)
+                    {
+                        ended = true;
+                        break;
+                    }
+
+                    var packet = new byte[length];
+                    await _decompressed.ReadExactlyAsync(packet, token).ConfigureAwait(false);
+                    _next = (TimeSpan.FromMilliseconds(BinaryPrimitives.ReadUInt32LittleEndian(header)), packet);
+                }
+
+                // Waits out the gap since the frame shown last, at the speed set now, so a change of
+                // speed applies from the next frame.
+                var (at, next) = _next.Value;
+                var speed = Speed > 0 ? Speed : 1.0;
+                var wait = (at - Position) / speed;
+                if (wait > TimeSpan.Zero)
+                    await Task.Delay(wait, token).ConfigureAwait(false);
+
+                _next = null;
+                Position = at;
+                Decoder.Decode(next);
+                FrameShown?.Invoke();
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // Paused or disposed; the frame waiting in _next is shown first on resume.
+        }
+        catch (Exception exception) when (exception is IOException or InvalidDataException)
+        {
+            // A truncated recording ends where its data does.
+            ended = true;
+        }
+        finally
+        {
+            IsPlaying = false;
+            Interlocked.CompareExchange(ref _playing, null, playing);
+            playing.Dispose();
+        }
+
+        if (ended)
+            Finished?.Invoke();
+    }
+
     /// <summary>Stops a running playback.</summary>
-    public void Stop() => _lifetime.Cancel();
+    public void Stop() => _playing?.Cancel();
 
     /// <inheritdoc />
     public async ValueTask DisposeAsync()

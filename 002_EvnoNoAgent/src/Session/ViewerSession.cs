@@ -121,7 +121,7 @@ public sealed class ViewerSession : IAsyncDisposable
         AuthProof proof;
 
         if (unattendedPassword is not null
-            && challenge.AcceptedMethods.Contains(AuthMethod.Password)
+            && challenge.AcceptedMethods.Contains(AuthMethod.SessionPassword)
             && challenge.PasswordSalt is { } salt)
         {
             // The host accepts a proof made against its earlier salts too.
@@ -145,7 +145,7 @@ public sealed class ViewerSession : IAsyncDisposable
                 System.Security.Cryptography.CryptographicOperations.ZeroMemory(derived);
             }
 
-            proof = new AuthProof { Method = AuthMethod.Password, Proofs = proofs.ToArray() };
+            proof = new AuthProof { Method = AuthMethod.SessionPassword, Proofs = proofs.ToArray() };
         }
         else
         {
@@ -438,7 +438,7 @@ public sealed class ViewerSession : IAsyncDisposable
                     Cursor?.X ?? 0, Cursor?.Y ?? 0,
                     shape.Pixels.ToArray(), (int)shape.Width, (int)shape.Height,
                     (int)shape.HotspotX, (int)shape.HotspotY,
-                    visible: !shape.IsHidden);
+                    IsVisible: !shape.IsHidden);
                 CursorMoved?.Invoke(Cursor);
                 break;
 
@@ -447,7 +447,7 @@ public sealed class ViewerSession : IAsyncDisposable
                 // A position update before the first shape is still worth showing, so the cursor
                 // moves well before its skin arrives.
                 Cursor = Cursor is null
-                    ? new RemoteCursor(position.X, position.Y, null, 0, 0, 0, 0, visible: true)
+                    ? new RemoteCursor(position.X, position.Y, null, 0, 0, 0, 0, IsVisible: true)
                     : Cursor with { X = position.X, Y = position.Y };
                 CursorMoved?.Invoke(Cursor);
                 break;
@@ -525,7 +525,7 @@ public sealed class ViewerSession : IAsyncDisposable
                 break;
 
             case SessionEnd end:
-                EndKind = end.ByServer ? SessionEndKind.Revoked : SessionEndKind.HostEnded;
+                EndKind = end.ByServer ? SessionEndKind.Revoked : SessionEndKind.PeerHungUp;
                 // A non-null return ends the receive loop, and this text becomes the reason passed
                 // to Ended.
                 return end.Reason;
@@ -739,7 +739,7 @@ public sealed class ViewerSession : IAsyncDisposable
         _endReason ??= reason;
         if (EndKind is SessionEndKind.Unknown)
         {
-            EndKind = byServer ? SessionEndKind.Revoked : SessionEndKind.ViewerEnded;
+            EndKind = byServer ? SessionEndKind.Revoked : SessionEndKind.LocalHungUp;
         }
 
         try

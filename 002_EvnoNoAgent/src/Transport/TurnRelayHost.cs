@@ -89,7 +89,7 @@ public sealed class TurnRelayHost : IAsyncDisposable
                         .ConfigureAwait(false);
                     // The accept task is not awaited, so each handshake runs on its own and a slow
                     // peer does not hold up the allocation's callback.
-                    allocation.PeerConnected += (stream, _) => _ = AcceptAsync(stream);
+                    allocation.PeerConnected += (stream, peer) => _ = AcceptAsync(stream);
                     // Lost only signals the loop. The release and re-lease happen on the loop,
                     // never inside the allocation's event.
                     allocation.Lost += _ => _changed.Release();

@@ -13,21 +13,21 @@ public static class SessionEndText
     {
         // Name the other side once, so every detail line stays free of the phrase "the remote party".
         var who = string.IsNullOrWhiteSpace(peer) ? Localizer.Get("SessionEndPeer") : peer;
-        // Any kind not listed below, not just Local, falls through to the plain disconnected
+        // Any kind not listed below, not just LocalHungUp, falls through to the plain disconnected
         // title.
         switch (kind)
         {
-            case SessionEndKind.Remote: // the controlled side sent BYE
+            case SessionEndKind.PeerHungUp: // the controlled side sent BYE
                 return (Localizer.Get("SessionEndRemoteTitle"), string.Format(Localizer.Get("SessionEndRemoteDetail"), who));
-            case SessionEndKind.Server: // the signaling server closed the room
+            case SessionEndKind.Revoked: // the signaling server closed the room
                 // The reason passes through untouched, so an empty or null reason leaves the
                 // detail blank under the server title.
                 return (Localizer.Get("SessionEndServerTitle"), reason);
-            case SessionEndKind.Connection: // the data channel / streams failed
+            case SessionEndKind.ConnectionLost: // the data channel / streams failed
                 // The localized detail template must use only placeholder {0}, or string.Format
                 // throws FormatException at runtime.
                 return (Localizer.Get("SessionEndLostTitle"), string.Format(Localizer.Get("SessionEndLostDetail"), who));
-            default: // Local
+            default: // LocalHungUp
                 // The reason is used as given here too, with no fallback text when it is blank.
                 return (Localizer.Get("SessionDisconnected"), reason);
         }

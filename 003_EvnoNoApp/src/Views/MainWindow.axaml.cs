@@ -373,7 +373,7 @@ public partial class MainWindow : Window
             _shell?.RemoveOutgoing(model);
             StopUnderstandingTransfers(model);
             // The remote side may have replaced its own screen for this session; put it back.
-            _ = model.Session.SetBlankAsync(blank: false, text: "");
+            _ = model.Session.SetPrivacyModeAsync(blankScreen: false, blockInput: false, lockOnDisconnect: false);
             // A session that has ended cannot hold a streaming link open.
             _shell?.Connectivity.Nudge();
             // The window outlives every session it has ever shown: the user can close a
