@@ -254,6 +254,36 @@ public partial class MainWindow : Window
         GC.Collect(2, GCCollectionMode.Forced, blocking: true, compacting: true);
     }
 
+    /// <summary>
+    /// Releases what ended sessions left behind once things have settled: the session window's
+    /// own teardown finishes first, then the memory is compacted.
+    /// </summary>
+    private static async Task ReleaseWhenSettledAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
+            ReleaseSessionMemory();
+        }
+        catch (OperationCanceledException)
+        {
+        }
+    }
+
+    /// <summary>The Transfers page stops following a session that has ended.</summary>
+    private void StopUnderstandingTransfers(SessionWindowViewModel model)
+    {
+        _shell?.TransfersPage.Detach();
+    }
+
+    /// <summary>In debug builds, writes where the session window was placed, for layout work.</summary>
+    [System.Diagnostics.Conditional("DEBUG")]
+    private void OpenArrangeDebug(SessionWindow window)
+    {
+        System.Diagnostics.Trace.WriteLine(
+            $"Session window at {window.Position}, {window.Width}x{window.Height}, {window.WindowState}; main window at {Position}");
+    }
+
     private void ApplyTheme(bool dark)
     {
         var variant = dark ? ThemeVariant.Dark : ThemeVariant.Light;
