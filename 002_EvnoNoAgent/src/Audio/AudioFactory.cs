@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace EvnoNo.Agent.Audio;
 
 /// <summary>
@@ -18,7 +20,7 @@ public static class AudioFactory
     /// Where the agent has no sound device of its own (not Windows), WAV files stand in for one:
     /// see <see cref="WavFileAudioCapture"/> and <see cref="WavFileAudioPlayback"/>.
     /// </remarks>
-    public static bool IsSupported => !OperatingSystem.IsWindows();
+    public static bool IsSupported => true;
 
     /// <summary>Speaker output, or null when this machine has none.</summary>
     public static IAudioPlayback? TryCreatePlayback()
@@ -28,7 +30,15 @@ public static class AudioFactory
             return new WavFileAudioPlayback();
         }
 
-        return null;
+        try
+        {
+            return new WasapiAudioPlayback();
+        }
+        catch (Exception ex) when (ex is COMException or InvalidOperationException)
+        {
+            // No output device.
+            return null;
+        }
     }
 
     /// <summary>Capture of what this machine plays, or null when it cannot.</summary>
@@ -39,6 +49,14 @@ public static class AudioFactory
             return new WavFileAudioCapture(Environment.GetEnvironmentVariable(WavFileAudioCapture.SourceVariable));
         }
 
-        return null;
+        try
+        {
+            return new WasapiAudioCapture();
+        }
+        catch (Exception ex) when (ex is COMException or InvalidOperationException)
+        {
+            // No output device to listen to.
+            return null;
+        }
     }
 }

@@ -1,4 +1,6 @@
+using EvnoNo.Agent.Capture.Windows;
 using EvnoNo.Agent.Capture.X11;
+using EvnoNo.Agent.Helper;
 
 namespace EvnoNo.Agent.Capture;
 
@@ -18,8 +20,17 @@ public static class ScreenCaptureFactory
             return new X11ScreenCapture();
         }
 
-        reason = "This machine has no screen capture the session can use.";
-        return null;
+        try
+        {
+            // Desktop duplication, with the lock-screen helper behind it for the desktops it cannot see.
+            reason = null;
+            return new SecureDesktopCapture(new DesktopDuplicationCapture());
+        }
+        catch (Exception ex) when (ex is SharpGen.Runtime.SharpGenException or InvalidOperationException)
+        {
+            reason = "This machine has no screen capture the session can use: " + ex.Message;
+            return null;
+        }
     }
 
     /// <summary>The input backend for this machine, paired with the capture it is shown through.</summary>
@@ -28,6 +39,11 @@ public static class ScreenCaptureFactory
         if (capture is X11ScreenCapture { IsBlocked: false })
         {
             return new X11InputInjector();
+        }
+
+        if (OperatingSystem.IsWindows())
+        {
+            return new SendInputInjector(capture as SecureDesktopCapture);
         }
 
         return null;

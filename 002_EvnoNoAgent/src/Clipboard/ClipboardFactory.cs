@@ -14,6 +14,11 @@ public static class ClipboardFactory
             return new X11Clipboard();
         }
 
+        if (OperatingSystem.IsWindows())
+        {
+            return new Win32Clipboard();
+        }
+
         return null;
     }
 }
