@@ -12,7 +12,8 @@ public static class Relay
 {
     private static readonly TimeSpan LoneSocketTimeout = TimeSpan.FromSeconds(120);
 
-    public static async Task HandleAsync(HttpContext context, string sessionId, string? role, string? ticket, ServerStore store)
+    public static async Task HandleAsync(
+        HttpContext context, string sessionId, string? role, string? ticket, ServerStore store, IHostApplicationLifetime lifetime)
     {
         if (!context.WebSockets.IsWebSocketRequest)
         {
@@ -42,27 +43,29 @@ public static class Relay
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
         if (!mine.TrySetResult(socket))
         {
-            await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "This side of the session is already connected.", CancellationToken.None);
+            await socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "This side of the session is already connected.", CancellationToken.None);
             return;
         }
 
+        // A server shutting down cuts every relayed session.
+        using var ended = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, lifetime.ApplicationStopping);
         WebSocket peer;
         try
         {
-            peer = await theirs.Task.WaitAsync(LoneSocketTimeout, context.RequestAborted);
+            peer = await theirs.Task.WaitAsync(LoneSocketTimeout, ended.Token);
         }
         catch (Exception ex) when (ex is TimeoutException or OperationCanceledException)
         {
             if (socket.State == WebSocketState.Open)
             {
-                await socket.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "The other side did not connect.", CancellationToken.None);
+                await socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "The other side did not connect.", CancellationToken.None);
             }
             return;
         }
 
         // Each side's request copies what its own socket receives to the peer; both stay open
         // until the close has gone through in both directions.
-        var copied = await CopyAsync(socket, peer);
+        var copied = await CopyAsync(socket, peer, ended.Token);
         lock (store.Gate)
         {
             session.BytesTransferred += copied;
@@ -75,14 +78,15 @@ public static class Relay
 
         // Wait until the peer's own copy has ended too, so the close handshake completes before
         // this request (and so its socket) goes away.
-        while (peer.State is WebSocketState.Open or WebSocketState.CloseSent && socket.State != WebSocketState.Aborted)
+        while (peer.State is WebSocketState.Open or WebSocketState.CloseSent && socket.State != WebSocketState.Aborted
+               && !ended.IsCancellationRequested)
         {
-            await Task.Delay(50);
+            await Task.Delay(50, CancellationToken.None);
         }
     }
 
     /// <summary>Copies messages from one socket to the other until a close or a failure; returns the bytes copied.</summary>
-    private static async Task<long> CopyAsync(WebSocket from, WebSocket to)
+    private static async Task<long> CopyAsync(WebSocket from, WebSocket to, CancellationToken cancellationToken)
     {
         var buffer = new byte[64 * 1024];
         long total = 0;
@@ -90,7 +94,7 @@ public static class Relay
         {
             while (true)
             {
-                var result = await from.ReceiveAsync(buffer, CancellationToken.None);
+                var result = await from.ReceiveAsync(buffer, cancellationToken);
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     if (to.State is WebSocketState.Open or WebSocketState.CloseReceived)
