@@ -19,7 +19,7 @@ public partial class HomeView : UserControl
     /// One shared template for every host row; recycling lets the list reuse built rows, so
     /// BuildHostRow must not capture per-item state outside bindings.
     /// </summary>
-    internal static readonly IDataTemplate HostRowTemplate =
+    public static readonly IDataTemplate HostRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildHostRow(), supportsRecycling: true);
 
     /// <summary>

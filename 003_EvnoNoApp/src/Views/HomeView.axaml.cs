@@ -36,11 +36,11 @@ public partial class HomeView : UserControl
     }
 
     /// <summary>The card for each viewer connected to this machine (HomeView.4).</summary>
-    internal static readonly IDataTemplate IncomingSessionTemplate =
+    public static readonly IDataTemplate IncomingSessionTemplate =
         new FuncDataTemplate<IncomingSessionViewModel>((_, _) => BuildActiveSessionCard(null!), supportsRecycling: true);
 
     /// <summary>The card for each session this machine has open to another one (HomeView.5).</summary>
-    internal static readonly IDataTemplate OutgoingSessionTemplate =
+    public static readonly IDataTemplate OutgoingSessionTemplate =
         new FuncDataTemplate<OutgoingSessionViewModel>((_, _) => (Control)XamlClosure_5.Build_4(null!), supportsRecycling: true);
 
     private partial class XamlClosure_5
