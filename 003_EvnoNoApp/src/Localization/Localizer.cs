@@ -10,8 +10,6 @@ namespace EvnoNo.App.Localization;
 /// </summary>
 public sealed class Localizer : INotifyPropertyChanged
 {
-    public static Localizer Instance { get; } = new();
-
     /// <summary>The languages that have a string table, English first.</summary>
     public static IReadOnlyList<AppLanguage> Languages { get; } =
     [
@@ -20,6 +18,9 @@ public sealed class Localizer : INotifyPropertyChanged
         new("de", "Deutsch"),
         new("ru", "Русский"),
     ];
+
+    // Declared after Languages: static initialisers run in order, and the instance reads them.
+    public static Localizer Instance { get; } = new();
 
     private AppLanguage _current = Languages[0];
 
