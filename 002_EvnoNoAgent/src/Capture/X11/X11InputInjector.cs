@@ -153,9 +153,14 @@ public sealed unsafe class X11InputInjector : IInputInjector
                 continue;
             }
 
-            // A keysym on the second level of its key needs Shift held for it.
-            bool shifted = X11Native.XkbKeycodeToKeysym(_display, keycode, 0, 0) != keysym
-                && X11Native.XkbKeycodeToKeysym(_display, keycode, 0, 1) == keysym;
+            // A keysym on the second level of its key needs Shift held for it; one further up
+            // (behind AltGr) gets a key of its own.
+            bool plain = X11Native.XkbKeycodeToKeysym(_display, keycode, 0, 0) == keysym;
+            bool shifted = !plain && X11Native.XkbKeycodeToKeysym(_display, keycode, 0, 1) == keysym;
+            if (!plain && !shifted && Bind(keysym) is { } own)
+            {
+                keycode = own;
+            }
             byte shift = shifted ? X11Native.XKeysymToKeycode(_display, ShiftL) : (byte)0;
             if (shift != 0)
             {
@@ -173,11 +178,12 @@ public sealed unsafe class X11InputInjector : IInputInjector
     private byte? KeycodeFor(nuint keysym)
     {
         byte keycode = X11Native.XKeysymToKeycode(_display, keysym);
-        if (keycode != 0)
-        {
-            return keycode;
-        }
-        if (_boundKeysyms.TryGetValue(keysym, out keycode))
+        return keycode != 0 ? keycode : Bind(keysym);
+    }
+
+    private byte? Bind(nuint keysym)
+    {
+        if (_boundKeysyms.TryGetValue(keysym, out byte keycode))
         {
             return keycode;
         }
