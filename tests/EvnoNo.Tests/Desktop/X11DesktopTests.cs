@@ -7,6 +7,7 @@ using EvnoNo.Protocol.Framing;
 using EvnoNo.Protocol.Messages;
 using EvnoNo.Protocol.Security;
 using EvnoNo.Tests.Agent;
+using Xunit;
 
 namespace EvnoNo.Tests.Desktop;
 
@@ -120,7 +121,8 @@ public sealed class X11DesktopTests(DesktopDisplay display)
         new X11Clipboard(display.X.Display).SetText("copied on the host ✓");
 
         Assert.Equal("copied on the host ✓", await received.Task.WaitAsync(TimeSpan.FromSeconds(10), token));
-        Assert.Equal("copied on the host ✓", new X11Clipboard(other.Display).GetText());
+        // xclip takes the selection from the background a moment after it returns.
+        await UntilAsync(() => new X11Clipboard(other.Display).GetText() == "copied on the host ✓", token);
     }
 
     [Fact(Timeout = 30_000)]

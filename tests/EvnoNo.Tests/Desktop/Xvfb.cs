@@ -31,7 +31,7 @@ public sealed class Xvfb : IDisposable
         };
         var process = Process.Start(start)!;
         _ = process.StandardError.ReadToEndAsync();
-        var number = process.StandardOutput.ReadLineAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+        var number = process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
         return new Xvfb(process, ":" + number!.Trim());
     }
 
