@@ -31,10 +31,10 @@ public sealed unsafe class X11InputInjector : IInputInjector
     private int _wheelX;
     private int _wheelY;
 
-    /// <param name="displayName">The display to drive, e.g. ":0"; null drives $DISPLAY.</param>
-    public X11InputInjector(string? displayName = null)
+    /// <summary>Opens the display in $DISPLAY.</summary>
+    public X11InputInjector()
     {
-        _display = X11Native.OpenDisplay(displayName);
+        _display = X11Native.OpenDisplay(Environment.GetEnvironmentVariable("DISPLAY"));
         if (_display == 0)
         {
             return;

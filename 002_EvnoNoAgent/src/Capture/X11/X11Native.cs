@@ -40,14 +40,14 @@ internal static unsafe class X11Native
     }
 
     /// <summary>
-    /// Opens <paramref name="name"/>, or $DISPLAY as this process sees it; 0 when there is no
-    /// display or it cannot be reached.
+    /// Opens the display <paramref name="name"/>; 0 when there is none or it cannot be reached.
     /// </summary>
+    /// <remarks>
+    /// Callers pass $DISPLAY as .NET reads it: Xlib's own getenv does not see variables set from
+    /// .NET.
+    /// </remarks>
     public static nint OpenDisplay(string? name)
     {
-        // The managed environment is read rather than Xlib's own getenv, which does not see
-        // variables set from .NET.
-        name ??= Environment.GetEnvironmentVariable("DISPLAY");
         if (string.IsNullOrEmpty(name))
         {
             return 0;

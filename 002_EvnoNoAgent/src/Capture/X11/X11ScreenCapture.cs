@@ -25,10 +25,10 @@ public sealed unsafe class X11ScreenCapture : IScreenCapture
     private int _frameWidth;
     private int _frameHeight;
 
-    /// <param name="displayName">The display to read, e.g. ":0"; null reads $DISPLAY.</param>
-    public X11ScreenCapture(string? displayName = null)
+    /// <summary>Opens the display in $DISPLAY.</summary>
+    public X11ScreenCapture()
     {
-        _displayName = displayName ?? Environment.GetEnvironmentVariable("DISPLAY");
+        _displayName = Environment.GetEnvironmentVariable("DISPLAY");
         _display = X11Native.OpenDisplay(_displayName);
         RefreshMonitors();
     }
