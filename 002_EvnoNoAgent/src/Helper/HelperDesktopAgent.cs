@@ -26,6 +26,7 @@ public static class HelperDesktopAgent
     public static async Task<int> RunAsync(int sessionId, CancellationToken cancellationToken)
     {
         HelperLog.Write($"desktop: serving session {sessionId}");
+        HelperNative.UsePhysicalPixels();
         while (!cancellationToken.IsCancellationRequested)
         {
             using var pipe = CreatePipe(sessionId);

@@ -120,7 +120,13 @@ public static class PrivacyScreen
             }
         }
         var done = new TaskCompletionSource<bool>();
-        Work.Enqueue(() => done.TrySetResult(work()));
+        Work.Enqueue(() =>
+        {
+            // A failure must not end the thread, which the other half of privacy mode may be using.
+            try { done.TrySetResult(work()); }
+            catch (Exception ex) when (ex is ExternalException or EntryPointNotFoundException or DllNotFoundException)
+            { done.TrySetResult(false); }
+        });
         return done.Task.Wait(TimeSpan.FromSeconds(5)) && done.Task.Result;
     }
 
