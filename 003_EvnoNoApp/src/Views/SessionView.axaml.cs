@@ -17,11 +17,6 @@ namespace EvnoNo.App.Views;
 
 public partial class SessionView : UserControl
 {
-    public SessionView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Every name is registered before Complete, which is called last after the scope is attached.
     /// </summary>
@@ -65,15 +60,15 @@ public partial class SessionView : UserControl
 
         var statusText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         statusLeft.Children.Add(statusText);
-        BindTo(statusText, TextBlock.TextProperty, "StatusText");
+        BindTo(statusText, TextBlock.TextProperty, "StatusLine");
         statusText.Classes.Add("faint");
 
         var resolutionText = new TextBlock { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center };
         statusLeft.Children.Add(resolutionText);
-        BindTo(resolutionText, TextBlock.TextProperty, "ResolutionText");
+        BindTo(resolutionText, TextBlock.TextProperty, "RemoteLoad");
         resolutionText.Classes.Add("faint");
         resolutionText.Classes.Add("mono");
-        BindTo(resolutionText, IsVisibleProperty, "ResolutionText", StringConverters.IsNotNullOrEmpty);
+        BindTo(resolutionText, IsVisibleProperty, "RemoteLoad", StringConverters.IsNotNullOrEmpty);
 
         var activity = new StackPanel
         {
@@ -84,8 +79,8 @@ public partial class SessionView : UserControl
         };
         Grid.SetColumn(activity, 1);
         statusGrid.Children.Add(activity);
-        AddActivity(activity, "NetworkActivity", "\uE968", "NetworkActive", "NetworkRateText");
-        AddActivity(activity, "DiskActivity", "\uEDA2", "DiskActive", "DiskRateText");
+        AddActivity(activity, "NetworkActivity", "\uE968", "IsNetworkBusy", "NetworkRate");
+        AddActivity(activity, "DiskActivity", "\uEDA2", "IsDiskBusy", "DiskRate");
 
         var warningText = new TextBlock
         {
@@ -94,17 +89,17 @@ public partial class SessionView : UserControl
         };
         Grid.SetColumn(warningText, 2);
         statusGrid.Children.Add(warningText);
-        BindTo(warningText, TextBlock.TextProperty, "WarningText");
+        BindTo(warningText, TextBlock.TextProperty, "ElevationMessage");
         warningText.Classes.Add("faint");
         BindResource(warningText, TextBlock.ForegroundProperty, "SdDangerBrush");
-        BindTo(warningText, IsVisibleProperty, "HasWarning");
+        BindTo(warningText, IsVisibleProperty, "ElevationMessage", StringConverters.IsNotNullOrEmpty);
 
         var latencyText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(latencyText, 3);
         statusGrid.Children.Add(latencyText);
-        BindTo(latencyText, TextBlock.TextProperty, "LatencyText");
+        BindTo(latencyText, TextBlock.TextProperty, "RecordingLabel");
         latencyText.Classes.Add("faint");
-        BindTo(latencyText, IsVisibleProperty, "LatencyText", StringConverters.IsNotNullOrEmpty);
+        BindTo(latencyText, IsVisibleProperty, "RecordingLabel", StringConverters.IsNotNullOrEmpty);
 
         // Chat side panel.
         var chatPanel = new Border { Width = 300, BorderThickness = new Thickness(1, 0, 0, 0) };
@@ -135,7 +130,7 @@ public partial class SessionView : UserControl
         Grid.SetColumn(chatDraft, 0);
         chatInput.Children.Add(chatDraft);
         names.Register("ChatDraft", chatDraft);
-        BindTo(chatDraft, TextBox.TextProperty, "ChatInput");
+        BindTo(chatDraft, TextBox.TextProperty, "ChatDraft");
         Localize(chatDraft, TextBox.PlaceholderTextProperty, "ChatWrite");
 
         var sendButton = new Button { Content = "→" };
@@ -149,7 +144,7 @@ public partial class SessionView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<ChatEntry>((entry, _) => BuildChatEntry(entry))
         };
-        BindTo(chatList, ItemsControl.ItemsSourceProperty, "ChatMessages");
+        BindTo(chatList, ItemsControl.ItemsSourceProperty, "Chat");
         chatDock.Children.Add(new ScrollViewer { Content = chatList });
 
         // Remote screen with its overlays.
@@ -188,7 +183,7 @@ public partial class SessionView : UserControl
         Localize(cancelConnect, ContentProperty, "Cancel");
 
         // Connection failed.
-        var errorOverlay = CreateShade(stage, "HasError", 0xB3000000);
+        var errorOverlay = CreateShade(stage, "IsEnded", 0xB3000000);
         var errorCard = CreateStatusCard(errorOverlay);
         var errorBody = new StackPanel { Spacing = 14 };
         errorCard.Child = errorBody;
@@ -196,12 +191,12 @@ public partial class SessionView : UserControl
         var errorTitle = new TextBlock();
         errorBody.Children.Add(errorTitle);
         errorTitle.Classes.Add("heading");
-        BindTo(errorTitle, TextBlock.TextProperty, "ErrorTitle");
+        BindTo(errorTitle, TextBlock.TextProperty, "EndedTitle");
 
         var errorText = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 380 };
         errorBody.Children.Add(errorText);
         errorText.Classes.Add("faint");
-        BindTo(errorText, TextBlock.TextProperty, "ErrorMessage");
+        BindTo(errorText, TextBlock.TextProperty, "EndedReason");
 
         var errorButtons = new StackPanel
         {
@@ -219,17 +214,17 @@ public partial class SessionView : UserControl
 
         var dismissErrorButton = new Button();
         errorButtons.Children.Add(dismissErrorButton);
-        BindTo(dismissErrorButton, Button.CommandProperty, "DismissErrorCommand");
+        BindTo(dismissErrorButton, Button.CommandProperty, "AcknowledgeCommand");
         Localize(dismissErrorButton, ContentProperty, "Ok");
 
         // File transfers.
         var transfersPanel = new Border();
         stage.Children.Add(transfersPanel);
         BindResource(transfersPanel, Border.BackgroundProperty, "SdBackgroundBrush");
-        BindTo(transfersPanel, IsVisibleProperty, "IsTransfersOpen");
+        BindTo(transfersPanel, IsVisibleProperty, "IsFilesOpen");
         var transfers = new TransfersView();
         transfersPanel.Child = transfers;
-        BindTo(transfers, DataContextProperty, "Transfers");
+        BindTo(transfers, DataContextProperty, "Files");
 
         // Screenshot notice.
         var screenshotNotice = new Border
@@ -242,7 +237,7 @@ public partial class SessionView : UserControl
         };
         stage.Children.Add(screenshotNotice);
         screenshotNotice.Classes.Add("card");
-        BindTo(screenshotNotice, IsVisibleProperty, "ScreenshotMessage", StringConverters.IsNotNullOrEmpty);
+        BindTo(screenshotNotice, IsVisibleProperty, "Toast", StringConverters.IsNotNullOrEmpty);
 
         var screenshotRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14 };
         screenshotNotice.Child = screenshotRow;
@@ -253,30 +248,30 @@ public partial class SessionView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         screenshotRow.Children.Add(screenshotText);
-        BindTo(screenshotText, TextBlock.TextProperty, "ScreenshotMessage");
+        BindTo(screenshotText, TextBlock.TextProperty, "Toast");
 
         var openFolderButton = new Button { VerticalAlignment = VerticalAlignment.Center };
         screenshotRow.Children.Add(openFolderButton);
         openFolderButton.Classes.Add("small");
         Localize(openFolderButton, ContentProperty, "ScreenshotOpenFolder");
         BindTo(openFolderButton, Button.CommandProperty, "OpenScreenshotFolderCommand");
-        BindTo(openFolderButton, IsVisibleProperty, "ScreenshotFolder", StringConverters.IsNotNullOrEmpty);
+        BindTo(openFolderButton, IsVisibleProperty, "LastScreenshot", StringConverters.IsNotNullOrEmpty);
 
         var dismissScreenshotButton = new Button { Content = "✕", VerticalAlignment = VerticalAlignment.Center };
         screenshotRow.Children.Add(dismissScreenshotButton);
         dismissScreenshotButton.Classes.Add("small");
         dismissScreenshotButton.Classes.Add("subtle");
-        BindTo(dismissScreenshotButton, Button.CommandProperty, "DismissScreenshotCommand");
+        BindTo(dismissScreenshotButton, Button.CommandProperty, "DismissToastCommand");
 
         // Confirmation.
-        var confirmOverlay = CreateShade(stage, "IsConfirmOpen", 0xB0000000);
+        var confirmOverlay = CreateShade(stage, "IsPowerConfirmOpen", 0xB0000000);
         var confirmCard = CreateDialogCard(confirmOverlay, 440);
         var confirmBody = new StackPanel { Spacing = 16 };
         confirmCard.Child = confirmBody;
 
         var confirmText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         confirmBody.Children.Add(confirmText);
-        BindTo(confirmText, TextBlock.TextProperty, "ConfirmMessage");
+        BindTo(confirmText, TextBlock.TextProperty, "PowerConfirmText");
 
         var confirmButtons = new StackPanel
         {
@@ -289,13 +284,13 @@ public partial class SessionView : UserControl
         var cancelConfirmButton = new Button();
         confirmButtons.Children.Add(cancelConfirmButton);
         Localize(cancelConfirmButton, ContentProperty, "Cancel");
-        BindTo(cancelConfirmButton, Button.CommandProperty, "CancelConfirmCommand");
+        BindTo(cancelConfirmButton, Button.CommandProperty, "CancelPowerCommand");
 
         var acceptConfirmButton = new Button();
         confirmButtons.Children.Add(acceptConfirmButton);
         acceptConfirmButton.Classes.Add("danger");
         Localize(acceptConfirmButton, ContentProperty, "Confirm");
-        BindTo(acceptConfirmButton, Button.CommandProperty, "AcceptConfirmCommand");
+        BindTo(acceptConfirmButton, Button.CommandProperty, "ConfirmPowerCommand");
 
         // Port tunnels.
         var tunnelOverlay = CreateShade(stage, "IsTunnelsOpen", 0xB0000000);
@@ -361,7 +356,7 @@ public partial class SessionView : UserControl
         stage.Children.Add(floatingToolbar);
         floatingToolbar.Classes.Add("floating-toolbar");
         names.Register("FloatingToolbar", floatingToolbar);
-        BindTo(floatingToolbar, IsVisibleProperty, "ShowFloatingToolbar");
+        BindTo(floatingToolbar, IsVisibleProperty, "IsFloatingToolbarVisible");
         floatingToolbar.Child = new SessionToolbar();
 
         var toolbarReveal = new Border

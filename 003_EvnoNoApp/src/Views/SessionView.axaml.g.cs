@@ -10,6 +10,14 @@ namespace EvnoNo.App.Views
 {
     public partial class SessionView : UserControl
     {
+        /// <summary>One chat line; its bindings read the <see cref="EvnoNo.App.ViewModels.ChatEntry"/> the template hands it.</summary>
+        private static Control BuildChatEntry(EvnoNo.App.ViewModels.ChatEntry entry) =>
+            (Control)SessionTemplates.BuildOutputBlock(null!);
+
+        /// <summary>One open tunnel; its bindings read the <see cref="EvnoNo.App.ViewModels.TunnelRow"/> the template hands it.</summary>
+        private static Control BuildTunnelRow(EvnoNo.App.ViewModels.TunnelRow row) =>
+            (Control)SessionTemplates.BuildTunnelRow(null!);
+
         private static class SessionTemplates
         {
             public static object BuildOutputBlock(IServiceProvider serviceProvider)
@@ -29,18 +37,18 @@ namespace EvnoNo.App.Views
 
                 var title = new TextBlock();
                 header.Children.Add(title);
-                title.Bind(TextBlock.TextProperty, new Binding("Title"));
+                title.Bind(TextBlock.TextProperty, new Binding("Sender"));
                 title.FontWeight = FontWeight.SemiBold;
                 title.FontSize = 12.5;
 
                 var subtitle = new TextBlock();
                 header.Children.Add(subtitle);
-                subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+                subtitle.Bind(TextBlock.TextProperty, new Binding("TimeLabel"));
                 subtitle.Classes.Add("faint");
 
                 var output = new TextBlock();
                 root.Children.Add(output);
-                output.Bind(TextBlock.TextProperty, new Binding("LiveOutput"));
+                output.Bind(TextBlock.TextProperty, new Binding("Text"));
                 output.TextWrapping = TextWrapping.Wrap;
                 output.FontSize = 13;
 
@@ -67,19 +75,19 @@ namespace EvnoNo.App.Views
 
                 var name = new TextBlock();
                 details.Children.Add(name);
-                name.Bind(TextBlock.TextProperty, new Binding("Name"));
+                name.Bind(TextBlock.TextProperty, new Binding("Route"));
 
                 var vendor = new TextBlock();
                 details.Children.Add(vendor);
                 vendor.Classes.Add("faint");
                 vendor.Classes.Add("small");
-                vendor.Bind(TextBlock.TextProperty, new Binding("Vendor"));
+                vendor.Bind(TextBlock.TextProperty, new Binding("Traffic"));
 
                 var error = new TextBlock();
                 details.Children.Add(error);
                 error.Classes.Add("danger");
                 error.Classes.Add("small");
-                error.Bind(TextBlock.TextProperty, new Binding("ErrorText"));
+                error.Bind(TextBlock.TextProperty, new Binding("Error"));
                 error.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
 
                 var closeButton = new Button();

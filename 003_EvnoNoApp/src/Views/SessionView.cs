@@ -10,6 +10,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using EvnoNo.App.ViewModels;
 using EvnoNo.Protocol.Messages;
+using KeyModifiers = Avalonia.Input.KeyModifiers;
 
 namespace EvnoNo.App.Views;
 
@@ -52,7 +53,7 @@ public partial class SessionView : Avalonia.Controls.UserControl
     {
         // Only a plain Enter in the focused ChatDraft box is taken. Shift+Enter and keys in other
         // controls pass through.
-        if (e.Key != Key.Enter || e.KeyModifiers.HasFlag(KeyModifiers.Shift) || FindControl<TextBox>("ChatDraft") is not { IsFocused: true })
+        if (e.Key != Key.Enter || e.KeyModifiers.HasFlag(KeyModifiers.Shift) || this.FindControl<TextBox>("ChatDraft") is not { IsFocused: true })
             return;
         if (_model?.SendChatCommand.CanExecute(null) ?? false)
             _model.SendChatCommand.Execute(null);
@@ -77,7 +78,7 @@ public partial class SessionView : Avalonia.Controls.UserControl
     /// Falls back to a visual tree search when the name lookup finds nothing.
     /// </summary>
     public EvnoNo.App.Controls.RemoteScreenView? ScreenSurface =>
-        FindControl<EvnoNo.App.Controls.RemoteScreenView>("Screen")
+        this.FindControl<EvnoNo.App.Controls.RemoteScreenView>("Screen")
         ?? this.GetVisualDescendants().OfType<EvnoNo.App.Controls.RemoteScreenView>().FirstOrDefault();
 
     private void OnDataContextChanged(object? sender, EventArgs e)
@@ -133,11 +134,11 @@ public partial class SessionView : Avalonia.Controls.UserControl
 
     private double ToolbarHeight() =>
         // 20 px under the toolbar so the overlay never covers the stream buttons.
-        FindControl<Border>("FloatingToolbar") is { Bounds.Height: > 0 } toolbar
+        this.FindControl<Border>("FloatingToolbar") is { Bounds.Height: > 0 } toolbar
             ? toolbar.Bounds.Height + 20
             : 70;
 
-    private bool IsPointerOverToolbar() => FindControl<Border>("FloatingToolbar") is { } toolbar && toolbar.IsPointerOver;
+    private bool IsPointerOverToolbar() => this.FindControl<Border>("FloatingToolbar") is { } toolbar && toolbar.IsPointerOver;
 
     public async Task CloseAsync()
     {
