@@ -87,6 +87,132 @@ public sealed partial class SessionWindowViewModel : ViewModelBase
     [ObservableProperty] private string _tunnelRemotePort = "";
     [ObservableProperty] private string? _tunnelError;
 
+    public SessionWindowViewModel(ViewerSession session, string title, ShellViewModel shell)
+    {
+        Session = session;
+        _title = title;
+        _shell = shell;
+        // The window shows the saved view preferences; the fields are set directly so nothing is
+        // sent or saved back before the session is running.
+        _scaleToFit = shell.Settings.ScaleToFit;
+        _showRemoteCursor = shell.Settings.ShowRemoteCursor;
+        _isFullScreen = shell.Settings.StartSessionsFullScreen;
+        _quality = shell.Settings.DefaultQuality;
+        _volume = shell.Settings.AudioVolume;
+        session.AudioVolume = _volume;
+        // Connected at the handshake; the overlay stays until the first picture arrives.
+        _isConnecting = true;
+        if (session.Ready is { } ready)
+        {
+            ApplyLayout(ready.Monitors, ready.ActiveMonitor);
+        }
+
+        _statsTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _statsTimer.Tick += (_, _) => UpdateStatusLine();
+        _statsTimer.Start();
+        // The contact card keeps a recent picture even if the app is closed without ending the
+        // session.
+        _thumbnailTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        _thumbnailTimer.Tick += (_, _) => SaveThumbnail();
+        _thumbnailTimer.Start();
+
+        // The session raises its events on its receive loop; bound state changes on the UI thread.
+        session.FrameArrived += () =>
+        {
+            if (IsConnecting)
+                Dispatcher.UIThread.Post(() => IsConnecting = false);
+        };
+        session.PermissionsChanged += _ => Dispatcher.UIThread.Post(() =>
+        {
+            OnPropertyChanged(nameof(CanControl));
+            OnPropertyChanged(nameof(CanTransferFiles));
+            OnPropertyChanged(nameof(CanElevate));
+            OnPropertyChanged(nameof(CanPower));
+            OnPropertyChanged(nameof(CanTunnel));
+        });
+        session.MonitorsChanged += layout => Dispatcher.UIThread.Post(() => ApplyLayout(layout.Monitors, layout.ActiveMonitor));
+        session.SystemStatsReceived += stats => Dispatcher.UIThread.Post(() =>
+        {
+            _remoteDiskBytesPerSecond = stats.DiskBytesPerSecond;
+            RemoteLoad = stats.MemoryTotalBytes > 0
+                ? $"CPU {stats.CpuPercent:0}%  ·  RAM {stats.MemoryUsedBytes * 100 / stats.MemoryTotalBytes}%"
+                : $"CPU {stats.CpuPercent:0}%";
+        });
+        session.ChatReceived += message => Dispatcher.UIThread.Post(() =>
+        {
+            Chat.Add(new ChatEntry(message.Sender, message.Text,
+                message.SentAtUnixMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(message.SentAtUnixMs) : DateTimeOffset.UtcNow));
+            IsChatOpen = true;
+        });
+        // Host banners (a permission prompt the viewer cannot see, for one) stay while the host
+        // says its condition holds.
+        session.NoticeReceived += notice => Dispatcher.UIThread.Post(() =>
+            ElevationMessage = notice.Active ? notice.Message ?? string.Empty : string.Empty);
+        // Only an accepted request restarts the host; a refused one leaves the link as it is.
+        session.ElevationAnswered += result => Dispatcher.UIThread.Post(() => _elevating = result.Success);
+        session.ClipboardFilesReceived += paths => Dispatcher.UIThread.Post(() =>
+            ShowToast(Localizer.Format("ClipboardFilesReceived", paths.Count)));
+        session.Ended += reason => Dispatcher.UIThread.Post(() => OnEnded(reason ?? string.Empty));
+
+        if (shell.Settings.AutoRecordSessions)
+        {
+            _ = StartRecordingAsync();
+        }
+    }
+
+    /// <summary>True once the handshake finished and until the session ends.</summary>
+    public bool IsConnected => Session.Ready is not null && !IsEnded;
+
+    /// <summary>True once the person at this desk asked to end the session, so its end needs no notice.</summary>
+    public bool IsCancellationRequested { get; private set; }
+
+    partial void OnIsEndedChanged(bool value) => OnPropertyChanged(nameof(IsConnected));
+
+    private void ApplyLayout(IReadOnlyList<MonitorDescriptor> monitors, int active)
+    {
+        // Filling the list moves the selection; that is the host's news, not a request to send back.
+        _applyingLayout = true;
+        try
+        {
+            Monitors.Clear();
+            foreach (var monitor in monitors)
+                Monitors.Add(monitor);
+            SelectedMonitor = Monitors.FirstOrDefault(monitor => monitor.Index == active) ?? Monitors.FirstOrDefault();
+        }
+        finally
+        {
+            _applyingLayout = false;
+        }
+    }
+
+    private void OnEnded(string reason)
+    {
+        _statsTimer.Stop();
+        IsConnecting = false;
+        var target = AddressBookTarget;
+        // An elevation restart drops the link on purpose: the host comes back elevated.
+        if (_elevating && !string.IsNullOrWhiteSpace(target))
+        {
+            ShowElevationWait("1");
+            ElevationReconnectRequested?.Invoke(target);
+        }
+        // A link that was lost, rather than closed by either side, is joined again.
+        else if (Session.EndKind == SessionEndKind.ConnectionLost && !IsCancellationRequested
+                 && !string.IsNullOrWhiteSpace(target))
+        {
+            ShowDropWait("1");
+            DropReconnectRequested?.Invoke(target);
+        }
+
+        var (endTitle, text) = SessionEndText.For(Session.EndKind, reason, Session.Ready?.HostName ?? Title);
+        EndedTitle = endTitle;
+        if (string.IsNullOrEmpty(EndedReason))
+            EndedReason = text;
+        StatusLine = Localizer.Format("SessionEnded", text);
+        IsEnded = true;
+        SessionEnded?.Invoke(reason);
+    }
+
     /// <summary>Whether the session toolbar shows. See <see cref="ToolbarWanted"/> for why the two differ.</summary>
     public bool IsFloatingToolbarVisible => IsFullScreen && (ToolbarPinned || ToolbarWanted);
 
@@ -774,6 +900,7 @@ public sealed partial class SessionWindowViewModel : ViewModelBase
     [RelayCommand]
     private async Task DisconnectAsync()
     {
+        IsCancellationRequested = true;
         StatusLine = Localizer.Get("Disconnecting");
         // The recording is closed before the session ends, so the file is complete before the
         // window goes.
@@ -795,6 +922,7 @@ public sealed partial class SessionWindowViewModel : ViewModelBase
 
     public async ValueTask CleanupAsync()
     {
+        IsCancellationRequested = true;
         // The timers stop first, so no tick reaches a session that is being disposed.
         _statsTimer.Stop();
         _thumbnailTimer.Stop();
