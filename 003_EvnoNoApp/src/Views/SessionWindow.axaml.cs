@@ -32,6 +32,11 @@ public partial class SessionWindow : Window
             }
         };
     }
+    /// <summary>
+    /// A session about to be joined again from Home gives up full screen, so the main window and
+    /// its progress can be seen.
+    /// </summary>
+    public static void ArrangeUnlock(SessionWindowViewModel session) => session.IsFullScreen = false;
     /// <summary>A minimized window switches its sessions to the background rate.</summary>
     private void ApplyBackgroundRate(bool background)
     {
