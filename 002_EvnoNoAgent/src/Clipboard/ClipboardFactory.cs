@@ -8,6 +8,17 @@ public static class ClipboardFactory
 {
     public static IClipboardAccess? TryCreate()
     {
+        // Off Windows the clipboard is the X display's, through xclip.
+        if (!OperatingSystem.IsWindows() && !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+        {
+            return new X11Clipboard();
+        }
+
+        if (OperatingSystem.IsWindows())
+        {
+            return new Win32Clipboard();
+        }
+
         return null;
     }
 }
