@@ -36,18 +36,8 @@ public sealed partial class InstallViewModel : ModalViewModel
         {
             var directory = InstallDirectory.Trim();
             // Copying the program is file work; it stays off the UI thread.
-            string? failure = null;
-            try
-            {
-                if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-                await InstallationService.InstallAsync(
-                    directory, CreateStartMenuShortcut, CreateDesktopShortcut, LaunchAtStartup).ConfigureAwait(true);
-            }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
-                or InvalidOperationException or PlatformNotSupportedException)
-            {
-                failure = exception.Message;
-            }
+            var failure = await Task.Run(() => InstallationService.Install(
+                directory, CreateStartMenuShortcut, CreateDesktopShortcut, LaunchAtStartup)).ConfigureAwait(true);
             if (failure is not null)
             {
                 SuccessMessage = null;
