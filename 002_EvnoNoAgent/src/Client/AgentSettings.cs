@@ -14,6 +14,7 @@ public sealed class AgentSettings
 {
     private const string SettingsFile = "settings.json";
     private const string IdentityFile = "identity.key";
+    private static readonly Lock SaveGate = new();
 
     /// <summary>Where settings, identity and the agent's other local files live.</summary>
     public static string DataDirectory => Path.Combine(
@@ -124,11 +125,15 @@ public sealed class AgentSettings
 
     public void Save()
     {
-        Directory.CreateDirectory(DataDirectory);
-        // Written aside and moved over, so a crash mid-write never leaves half a file.
-        var temporary = SettingsPath + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(this, EvnoNoJson.Options));
-        File.Move(temporary, SettingsPath, overwrite: true);
+        // The agent saves from its own threads too (a rotated token, a new policy), so one at a time.
+        using (SaveGate.EnterScope())
+        {
+            Directory.CreateDirectory(DataDirectory);
+            // Written aside and moved over, so a crash mid-write never leaves half a file.
+            var temporary = SettingsPath + ".tmp";
+            File.WriteAllText(temporary, JsonSerializer.Serialize(this, EvnoNoJson.Options));
+            File.Move(temporary, SettingsPath, overwrite: true);
+        }
     }
 
     /// <summary>This device's long-term key, created on first use.</summary>

@@ -102,7 +102,7 @@ public sealed class AnonymousClient : IDisposable
 
         var due = TimeSpan.FromTicks(Math.Min(life.Ticks * 4 / 5, TimeSpan.FromDays(1).Ticks));
         _renewal?.Dispose();
-        _renewal = new Timer(_ => _ = RenewAsync(displayName, platform), null, due, Timeout.InfiniteTimeSpan);
+        _renewal = new Timer(state => _ = RenewAsync(displayName, platform), null, due, Timeout.InfiniteTimeSpan);
     }
 
     private async Task RenewAsync(string displayName, string platform)
