@@ -41,31 +41,28 @@ public static class Relay
         }
 
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
-        if (!mine.TrySetResult(socket))
+        var me = new RelaySide(socket);
+        if (!mine.TrySetResult(me))
         {
-            await socket.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "This side of the session is already connected.", CancellationToken.None);
+            await me.CloseAsync(WebSocketCloseStatus.PolicyViolation, "This side of the session is already connected.");
             return;
         }
 
         // A server shutting down cuts every relayed session.
         using var ended = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, lifetime.ApplicationStopping);
-        WebSocket peer;
+        RelaySide peer;
         try
         {
             peer = await theirs.Task.WaitAsync(LoneSocketTimeout, ended.Token);
         }
         catch (Exception ex) when (ex is TimeoutException or OperationCanceledException)
         {
-            if (socket.State == WebSocketState.Open)
-            {
-                await socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "The other side did not connect.", CancellationToken.None);
-            }
+            await me.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "The other side did not connect.");
             return;
         }
 
-        // Each side's request copies what its own socket receives to the peer; both stay open
-        // until the close has gone through in both directions.
-        var copied = await CopyAsync(socket, peer, ended.Token);
+        // Each side's request copies what its own socket receives to the other.
+        var copied = await CopyAsync(me, peer, ended.Token);
         lock (store.Gate)
         {
             session.BytesTransferred += copied;
@@ -76,17 +73,22 @@ public static class Relay
             }
         }
 
-        // Wait until the peer's own copy has ended too, so the close handshake completes before
-        // this request (and so its socket) goes away.
-        while (peer.State is WebSocketState.Open or WebSocketState.CloseSent && socket.State != WebSocketState.Aborted
-               && !ended.IsCancellationRequested)
+        // The other side was sent a close too; it gets a few seconds to answer before it is cut off.
+        for (var wait = 0; wait < 100 && peer.Socket.State is WebSocketState.Open or WebSocketState.CloseSent; wait++)
         {
             await Task.Delay(50, CancellationToken.None);
         }
+        if (peer.Socket.State != WebSocketState.Closed)
+        {
+            peer.Socket.Abort();
+        }
     }
 
-    /// <summary>Copies messages from one socket to the other until a close or a failure; returns the bytes copied.</summary>
-    private static async Task<long> CopyAsync(WebSocket from, WebSocket to, CancellationToken cancellationToken)
+    /// <summary>
+    /// Copies messages from one side to the other until a close or a failure; returns the bytes
+    /// copied. A close is answered at once and passed on to the other side.
+    /// </summary>
+    private static async Task<long> CopyAsync(RelaySide from, RelaySide to, CancellationToken cancellationToken)
     {
         var buffer = new byte[64 * 1024];
         long total = 0;
@@ -94,27 +96,63 @@ public static class Relay
         {
             while (true)
             {
-                var result = await from.ReceiveAsync(buffer, cancellationToken);
+                var result = await from.Socket.ReceiveAsync(buffer, cancellationToken);
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
-                    if (to.State is WebSocketState.Open or WebSocketState.CloseReceived)
-                    {
-                        await to.CloseOutputAsync(result.CloseStatus ?? WebSocketCloseStatus.NormalClosure,
-                            result.CloseStatusDescription, CancellationToken.None);
-                    }
+                    var status = result.CloseStatus ?? WebSocketCloseStatus.NormalClosure;
+                    await from.CloseAsync(status, result.CloseStatusDescription);
+                    await to.CloseAsync(status, result.CloseStatusDescription);
                     return total;
                 }
 
-                await to.SendAsync(buffer.AsMemory(0, result.Count), result.MessageType, result.EndOfMessage, CancellationToken.None);
+                await to.SendAsync(buffer.AsMemory(0, result.Count), result.MessageType, result.EndOfMessage);
                 total += result.Count;
             }
         }
-        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException)
+        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException or InvalidOperationException)
         {
             // One side dropped without a close: the other is cut off too.
-            from.Abort();
-            to.Abort();
+            from.Socket.Abort();
+            to.Socket.Abort();
             return total;
+        }
+    }
+}
+
+/// <summary>One side's socket; the two copies can both send on it (data, and a close), one at a time.</summary>
+public sealed class RelaySide(WebSocket socket)
+{
+    private readonly SemaphoreSlim _sending = new(1, 1);
+
+    public WebSocket Socket { get; } = socket;
+
+    public async Task SendAsync(ReadOnlyMemory<byte> data, WebSocketMessageType type, bool endOfMessage)
+    {
+        await _sending.WaitAsync();
+        try
+        {
+            await Socket.SendAsync(data, type, endOfMessage, CancellationToken.None);
+        }
+        finally
+        {
+            _sending.Release();
+        }
+    }
+
+    /// <summary>Sends this side a close, unless it has already been sent one.</summary>
+    public async Task CloseAsync(WebSocketCloseStatus status, string? description)
+    {
+        await _sending.WaitAsync();
+        try
+        {
+            if (Socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
+            {
+                await Socket.CloseOutputAsync(status, description, CancellationToken.None);
+            }
+        }
+        finally
+        {
+            _sending.Release();
         }
     }
 }

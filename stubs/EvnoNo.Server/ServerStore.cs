@@ -89,8 +89,8 @@ public sealed class BrokeredSession
         new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <summary>The relay's socket slots, one per role.</summary>
-    public TaskCompletionSource<System.Net.WebSockets.WebSocket> RelayHost { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    public TaskCompletionSource<System.Net.WebSockets.WebSocket> RelayViewer { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public TaskCompletionSource<RelaySide> RelayHost { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public TaskCompletionSource<RelaySide> RelayViewer { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public SessionRecord ToRecord() => new()
     {

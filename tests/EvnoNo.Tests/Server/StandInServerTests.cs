@@ -1,0 +1,187 @@
+using EvnoNo.Agent.Client;
+using EvnoNo.Agent.Session;
+using EvnoNo.Agent.Transport;
+using EvnoNo.Protocol.Framing;
+using EvnoNo.Protocol.Messages;
+using EvnoNo.Protocol.Security;
+using Xunit;
+
+namespace EvnoNo.Tests.Server;
+
+/// <summary>
+/// The agent's own clients against the stand-in server. Not run beside other tests: an agent's
+/// identity and settings live under XDG_DATA_HOME, which each test points at a folder of its own.
+/// </summary>
+[CollectionDefinition(DisableParallelization = true)]
+public sealed class StandInServerCollection;
+
+[Collection(nameof(StandInServerCollection))]
+public sealed class StandInServerTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("evnono-server-tests-").FullName;
+    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly CancellationToken _cancel = TestContext.Current.CancellationToken;
+
+    /// <summary>An agent with a data folder (and so an identity) of its own, relayed sessions only.</summary>
+    private EvnoNoAgent NewAgent(RunningServer server, string name)
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_root, name));
+        return new EvnoNoAgent(new AgentSettings
+        {
+            ServerUrl = server.Url,
+            DisplayName = name,
+            AllowDirectConnections = false,
+            LanDiscoveryEnabled = false,
+            CheckForUpdates = false,
+        });
+    }
+
+    [Fact]
+    public async Task SignInEnrolsAndTheSavedSessionIsRestoredWithARotatedRefreshToken()
+    {
+        await using var server = await RunningServer.StartAsync(
+            "--Accounts:0:Email=ada@example.test", "--Accounts:0:Password=correct-horse-1");
+
+        await using var first = NewAgent(server, "ada-pc");
+        Assert.Null(await first.SignInAsync("ada@example.test", "correct-horse-1", null, _cancel));
+        Assert.True(first.IsOnline);
+        Assert.Matches("^[0-9]{9}$", first.Device!.NumericId);
+        var saved = first.Settings.RefreshToken!;
+
+        // The next launch resumes from the saved token, which the server replaces.
+        await using var next = new EvnoNoAgent(new AgentSettings { ServerUrl = server.Url, RefreshToken = saved, AllowDirectConnections = false });
+        Assert.Null(await next.StartAsync(_cancel));
+        Assert.Equal(first.Device.NumericId, next.Device!.NumericId);
+        Assert.NotEqual(saved, next.Settings.RefreshToken);
+
+        // A used refresh token is dead: refused, not "unreachable".
+        using var stale = new EvnoNoApiClient(server.Url);
+        Assert.False(await stale.RestoreSessionAsync(saved, _cancel));
+        Assert.False(stale.LastRefreshWasUnreachable);
+    }
+
+    [Fact]
+    public async Task AnExpiredAccessTokenIsRefreshedAndTheCallRetried()
+    {
+        await using var server = await RunningServer.StartAsync("--AccessTokenLifetime=00:00:01");
+        using var api = new EvnoNoApiClient(server.Url);
+        Assert.True((await api.RegisterAsync("bo@example.test", "correct-horse-2", "Bo", null!, _cancel)).Success);
+        var issued = api.RefreshToken;
+
+        await Task.Delay(1500, _cancel);
+        var workspaces = await api.GetWorkspacesAsync(_cancel);
+
+        Assert.Equal("Bo's workspace", Assert.Single(workspaces).Name);
+        Assert.NotEqual(issued, api.RefreshToken);
+    }
+
+    [Fact]
+    public async Task AnonymousRegistrationKeepsTheNumericIdOfTheIdentity()
+    {
+        await using var server = await RunningServer.StartAsync();
+
+        await using var agent = NewAgent(server, "kiosk");
+        Assert.Null(await agent.StartAnonymousAsync(_cancel));
+        Assert.True(agent.IsAnonymous);
+        Assert.True(agent.IsOnline);
+        Assert.Matches("^[0-9]{9}$", agent.NumericId);
+
+        // The same identity registering again is the same machine.
+        await using var again = NewAgent(server, "kiosk");
+        Assert.Null(await again.StartAnonymousAsync(_cancel));
+        Assert.Equal(agent.NumericId, again.NumericId);
+    }
+
+    [Fact]
+    public async Task ConnectIsBrokeredToTheHostAndRefusedForAnOfflineOne()
+    {
+        await using var server = await RunningServer.StartAsync(
+            "--Accounts:0:Email=cy@example.test", "--Accounts:0:Password=correct-horse-3");
+        await using var host = NewAgent(server, "host");
+        host.Settings.SessionPasswordEnabled = false;
+        host.ConsentPrompt = (_, _) => Task.FromResult<SessionPermissions?>(new SessionPermissions());
+        Assert.Null(await host.StartAnonymousAsync(_cancel));
+        await using var viewer = NewAgent(server, "viewer");
+        Assert.Null(await viewer.SignInAsync("cy@example.test", "correct-horse-3", null, _cancel));
+
+        // Typed the way people type it, with spaces; the host answers over the hub, both meet at
+        // the relay, and the host proves the identity the server named.
+        var typed = $"{host.NumericId[..3]} {host.NumericId[3..6]} {host.NumericId[6..]}";
+        var session = await viewer.ConnectToAsync(typed, null, null, _cancel);
+        Assert.Equal(TransportMode.Relay, session.Statistics.Transport);
+        Assert.Single(host.ActiveHostSessions);
+
+        // Hanging up ends the host's side as well.
+        await session.EndAsync();
+        await session.DisposeAsync();
+        for (var wait = 0; wait < 100 && host.ActiveHostSessions.Count > 0; wait++)
+        {
+            await Task.Delay(100, _cancel);
+        }
+        Assert.Empty(host.ActiveHostSessions);
+
+        // A machine registered but not on the hub is offline (asked here by the anonymous one).
+        using var asleep = new AnonymousClient(server.Url, DeviceIdentity.Generate());
+        var asleepId = (await asleep.RegisterAsync("asleep", "linux", _cancel))!.NumericId;
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => host.ConnectToAsync(asleepId, null, null, _cancel));
+        Assert.Equal("That device is offline.", refused.Message);
+    }
+
+    [Fact]
+    public async Task ARelayedSessionCarriesTheFrameStreamBothWays()
+    {
+        await using var server = await RunningServer.StartAsync();
+
+        // The host: registered, on the hub, answering the offer and dialling the relay.
+        using var hostRegistration = new AnonymousClient(server.Url, DeviceIdentity.Generate());
+        var hostDevice = (await hostRegistration.RegisterAsync("host", "linux", _cancel))!;
+        await using var signalling = new SignalingClient(server.Url, hostDevice.DeviceId, () => hostRegistration.Current?.AccessToken);
+        var hostChannel = new TaskCompletionSource<FrameChannel>(TaskCreationOptions.RunContinuationsAsynchronously);
+        signalling.IncomingSession += offer => _ = Task.Run(async () =>
+        {
+            await signalling.AnswerSessionAsync(offer.SessionId, true, null, []);
+            var relay = await TransportNegotiator.ConnectRelayAsHostAsync(offer.RelayUrl, offer.SessionTicket, _cancel);
+            hostChannel.SetResult(new FrameChannel(relay.Stream));
+        });
+        await signalling.StartAsync(_cancel);
+
+        // The viewer: an anonymous device connecting through the API client.
+        using var viewerRegistration = new AnonymousClient(server.Url, DeviceIdentity.Generate());
+        var viewerDevice = (await viewerRegistration.RegisterAsync("viewer", "linux", _cancel))!;
+        using var api = new EvnoNoApiClient(server.Url) { FallbackTokenProvider = () => viewerRegistration.Current?.AccessToken };
+        var brokered = await api.ConnectAsync(hostDevice.NumericId, viewerDevice.DeviceId, _cancel);
+        Assert.True(brokered.Success, brokered.Error);
+
+        var transport = await TransportNegotiator.ConnectAsync(brokered, brokered.SessionTicket!, false, _cancel);
+        Assert.Equal(TransportMode.Relay, transport.Mode);
+        await using var viewer = new FrameChannel(transport.Stream);
+        await using var host = await hostChannel.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
+
+        var picture = new byte[100_000];
+        Random.Shared.NextBytes(picture);
+        await viewer.SendAsync(ChannelId.Chat, "hello"u8.ToArray(), cancellationToken: _cancel);
+        await host.SendAsync(ChannelId.Video, picture, streamId: 3, cancellationToken: _cancel);
+
+        using (var chat = (await host.ReceiveAsync(_cancel))!)
+        {
+            Assert.Equal(ChannelId.Chat, chat.Channel);
+            Assert.Equal("hello"u8.ToArray(), chat.ToArray());
+        }
+        using (var video = (await viewer.ReceiveAsync(_cancel))!)
+        {
+            Assert.Equal((ChannelId.Video, (ushort)3), (video.Channel, video.StreamId));
+            Assert.Equal(picture, video.ToArray());
+        }
+
+        // The viewer hanging up ends the host's stream too.
+        await viewer.DisposeAsync();
+        Assert.Null(await host.ReceiveAsync(_cancel).AsTask().WaitAsync(TimeSpan.FromSeconds(10), _cancel));
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        Directory.Delete(_root, recursive: true);
+    }
+}
