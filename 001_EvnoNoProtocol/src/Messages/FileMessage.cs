@@ -73,6 +73,8 @@ public sealed record UploadBegin : FileMessage
 public sealed record TransferAccepted : FileMessage
 {
     public long ResumeOffset { get; init; }
+    /// <summary>Size of the file a download sends; 0 for an upload.</summary>
+    public long TotalBytes { get; init; }
 }
 
 /// <summary>The sender has written every chunk.</summary>

@@ -188,6 +188,11 @@ public sealed class FileTransferService : IAsyncDisposable
             case UploadBegin upload:
                 await ServeUploadBeginAsync(upload, cancellationToken).ConfigureAwait(false);
                 break;
+            case TransferAccepted accepted when _downloads.TryGetValue(accepted.RequestId, out ActiveDownload? download):
+                // A download learns the file's size only here.
+                download.Status.TotalBytes = accepted.TotalBytes;
+                TransferChanged?.Invoke(download.Status);
+                break;
             case TransferComplete complete:
                 await FinishDownloadAsync(complete).ConfigureAwait(false);
                 break;
@@ -365,7 +370,7 @@ public sealed class FileTransferService : IAsyncDisposable
                 throw new FileNotFoundException("The requested file does not exist.", request.Path);
             }
 
-            await SendAsync(new TransferAccepted { RequestId = request.RequestId, ResumeOffset = request.Offset }, cancellationToken).ConfigureAwait(false);
+            await SendAsync(new TransferAccepted { RequestId = request.RequestId, ResumeOffset = request.Offset, TotalBytes = source.Length }, cancellationToken).ConfigureAwait(false);
             await StreamFileAsync(request.RequestId, request.Path, request.Offset, new TransferStatus
             {
                 Id = request.RequestId,

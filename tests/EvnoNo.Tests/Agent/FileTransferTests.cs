@@ -33,9 +33,12 @@ public sealed class FileTransferTests : IDisposable
         while (!File.Exists(onHost)) await Task.Delay(20, token);
 
         var back = Path.Combine(_root, "viewer", "downloaded.bin");
+        TransferStatus? last = null;
+        pair.Viewer.Files.TransferChanged += status => last = status;
         await pair.Viewer.Files.DownloadAsync(onHost, back, token);
 
         Assert.Equal(content, await File.ReadAllBytesAsync(back, token));
+        Assert.True(last is { IsComplete: true, TotalBytes: 600_000 });
         var listing = await pair.Viewer.Files.ListDirectoryAsync(Path.Combine(_root, "host"), cancellationToken: token);
         Assert.Equal("uploaded.bin", Assert.Single(listing.Entries).Name);
     }
