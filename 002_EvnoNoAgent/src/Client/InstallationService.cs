@@ -60,7 +60,8 @@ public static class InstallationService
 
     /// <summary>
     /// Copies this program's folder to <paramref name="targetDirectory"/>, adds the shortcuts asked
-    /// for and the sign-in start, and returns the installed executable's path.
+    /// for and the sign-in start, and returns the installed executable's path. Failures come as
+    /// IOException, UnauthorizedAccessException or InvalidOperationException.
     /// </summary>
     [SupportedOSPlatform("windows")]
     public static async Task<string> InstallAsync(string targetDirectory, bool startMenuShortcut, bool desktopShortcut,
@@ -127,11 +128,22 @@ public static class InstallationService
     private static void CreateShortcut(string path, string executable)
     {
         var link = (IShellLinkW)new ShellLink();
-        link.SetPath(executable);
-        link.SetWorkingDirectory(Path.GetDirectoryName(executable)!);
-        link.SetIconLocation(executable, 0);
-        ((IPersistFile)link).Save(path, true);
-        Marshal.ReleaseComObject(link);
+        try
+        {
+            link.SetPath(executable);
+            link.SetWorkingDirectory(Path.GetDirectoryName(executable)!);
+            link.SetIconLocation(executable, 0);
+            ((IPersistFile)link).Save(path, true);
+        }
+        catch (COMException ex)
+        {
+            // Reported like the copy's own failures.
+            throw new IOException($"The shortcut {path} could not be written: {ex.Message}", ex);
+        }
+        finally
+        {
+            Marshal.ReleaseComObject(link);
+        }
     }
 
     [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
