@@ -79,7 +79,7 @@ public sealed class X11DesktopTests(DesktopDisplay display)
     }
 
     [Fact(Timeout = 30_000)]
-    public async Task TheViewersPointerMovesAndClicksOnTheHostsDisplay()
+    public async Task TheViewersPointerAndKeysActOnTheHostsDisplay()
     {
         var token = TestContext.Current.CancellationToken;
         await using var pair = await OpenAsync(new SessionPermissions(), token);
@@ -91,6 +91,12 @@ public sealed class X11DesktopTests(DesktopDisplay display)
         await UntilAsync(() => display.X.QueryPointer() is { X: 160, Y: 60, Buttons: var buttons } && (buttons & 0x100) != 0, token);
         pair.Viewer.SendInput(InputEvent.MouseUp(MouseButton.Left, 0.5f, 0.25f));
         await UntilAsync(() => (display.X.QueryPointer().Buttons & 0x100) == 0, token);
+
+        // Virtual-key 0x41 is the A key.
+        pair.Viewer.SendInput(InputEvent.Key(0x41, true, KeyModifiers.None));
+        await UntilAsync(() => display.X.IsKeyDown('a'), token);
+        pair.Viewer.SendInput(InputEvent.Key(0x41, false, KeyModifiers.None));
+        await UntilAsync(() => !display.X.IsKeyDown('a'), token);
     }
 
     [Fact(Timeout = 30_000)]

@@ -51,6 +51,15 @@ public sealed class Xvfb : IDisposable
         return (x, y, mask);
     }
 
+    /// <summary>Whether the key that types <paramref name="keysym"/> (e.g. 'a') is held down.</summary>
+    public bool IsKeyDown(uint keysym)
+    {
+        var keys = new byte[32];
+        XQueryKeymap(_connection, keys);
+        var keycode = XKeysymToKeycode(_connection, keysym);
+        return (keys[keycode / 8] & (1 << (keycode % 8))) != 0;
+    }
+
     public void Dispose()
     {
         XCloseDisplay(_connection);
@@ -83,4 +92,10 @@ public sealed class Xvfb : IDisposable
     [DllImport("libX11.so.6")]
     private static extern int XQueryPointer(nint display, nuint window, out nuint root, out nuint child,
         out int rootX, out int rootY, out int windowX, out int windowY, out uint mask);
+
+    [DllImport("libX11.so.6")]
+    private static extern int XQueryKeymap(nint display, byte[] keys);
+
+    [DllImport("libX11.so.6")]
+    private static extern byte XKeysymToKeycode(nint display, nuint keysym);
 }
