@@ -26,10 +26,14 @@ public sealed class HostSessionTests
         Assert.Equal(HostSession.DescribePlatform(), pair.Viewer.Ready.Platform);
         Assert.True(pair.Viewer.Permissions.ControlInput);
 
-        // Chat runs both ways once the sessions run.
+        // The agent announces the session after accepting it; whoever listens then still learns
+        // what the viewer may do, and gets its chat.
+        SessionPermissions? announced = null;
+        pair.Host.PermissionsChanged += permissions => announced = permissions;
         var received = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
         pair.Host.ChatReceived += message => received.TrySetResult(message);
         pair.Run(token);
+        Assert.True(announced?.ControlInput);
         await pair.Viewer.SendChatAsync("Viewer", "hello", token);
         Assert.Equal("hello", (await received.Task.WaitAsync(TimeSpan.FromSeconds(10), token)).Text);
 
