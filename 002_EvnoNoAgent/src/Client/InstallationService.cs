@@ -59,26 +59,22 @@ public static class InstallationService
     }
 
     /// <summary>
-    /// Copies this program's folder to <paramref name="targetDirectory"/>, adds the shortcuts asked
-    /// for and the sign-in start, and returns the installed executable's path. Failures come as
-    /// IOException, UnauthorizedAccessException or InvalidOperationException.
+    /// Copies this program's folder to <paramref name="targetDirectory"/> and adds the shortcuts asked
+    /// for and the start at sign-in. Null when that worked, else what went wrong.
     /// </summary>
-    [SupportedOSPlatform("windows")]
-    public static async Task<string> InstallAsync(string targetDirectory, bool startMenuShortcut, bool desktopShortcut,
-        bool startWithSystem, CancellationToken cancellationToken = default)
+    public static string? Install(string targetDirectory, bool startMenuShortcut, bool desktopShortcut, bool startWithSystem)
     {
-        var current = Environment.ProcessPath ?? throw new InvalidOperationException("Cannot tell which executable is running.");
-        var source = Path.GetDirectoryName(current)!;
-        var target = Path.GetFullPath(Environment.ExpandEnvironmentVariables(targetDirectory));
-        var executable = Path.Combine(target, Path.GetFileName(current));
-
-        await Task.Run(() =>
+        if (!OperatingSystem.IsWindows()) return "Installing is only available on Windows.";
+        if (Environment.ProcessPath is not { Length: > 0 } current) return "Cannot tell which executable is running.";
+        try
         {
+            var source = Path.GetDirectoryName(current)!;
+            var target = Path.GetFullPath(Environment.ExpandEnvironmentVariables(targetDirectory));
+            var executable = Path.Combine(target, Path.GetFileName(current));
             if (!SameDirectory(source, target))
             {
                 foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
                 {
-                    cancellationToken.ThrowIfCancellationRequested();
                     var destination = Path.Combine(target, Path.GetRelativePath(source, file));
                     Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                     File.Copy(file, destination, overwrite: true);
@@ -88,11 +84,15 @@ public static class InstallationService
                 CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "EvnoNo.lnk"), executable);
             if (desktopShortcut)
                 CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "EvnoNo.lnk"), executable);
-        }, cancellationToken).ConfigureAwait(false);
-
-        if (startWithSystem)
-            SetRunValue(executable);
-        return executable;
+            if (startWithSystem && !SetRunValue(executable))
+                return "Installed, but starting with Windows could not be turned on.";
+            return null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException
+                                       or NotSupportedException or COMException)
+        {
+            return ex.Message;
+        }
     }
 
     private static string DefaultTarget() =>
@@ -128,22 +128,11 @@ public static class InstallationService
     private static void CreateShortcut(string path, string executable)
     {
         var link = (IShellLinkW)new ShellLink();
-        try
-        {
-            link.SetPath(executable);
-            link.SetWorkingDirectory(Path.GetDirectoryName(executable)!);
-            link.SetIconLocation(executable, 0);
-            ((IPersistFile)link).Save(path, true);
-        }
-        catch (COMException ex)
-        {
-            // Reported like the copy's own failures.
-            throw new IOException($"The shortcut {path} could not be written: {ex.Message}", ex);
-        }
-        finally
-        {
-            Marshal.ReleaseComObject(link);
-        }
+        link.SetPath(executable);
+        link.SetWorkingDirectory(Path.GetDirectoryName(executable)!);
+        link.SetIconLocation(executable, 0);
+        ((IPersistFile)link).Save(path, true);
+        Marshal.ReleaseComObject(link);
     }
 
     [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
