@@ -75,7 +75,7 @@ public sealed class DesktopDuplicationCapture : IScreenCapture
     public bool TryCapture(out CapturedFrame frame)
     {
         UpdateBlock();
-        if (_block != DesktopBlock.None)
+        if (_block != DesktopBlock.None || _outputs.Count == 0)
         {
             Close();
             frame = default;
