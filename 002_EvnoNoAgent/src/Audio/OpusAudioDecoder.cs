@@ -29,7 +29,7 @@ public sealed class OpusAudioDecoder : IDisposable
         {
             return _decoder.Decode(packet, _pcm, MaxFrameSamples) * AudioFactory.Channels;
         }
-        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IndexOutOfRangeException)
+        catch (Exception exception) when (exception is OpusException or ArgumentException or IndexOutOfRangeException)
         {
             // A damaged packet is a moment of silence, not the end of the sound.
             return 0;
