@@ -181,7 +181,7 @@ public static class AccountEndpoints
                 signIn.Account.AvatarType = type;
                 return Results.Json(store.Profile(signIn, BaseUrl(context.Request)));
             }
-        }).DisableAntiforgery();
+        });
 
         account.MapDelete("me/avatar", (HttpContext context, ServerStore store) =>
         {
