@@ -1,4 +1,4 @@
-// Stands in for the sound device on machines without one the agent can capture (Linux): instead of
+// Stands in for the sound device on machines without one the agent can capture (off Windows): instead of
 // what the machine plays, it plays a WAV file, named by the EVNONO_AUDIO_SOURCE environment
 // variable, over and over, and silence when there is none.
 
@@ -21,7 +21,7 @@ public sealed class WavFileAudioCapture : IAudioCapture
     private CancellationTokenSource? _running;
     private Thread? _thread;
 
-    /// <param name="path">A 16-bit PCM WAV file; null or missing gives silence.</param>
+    /// <param name="path">A 16-bit PCM WAV file; null, missing or another format gives silence.</param>
     public WavFileAudioCapture(string? path)
     {
         _samples = path is not null && File.Exists(path) ? Read(path) : [];
@@ -101,9 +101,10 @@ public sealed class WavFileAudioCapture : IAudioCapture
             offset += 8 + length + (length & 1);
         }
 
+        // Anything but 16-bit PCM plays as silence, like no file at all.
         if (bits != 16 || channels == 0 || rate <= 0)
         {
-            throw new InvalidDataException($"{path} is not a 16-bit PCM WAV file.");
+            return [];
         }
 
         int frames = data.Length / 2 / channels;

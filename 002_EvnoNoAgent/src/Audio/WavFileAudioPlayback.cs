@@ -1,4 +1,4 @@
-// Stands in for the sound device on machines without one the agent can play through (Linux):
+// Stands in for the sound device on machines without one the agent can play through (off Windows):
 // instead of the speakers, the remote machine's sound goes into a WAV file (playback.wav in the
 // app's data folder), written as it arrives.
 
