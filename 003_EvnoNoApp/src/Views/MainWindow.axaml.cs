@@ -22,6 +22,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // Hands this window's storage provider to the static UiErrorHandling class.
+        UiErrorHandling.StorageProvider = StorageProvider;
         DataContextChanged += OnDataContextChanged;
         Opened += OnOpened;
         Closing += OnClosing;
@@ -202,7 +204,7 @@ public partial class MainWindow : Window
         // Registration and the identity refresh wait until the server has been contacted.
         if (_shell is not null)
         {
-            await _shell.ContactServerAsync();
+            await _shell.InitialiseAsync();
             _shell.StartRegistration();
             _shell.Home.RefreshIdentity();
         }
@@ -250,6 +252,36 @@ public partial class MainWindow : Window
         System.Runtime.GCSettings.LargeObjectHeapCompactionMode =
             System.Runtime.GCLargeObjectHeapCompactionMode.CompactOnce;
         GC.Collect(2, GCCollectionMode.Forced, blocking: true, compacting: true);
+    }
+
+    /// <summary>
+    /// Releases what ended sessions left behind once things have settled: the session window's
+    /// own teardown finishes first, then the memory is compacted.
+    /// </summary>
+    private static async Task ReleaseWhenSettledAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
+            ReleaseSessionMemory();
+        }
+        catch (OperationCanceledException)
+        {
+        }
+    }
+
+    /// <summary>The Transfers page stops following a session that has ended.</summary>
+    private void StopUnderstandingTransfers(SessionWindowViewModel model)
+    {
+        _shell?.TransfersPage.Detach();
+    }
+
+    /// <summary>In debug builds, writes where the session window was placed, for layout work.</summary>
+    [System.Diagnostics.Conditional("DEBUG")]
+    private void OpenArrangeDebug(SessionWindow window)
+    {
+        System.Diagnostics.Trace.WriteLine(
+            $"Session window at {window.Position}, {window.Width}x{window.Height}, {window.WindowState}; main window at {Position}");
     }
 
     private void ApplyTheme(bool dark)
@@ -368,9 +400,9 @@ public partial class MainWindow : Window
             _shell?.Home.ReconnectAsync(target);
         });
         _shell.TrackOutgoing(model, _shell.Home.LastConnectedTarget);
-        model.SessionEnded += _ => Dispatcher.UIThread.Post(() =>
+        model.SessionEnded += reason => Dispatcher.UIThread.Post(() =>
         {
-            _shell?.RemoveOutgoing(model);
+            _shell?.UntrackOutgoing(model);
             StopUnderstandingTransfers(model);
             // The remote side may have replaced its own screen for this session; put it back.
             _ = model.Session.SetPrivacyModeAsync(blankScreen: false, blockInput: false, lockOnDisconnect: false);
