@@ -116,8 +116,8 @@ namespace EvnoNo.App
             {
                 if (Launch is not null)
                 {
-                    // Hand the evnono:// URI to the running instance.
-                    Instance.TrySend(args[0]);
+                    // Hand the evnono:// URI to the running instance, wherever it stood among the arguments.
+                    Instance.TrySend(args.First(argument => ProtocolHandler.TryParse(argument, out _)));
                 }
                 // A duplicate never starts the UI; it only forwards a deep link, if one was
                 // parsed.
