@@ -43,7 +43,7 @@ public sealed unsafe class X11InputInjector : IInputInjector
         // Without XTest nothing can be injected; that is the same as no display.
         if (X11Native.XTestQueryExtension(_display, out _, out _, out _, out _) == 0)
         {
-            X11Native.XCloseDisplay(_display);
+            X11Native.CloseDisplay(_display);
             _display = 0;
             return;
         }
@@ -310,7 +310,7 @@ public sealed unsafe class X11InputInjector : IInputInjector
         {
             if (_display != 0)
             {
-                X11Native.XCloseDisplay(_display);
+                X11Native.CloseDisplay(_display);
                 _display = 0;
             }
         }

@@ -7,8 +7,10 @@ namespace EvnoNo.Agent.Capture.X11;
 /// </summary>
 /// <remarks>
 /// Xlib ends the process on any protocol error unless a handler says otherwise, and a screen
-/// that changed size under an XGetImage is such an error; so a handler that ignores them is put
-/// in before the first display is opened, and callers check return values instead.
+/// that changed size under an XGetImage is such an error; so a handler that ignores the errors of
+/// the displays opened here is put in before the first one is opened, and callers check return
+/// values instead. Errors of other connections in the process (the app's own window) still go to
+/// the handler that was there before.
 /// </remarks>
 internal static unsafe class X11Native
 {
@@ -19,7 +21,9 @@ internal static unsafe class X11Native
     public static readonly nuint AllPlanes = nuint.MaxValue;
 
     private static readonly Lock HandlerGate = new();
+    private static readonly HashSet<nint> Opened = [];
     private static bool _handlerSet;
+    private static delegate* unmanaged<nint, nint, int> _previousHandler;
 
     /// <summary>The head of Xlib's XImage, up to the fields read here.</summary>
     [StructLayout(LayoutKind.Sequential)]
@@ -59,11 +63,17 @@ internal static unsafe class X11Native
             {
                 if (!_handlerSet)
                 {
-                    XSetErrorHandler(&IgnoreError);
+                    _previousHandler = XSetErrorHandler(&IgnoreError);
                     _handlerSet = true;
                 }
+
+                var display = XOpenDisplay(name);
+                if (display != 0)
+                {
+                    Opened.Add(display);
+                }
+                return display;
             }
-            return XOpenDisplay(name);
         }
         catch (DllNotFoundException)
         {
@@ -72,17 +82,36 @@ internal static unsafe class X11Native
         }
     }
 
+    public static void CloseDisplay(nint display)
+    {
+        lock (HandlerGate)
+        {
+            Opened.Remove(display);
+            XCloseDisplay(display);
+        }
+    }
+
     [UnmanagedCallersOnly]
-    private static int IgnoreError(nint display, nint errorEvent) => 0;
+    private static int IgnoreError(nint display, nint errorEvent)
+    {
+        lock (HandlerGate)
+        {
+            if (Opened.Contains(display) || _previousHandler is null)
+            {
+                return 0;
+            }
+        }
+        return _previousHandler(display, errorEvent);
+    }
 
     [DllImport(LibX11)]
-    private static extern nint XSetErrorHandler(delegate* unmanaged<nint, nint, int> handler);
+    private static extern delegate* unmanaged<nint, nint, int> XSetErrorHandler(delegate* unmanaged<nint, nint, int> handler);
 
     [DllImport(LibX11)]
     private static extern nint XOpenDisplay(string name);
 
     [DllImport(LibX11)]
-    public static extern int XCloseDisplay(nint display);
+    private static extern int XCloseDisplay(nint display);
 
     [DllImport(LibX11)]
     public static extern int XScreenCount(nint display);

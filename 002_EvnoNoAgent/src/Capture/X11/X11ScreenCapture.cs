@@ -206,7 +206,7 @@ public sealed unsafe class X11ScreenCapture : IScreenCapture
         {
             if (_display != 0)
             {
-                X11Native.XCloseDisplay(_display);
+                X11Native.CloseDisplay(_display);
                 _display = 0;
             }
         }
