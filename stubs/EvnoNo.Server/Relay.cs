@@ -111,9 +111,9 @@ public static class Relay
         }
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or ObjectDisposedException or InvalidOperationException)
         {
-            // One side dropped without a close: the other is cut off too.
+            // One side dropped without a close: the other is closed too, after what was already passed on.
             from.Socket.Abort();
-            to.Socket.Abort();
+            await to.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "The other side dropped.");
             return total;
         }
     }
@@ -149,6 +149,10 @@ public sealed class RelaySide(WebSocket socket)
             {
                 await Socket.CloseOutputAsync(status, description, CancellationToken.None);
             }
+        }
+        catch (WebSocketException)
+        {
+            // This side dropped without a close of its own: there is no one left to tell.
         }
         finally
         {

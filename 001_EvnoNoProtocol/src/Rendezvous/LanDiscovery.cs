@@ -29,8 +29,8 @@ public sealed class LanDiscovery : IAsyncDisposable
     /// <summary>Where this instance listens; every interface on <see cref="DefaultPort"/> unless set.</summary>
     public IPEndPoint ListenEndpoint { get; init; } = new(IPAddress.Any, DefaultPort);
 
-    /// <summary>Where announcements go; the local broadcast address on <see cref="DefaultPort"/> unless set.</summary>
-    public IPEndPoint AnnounceEndpoint { get; init; } = new(IPAddress.Broadcast, DefaultPort);
+    /// <summary>Where announcements go; the local broadcast address on <see cref="DefaultPort"/> unless set (from <c>AgentSettings.LanDiscoveryAddress</c>).</summary>
+    public IPEndPoint AnnounceEndpoint { get; set; } = new(IPAddress.Broadcast, DefaultPort);
 
     public TimeSpan AnnounceInterval { get; init; } = TimeSpan.FromSeconds(5);
 

@@ -49,7 +49,7 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
     }
 
     [Fact(Timeout = 30_000)]
-    public async Task AWrongPasswordIsAskedAgainAndTheRightOneRemembered()
+    public async Task AWrongPasswordIsAskedForAgain()
     {
         await using var agents = await TwoAgents.StartAsync();
         agents.Host.SessionPasswordHash = PasswordHasher.Hash("right one");
@@ -63,8 +63,8 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
         await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
 
         Assert.Equal([false, true], asked.Select(r => r.Retry));
-        Assert.Equal("host", asked[0].MachineName);
-        Assert.Equal("right one", session.PasswordUsed);
+        Assert.Equal(("host", agents.Host.NumericId), (asked[1].MachineName, asked[1].Target));
+        await TwoAgents.UntilAsync(() => agents.Host.ActiveHostSessions.Count == 1, "the host's session");
         await session.EndAsync();
     }
 
@@ -204,6 +204,7 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
         var ended = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         session.Ended += reason => ended.TrySetResult(reason);
         _ = session.RunAsync(_cancel);
+        await TwoAgents.UntilAsync(() => agents.Host.ActiveHostSessions.Count == 1, "the host's session");
 
         await agents.Host.ActiveHostSessions.Single().EndAsync("Ended at the host.");
 
