@@ -29,21 +29,26 @@ internal sealed class AppHarness : IAsyncDisposable
     public ShellViewModel Shell { get; }
 
     /// <summary>A fresh install pointed at <paramref name="server"/>, started as the window does (anonymous until signed in).</summary>
-    public static async Task<AppHarness> StartAsync(RunningServer server, string name = "test-pc")
+    public static async Task<AppHarness> StartAsync(RunningServer server, string name = "test-pc", Action<AgentSettings>? configure = null)
     {
         var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         var data = Directory.CreateTempSubdirectory("evnono-app-").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         // What the user would have chosen in Settings: this server, no LAN broadcasts, no listener.
-        new AgentSettings
+        var settings = new AgentSettings
         {
             ServerUrl = server.Url,
             DisplayName = name,
             LanDiscoveryEnabled = false,
             AllowDirectConnections = false,
+            DirectPort = 0,
             StartHostOnLaunch = false,
             CheckForUpdates = false,
-        }.Save();
+            DownloadDirectory = Path.Combine(data, "Downloads"),
+            RecordingDirectory = Path.Combine(data, "Recordings"),
+        };
+        configure?.Invoke(settings);
+        settings.Save();
         var shell = new ShellViewModel();
         await shell.InitialiseAsync();
         return new AppHarness(data, previous, shell);

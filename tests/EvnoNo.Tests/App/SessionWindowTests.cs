@@ -1,0 +1,157 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Headless.XUnit;
+using EvnoNo.Agent.Session;
+using EvnoNo.App.Localization;
+using EvnoNo.App.ViewModels;
+using EvnoNo.Tests.Desktop;
+using EvnoNo.Tests.Server;
+using Xunit;
+
+namespace EvnoNo.Tests.App;
+
+/// <summary>
+/// Two instances of the app, each with its own data folder, the host on the tests' Xvfb display:
+/// Home connects, the host's consent prompt answers, and the session window drives the session.
+/// </summary>
+[Collection(DesktopCollection.Name)]
+public sealed class SessionWindowTests(DesktopDisplay display)
+{
+    /// <summary>The host hosting without a one-time password, so the person there is asked.</summary>
+    private static void AskTheHost(EvnoNo.Agent.Client.AgentSettings settings) => settings.SessionPasswordEnabled = false;
+
+    /// <summary>Connects from the viewer's Home page; the window model as MainWindow builds it, or null.</summary>
+    private static async Task<SessionWindowViewModel?> ConnectAsync(AppHarness viewer, string target)
+    {
+        SessionWindowViewModel? window = null;
+        viewer.Shell.Home.SessionOpened += (session, title) =>
+        {
+            window = new SessionWindowViewModel(session, title, viewer.Shell) { AddressBookTarget = target };
+            // SessionView starts the session's pump when the tab is shown.
+            _ = session.RunAsync(CancellationToken.None);
+        };
+        viewer.Shell.Home.TargetId = target;
+        await viewer.Shell.Home.ConnectToTypedCommand.ExecuteAsync(null);
+        return window;
+    }
+
+    private static async Task UntilAsync(Func<bool> condition, string what)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited > 10_000) throw new TimeoutException("Timed out waiting for " + what);
+            await Task.Delay(20, TestContext.Current.CancellationToken);
+        }
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task TheSessionWindowShowsTheHostAndItsToolsAnswerAsTheHostAllowed()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        // The person at the host lets the viewer in without files.
+        ConsentPromptViewModel? prompt = null;
+        host.Shell.ConsentPromptRequested += request =>
+        {
+            prompt = request;
+            request.GrantFiles = false;
+            request.AcceptCommand.Execute(null);
+        };
+        var chat = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Shell.Agent.HostSessionStarted += session => session.ChatReceived += message => chat.TrySetResult(message.Text);
+        display.X.FillRectangle(0, 0, 320, 240, 0x00FF00);
+
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+
+        Assert.NotNull(window);
+        Assert.Equal("viewer", prompt!.Name);
+        await UntilAsync(() => !window.IsConnecting, "the first picture");
+        Assert.True(window.IsConnected);
+        Assert.Equal((320, 240), (window.Session.Decoder.Width, window.Session.Decoder.Height));
+        await UntilAsync(() => window.StatusLine.StartsWith(Localizer.Get("TransportRelay")), "the status line");
+        Assert.True(window.CanControl);
+        Assert.False(window.CanTransferFiles);
+
+        // Files were not granted: the panel stays shut and says why.
+        await window.ToggleFilesCommand.ExecuteAsync(null);
+        Assert.False(window.IsFilesOpen);
+        Assert.Equal(Localizer.Get("PermFiles"), window.StatusLine);
+
+        window.ChatDraft = "hello from the viewer";
+        await window.SendChatCommand.ExecuteAsync(null);
+        Assert.Equal("hello from the viewer", await chat.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        await window.ScreenshotCommand.ExecuteAsync(null);
+        Assert.True(File.Exists(window.LastScreenshot));
+        File.Delete(window.LastScreenshot!);
+
+        window.AskRestartCommand.Execute(null);
+        Assert.True(window.IsPowerConfirmOpen);
+        Assert.Equal(Localizer.Format("ConfirmRestart", window.Title), window.PowerConfirmText);
+        window.CancelPowerCommand.Execute(null);
+        Assert.False(window.IsPowerConfirmOpen);
+
+        var closed = false;
+        window.CloseRequested += () => closed = true;
+        await window.DisconnectCommand.ExecuteAsync(null);
+        Assert.True(closed);
+        Assert.True(window.IsCancellationRequested);
+        await UntilAsync(() => host.Shell.Agent.ActiveHostSessions.Count == 0, "the host's end");
+        await window.CleanupAsync();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task ATunnelOnAPortInUseIsRefused()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request =>
+        {
+            request.GrantTunnel = true;
+            request.AcceptCommand.Execute(null);
+        };
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        await UntilAsync(() => window.CanTunnel, "the tunnel permission");
+
+        using var taken = new TcpListener(IPAddress.Loopback, 0);
+        taken.Start();
+        window.ToggleTunnelsCommand.Execute(null);
+        Assert.True(window.IsTunnelsOpen);
+        window.TunnelLocalPort = ((IPEndPoint)taken.LocalEndpoint).Port.ToString();
+        window.TunnelRemotePort = "22";
+        window.AddTunnelCommand.Execute(null);
+        Assert.NotNull(window.TunnelError);
+        Assert.Empty(window.Tunnels);
+
+        await window.DisconnectCommand.ExecuteAsync(null);
+        await window.CleanupAsync();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task ARefusedConsentOrAnOfflineTargetOpensNoWindow()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.DeclineCommand.Execute(null);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+
+        Assert.Null(await ConnectAsync(viewer, host.Shell.NumericId));
+        Assert.False(string.IsNullOrEmpty(viewer.Shell.Home.Error));
+
+        // A machine that was registered and has gone away.
+        string offline;
+        await using (var gone = await AppHarness.StartAsync(server, "gone"))
+        {
+            offline = gone.Shell.NumericId;
+        }
+        viewer.Shell.Home.Error = null;
+        Assert.Null(await ConnectAsync(viewer, offline));
+        Assert.False(string.IsNullOrEmpty(viewer.Shell.Home.Error));
+    }
+}
