@@ -179,6 +179,7 @@ public static class PrivacyScreen
         public nint WParam, LParam;
         public uint Time;
         public int X, Y;
+        public uint Private;
     }
 
     [DllImport("user32.dll", SetLastError = true)]
