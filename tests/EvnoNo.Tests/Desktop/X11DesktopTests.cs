@@ -100,6 +100,38 @@ public sealed class X11DesktopTests(DesktopDisplay display)
     }
 
     [Fact(Timeout = 30_000)]
+    public async Task TheMonitorTheViewerPicksIsTheOneShownAndControlled()
+    {
+        var token = TestContext.Current.CancellationToken;
+        using var twoScreens = Xvfb.Start("320x240", "200x100");
+        Environment.SetEnvironmentVariable("DISPLAY", twoScreens.Display);
+        try
+        {
+            await using var pair = await OpenAsync(new SessionPermissions(), token);
+            Assert.Equal([(320, 240), (200, 100)], pair.Viewer.Ready!.Monitors.Select(monitor => (monitor.Width, monitor.Height)));
+            var layout = new TaskCompletionSource<MonitorLayout>(TaskCreationOptions.RunContinuationsAsynchronously);
+            pair.Viewer.MonitorsChanged += changed => layout.TrySetResult(changed);
+            pair.Run(token);
+
+            await pair.Viewer.SelectMonitorAsync(1, token);
+            Assert.Equal(1, (await layout.Task.WaitAsync(TimeSpan.FromSeconds(10), token)).ActiveMonitor);
+            await UntilAsync(() => pair.Viewer.Decoder.Width == 200 && pair.Viewer.Decoder.Height == 100, token);
+            pair.Viewer.SendInput(InputEvent.Move(0.5f, 0.5f));
+            await UntilAsync(() => twoScreens.QueryPointer() is { X: 100, Y: 50, Screen: 1 }, token);
+
+            // And back: the pointer follows to the first screen.
+            await pair.Viewer.SelectMonitorAsync(0, token);
+            await UntilAsync(() => pair.Viewer.Decoder.Width == 320, token);
+            pair.Viewer.SendInput(InputEvent.Move(0.5f, 0.5f));
+            await UntilAsync(() => twoScreens.QueryPointer() is { X: 160, Y: 120, Screen: 0 }, token);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DISPLAY", display.X.Display);
+        }
+    }
+
+    [Fact(Timeout = 30_000)]
     public async Task TextCopiedOnOneMachineReachesTheOthersClipboard()
     {
         var token = TestContext.Current.CancellationToken;

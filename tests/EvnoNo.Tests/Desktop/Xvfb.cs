@@ -21,14 +21,22 @@ public sealed class Xvfb : IDisposable
 
     public string Display { get; }
 
-    public static Xvfb Start(int width = 320, int height = 240)
+    /// <param name="screens">Each X screen's size, e.g. "320x240"; one of that size when none are given.</param>
+    public static Xvfb Start(params string[] screens)
     {
         var start = new ProcessStartInfo("Xvfb")
         {
-            ArgumentList = { "-displayfd", "1", "-screen", "0", $"{width}x{height}x24", "-nolisten", "tcp", "-noreset" },
+            ArgumentList = { "-displayfd", "1", "-nolisten", "tcp", "-noreset" },
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
+        screens = screens.Length > 0 ? screens : ["320x240"];
+        for (int screen = 0; screen < screens.Length; screen++)
+        {
+            start.ArgumentList.Add("-screen");
+            start.ArgumentList.Add(screen.ToString());
+            start.ArgumentList.Add(screens[screen] + "x24");
+        }
         var process = Process.Start(start)!;
         _ = process.StandardError.ReadToEndAsync();
         var number = process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
@@ -44,11 +52,13 @@ public sealed class Xvfb : IDisposable
         XSync(_connection, 0);
     }
 
-    /// <summary>Where the pointer is, and which buttons are down (Button1Mask is 0x100).</summary>
-    public (int X, int Y, uint Buttons) QueryPointer()
+    /// <summary>Where the pointer is, on which screen, and which buttons are down (Button1Mask is 0x100).</summary>
+    public (int X, int Y, uint Buttons, int Screen) QueryPointer()
     {
-        XQueryPointer(_connection, XDefaultRootWindow(_connection), out _, out _, out int x, out int y, out _, out _, out uint mask);
-        return (x, y, mask);
+        XQueryPointer(_connection, XDefaultRootWindow(_connection), out var root, out _, out int x, out int y, out _, out _, out uint mask);
+        int screen = 0;
+        while (XRootWindow(_connection, screen) != root) screen++;
+        return (x, y, mask, screen);
     }
 
     /// <summary>Whether the key that types <paramref name="keysym"/> (e.g. 'a') is held down.</summary>
@@ -98,4 +108,7 @@ public sealed class Xvfb : IDisposable
 
     [DllImport("libX11.so.6")]
     private static extern byte XKeysymToKeycode(nint display, nuint keysym);
+
+    [DllImport("libX11.so.6")]
+    private static extern nuint XRootWindow(nint display, int screen);
 }
