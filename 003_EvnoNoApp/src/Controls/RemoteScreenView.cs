@@ -201,6 +201,12 @@ public sealed class RemoteScreenView : Decorator
             // Cleared before Present so a frame arriving during presentation is converted rather
             // than dropped.
             Interlocked.Exchange(ref _refreshPending, 0);
+            // A session detached meanwhile has disposed this bitmap; there is nothing to show.
+            if (!ReferenceEquals(target, _frame))
+            {
+                return;
+            }
+
             Present(target);
         }, DispatcherPriority.Render);
     }
