@@ -26,21 +26,9 @@ public sealed partial class EvnoNoAgent
     /// <returns>Null on success, otherwise the reason this machine could not enrol.</returns>
     private async Task<string?> EnrolAndConnectAsync(CancellationToken cancellationToken)
     {
-        var (challenge, signature) = _identity.ProveKey();
         try
         {
-            Device = await Api.RegisterDeviceAsync(new RegisterDeviceRequest
-            {
-                IdentityKey = Convert.ToBase64String(_identity.PublicKey),
-                Challenge = challenge,
-                Signature = signature,
-                MachineName = _settings.ResolveDisplayName(),
-                Platform = HostSession.DescribePlatform(),
-                OsVersion = Environment.OSVersion.VersionString,
-                AppVersion = AppVersion.Current,
-                UnattendedPasswordHash = _settings.UnattendedAccessEnabled ? _settings.UnattendedPasswordHash : null,
-                Inventory = Diagnostics.MachineInventory.Collect()
-            }, cancellationToken).ConfigureAwait(false);
+            Device = await Api.RegisterDeviceAsync(DeviceRegistration(), cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is HttpRequestException or SessionExpiredException or System.Text.Json.JsonException)
         {

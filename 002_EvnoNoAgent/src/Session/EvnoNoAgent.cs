@@ -268,21 +268,9 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
         // anonymous registration. With neither, nothing is sent.
         if (_api is not null && Device is not null)
         {
-            var (challenge, signature) = _identity.ProveKey();
             // If registration returns nothing, the previous device summary is kept rather than
             // cleared.
-            Device = await _api.RegisterDeviceAsync(new RegisterDeviceRequest
-            {
-                IdentityKey = Convert.ToBase64String(_identity.PublicKey),
-                Challenge = challenge,
-                Signature = signature,
-                MachineName = _settings.ResolveDisplayName(),
-                Platform = HostSession.DescribePlatform(),
-                OsVersion = Environment.OSVersion.VersionString,
-                AppVersion = AppVersion.Current,
-                UnattendedPasswordHash = _settings.UnattendedAccessEnabled ? _settings.UnattendedPasswordHash : null,
-                Inventory = Diagnostics.MachineInventory.Collect()
-            }, _lifetime.Token).ConfigureAwait(false) ?? Device;
+            Device = await _api.RegisterDeviceAsync(DeviceRegistration(), _lifetime.Token).ConfigureAwait(false) ?? Device;
             return;
         }
 
@@ -291,6 +279,24 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
             await _anonymous.RegisterAsync(
                 _settings.ResolveDisplayName(), HostSession.DescribePlatform(), _lifetime.Token).ConfigureAwait(false);
         }
+    }
+
+    /// <summary>This machine as the server registers it, with a fresh proof of its identity key.</summary>
+    private RegisterDeviceRequest DeviceRegistration()
+    {
+        var (challenge, signature) = _identity.ProveKey();
+        return new RegisterDeviceRequest
+        {
+            IdentityKey = Convert.ToBase64String(_identity.PublicKey),
+            Challenge = challenge,
+            Signature = signature,
+            MachineName = _settings.ResolveDisplayName(),
+            Platform = HostSession.DescribePlatform(),
+            OsVersion = Environment.OSVersion.VersionString,
+            AppVersion = AppVersion.Current,
+            UnattendedPasswordHash = _settings.UnattendedAccessEnabled ? _settings.UnattendedPasswordHash : null,
+            Inventory = Diagnostics.MachineInventory.Collect()
+        };
     }
 
     /// <summary>Records and announces a change in whether this machine is blocked.</summary>
