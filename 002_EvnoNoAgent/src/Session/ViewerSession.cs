@@ -772,7 +772,7 @@ public sealed class ViewerSession : IAsyncDisposable
         }
     }
 
-    private static async Task SwallowAsync(Task? task)
+    internal static async Task SwallowAsync(Task? task)
     {
         if (task is null)
         {
