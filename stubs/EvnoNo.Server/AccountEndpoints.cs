@@ -248,7 +248,8 @@ public static class AccountEndpoints
                     NumericId = device.NumericId,
                     AccessToken = token,
                     AccessTokenExpiresAt = expiresAt,
-                    Blocked = false,
+                    Blocked = store.Blocked.ContainsKey(device.NumericId),
+                    BlockedReason = store.Blocked.GetValueOrDefault(device.NumericId).Reason,
                 });
             }
         });

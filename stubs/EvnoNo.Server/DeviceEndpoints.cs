@@ -141,6 +141,12 @@ public static class DeviceEndpoints
                 return Results.Json(new ConnectResponse { Success = false, Error = "This machine is not registered with the server." }, statusCode: 403);
             }
 
+            // A blocked machine reaches no one and no one reaches it; the client shows the reason.
+            if (store.Blocked.TryGetValue(viewer.NumericId, out var viewerBlock))
+            {
+                return Results.Json(new ConnectResponse { Success = false, Error = viewerBlock.Reason }, statusCode: 403);
+            }
+
             var host = store.ResolveTarget(target, caller.Workspace);
             if (host is null)
             {
@@ -150,6 +156,11 @@ public static class DeviceEndpoints
             if (host == viewer)
             {
                 return Results.Json(new ConnectResponse { Success = false, TargetOnline = true, Error = "This is the ID of this machine." }, statusCode: 400);
+            }
+
+            if (store.Blocked.TryGetValue(host.NumericId, out var hostBlock))
+            {
+                return Results.Json(new ConnectResponse { Success = false, TargetOnline = host.Connections.Count > 0, Error = hostBlock.Reason }, statusCode: 403);
             }
 
             if (host.Connections.Count == 0)

@@ -185,6 +185,9 @@ public sealed class ServerStore
     public List<Invitation> Invitations { get; } = new();
     public List<Notification> Notifications { get; } = new();
 
+    /// <summary>Numeric device id → why an administrator blocked it, and when.</summary>
+    public Dictionary<string, (string Reason, DateTimeOffset At)> Blocked { get; } = new();
+
     /// <summary>Remote address → the account whose token was last used from it.</summary>
     public Dictionary<string, Account> LastAccountFrom { get; } = new();
     private long _nextNotificationId;
@@ -336,6 +339,9 @@ public sealed class ServerStore
         OwnerName = device.Owner?.DisplayName,
         WorkspaceName = device.Workspace?.Name,
         IsAnonymous = device.IsAnonymous,
+        IsBlocked = Blocked.ContainsKey(device.NumericId),
+        BlockedReason = Blocked.GetValueOrDefault(device.NumericId).Reason,
+        BlockedAt = Blocked.TryGetValue(device.NumericId, out var blocked) ? blocked.At : null,
     };
 
     public static string FingerprintOf(string identityKey)

@@ -3,17 +3,19 @@
 // client calls, on this machine. Nothing survives a restart.
 //
 // Settings (command line or environment, e.g. --Policy=policy.json):
-//   Policy        a JSON file with the ClientPolicy every device gets ({} when unset)
+//   Policy        a JSON file with the ClientPolicy every device gets ({} when unset or deleted);
+//                 watched, so saving it tells the devices online to fetch it again
 //   Turn          TURN servers handed out by api/turn, e.g. --Turn:0:Host=… --Turn:0:Username=… (none when unset)
 //   Release       an installer file offered by api/updates/check, with ReleaseVersion (and
-//                 optionally ReleaseChannel, default "stable", ReleaseNotes, ReleaseMandatory)
+//                 optionally ReleaseChannel, default "stable", ReleaseNotes, ReleaseMandatory);
+//                 watched, so the file appearing or changing publishes the release over the hub
 //   Announcement  a JSON file with the current Announcement; watched, so editing or deleting it
 //                 publishes or withdraws it over the hub
+//   Blocked       a text file of blocked devices, one numeric id a line, optionally followed by the
+//                 reason; watched, so a device listed is blocked at once and one taken off let back in
 //   Accounts      accounts made at start, e.g. --Accounts:0:Email=… --Accounts:0:Password=…
 //                 --Accounts:0:DisplayName=… --Accounts:0:TwoFactorSecret=<base32> (two-factor sign-in)
 
-using System.Security.Cryptography;
-using System.Text.Json;
 using EvnoNo.Protocol;
 using EvnoNo.Protocol.Contracts;
 using Microsoft.AspNetCore.Authentication;
@@ -45,6 +47,7 @@ public static class StandInServer
         builder.Services.AddAuthorization();
         builder.Services.AddSignalR();
         builder.Services.AddSingleton<AnnouncementFeed>();
+        builder.Services.AddSingleton<AdminFeed>();
 
         var app = builder.Build();
         var store = app.Services.GetRequiredService<ServerStore>();
@@ -63,6 +66,7 @@ public static class StandInServer
         app.Map("/relay/{sessionId}", Relay.HandleAsync);
 
         app.Services.GetRequiredService<AnnouncementFeed>().Start(configuration["Announcement"]);
+        app.Services.GetRequiredService<AdminFeed>().Start();
         return app;
     }
 
@@ -104,21 +108,17 @@ public static class StandInServer
             TicketPublicKey = string.Empty,
         });
 
-        // Read (and checked) once at start; sent as written.
-        var policy = configuration["Policy"] is { } policyPath ? File.ReadAllText(policyPath) : "{}";
-        _ = JsonSerializer.Deserialize<ClientPolicy>(policy, EvnoNoJson.Options);
-        api.MapGet("policy", () => Results.Text(policy, "application/json")).RequireAuthorization();
+        api.MapGet("policy", (AdminFeed feed) => Results.Text(feed.Policy, "application/json")).RequireAuthorization();
 
         var turn = configuration.GetSection("Turn").Get<TurnCredential[]>() ?? [];
         api.MapGet("turn", () => turn).RequireAuthorization();
 
-        var release = configuration["Release"] is { } releasePath ? new FileInfo(releasePath) : null;
-        var releaseSha256 = release is null ? null : Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(release.FullName)));
-        var releaseVersion = release is null ? null
+        var releaseVersion = configuration["Release"] is null ? null
             : configuration["ReleaseVersion"] ?? throw new InvalidOperationException("Release is set but ReleaseVersion is not.");
         var releaseChannel = configuration["ReleaseChannel"] ?? "stable";
-        api.MapGet("updates/check", (HttpRequest request, string version, string? channel) =>
+        api.MapGet("updates/check", (HttpRequest request, string version, string? channel, AdminFeed feed) =>
         {
+            var (release, releaseSha256) = feed.Release ?? default;
             var available = release is not null
                 && string.Equals(channel ?? "stable", releaseChannel, StringComparison.OrdinalIgnoreCase)
                 && ParseVersion(releaseVersion!) > ParseVersion(version);
@@ -141,9 +141,10 @@ public static class StandInServer
                 },
             };
         });
-        if (release is not null)
+        if (configuration["Release"] is { } releasePath)
         {
-            app.MapGet($"/downloads/{release.Name}", () => Results.File(release.FullName, "application/octet-stream"));
+            app.MapGet($"/downloads/{Path.GetFileName(releasePath)}", (AdminFeed feed) =>
+                feed.Release is { } release ? Results.File(release.File.FullName, "application/octet-stream") : Results.NotFound());
         }
 
         api.MapGet("announcements/current", (HttpContext context, AnnouncementFeed feed) =>

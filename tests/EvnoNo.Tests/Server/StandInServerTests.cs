@@ -1,6 +1,7 @@
 using EvnoNo.Agent.Client;
 using EvnoNo.Agent.Session;
 using EvnoNo.Agent.Transport;
+using EvnoNo.Protocol.Contracts;
 using EvnoNo.Protocol.Framing;
 using EvnoNo.Protocol.Messages;
 using EvnoNo.Protocol.Security;
@@ -177,6 +178,47 @@ public sealed class StandInServerTests : IDisposable
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(
             () => host.ConnectToAsync(asleepId, null, null, _cancel));
         Assert.Equal("That device is offline.", refused.Message);
+    }
+
+    [Fact]
+    public async Task ListingAMachineInTheBlockedFileBlocksItUntilItIsTakenOff()
+    {
+        var blockedFile = Path.Combine(_root, "blocked.txt");
+        await using var server = await RunningServer.StartAsync($"--Blocked={blockedFile}");
+        await using var agent = NewAgent(server, "laptop");
+        Assert.Null(await agent.StartAnonymousAsync(_cancel));
+        var changes = System.Threading.Channels.Channel.CreateUnbounded<string?>();
+        agent.AccessBlocked += reason => changes.Writer.TryWrite(reason);
+
+        await File.WriteAllTextAsync(blockedFile, $"{agent.NumericId} Reported stolen\n", _cancel);
+        Assert.Equal("Reported stolen", await changes.Reader.ReadAsync(_cancel).AsTask().WaitAsync(TimeSpan.FromSeconds(10), _cancel));
+        Assert.Equal("Reported stolen", agent.BlockedReason);
+        // While blocked it reaches no one: the server refuses before it looks for the target.
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => agent.ConnectToAsync("123456789", null, null, _cancel));
+        Assert.Equal("Reported stolen", refused.Message);
+
+        await File.WriteAllTextAsync(blockedFile, "", _cancel);
+        Assert.Null(await changes.Reader.ReadAsync(_cancel).AsTask().WaitAsync(TimeSpan.FromSeconds(10), _cancel));
+        Assert.Null(agent.BlockedReason);
+    }
+
+    [Fact]
+    public async Task SavingThePolicyFileAppliesTheNewPolicyOnTheDevicesOnline()
+    {
+        var policyFile = Path.Combine(_root, "policy.json");
+        await File.WriteAllTextAsync(policyFile, "{}", _cancel);
+        await using var server = await RunningServer.StartAsync($"--Policy={policyFile}");
+        await using var agent = NewAgent(server, "desk");
+        Assert.Null(await agent.StartAnonymousAsync(_cancel));
+        Assert.True(agent.Settings.AllowFileManager);
+        var applied = new TaskCompletionSource<ClientPolicy>(TaskCreationOptions.RunContinuationsAsynchronously);
+        agent.PolicyChanged += policy => applied.TrySetResult(policy);
+
+        await File.WriteAllTextAsync(policyFile, """{"allowFileManager": false, "lockedKeys": ["AllowFileManager"]}""", _cancel);
+        var policy = await applied.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
+
+        Assert.True(policy.IsLocked(nameof(ClientPolicy.AllowFileManager)));
+        Assert.False(agent.Settings.AllowFileManager);
     }
 
     [Fact]
