@@ -103,6 +103,65 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     }
 
     [AvaloniaFact(Timeout = 60_000)]
+    public async Task AnInvitedMachineAcceptsAndConnectsBackWhichIsRecordedAndLogged()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        Assert.Null(await host.RegisterAsync("kai@example.test"));
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.AcceptCommand.Execute(null);
+        await using var invited = await AppHarness.StartAsync(server, "invited");
+        SessionWindowViewModel? window = null;
+        invited.Shell.Home.SessionOpened += (session, title) =>
+        {
+            window = new SessionWindowViewModel(session, title, invited.Shell);
+            _ = session.RunAsync(CancellationToken.None);
+        };
+
+        host.Shell.InviteToSessionCommand.Execute(null);
+        var invite = Assert.IsType<InviteSessionViewModel>(host.Shell.Modal);
+        await invite.SendCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("InviteNeedsTarget"), invite.ErrorMessage);
+        invite.Target = invited.Shell.NumericId;
+        invite.SelectedProfileIndex = 2; // view only
+        Assert.False(invite.AllowControl);
+        await invite.SendCommand.ExecuteAsync(null);
+        Assert.Null(invite.ErrorMessage);
+        Assert.NotNull(invite.SuccessMessage);
+
+        await UntilAsync(() => invited.Shell.Modal is InvitationPromptViewModel, "the invitation");
+        var prompt = (InvitationPromptViewModel)invited.Shell.Modal!;
+        Assert.Contains(host.Shell.NumericId, prompt.Subtitle);
+        Assert.Equal(Localizer.Get("PermNone"), prompt.GrantsText);
+        prompt.AcceptCommand.Execute(null);
+        await UntilAsync(() => window is not null, "the connection back");
+        await UntilAsync(() => !window!.IsConnecting, "the first picture");
+
+        // Recorded by hand, then found on the Recordings page.
+        await window!.ToggleRecordingCommand.ExecuteAsync(null);
+        Assert.True(window.IsRecording);
+        await Task.Delay(300, TestContext.Current.CancellationToken);
+        await window.ToggleRecordingCommand.ExecuteAsync(null);
+        invited.Shell.NavigateCommand.Execute(ShellPage.Recordings);
+        var recording = Assert.Single(invited.Shell.RecordingsPage.Recordings);
+        Assert.Contains("host", recording.SourceLabel);
+        string? played = null;
+        invited.Shell.RecordingsPage.PlayRequested += info => played = info.FilePath;
+        invited.Shell.RecordingsPage.PlayCommand.Execute(recording);
+        Assert.Equal(recording.Info.FilePath, played);
+        invited.Shell.RecordingsPage.DeleteCommand.Execute(recording);
+        Assert.True(invited.Shell.RecordingsPage.IsEmpty);
+
+        await window.DisconnectCommand.ExecuteAsync(null);
+        await window.CleanupAsync();
+        await UntilAsync(() => host.Shell.Agent.ActiveHostSessions.Count == 0, "the host's end");
+        await host.Shell.HistoryPage.RefreshAsync();
+        Assert.False(host.Shell.HistoryPage.IsEmpty);
+        Assert.Equal(1, host.Shell.HistoryPage.ItemCount);
+        Assert.Equal("host", host.Shell.HistoryPage.Rows[0].DisplayName);
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task ATunnelOnAPortInUseIsRefused()
     {
         await using var server = await RunningServer.StartAsync();
