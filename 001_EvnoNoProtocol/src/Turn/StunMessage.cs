@@ -9,12 +9,13 @@ namespace EvnoNo.Protocol.Turn;
 /// One STUN message (RFC 5389) as TURN uses it: a 20-byte header, then type-length-value
 /// attributes padded to four bytes. Over TCP, messages follow one another with no extra framing.
 /// </summary>
-internal sealed class StunMessage
+public sealed class StunMessage
 {
     public const uint MagicCookie = 0x2112A442;
     private const int HeaderSize = 20;
 
-    // Methods (RFC 5766, RFC 6062) and the class bits added to them.
+    // Methods (RFC 5389, RFC 5766, RFC 6062) and the class bits added to them.
+    public const ushort Binding = 0x001;
     public const ushort Allocate = 0x003;
     public const ushort Refresh = 0x004;
     public const ushort CreatePermission = 0x008;
@@ -25,6 +26,7 @@ internal sealed class StunMessage
     public const ushort ErrorClass = 0x110;
 
     // Attributes.
+    public const ushort MappedAddress = 0x0001;
     public const ushort Username = 0x0006;
     public const ushort MessageIntegrity = 0x0008;
     public const ushort ErrorCode = 0x0009;
@@ -34,6 +36,7 @@ internal sealed class StunMessage
     public const ushort Nonce = 0x0015;
     public const ushort XorRelayedAddress = 0x0016;
     public const ushort RequestedTransport = 0x0019;
+    public const ushort XorMappedAddress = 0x0020;
     public const ushort ConnectionId = 0x002A;
 
     private readonly List<(ushort Type, byte[] Value)> _attributes = [];

@@ -1,7 +1,6 @@
-using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
+using EvnoNo.Protocol.Turn;
 
 namespace EvnoNo.Agent.Diagnostics;
 
@@ -11,11 +10,6 @@ namespace EvnoNo.Agent.Diagnostics;
 /// </summary>
 public static class PublicAddress
 {
-    private const uint MagicCookie = 0x2112_A442;
-    private const ushort BindingRequest = 0x0001;
-    private const ushort BindingSuccess = 0x0101;
-    private const ushort MappedAddress = 0x0001;
-    private const ushort XorMappedAddress = 0x0020;
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(3);
 
     /// <summary>The first address a server reports, or null when none answers (or none is named).</summary>
@@ -83,66 +77,32 @@ public static class PublicAddress
         var target = new IPEndPoint(addresses[0], port);
         using var udp = new UdpClient(target.AddressFamily);
 
-        var request = new byte[20];
-        BinaryPrimitives.WriteUInt16BigEndian(request, BindingRequest);
-        BinaryPrimitives.WriteUInt32BigEndian(request.AsSpan(4), MagicCookie);
-        var transaction = RandomNumberGenerator.GetBytes(12);
-        transaction.CopyTo(request, 8);
-        await udp.SendAsync(request, target, cancellationToken).ConfigureAwait(false);
+        var request = StunMessage.Request(StunMessage.Binding);
+        await udp.SendAsync(request.Encode(null), target, cancellationToken).ConfigureAwait(false);
 
         while (true)
         {
             var reply = await udp.ReceiveAsync(cancellationToken).ConfigureAwait(false);
-            var buffer = reply.Buffer;
-            if (buffer.Length >= 20
-                && BinaryPrimitives.ReadUInt16BigEndian(buffer) == BindingSuccess
-                && buffer.AsSpan(8, 12).SequenceEqual(transaction))
+            StunMessage? response;
+            try
             {
-                return ReadAddress(buffer);
+                response = await StunMessage.ReadAsync(new MemoryStream(reply.Buffer), cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is TurnException or IOException)
+            {
+                // Not a STUN message: keep waiting for the answer.
+                continue;
+            }
+
+            if (response is not null
+                && response.Type == (StunMessage.Binding | StunMessage.SuccessClass)
+                && response.TransactionId.AsSpan().SequenceEqual(request.TransactionId))
+            {
+                // XOR-MAPPED-ADDRESS, else the plain MAPPED-ADDRESS older servers send: reserved
+                // byte, family, port, address.
+                return response.GetXorAddress(StunMessage.XorMappedAddress)?.Address
+                    ?? (response.Get(StunMessage.MappedAddress) is { Length: 8 or 20 } mapped ? new IPAddress(mapped.AsSpan(4)) : null);
             }
         }
-    }
-
-    private static IPAddress? ReadAddress(byte[] message)
-    {
-        var end = Math.Min(message.Length, 20 + BinaryPrimitives.ReadUInt16BigEndian(message.AsSpan(2)));
-        IPAddress? mapped = null;
-        for (var offset = 20; offset + 4 <= end;)
-        {
-            var type = BinaryPrimitives.ReadUInt16BigEndian(message.AsSpan(offset));
-            var length = BinaryPrimitives.ReadUInt16BigEndian(message.AsSpan(offset + 2));
-            var value = offset + 4;
-            if (value + length > end)
-            {
-                break;
-            }
-
-            // Value: reserved byte, family (1 = IPv4, 2 = IPv6), port, address.
-            if ((type == XorMappedAddress || type == MappedAddress) && length >= 8)
-            {
-                var size = message[value + 1] == 1 ? 4 : 16;
-                if (length >= 4 + size)
-                {
-                    var bytes = message.AsSpan(value + 4, size).ToArray();
-                    if (type == XorMappedAddress)
-                    {
-                        // XOR with the magic cookie, then (for IPv6) the transaction id.
-                        for (var i = 0; i < size; i++)
-                        {
-                            bytes[i] ^= message[4 + i];
-                        }
-
-                        return new IPAddress(bytes);
-                    }
-
-                    mapped ??= new IPAddress(bytes);
-                }
-            }
-
-            // Attributes are padded to four bytes.
-            offset = value + ((length + 3) & ~3);
-        }
-
-        return mapped;
     }
 }
