@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using EvnoNo.Agent.Helper;
 using EvnoNo.Protocol.Messages;
 using SharpGen.Runtime;
 using Vortice.Direct3D;
@@ -20,7 +21,6 @@ public sealed class DesktopDuplicationCapture : IScreenCapture
     private const uint FrameTimeoutMs = 10;
     private const int BlockCheckMs = 500;
     private const uint DesktopReadObjects = 0x0001;
-    private const int UoiName = 2;
     private const int CursorShowing = 0x1;
     private static readonly Result AccessDenied = unchecked((int)0x80070005);
 
@@ -221,9 +221,7 @@ public sealed class DesktopDuplicationCapture : IScreenCapture
         string? name = null;
         if (desktop != 0)
         {
-            var buffer = new char[256];
-            if (GetUserObjectInformation(desktop, UoiName, buffer, buffer.Length * 2, out var needed))
-                name = new string(buffer, 0, Math.Max(needed / 2 - 1, 0));
+            name = HelperNative.DesktopName(desktop);
             CloseDesktop(desktop);
         }
         if (string.Equals(name, "Default", StringComparison.OrdinalIgnoreCase))
@@ -383,18 +381,10 @@ public sealed class DesktopDuplicationCapture : IScreenCapture
     private static byte[]? ReadBits(nint bitmap, int width, int height)
     {
         var pixels = new byte[width * height * 4];
-        var header = new BitmapInfoHeader
-        {
-            Size = Marshal.SizeOf<BitmapInfoHeader>(),
-            Width = width,
-            Height = -height,
-            Planes = 1,
-            BitCount = 32,
-        };
         var screen = GetDC(0);
         try
         {
-            return GetDIBits(screen, bitmap, 0, (uint)height, pixels, ref header, 0) == height ? pixels : null;
+            return HelperNative.ReadBitmap(screen, bitmap, width, height, pixels) ? pixels : null;
         }
         finally
         {
@@ -434,25 +424,11 @@ public sealed class DesktopDuplicationCapture : IScreenCapture
         public nint Bits;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct BitmapInfoHeader
-    {
-        public int Size;
-        public int Width;
-        public int Height;
-        public short Planes;
-        public short BitCount;
-        public int Compression, SizeImage, XPelsPerMeter, YPelsPerMeter, ClrUsed, ClrImportant;
-    }
-
     [DllImport("user32.dll", SetLastError = true)]
     private static extern nint OpenInputDesktop(uint flags, bool inherit, uint access);
 
     [DllImport("user32.dll")]
     private static extern bool CloseDesktop(nint desktop);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool GetUserObjectInformation(nint handle, int index, [Out] char[] info, int length, out int needed);
 
     [DllImport("user32.dll")]
     private static extern bool GetCursorInfo(ref CursorInfo info);
@@ -471,7 +447,4 @@ public sealed class DesktopDuplicationCapture : IScreenCapture
 
     [DllImport("user32.dll")]
     private static extern int ReleaseDC(nint window, nint dc);
-
-    [DllImport("gdi32.dll")]
-    private static extern int GetDIBits(nint dc, nint bitmap, uint start, uint lines, [Out] byte[] bits, ref BitmapInfoHeader info, uint usage);
 }
