@@ -162,6 +162,77 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     }
 
     [AvaloniaFact(Timeout = 60_000)]
+    public async Task FilesMoveBothWaysWhileUngrantedToolsSayWhyAndTheHostsCardEndsTheSession()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        // Files yes; clipboard, power and tunnels no.
+        host.Shell.ConsentPromptRequested += request =>
+        {
+            request.GrantClipboard = false;
+            request.AcceptCommand.Execute(null);
+        };
+        host.Shell.Agent.HostSessionStarted += session => Avalonia.Threading.Dispatcher.UIThread.Post(() => host.Shell.TrackIncoming(session));
+        var switched = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Shell.Agent.SwitchSidesRequested += (numericId, _) => switched.TrySetResult(numericId);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        await UntilAsync(() => window.CanTransferFiles, "the file permission");
+
+        // The File transfers page, as MainWindow attaches it to the session.
+        var files = viewer.Shell.TransfersPage;
+        files.Attach(window.Session, window.Title);
+        await UntilAsync(() => files.RemotePath.Length > 0, "the host's home folder");
+        var local = Directory.CreateDirectory(Path.Combine(viewer.DataHome, "local")).FullName;
+        var remote = Directory.CreateDirectory(Path.Combine(host.DataHome, "remote")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(local, "notes.txt"), "from the viewer", TestContext.Current.CancellationToken);
+        Directory.CreateDirectory(Path.Combine(local, "folder"));
+        files.LocalPath = local;
+        await files.RefreshLocalCommand.ExecuteAsync(null);
+        files.RemotePath = remote;
+        await files.RefreshRemoteCommand.ExecuteAsync(null);
+
+        files.SelectedLocal = files.LocalFiles.Single(f => f.Name == "folder");
+        await files.UploadCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("TransferFoldersUnsupported"), files.Error);
+        files.SelectedLocal = files.LocalFiles.Single(f => f.Name == "notes.txt");
+        await files.UploadCommand.ExecuteAsync(null);
+        await UntilAsync(() => files.Transfers.Any(t => t is { FileName: "notes.txt", IsComplete: true }), "the transfer row");
+        // The host renames its partial file once the last chunk is in.
+        await UntilAsync(() => File.Exists(Path.Combine(remote, "notes.txt")), "the file on the host");
+        Assert.Equal("from the viewer", await File.ReadAllTextAsync(Path.Combine(remote, "notes.txt"), TestContext.Current.CancellationToken));
+
+        files.LocalPath = Directory.CreateDirectory(Path.Combine(viewer.DataHome, "back")).FullName;
+        await files.RefreshLocalCommand.ExecuteAsync(null);
+        files.SelectedRemote = files.RemoteFiles.Single(f => f.Name == "notes.txt");
+        await files.DownloadCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Format("TransferReceived", "notes.txt"), files.Error);
+        Assert.True(File.Exists(Path.Combine(files.LocalPath, "notes.txt")));
+
+        await window.PasteClipboardCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("ClipboardNotShared"), window.StatusLine);
+        window.ToggleTunnelsCommand.Execute(null);
+        Assert.False(window.IsTunnelsOpen);
+        Assert.Equal(Localizer.Get("TunnelNotAllowed"), window.Toast);
+
+        await window.SwitchSidesCommand.ExecuteAsync(null);
+        Assert.Equal(viewer.Shell.NumericId, await switched.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        // The host's Home card names the viewer and ends the session from there.
+        await UntilAsync(() => host.Shell.IncomingSessions.Count == 1, "the host's card");
+        var card = host.Shell.IncomingSessions[0];
+        Assert.Equal("viewer", card.DisplayName);
+        await card.EndSessionCommand.ExecuteAsync(null);
+        await UntilAsync(() => window.IsEnded, "the viewer's end");
+        Assert.False(window.IsConnected);
+        Assert.False(string.IsNullOrEmpty(window.EndedTitle));
+        files.Detach();
+        await window.CleanupAsync();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task ATunnelOnAPortInUseIsRefused()
     {
         await using var server = await RunningServer.StartAsync();
