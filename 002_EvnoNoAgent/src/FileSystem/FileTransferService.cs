@@ -57,7 +57,7 @@ public sealed class FileTransferService : IAsyncDisposable
     public Task<FileOperationResult> DeleteAsync(string path, bool recursive, CancellationToken cancellationToken = default)
         => RequestAsync<FileOperationResult>(id => new DeleteRequest { RequestId = id, Path = path, Recursive = recursive }, cancellationToken);
 
-    public Task<FileOperationResult> RenameAsync(string path, string newPath, CancellationToken cancellationToken = default)
+    public Task<FileOperationResult> RenameAsync(string path, string newPath, CancellationToken cancellationToken)
         => RequestAsync<FileOperationResult>(id => new RenameRequest { RequestId = id, Path = path, NewPath = newPath }, cancellationToken);
 
     /// <summary>Downloads a remote file, resuming from any partial local copy.</summary>
