@@ -26,13 +26,13 @@ public sealed class LanDiscovery : IAsyncDisposable
     private Task? _receiveLoop;
     private Task? _announceLoop;
 
-    /// <summary>Where this instance listens; every interface on <see cref="DefaultPort"/> unless set.</summary>
-    public IPEndPoint ListenEndpoint { get; init; } = new(IPAddress.Any, DefaultPort);
+    /// <summary>Where this instance listens: every interface on <see cref="DefaultPort"/>.</summary>
+    private static readonly IPEndPoint ListenEndpoint = new(IPAddress.Any, DefaultPort);
 
     /// <summary>Where announcements go; the local broadcast address on <see cref="DefaultPort"/> unless set (from <c>AgentSettings.LanDiscoveryAddress</c>).</summary>
     public IPEndPoint AnnounceEndpoint { get; set; } = new(IPAddress.Broadcast, DefaultPort);
 
-    public TimeSpan AnnounceInterval { get; init; } = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan AnnounceInterval = TimeSpan.FromSeconds(5);
 
     public bool IsRunning { get; private set; }
 
