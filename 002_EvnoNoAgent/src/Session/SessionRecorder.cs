@@ -47,7 +47,7 @@ public sealed partial class SessionRecorder : IAsyncDisposable
 
     /// <summary>The per-user recordings directory.</summary>
     public static string DefaultDirectory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "EvnoNo");
+        Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.DoNotVerify), "EvnoNo");
 
     /// <summary>Creates the recording file and writes its header; video starts to be accepted immediately.</summary>
     public static SessionRecorder Start(RecordingInfo info, string? directory = null)

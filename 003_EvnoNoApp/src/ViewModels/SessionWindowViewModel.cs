@@ -861,8 +861,8 @@ public sealed partial class SessionWindowViewModel : ViewModelBase
     /// </remarks>
     private static IEnumerable<string> ScreenshotFolders()
     {
-        yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "EvnoNo");
-        yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "EvnoNo");
+        yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify), "EvnoNo");
+        yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify), "EvnoNo");
         yield return Path.Combine(Path.GetTempPath(), "EvnoNo", "screenshots");
     }
 

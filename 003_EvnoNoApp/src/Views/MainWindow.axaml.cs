@@ -32,6 +32,8 @@ public partial class MainWindow : Window
     private void AttachChat(HostSession session, ShellViewModel shell)
     {
         session.PermissionsChanged += _ => Dispatcher.UIThread.Post(() => shell.TrackIncoming(session));
+        // The session may have raised its first PermissionsChanged before this post ran.
+        shell.TrackIncoming(session);
         var model = new ChatWindowViewModel(session, shell.Settings.ResolveDisplayName());
         // Kept so "Open chat" on the tile can show a chat before any message has arrived; removed
         // again when the session ends.
