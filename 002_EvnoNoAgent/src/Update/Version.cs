@@ -1,10 +1,9 @@
 namespace EvnoNo.Agent.Update;
 
 /// <summary>
-/// A release version, <c>major.minor.patch</c>. The product's own version string is
-/// <see cref="Protocol.AppVersion.Current"/>.
+/// The agent's version as the helper's status names it (<c>AgentVersion</c>); nothing reads a member
+/// of it. The product's own version string is <see cref="Protocol.AppVersion.Current"/>.
 /// </summary>
-public sealed record Version(int Major, int Minor, int Patch)
+public static class Version
 {
-    public override string ToString() => $"{Major}.{Minor}.{Patch}";
 }
