@@ -233,6 +233,47 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     }
 
     [AvaloniaFact(Timeout = 60_000)]
+    public async Task TheHostsPasswordIsAskedAgainWhenWrongThenRememberedSealed()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host");
+        await host.Shell.ToggleHostingAsync();
+        var password = host.Shell.SessionPassword;
+        Assert.False(string.IsNullOrEmpty(password));
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        // The person at the viewer answers the password prompt: wrong first, then right.
+        var asked = new List<bool>();
+        viewer.Shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(ShellViewModel.Modal) || viewer.Shell.Modal is not RemotePasswordViewModel prompt) return;
+            asked.Add(prompt.IsRetry);
+            Assert.Equal("host", prompt.MachineName);
+            prompt.Password = prompt.IsRetry ? password : "not it";
+            prompt.SubmitCommand.Execute(null);
+        };
+
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+
+        Assert.NotNull(window);
+        Assert.Equal([false, true], asked);
+        var saved = viewer.Shell.AddressBook.Find(host.Shell.NumericId)!.SavedPassword;
+        Assert.False(string.IsNullOrEmpty(saved));
+        Assert.DoesNotContain(password, saved);
+        Assert.True(viewer.Shell.Home.HasSavedPasswordForTarget);
+        await window.DisconnectCommand.ExecuteAsync(null);
+        await window.CleanupAsync();
+
+        // Next time the saved password is used without asking; then it is forgotten on request.
+        window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        Assert.Equal(2, asked.Count);
+        await window.DisconnectCommand.ExecuteAsync(null);
+        await window.CleanupAsync();
+        viewer.Shell.Home.ForgetSavedPasswordCommand.Execute(null);
+        Assert.False(viewer.Shell.Home.HasSavedPasswordForTarget);
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task ATunnelOnAPortInUseIsRefused()
     {
         await using var server = await RunningServer.StartAsync();
