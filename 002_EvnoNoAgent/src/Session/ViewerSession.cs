@@ -18,6 +18,7 @@ public sealed class ViewerSession : IAsyncDisposable
 {
     private readonly FrameChannel _channel;
     private readonly CancellationTokenSource _lifetime = new();
+    private bool _disposed;
     private readonly Lock _inputGate = new();
     private readonly List<InputEvent> _pendingInput = [];
     private readonly Stopwatch _uptime = Stopwatch.StartNew();
@@ -792,6 +793,12 @@ public sealed class ViewerSession : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // A refused retry disposes the session once in the loop and once on failure.
+        if (_disposed)
+        {
+            return;
+        }
+        _disposed = true;
         // Cancels first so the pumps and receive loop stop before the services they use are
         // disposed.
         await _lifetime.CancelAsync().ConfigureAwait(false);

@@ -423,7 +423,7 @@ public partial class MainWindow : Window
             // session ever connected.
             if (!model.IsCancellationRequested)
             {
-                NoticeWindow.Show(model.IsConnected
+                NoticeWindow.Show(model.Session.Ready is not null
                     ? Localizer.Get("Disconnected")
                     : Localizer.Get("CouldNotConnect"), reason);
             }
