@@ -274,6 +274,41 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     }
 
     [AvaloniaFact(Timeout = 60_000)]
+    public async Task TheHostsAnswersToPowerAndCtrlAltDelShowAndRecordingStartsByItself()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.AcceptCommand.Execute(null);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer", settings => settings.AutoRecordSessions = true);
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        var tabs = new SessionHostViewModel();
+        tabs.Add(window);
+        Assert.Same(window, tabs.Selected);
+        Assert.False(tabs.ShowTabs);
+        await UntilAsync(() => window.IsRecording, "automatic recording");
+
+        // Power was not granted: the host says so.
+        Assert.False(window.CanPower);
+        await window.LockRemoteCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("PowerSending"), window.Toast);
+        await UntilAsync(() => window.ElevationMessage.Length > 0, "the host's answer");
+        Assert.Equal("Power actions are not allowed in this session.", window.ElevationMessage);
+        // A host without Windows cannot press Ctrl+Alt+Del.
+        await window.SendSecureAttentionCommand.ExecuteAsync(null);
+        await UntilAsync(() => window.ElevationMessage.Contains("Ctrl+Alt+Del"), "the host's answer");
+
+        var emptied = false;
+        tabs.Emptied += () => emptied = true;
+        await window.DisconnectCommand.ExecuteAsync(null);
+        Assert.True(emptied);
+        Assert.False(window.IsRecording);
+        Assert.Single(Directory.GetFiles(viewer.Shell.RecordingsPage.Directory, "*.sdrec"));
+        await window.CleanupAsync();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task ATunnelOnAPortInUseIsRefused()
     {
         await using var server = await RunningServer.StartAsync();
