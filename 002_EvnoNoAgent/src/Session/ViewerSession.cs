@@ -394,8 +394,9 @@ public sealed class ViewerSession : IAsyncDisposable
             finally
             {
                 // Cancels the pumps before awaiting them. Without this, the heartbeat's 10-second
-                // timer could delay Ended when the loop exits on a closed connection.
-                await _lifetime.CancelAsync().ConfigureAwait(false);
+                // timer could delay Ended when the loop exits on a closed connection. The linked
+                // source, as DisposeAsync may already have disposed _lifetime.
+                await pumps.CancelAsync().ConfigureAwait(false);
                 await SwallowAsync(heartbeat).ConfigureAwait(false);
                 await SwallowAsync(_inputPump).ConfigureAwait(false);
 

@@ -49,6 +49,33 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
     }
 
     [Fact(Timeout = 30_000)]
+    public async Task WithATurnServerHandedOutTheSessionTravelsThroughIt()
+    {
+        using var turn = TurnServer.Start();
+        await using var agents = await TwoAgents.StartAsync(Direct, serverSettings:
+            ["--Turn:0:Host=127.0.0.1", $"--Turn:0:Port={turn.Port}", "--Turn:0:Username=evnono", "--Turn:0:Password=turn-pass"]);
+
+        // The host leases its relay address once it is hosting; until then viewers take the server's relay.
+        var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+        for (var attempt = 0; session.Statistics.Transport != TransportMode.Turn && attempt < 20; attempt++)
+        {
+            await session.EndAsync();
+            await session.DisposeAsync();
+            await Task.Delay(100, _cancel);
+            session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+        }
+        await using var _ = session;
+        var frame = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        session.FrameArrived += () => frame.TrySetResult();
+        var run = session.RunAsync(_cancel);
+
+        Assert.Equal(TransportMode.Turn, session.Statistics.Transport);
+        await frame.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
+        await session.EndAsync();
+        await run;
+    }
+
+    [Fact(Timeout = 30_000)]
     public async Task AWrongPasswordIsAskedForAgain()
     {
         await using var agents = await TwoAgents.StartAsync();
@@ -268,7 +295,199 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
         await back.EndAsync();
     }
 
-    private static int FreePort()
+[Fact(Timeout = 30_000)]
+    public async Task TwoDevicesOfOneAccountConnectByAlias()
+    {
+        await using var agents = await TwoAgents.StartAsync(serverSettings: ["--Accounts:0:Email=al@example.test", "--Accounts:0:Password=correct-horse-9"]);
+        Assert.Null(await agents.Host.SignInAsync("al@example.test", "correct-horse-9", null, _cancel));
+        Assert.Null(await agents.Viewer.SignInAsync("al@example.test", "correct-horse-9", null, _cancel));
+        await agents.Host.Api.UpdateDeviceAsync(agents.Host.Device!.Id, new() { Alias = "Front desk" }, _cancel);
+
+        await using var session = await agents.Viewer.ConnectToAsync("front desk", null, null, _cancel);
+
+        Assert.Equal("host", session.Ready!.HostName);
+        await session.EndAsync();
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task CancellingWhileTheHostIsAskedStopsTheConnect()
+    {
+        await using var agents = await TwoAgents.StartAsync();
+        var shown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        agents.Host.ConsentPrompt = async (_, token) =>
+        {
+            shown.TrySetResult();
+            await Task.Delay(Timeout.Infinite, token);
+            return null;
+        };
+        using var cancel = CancellationTokenSource.CreateLinkedTokenSource(_cancel);
+
+        var connecting = agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, cancel.Token);
+        await shown.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
+        await cancel.CancelAsync();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => connecting);
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task AViewerWhoseLinkDroppedComesBackWithoutBeingAskedAgain()
+    {
+        await using var agents = await TwoAgents.StartAsync();
+        var asked = 0;
+        agents.Consent = connection => { asked++; return connection.Permissions with { TransferFiles = false }; };
+        var dropped = new TaskCompletionSource<SessionEndKind>(TaskCreationOptions.RunContinuationsAsynchronously);
+        agents.Host.HostSessionEnded += (session, _) => dropped.TrySetResult(session.EndKind);
+
+        var first = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+        var run = first.RunAsync(_cancel);
+        await TwoAgents.UntilAsync(() => agents.Host.ActiveHostSessions.Count == 1, "the host's session");
+        // Gone without a goodbye, as when the network drops.
+        await first.DisposeAsync();
+        await run;
+        Assert.Equal(SessionEndKind.ConnectionLost, await dropped.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel));
+
+        await using var again = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+
+        Assert.Equal(1, asked);
+        Assert.False(again.Permissions.TransferFiles);
+        await again.EndAsync();
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task TwoViewersHaveSessionsWithTheHostAtOnce()
+    {
+        await using var agents = await TwoAgents.StartAsync();
+        var second = await agents.StartAgentAsync("second viewer");
+
+        var sessions = await Task.WhenAll(
+            agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel),
+            second.ConnectToAsync(agents.Host.NumericId, null, null, _cancel));
+        await TwoAgents.UntilAsync(() => agents.Host.ActiveHostSessions.Count == 2, "both host sessions");
+
+        Assert.Equal(["second viewer", "viewer"], agents.Host.ActiveHostSessions.Select(s => s.ViewerName).Order());
+        await sessions[0].EndAsync();
+        await TwoAgents.UntilAsync(() => agents.Host.ActiveHostSessions.Count == 1, "one session to end");
+        Assert.Equal("second viewer", agents.Host.ActiveHostSessions.Single().ViewerName);
+        foreach (var session in sessions)
+        {
+            await session.EndAsync();
+            await session.DisposeAsync();
+        }
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task TheViewerPicksTheMonitorAndQualityAndGetsAFreshPicture()
+    {
+        await using var agents = await TwoAgents.StartAsync();
+        await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+        var frames = 0;
+        session.FrameArrived += () => Interlocked.Increment(ref frames);
+        var layout = new TaskCompletionSource<MonitorLayout>(TaskCreationOptions.RunContinuationsAsynchronously);
+        session.MonitorsChanged += monitors => layout.TrySetResult(monitors);
+        var run = session.RunAsync(_cancel);
+        await TwoAgents.UntilAsync(() => frames > 0, "the first picture");
+
+        await session.SelectMonitorAsync(0, _cancel);
+        var monitors = await layout.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
+        Assert.Equal((1, 0), (monitors.Monitors.Length, monitors.ActiveMonitor));
+        await session.SetQualityAsync(QualityPreset.Speed, 5, _cancel);
+        // The screen does not change; a refresh still brings a whole picture.
+        await TwoAgents.UntilAsync(() => frames >= 2, "the new monitor's picture");
+        var before = frames;
+        await session.RequestKeyFrameAsync(_cancel);
+        await TwoAgents.UntilAsync(() => frames > before, "a refreshed picture");
+
+        await session.EndAsync();
+        await run;
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task PrivacyPowerCtrlAltDelAndElevationAreAnsweredAsUnsupportedOffWindows()
+    {
+        await using var agents = await TwoAgents.StartAsync();
+        agents.Consent = connection => connection.Permissions with { AllowPowerActions = true, AllowElevation = true };
+        await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+        var notices = new List<HostNotice>();
+        session.NoticeReceived += notice => { lock (notices) notices.Add(notice); };
+        var elevation = new TaskCompletionSource<ElevationResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        session.ElevationAnswered += result => elevation.TrySetResult(result);
+        _ = session.RunAsync(_cancel);
+
+        await session.SetPrivacyModeAsync(blankScreen: true, blockInput: false, lockOnDisconnect: true, _cancel);
+        await session.SendPowerActionAsync(PowerAction.Restart, _cancel);
+        await session.SendSecureAttentionAsync(_cancel);
+        await session.RequestElevationAsync(null, _cancel);
+
+        var answer = await elevation.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
+        // A host already running as root (as these tests may) has nothing to elevate.
+        Assert.Equal(Environment.IsPrivilegedProcess ? (true, "This machine is already running elevated.") : (false, "Elevation is only available on Windows."),
+            (answer.Success, answer.Message));
+        await TwoAgents.UntilAsync(() => { lock (notices) return notices.Count >= 3; }, "the notices");
+        Assert.Equal("This machine cannot blank its screen. This machine cannot lock itself when the session ends.",
+            notices.Single(n => n.Topic == "privacy").Message);
+        Assert.Equal("Restart is not available on this machine.", notices.Single(n => n.Topic == "power").Message);
+        Assert.Equal("This machine cannot send Ctrl+Alt+Del for a remote session.", notices.Single(n => n.Topic == "sas").Message);
+        await session.EndAsync();
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task PowerActionsNotGrantedAreRefused()
+    {
+        await using var agents = await TwoAgents.StartAsync();
+        await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+        var notice = new TaskCompletionSource<HostNotice>(TaskCreationOptions.RunContinuationsAsynchronously);
+        session.NoticeReceived += n => { if (n.Topic == "power") notice.TrySetResult(n); };
+        _ = session.RunAsync(_cancel);
+
+        await session.SendPowerActionAsync(PowerAction.SignOut, _cancel);
+
+        Assert.Equal("Power actions are not allowed in this session.", (await notice.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel)).Message);
+        await session.EndAsync();
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task FilesNotGrantedAreRefusedBothWays()
+    {
+        await using var agents = await TwoAgents.StartAsync();
+        agents.Consent = connection => connection.Permissions with { TransferFiles = false };
+        await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+        _ = session.RunAsync(_cancel);
+        var local = Path.Combine(agents.Folder("viewer-files"), "note.txt");
+        await File.WriteAllTextAsync(local, "hello", _cancel);
+
+        var up = await Assert.ThrowsAsync<IOException>(() => session.Files.UploadAsync(local, Path.Combine(agents.Folder("host-files"), "note.txt"), _cancel));
+        var down = await Assert.ThrowsAsync<IOException>(() => session.Files.DownloadAsync(local, local + ".copy", _cancel));
+        Assert.Equal(("File browsing is turned off.", "File browsing is turned off."), (up.Message, down.Message));
+        await session.EndAsync();
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task AFolderIsNotTransferredEitherWay()
+    {
+        await using var agents = await TwoAgents.StartAsync();
+        await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+        _ = session.RunAsync(_cancel);
+        var folder = agents.Folder("a folder");
+
+        var up = await Assert.ThrowsAsync<FileNotFoundException>(() => session.Files.UploadAsync(folder, Path.Combine(agents.Folder("host-files"), "a folder"), _cancel));
+        var down = await Assert.ThrowsAsync<IOException>(() => session.Files.DownloadAsync(folder, Path.Combine(agents.Folder("viewer-files"), "a folder"), _cancel));
+        Assert.Equal("The requested file does not exist.", down.Message);
+        await session.EndAsync();
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task AClipboardNotGrantedIsNotShared()
+    {
+        await using var agents = await TwoAgents.StartAsync();
+        agents.Consent = connection => connection.Permissions with { ShareClipboard = false };
+        await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+
+        Assert.False(session.Permissions.ShareClipboard);
+        Assert.False(session.IsClipboardShared);
+        await session.EndAsync();
+    }
+
+        private static int FreePort()
     {
         using var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
