@@ -819,6 +819,7 @@ public sealed class ViewerSession : IAsyncDisposable
         _audioDecoder = null;
 
         Decoder.Dispose();
+        await _channel.DisposeAsync().ConfigureAwait(false);
         _lifetime.Dispose();
     }
 }
