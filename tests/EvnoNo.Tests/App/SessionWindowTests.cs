@@ -103,6 +103,136 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     }
 
     [AvaloniaFact(Timeout = 60_000)]
+    public async Task AnInvitedMachineAcceptsAndConnectsBackWhichIsRecordedAndLogged()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        Assert.Null(await host.RegisterAsync("kai@example.test"));
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.AcceptCommand.Execute(null);
+        await using var invited = await AppHarness.StartAsync(server, "invited");
+        SessionWindowViewModel? window = null;
+        invited.Shell.Home.SessionOpened += (session, title) =>
+        {
+            window = new SessionWindowViewModel(session, title, invited.Shell);
+            _ = session.RunAsync(CancellationToken.None);
+        };
+
+        host.Shell.InviteToSessionCommand.Execute(null);
+        var invite = Assert.IsType<InviteSessionViewModel>(host.Shell.Modal);
+        await invite.SendCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("InviteNeedsTarget"), invite.ErrorMessage);
+        invite.Target = invited.Shell.NumericId;
+        invite.SelectedProfileIndex = 2; // view only
+        Assert.False(invite.AllowControl);
+        await invite.SendCommand.ExecuteAsync(null);
+        Assert.Null(invite.ErrorMessage);
+        Assert.NotNull(invite.SuccessMessage);
+
+        await UntilAsync(() => invited.Shell.Modal is InvitationPromptViewModel, "the invitation");
+        var prompt = (InvitationPromptViewModel)invited.Shell.Modal!;
+        Assert.Contains(host.Shell.NumericId, prompt.Subtitle);
+        Assert.Equal(Localizer.Get("PermNone"), prompt.GrantsText);
+        prompt.AcceptCommand.Execute(null);
+        await UntilAsync(() => window is not null, "the connection back");
+        await UntilAsync(() => !window!.IsConnecting, "the first picture");
+
+        // Recorded by hand, then found on the Recordings page.
+        await window!.ToggleRecordingCommand.ExecuteAsync(null);
+        Assert.True(window.IsRecording);
+        await Task.Delay(300, TestContext.Current.CancellationToken);
+        await window.ToggleRecordingCommand.ExecuteAsync(null);
+        invited.Shell.NavigateCommand.Execute(ShellPage.Recordings);
+        var recording = Assert.Single(invited.Shell.RecordingsPage.Recordings);
+        Assert.Contains("host", recording.SourceLabel);
+        string? played = null;
+        invited.Shell.RecordingsPage.PlayRequested += info => played = info.FilePath;
+        invited.Shell.RecordingsPage.PlayCommand.Execute(recording);
+        Assert.Equal(recording.Info.FilePath, played);
+        invited.Shell.RecordingsPage.DeleteCommand.Execute(recording);
+        Assert.True(invited.Shell.RecordingsPage.IsEmpty);
+
+        await window.DisconnectCommand.ExecuteAsync(null);
+        await window.CleanupAsync();
+        await UntilAsync(() => host.Shell.Agent.ActiveHostSessions.Count == 0, "the host's end");
+        await host.Shell.HistoryPage.RefreshAsync();
+        Assert.False(host.Shell.HistoryPage.IsEmpty);
+        Assert.Equal(1, host.Shell.HistoryPage.ItemCount);
+        Assert.Equal("host", host.Shell.HistoryPage.Rows[0].DisplayName);
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task FilesMoveBothWaysWhileUngrantedToolsSayWhyAndTheHostsCardEndsTheSession()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        // Files yes; clipboard, power and tunnels no.
+        host.Shell.ConsentPromptRequested += request =>
+        {
+            request.GrantClipboard = false;
+            request.AcceptCommand.Execute(null);
+        };
+        host.Shell.Agent.HostSessionStarted += session => Avalonia.Threading.Dispatcher.UIThread.Post(() => host.Shell.TrackIncoming(session));
+        var switched = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Shell.Agent.SwitchSidesRequested += (numericId, _) => switched.TrySetResult(numericId);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        await UntilAsync(() => window.CanTransferFiles, "the file permission");
+
+        // The File transfers page, as MainWindow attaches it to the session.
+        var files = viewer.Shell.TransfersPage;
+        files.Attach(window.Session, window.Title);
+        await UntilAsync(() => files.RemotePath.Length > 0, "the host's home folder");
+        var local = Directory.CreateDirectory(Path.Combine(viewer.DataHome, "local")).FullName;
+        var remote = Directory.CreateDirectory(Path.Combine(host.DataHome, "remote")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(local, "notes.txt"), "from the viewer", TestContext.Current.CancellationToken);
+        Directory.CreateDirectory(Path.Combine(local, "folder"));
+        files.LocalPath = local;
+        await files.RefreshLocalCommand.ExecuteAsync(null);
+        files.RemotePath = remote;
+        await files.RefreshRemoteCommand.ExecuteAsync(null);
+
+        files.SelectedLocal = files.LocalFiles.Single(f => f.Name == "folder");
+        await files.UploadCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("TransferFoldersUnsupported"), files.Error);
+        files.SelectedLocal = files.LocalFiles.Single(f => f.Name == "notes.txt");
+        await files.UploadCommand.ExecuteAsync(null);
+        await UntilAsync(() => files.Transfers.Any(t => t is { FileName: "notes.txt", IsComplete: true }), "the transfer row");
+        // The host renames its partial file once the last chunk is in.
+        await UntilAsync(() => File.Exists(Path.Combine(remote, "notes.txt")), "the file on the host");
+        Assert.Equal("from the viewer", await File.ReadAllTextAsync(Path.Combine(remote, "notes.txt"), TestContext.Current.CancellationToken));
+
+        files.LocalPath = Directory.CreateDirectory(Path.Combine(viewer.DataHome, "back")).FullName;
+        await files.RefreshLocalCommand.ExecuteAsync(null);
+        files.SelectedRemote = files.RemoteFiles.Single(f => f.Name == "notes.txt");
+        await files.DownloadCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Format("TransferReceived", "notes.txt"), files.Error);
+        Assert.True(File.Exists(Path.Combine(files.LocalPath, "notes.txt")));
+
+        await window.PasteClipboardCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("ClipboardNotShared"), window.StatusLine);
+        window.ToggleTunnelsCommand.Execute(null);
+        Assert.False(window.IsTunnelsOpen);
+        Assert.Equal(Localizer.Get("TunnelNotAllowed"), window.Toast);
+
+        await window.SwitchSidesCommand.ExecuteAsync(null);
+        Assert.Equal(viewer.Shell.NumericId, await switched.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        // The host's Home card names the viewer and ends the session from there.
+        await UntilAsync(() => host.Shell.IncomingSessions.Count == 1, "the host's card");
+        var card = host.Shell.IncomingSessions[0];
+        Assert.Equal("viewer", card.DisplayName);
+        await card.EndSessionCommand.ExecuteAsync(null);
+        await UntilAsync(() => window.IsEnded, "the viewer's end");
+        Assert.False(window.IsConnected);
+        Assert.False(string.IsNullOrEmpty(window.EndedTitle));
+        files.Detach();
+        await window.CleanupAsync();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task ATunnelOnAPortInUseIsRefused()
     {
         await using var server = await RunningServer.StartAsync();
