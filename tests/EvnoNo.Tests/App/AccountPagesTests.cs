@@ -151,12 +151,18 @@ public sealed class AccountPagesTests
         var row = Assert.Single(page.Invitations);
         Assert.True(row.IsPending);
         Assert.Equal(Localizer.Get("RoleOperator"), row.RoleLabel);
+        Assert.Equal(string.Format(Localizer.Get("LeftDays"), 7),
+            EvnoNo.App.Converters.AppConverters.Remaining.Convert(row.ExpiresAt, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture));
         page.CopyCommand.Execute(created.Code);
         Assert.Equal(created.Code, copied);
+        await page.ResendCommand.ExecuteAsync(row);
+        Assert.Equal(Localizer.Get("InviteShareCode"), page.StatusMessage);
 
         await page.RevokeCommand.ExecuteAsync(row);
         Assert.Null(page.LastCreated);
-        Assert.Equal(Localizer.Get("InviteRevoked"), Assert.Single(page.Invitations).StatusLabel);
+        var revoked = Assert.Single(page.Invitations);
+        Assert.Equal(Localizer.Get("InviteRevoked"), revoked.StatusLabel);
+        Assert.False(revoked.CanResend);
 
         await app.Shell.SignOutAsync();
         Assert.Contains("not valid", await app.RegisterAsync("fay@example.test", inviteCode: created.Code));
