@@ -18,6 +18,7 @@ public sealed class ViewerSession : IAsyncDisposable
 {
     private readonly FrameChannel _channel;
     private readonly CancellationTokenSource _lifetime = new();
+    private bool _disposed;
     private readonly Lock _inputGate = new();
     private readonly List<InputEvent> _pendingInput = [];
     private readonly Stopwatch _uptime = Stopwatch.StartNew();
@@ -394,8 +395,9 @@ public sealed class ViewerSession : IAsyncDisposable
             finally
             {
                 // Cancels the pumps before awaiting them. Without this, the heartbeat's 10-second
-                // timer could delay Ended when the loop exits on a closed connection.
-                await _lifetime.CancelAsync().ConfigureAwait(false);
+                // timer could delay Ended when the loop exits on a closed connection. The linked
+                // source, as DisposeAsync may already have disposed _lifetime.
+                await pumps.CancelAsync().ConfigureAwait(false);
                 await SwallowAsync(heartbeat).ConfigureAwait(false);
                 await SwallowAsync(_inputPump).ConfigureAwait(false);
 
@@ -772,7 +774,7 @@ public sealed class ViewerSession : IAsyncDisposable
         }
     }
 
-    private static async Task SwallowAsync(Task? task)
+    internal static async Task SwallowAsync(Task? task)
     {
         if (task is null)
         {
@@ -792,6 +794,12 @@ public sealed class ViewerSession : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // A refused retry disposes the session once in the loop and once on failure.
+        if (_disposed)
+        {
+            return;
+        }
+        _disposed = true;
         // Cancels first so the pumps and receive loop stop before the services they use are
         // disposed.
         await _lifetime.CancelAsync().ConfigureAwait(false);
@@ -818,6 +826,7 @@ public sealed class ViewerSession : IAsyncDisposable
         _audioDecoder = null;
 
         Decoder.Dispose();
+        await _channel.DisposeAsync().ConfigureAwait(false);
         _lifetime.Dispose();
     }
 }

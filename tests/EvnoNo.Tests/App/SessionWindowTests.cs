@@ -1,0 +1,363 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Headless.XUnit;
+using EvnoNo.Agent.Session;
+using EvnoNo.App.Localization;
+using EvnoNo.App.ViewModels;
+using EvnoNo.Tests.Desktop;
+using EvnoNo.Tests.Server;
+using Xunit;
+
+namespace EvnoNo.Tests.App;
+
+/// <summary>
+/// Two instances of the app, each with its own data folder, the host on the tests' Xvfb display:
+/// Home connects, the host's consent prompt answers, and the session window drives the session.
+/// </summary>
+[Collection(DesktopCollection.Name)]
+public sealed class SessionWindowTests(DesktopDisplay display)
+{
+    /// <summary>The host hosting without a one-time password, so the person there is asked.</summary>
+    private static void AskTheHost(EvnoNo.Agent.Client.AgentSettings settings) => settings.SessionPasswordEnabled = false;
+
+    /// <summary>Connects from the viewer's Home page; the window model as MainWindow builds it, or null.</summary>
+    private static async Task<SessionWindowViewModel?> ConnectAsync(AppHarness viewer, string target)
+    {
+        SessionWindowViewModel? window = null;
+        viewer.Shell.Home.SessionOpened += (session, title) =>
+        {
+            window = new SessionWindowViewModel(session, title, viewer.Shell) { AddressBookTarget = target };
+            // SessionView starts the session's pump when the tab is shown.
+            _ = session.RunAsync(CancellationToken.None);
+        };
+        viewer.Shell.Home.TargetId = target;
+        await viewer.Shell.Home.ConnectToTypedCommand.ExecuteAsync(null);
+        return window;
+    }
+
+    private static async Task UntilAsync(Func<bool> condition, string what)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited > 10_000) throw new TimeoutException("Timed out waiting for " + what);
+            await Task.Delay(20, TestContext.Current.CancellationToken);
+        }
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task TheSessionWindowShowsTheHostAndItsToolsAnswerAsTheHostAllowed()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        // The person at the host lets the viewer in without files.
+        ConsentPromptViewModel? prompt = null;
+        host.Shell.ConsentPromptRequested += request =>
+        {
+            prompt = request;
+            request.GrantFiles = false;
+            request.AcceptCommand.Execute(null);
+        };
+        var chat = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Shell.Agent.HostSessionStarted += session => session.ChatReceived += message => chat.TrySetResult(message.Text);
+        display.X.FillRectangle(0, 0, 320, 240, 0x00FF00);
+
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+
+        Assert.NotNull(window);
+        Assert.Equal("viewer", prompt!.Name);
+        await UntilAsync(() => !window.IsConnecting, "the first picture");
+        Assert.True(window.IsConnected);
+        Assert.Equal((320, 240), (window.Session.Decoder.Width, window.Session.Decoder.Height));
+        await UntilAsync(() => window.StatusLine.StartsWith(Localizer.Get("TransportRelay")), "the status line");
+        Assert.True(window.CanControl);
+        Assert.False(window.CanTransferFiles);
+
+        // Files were not granted: the panel stays shut and says why.
+        await window.ToggleFilesCommand.ExecuteAsync(null);
+        Assert.False(window.IsFilesOpen);
+        Assert.Equal(Localizer.Get("PermFiles"), window.StatusLine);
+
+        window.ChatDraft = "hello from the viewer";
+        await window.SendChatCommand.ExecuteAsync(null);
+        Assert.Equal("hello from the viewer", await chat.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        await window.ScreenshotCommand.ExecuteAsync(null);
+        Assert.True(File.Exists(window.LastScreenshot));
+        File.Delete(window.LastScreenshot!);
+
+        window.AskRestartCommand.Execute(null);
+        Assert.True(window.IsPowerConfirmOpen);
+        Assert.Equal(Localizer.Format("ConfirmRestart", window.Title), window.PowerConfirmText);
+        window.CancelPowerCommand.Execute(null);
+        Assert.False(window.IsPowerConfirmOpen);
+
+        var closed = false;
+        window.CloseRequested += () => closed = true;
+        await window.DisconnectCommand.ExecuteAsync(null);
+        Assert.True(closed);
+        Assert.True(window.IsCancellationRequested);
+        await UntilAsync(() => host.Shell.Agent.ActiveHostSessions.Count == 0, "the host's end");
+        await window.CleanupAsync();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task AnInvitedMachineAcceptsAndConnectsBackWhichIsRecordedAndLogged()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        Assert.Null(await host.RegisterAsync("kai@example.test"));
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.AcceptCommand.Execute(null);
+        await using var invited = await AppHarness.StartAsync(server, "invited");
+        SessionWindowViewModel? window = null;
+        invited.Shell.Home.SessionOpened += (session, title) =>
+        {
+            window = new SessionWindowViewModel(session, title, invited.Shell);
+            _ = session.RunAsync(CancellationToken.None);
+        };
+
+        host.Shell.InviteToSessionCommand.Execute(null);
+        var invite = Assert.IsType<InviteSessionViewModel>(host.Shell.Modal);
+        await invite.SendCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("InviteNeedsTarget"), invite.ErrorMessage);
+        invite.Target = invited.Shell.NumericId;
+        invite.SelectedProfileIndex = 2; // view only
+        Assert.False(invite.AllowControl);
+        await invite.SendCommand.ExecuteAsync(null);
+        Assert.Null(invite.ErrorMessage);
+        Assert.NotNull(invite.SuccessMessage);
+
+        await UntilAsync(() => invited.Shell.Modal is InvitationPromptViewModel, "the invitation");
+        var prompt = (InvitationPromptViewModel)invited.Shell.Modal!;
+        Assert.Contains(host.Shell.NumericId, prompt.Subtitle);
+        Assert.Equal(Localizer.Get("PermNone"), prompt.GrantsText);
+        prompt.AcceptCommand.Execute(null);
+        await UntilAsync(() => window is not null, "the connection back");
+        await UntilAsync(() => !window!.IsConnecting, "the first picture");
+
+        // Recorded by hand, then found on the Recordings page.
+        await window!.ToggleRecordingCommand.ExecuteAsync(null);
+        Assert.True(window.IsRecording);
+        await Task.Delay(300, TestContext.Current.CancellationToken);
+        await window.ToggleRecordingCommand.ExecuteAsync(null);
+        invited.Shell.NavigateCommand.Execute(ShellPage.Recordings);
+        var recording = Assert.Single(invited.Shell.RecordingsPage.Recordings);
+        Assert.Contains("host", recording.SourceLabel);
+        string? played = null;
+        invited.Shell.RecordingsPage.PlayRequested += info => played = info.FilePath;
+        invited.Shell.RecordingsPage.PlayCommand.Execute(recording);
+        Assert.Equal(recording.Info.FilePath, played);
+        invited.Shell.RecordingsPage.DeleteCommand.Execute(recording);
+        Assert.True(invited.Shell.RecordingsPage.IsEmpty);
+
+        await window.DisconnectCommand.ExecuteAsync(null);
+        await window.CleanupAsync();
+        await UntilAsync(() => host.Shell.Agent.ActiveHostSessions.Count == 0, "the host's end");
+        await host.Shell.HistoryPage.RefreshAsync();
+        Assert.False(host.Shell.HistoryPage.IsEmpty);
+        Assert.Equal(1, host.Shell.HistoryPage.ItemCount);
+        Assert.Equal("host", host.Shell.HistoryPage.Rows[0].DisplayName);
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task FilesMoveBothWaysWhileUngrantedToolsSayWhyAndTheHostsCardEndsTheSession()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        // Files yes; clipboard, power and tunnels no.
+        host.Shell.ConsentPromptRequested += request =>
+        {
+            request.GrantClipboard = false;
+            request.AcceptCommand.Execute(null);
+        };
+        host.Shell.Agent.HostSessionStarted += session => Avalonia.Threading.Dispatcher.UIThread.Post(() => host.Shell.TrackIncoming(session));
+        var switched = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Shell.Agent.SwitchSidesRequested += (numericId, _) => switched.TrySetResult(numericId);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        await UntilAsync(() => window.CanTransferFiles, "the file permission");
+
+        // The File transfers page, as MainWindow attaches it to the session.
+        var files = viewer.Shell.TransfersPage;
+        files.Attach(window.Session, window.Title);
+        await UntilAsync(() => files.RemotePath.Length > 0, "the host's home folder");
+        var local = Directory.CreateDirectory(Path.Combine(viewer.DataHome, "local")).FullName;
+        var remote = Directory.CreateDirectory(Path.Combine(host.DataHome, "remote")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(local, "notes.txt"), "from the viewer", TestContext.Current.CancellationToken);
+        Directory.CreateDirectory(Path.Combine(local, "folder"));
+        files.LocalPath = local;
+        await files.RefreshLocalCommand.ExecuteAsync(null);
+        files.RemotePath = remote;
+        await files.RefreshRemoteCommand.ExecuteAsync(null);
+
+        files.SelectedLocal = files.LocalFiles.Single(f => f.Name == "folder");
+        await files.UploadCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("TransferFoldersUnsupported"), files.Error);
+        files.SelectedLocal = files.LocalFiles.Single(f => f.Name == "notes.txt");
+        await files.UploadCommand.ExecuteAsync(null);
+        await UntilAsync(() => files.Transfers.Any(t => t is { FileName: "notes.txt", IsComplete: true }), "the transfer row");
+        // The host renames its partial file once the last chunk is in.
+        await UntilAsync(() => File.Exists(Path.Combine(remote, "notes.txt")), "the file on the host");
+        Assert.Equal("from the viewer", await File.ReadAllTextAsync(Path.Combine(remote, "notes.txt"), TestContext.Current.CancellationToken));
+
+        files.LocalPath = Directory.CreateDirectory(Path.Combine(viewer.DataHome, "back")).FullName;
+        await files.RefreshLocalCommand.ExecuteAsync(null);
+        files.SelectedRemote = files.RemoteFiles.Single(f => f.Name == "notes.txt");
+        await files.DownloadCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Format("TransferReceived", "notes.txt"), files.Error);
+        Assert.True(File.Exists(Path.Combine(files.LocalPath, "notes.txt")));
+
+        await window.PasteClipboardCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("ClipboardNotShared"), window.StatusLine);
+        window.ToggleTunnelsCommand.Execute(null);
+        Assert.False(window.IsTunnelsOpen);
+        Assert.Equal(Localizer.Get("TunnelNotAllowed"), window.Toast);
+
+        await window.SwitchSidesCommand.ExecuteAsync(null);
+        Assert.Equal(viewer.Shell.NumericId, await switched.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        // The host's Home card names the viewer and ends the session from there.
+        await UntilAsync(() => host.Shell.IncomingSessions.Count == 1, "the host's card");
+        var card = host.Shell.IncomingSessions[0];
+        Assert.Equal("viewer", card.DisplayName);
+        await card.EndSessionCommand.ExecuteAsync(null);
+        await UntilAsync(() => window.IsEnded, "the viewer's end");
+        Assert.False(window.IsConnected);
+        Assert.False(string.IsNullOrEmpty(window.EndedTitle));
+        files.Detach();
+        await window.CleanupAsync();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task TheHostsPasswordIsAskedAgainWhenWrongThenRememberedSealed()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host");
+        await host.Shell.ToggleHostingAsync();
+        var password = host.Shell.SessionPassword;
+        Assert.False(string.IsNullOrEmpty(password));
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        // The person at the viewer answers the password prompt: wrong first, then right.
+        var asked = new List<bool>();
+        viewer.Shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(ShellViewModel.Modal) || viewer.Shell.Modal is not RemotePasswordViewModel prompt) return;
+            asked.Add(prompt.IsRetry);
+            Assert.Equal("host", prompt.MachineName);
+            prompt.Password = prompt.IsRetry ? password : "not it";
+            prompt.SubmitCommand.Execute(null);
+        };
+
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+
+        Assert.NotNull(window);
+        Assert.Equal([false, true], asked);
+        var saved = viewer.Shell.AddressBook.Find(host.Shell.NumericId)!.SavedPassword;
+        Assert.False(string.IsNullOrEmpty(saved));
+        Assert.DoesNotContain(password, saved);
+        Assert.True(viewer.Shell.Home.HasSavedPasswordForTarget);
+        await window.DisconnectCommand.ExecuteAsync(null);
+        await window.CleanupAsync();
+
+        // Next time the saved password is used without asking; then it is forgotten on request.
+        window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        Assert.Equal(2, asked.Count);
+        await window.DisconnectCommand.ExecuteAsync(null);
+        await window.CleanupAsync();
+        viewer.Shell.Home.ForgetSavedPasswordCommand.Execute(null);
+        Assert.False(viewer.Shell.Home.HasSavedPasswordForTarget);
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task TheHostsAnswersToPowerAndCtrlAltDelShowAndRecordingStartsByItself()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.AcceptCommand.Execute(null);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer", settings => settings.AutoRecordSessions = true);
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        var tabs = new SessionHostViewModel();
+        tabs.Add(window);
+        Assert.Same(window, tabs.Selected);
+        Assert.False(tabs.ShowTabs);
+        await UntilAsync(() => window.IsRecording, "automatic recording");
+
+        // Power was not granted: the host says so.
+        Assert.False(window.CanPower);
+        await window.LockRemoteCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("PowerSending"), window.Toast);
+        await UntilAsync(() => window.ElevationMessage.Length > 0, "the host's answer");
+        Assert.Equal("Power actions are not allowed in this session.", window.ElevationMessage);
+        // A host without Windows cannot press Ctrl+Alt+Del.
+        await window.SendSecureAttentionCommand.ExecuteAsync(null);
+        await UntilAsync(() => window.ElevationMessage.Contains("Ctrl+Alt+Del"), "the host's answer");
+
+        var emptied = false;
+        tabs.Emptied += () => emptied = true;
+        await window.DisconnectCommand.ExecuteAsync(null);
+        Assert.True(emptied);
+        Assert.False(window.IsRecording);
+        Assert.Single(Directory.GetFiles(viewer.Shell.RecordingsPage.Directory, "*.sdrec"));
+        await window.CleanupAsync();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task ATunnelOnAPortInUseIsRefused()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request =>
+        {
+            request.GrantTunnel = true;
+            request.AcceptCommand.Execute(null);
+        };
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        await UntilAsync(() => window.CanTunnel, "the tunnel permission");
+
+        using var taken = new TcpListener(IPAddress.Loopback, 0);
+        taken.Start();
+        window.ToggleTunnelsCommand.Execute(null);
+        Assert.True(window.IsTunnelsOpen);
+        window.TunnelLocalPort = ((IPEndPoint)taken.LocalEndpoint).Port.ToString();
+        window.TunnelRemotePort = "22";
+        window.AddTunnelCommand.Execute(null);
+        Assert.NotNull(window.TunnelError);
+        Assert.Empty(window.Tunnels);
+
+        await window.DisconnectCommand.ExecuteAsync(null);
+        await window.CleanupAsync();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task ARefusedConsentOrAnOfflineTargetOpensNoWindow()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.DeclineCommand.Execute(null);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+
+        Assert.Null(await ConnectAsync(viewer, host.Shell.NumericId));
+        Assert.False(string.IsNullOrEmpty(viewer.Shell.Home.Error));
+
+        // A machine that was registered and has gone away.
+        string offline;
+        await using (var gone = await AppHarness.StartAsync(server, "gone"))
+        {
+            offline = gone.Shell.NumericId;
+        }
+        viewer.Shell.Home.Error = null;
+        Assert.Null(await ConnectAsync(viewer, offline));
+        Assert.False(string.IsNullOrEmpty(viewer.Shell.Home.Error));
+    }
+}
