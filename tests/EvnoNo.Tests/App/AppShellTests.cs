@@ -106,7 +106,8 @@ public sealed class AppShellTests
         Assert.True(window.IsVisible);
 
         Click(TrayItem(4));
-        Assert.IsType<UpdateViewModel>(shell.Modal);
+        var update = Assert.IsType<UpdateViewModel>(shell.Modal);
+        await AppScope.WaitForAsync(() => update.IsUpToDate);
 
         // Quit is left out here: the lifetime's shutdown ends the test session's dispatcher too.
         await StopAsync(window, shell);
