@@ -428,7 +428,8 @@ public sealed partial class SessionWindowViewModel : ViewModelBase
         // repeated command finds it empty and sends nothing twice.
         var text = ChatDraft.Trim();
         ChatDraft = string.Empty;
-        var name = _shell.AccountName;
+        // Without an account the name this machine shows to others signs the message.
+        var name = string.IsNullOrEmpty(_shell.AccountName) ? _shell.Settings.ResolveDisplayName() : _shell.AccountName;
         // The entry is listed before the send completes.
         Chat.Add(new ChatEntry(name, text, DateTimeOffset.UtcNow));
         await Session.SendChatAsync(name, text).ConfigureAwait(true);

@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using EvnoNo.Agent.Session;
 using EvnoNo.App.Localization;
 using EvnoNo.App.ViewModels;
+using EvnoNo.Protocol.Messages;
 using EvnoNo.Tests.Desktop;
 using EvnoNo.Tests.Server;
 using Xunit;
@@ -58,8 +59,13 @@ public sealed class SessionWindowTests(DesktopDisplay display)
             request.GrantFiles = false;
             request.AcceptCommand.Execute(null);
         };
-        var chat = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        host.Shell.Agent.HostSessionStarted += session => session.ChatReceived += message => chat.TrySetResult(message.Text);
+        var chat = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        HostSession? hosted = null;
+        host.Shell.Agent.HostSessionStarted += session =>
+        {
+            hosted = session;
+            session.ChatReceived += message => chat.TrySetResult(message);
+        };
         display.X.FillRectangle(0, 0, 320, 240, 0x00FF00);
 
         await using var viewer = await AppHarness.StartAsync(server, "viewer");
@@ -81,7 +87,14 @@ public sealed class SessionWindowTests(DesktopDisplay display)
 
         window.ChatDraft = "hello from the viewer";
         await window.SendChatCommand.ExecuteAsync(null);
-        Assert.Equal("hello from the viewer", await chat.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        var said = await chat.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("viewer", "hello from the viewer"), (said.Sender, said.Text));
+        // The host answers from its chat window; the viewer's chat panel opens with it.
+        var hostChat = new ChatWindowViewModel(hosted!, "host") { Draft = "hello back" };
+        await hostChat.SendCommand.ExecuteAsync(null);
+        await UntilAsync(() => window.Chat.Count == 2, "the answer");
+        Assert.Equal(("host", "hello back"), (window.Chat[1].Sender, window.Chat[1].Text));
+        Assert.True(window.IsChatOpen);
 
         await window.ScreenshotCommand.ExecuteAsync(null);
         Assert.True(File.Exists(window.LastScreenshot));
