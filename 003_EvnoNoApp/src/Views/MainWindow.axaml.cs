@@ -388,7 +388,7 @@ public partial class MainWindow : Window
             // nothing.
             _sessions = null;
         };
-        model.RetryRequested += _ => { _shell?.Connectivity.Nudge(); };
+        model.RetryRequested += target => { _shell?.Connectivity.Nudge(); _shell?.Home.ReconnectAsync(target); };
         // The session asked for more rights than it has: reconnect with those rights.
         model.ElevationReconnectRequested += target => Dispatcher.UIThread.Post(() =>
         {
