@@ -22,7 +22,8 @@ public partial class SessionWindow : Window
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
         Closing += OnClosing;
-        KeyDown += OnKeyDown;
+        // Tunnel, so F11 and Esc reach the window before the remote screen sends them on.
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         Opened += (_, _) => FitToScreen();
         PropertyChanged += (_, e) =>
         {
