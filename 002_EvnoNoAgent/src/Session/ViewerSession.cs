@@ -19,6 +19,7 @@ public sealed class ViewerSession : IAsyncDisposable
     private readonly FrameChannel _channel;
     private readonly CancellationTokenSource _lifetime = new();
     private bool _disposed;
+    private Task? _run;
     private readonly Lock _inputGate = new();
     private readonly List<InputEvent> _pendingInput = [];
     private readonly Stopwatch _uptime = Stopwatch.StartNew();
@@ -279,7 +280,8 @@ public sealed class ViewerSession : IAsyncDisposable
     /// </summary>
     public Task RunAsync(CancellationToken cancellationToken)
     {
-        return Core(cancellationToken);
+        // The session window's tabs share one view, which asks again each time a tab is shown.
+        return _run ??= Core(cancellationToken);
 
         async Task Core(CancellationToken cancellationToken)
         {

@@ -376,6 +376,10 @@ public partial class MainWindow : Window
         }
         window.NewConnectionRequested += () =>
         {
+            // The connect picker is Home, in this window.
+            Show();
+            Activate();
+            _shell?.Navigate(ShellPage.Home);
         };
         window.Closed += (_, _) =>
         {

@@ -100,7 +100,7 @@ public partial class SessionView : Avalonia.Controls.UserControl
             Dispatcher.UIThread.Post(() =>
             {
                 var surf = ScreenSurface;
-                if (surf is not null) surf.Session = null;
+                if (surf is not null && ReferenceEquals(surf.Session, model.Session)) surf.Session = null;
             });
         // Start the protocol pump for this session.
         _pump = model.Session.RunAsync(CancellationToken.None);
