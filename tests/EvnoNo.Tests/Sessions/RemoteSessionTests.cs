@@ -285,10 +285,13 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
         agents.Host.SwitchSidesRequested += (id, name) => asked.TrySetResult((id, name));
 
         await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
-        _ = session.RunAsync(_cancel);
+        var run = session.RunAsync(_cancel);
         await session.SendSwitchSidesAsync(agents.Viewer.NumericId, "viewer", _cancel);
         var (id, name) = await asked.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
         Assert.Equal((agents.Viewer.NumericId, "viewer"), (id, name));
+        // The old session is over, not dropped: nothing tries to bring it back.
+        await run.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
+        Assert.Equal(SessionEndKind.PeerHungUp, session.EndKind);
 
         await using var back = await agents.Host.ConnectToAsync(id, null, null, _cancel);
         Assert.Equal("viewer", back.Ready!.HostName);
