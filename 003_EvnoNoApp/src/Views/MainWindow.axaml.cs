@@ -376,6 +376,10 @@ public partial class MainWindow : Window
         }
         window.NewConnectionRequested += () =>
         {
+            // The connect picker is Home, in this window.
+            Show();
+            Activate();
+            _shell?.Navigate(ShellPage.Home);
         };
         window.Closed += (_, _) =>
         {
@@ -388,7 +392,7 @@ public partial class MainWindow : Window
             // nothing.
             _sessions = null;
         };
-        model.RetryRequested += _ => { _shell?.Connectivity.Nudge(); };
+        model.RetryRequested += target => { _shell?.Connectivity.Nudge(); _shell?.Home.ReconnectAsync(target); };
         // The session asked for more rights than it has: reconnect with those rights.
         model.ElevationReconnectRequested += target => Dispatcher.UIThread.Post(() =>
         {
