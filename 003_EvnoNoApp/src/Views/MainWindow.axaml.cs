@@ -128,8 +128,9 @@ public partial class MainWindow : Window
         shell.ClipboardReader = async () => await (Clipboard?.TryGetTextAsync() ?? Task.FromResult<string?>(null));
 
         // The agent asks through this delegate whether the user can see the window; hidden to tray
-        // and minimised both count as not visible.
-        shell.Agent.IsWindowVisible = () => IsVisible && WindowState != WindowState.Minimized;
+        // and minimised both count as not visible. The agent asks from its own thread, and the
+        // window's properties are read on the UI thread.
+        shell.Agent.IsWindowVisible = () => Dispatcher.UIThread.Invoke(() => IsVisible && WindowState != WindowState.Minimized);
         FitToScreen();
 
         shell.ConsentPromptRequested += prompt => Dispatcher.UIThread.Post(() =>
