@@ -311,6 +311,12 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         // A host without Windows cannot press Ctrl+Alt+Del.
         await window.SendSecureAttentionCommand.ExecuteAsync(null);
         await UntilAsync(() => window.ElevationMessage.Contains("Ctrl+Alt+Del"), "the host's answer");
+        // Nor can it restart itself with administrator rights.
+        var elevation = new TaskCompletionSource<ElevationResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        window.Session.ElevationAnswered += result => elevation.TrySetResult(result);
+        await window.RequestElevationCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("ElevationAsking"), window.ElevationMessage);
+        Assert.False((await elevation.Task.WaitAsync(TimeSpan.FromSeconds(10))).Success);
 
         var emptied = false;
         tabs.Emptied += () => emptied = true;
