@@ -566,6 +566,7 @@ public sealed partial class ShellViewModel : ViewModelBase
         };
         _discovery.PeerFound += _ => Avalonia.Threading.Dispatcher.UIThread.Post(Home.RefreshLocalNetwork);
         _discovery.PeerLost += _ => Avalonia.Threading.Dispatcher.UIThread.Post(Home.RefreshLocalNetwork);
+        _discovery.AnnounceEndpoint = new(System.Net.IPAddress.Parse(Settings.LanDiscoveryAddress), LanDiscovery.DefaultPort);
         _discovery.TryStart();
     }
 

@@ -1,0 +1,3 @@
+// Tests point process-wide settings (DISPLAY, XDG_DATA_HOME, EVNONO_AUDIO_SOURCE) at their own
+// folders and displays, so no two of them run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
