@@ -129,7 +129,7 @@ public partial class MainWindow : Window
 
         // The agent asks through this delegate whether the user can see the window; hidden to tray
         // and minimised both count as not visible.
-        shell.Agent.IsWindowVisible = () => IsVisible && WindowState != WindowState.Minimized;
+        shell.Agent.IsWindowVisible = () => Dispatcher.UIThread.Invoke(() => IsVisible && WindowState != WindowState.Minimized);
         FitToScreen();
 
         shell.ConsentPromptRequested += prompt => Dispatcher.UIThread.Post(() =>
