@@ -204,6 +204,9 @@ public partial class MainWindow : Window
 
     private async void OnOpened(object? sender, EventArgs e)
     {
+        // Opened is raised again each time the window comes back from the tray; the server is
+        // contacted only the first time.
+        Opened -= OnOpened;
         // Registration and the identity refresh wait until the server has been contacted.
         if (_shell is not null)
         {

@@ -104,6 +104,8 @@ public sealed class AppShellTests
         Assert.False(window.IsVisible);
         Click(TrayItem(3));
         Assert.True(window.IsVisible);
+        // Back from the tray, the window does not contact the server a second time.
+        Assert.False(shell.IsBusy);
 
         Click(TrayItem(4));
         var update = Assert.IsType<UpdateViewModel>(shell.Modal);
