@@ -401,10 +401,12 @@ public partial class MainWindow : Window
             _shell?.Home.ReconnectAsync(target);
         });
         // The link itself was lost: reconnect in the background.
-        model.DropReconnectRequested += target => Dispatcher.UIThread.Post(() =>
+        model.DropReconnectRequested += target => Dispatcher.UIThread.Post(async () =>
         {
             SessionWindow.ArrangeUnlock(model);
-            _shell?.Home.ReconnectAsync(target);
+            await _shell!.Home.ReconnectAsync(target);
+            // A reconnect that did not get through says why, instead of reconnecting for ever.
+            if (_shell.Home.Error is { } error) model.ShowDropFailed(error);
         });
         _shell.TrackOutgoing(model, _shell.Home.LastConnectedTarget);
         model.SessionEnded += reason => Dispatcher.UIThread.Post(() =>
