@@ -13,7 +13,7 @@ public sealed class AccountPagesTests
 {
     private const string TwoFactorSecret = "GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ"; // "12345678901234567890"
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task RegisteringSignsInAndRefusesShortPasswordsAndTakenAddresses()
     {
         await using var server = await RunningServer.StartAsync();
@@ -33,7 +33,7 @@ public sealed class AccountPagesTests
         Assert.Contains("already exists", await app.RegisterAsync("ada@example.test"));
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task SignInAsksForTheSecondFactorAndRefusesAWrongPassword()
     {
         await using var server = await RunningServer.StartAsync(
@@ -59,7 +59,7 @@ public sealed class AccountPagesTests
         Assert.True(app.Shell.IsSignedIn);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task ForgotPasswordConfirmsTheMailWasSent()
     {
         await using var server = await RunningServer.StartAsync();
@@ -72,7 +72,7 @@ public sealed class AccountPagesTests
         Assert.False(signIn.IsRecovering);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task ProfileRenamesChecksNewPasswordsAndChangesThePhoto()
     {
         await using var server = await RunningServer.StartAsync();
@@ -110,7 +110,7 @@ public sealed class AccountPagesTests
         ProfileViewModel.ImagePicker = null;
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task WorkspacesAreCreatedAndSwitched()
     {
         await using var server = await RunningServer.StartAsync();
@@ -134,7 +134,7 @@ public sealed class AccountPagesTests
         Assert.True(workspaces.Workspaces.Single(w => w.Id == first.Id).IsCurrent);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task InvitationsAreCreatedCopiedRevokedAndARevokedCodeCannotRegister()
     {
         await using var server = await RunningServer.StartAsync();
@@ -168,7 +168,7 @@ public sealed class AccountPagesTests
         Assert.Contains("not valid", await app.RegisterAsync("fay@example.test", inviteCode: created.Code));
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task AnInvitationCodeJoinsItsWorkspace()
     {
         await using var server = await RunningServer.StartAsync();

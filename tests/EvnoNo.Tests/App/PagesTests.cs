@@ -24,7 +24,7 @@ public sealed class PagesTests
         }
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task MyDevicesListsTheAccountsMachinesAndKeepsFavouritesAndRemovals()
     {
         await using var server = await RunningServer.StartAsync(
@@ -56,7 +56,7 @@ public sealed class PagesTests
         Assert.Single(page.Devices);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task AnnouncementsShowDismissForGoodAndCountAsNotifications()
     {
         var folder = Directory.CreateTempSubdirectory("evnono-announcement-").FullName;
@@ -95,7 +95,7 @@ public sealed class PagesTests
         Directory.Delete(folder, recursive: true);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task CheckingForUpdatesOffersTheNewerRelease()
     {
         var folder = Directory.CreateTempSubdirectory("evnono-release-").FullName;
