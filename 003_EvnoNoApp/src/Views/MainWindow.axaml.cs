@@ -175,6 +175,8 @@ public partial class MainWindow : Window
             {
                 WindowState = WindowState.Normal;
             }
+            // Hidden in the tray, the window is shown first; a prompt the link raises is in it.
+            Show();
             Activate();
         });
 
