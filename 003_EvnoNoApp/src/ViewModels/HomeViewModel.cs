@@ -326,6 +326,8 @@ public sealed partial class HomeViewModel : ViewModelBase
             SessionOpened?.Invoke(viewer, name);
             ProgressMessage = string.Empty;
         }
+        // Cancelled by the user: the progress is cleared and nothing is reported as an error.
+        catch (OperationCanceledException) when (_connecting?.IsCancellationRequested == true) { ProgressMessage = string.Empty; }
         catch (Exception ex) { Error = ex.Message; ProgressMessage = string.Empty; }
         finally
         {
