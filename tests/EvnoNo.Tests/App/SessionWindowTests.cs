@@ -25,14 +25,17 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     private static async Task<SessionWindowViewModel?> ConnectAsync(AppHarness viewer, string target)
     {
         SessionWindowViewModel? window = null;
-        viewer.Shell.Home.SessionOpened += (session, title) =>
+        void Open(EvnoNo.Agent.Session.ViewerSession session, string title)
         {
             window = new SessionWindowViewModel(session, title, viewer.Shell) { AddressBookTarget = target };
             // SessionView starts the session's pump when the tab is shown.
             _ = session.RunAsync(CancellationToken.None);
-        };
+        }
+
+        viewer.Shell.Home.SessionOpened += Open;
         viewer.Shell.Home.TargetId = target;
         await viewer.Shell.Home.ConnectToTypedCommand.ExecuteAsync(null);
+        viewer.Shell.Home.SessionOpened -= Open;
         return window;
     }
 
@@ -325,6 +328,43 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         Assert.False(window.IsRecording);
         Assert.Single(Directory.GetFiles(viewer.Shell.RecordingsPage.Directory, "*.sdrec"));
         await window.CleanupAsync();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task ADroppedLinkIsJoinedAgain()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.AcceptCommand.Execute(null);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        var first = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(first);
+        await UntilAsync(() => host.Shell.Agent.ActiveHostSessions.Count == 1, "the host's session");
+        // As MainWindow does: a lost link is joined again from Home.
+        string? rejoin = null;
+        first.DropReconnectRequested += target => rejoin = target;
+
+        // The host's end of the link goes away without a word. (The agent disposes the session
+        // as well once its loop ends; whichever of the two comes second may find it disposed.)
+        try
+        {
+            await host.Shell.Agent.ActiveHostSessions.Single().DisposeAsync();
+        }
+        catch (ObjectDisposedException)
+        {
+        }
+
+        await UntilAsync(() => first.IsEnded, "the drop");
+        Assert.Equal(SessionEndKind.ConnectionLost, first.Session.EndKind);
+        Assert.Equal(host.Shell.NumericId, rejoin);
+        Assert.Equal(Localizer.Format("ReconnectingAttempt", "1"), first.EndedReason);
+        var second = await ConnectAsync(viewer, rejoin!);
+        Assert.NotNull(second);
+        await UntilAsync(() => !second.IsConnecting, "the picture again");
+        await first.CleanupAsync();
+        await second.DisconnectCommand.ExecuteAsync(null);
+        await second.CleanupAsync();
     }
 
     [AvaloniaFact(Timeout = 60_000)]
