@@ -99,6 +99,15 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         Assert.Equal(("host", "hello back"), (window.Chat[1].Sender, window.Chat[1].Text));
         Assert.True(window.IsChatOpen);
 
+        // "Paste from clipboard" sends this machine's text; an empty clipboard sends nothing.
+        Assert.True(window.Session.IsClipboardShared);
+        viewer.Shell.ClipboardReader = () => Task.FromResult<string?>(null);
+        await window.PasteClipboardCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("ClipboardEmpty"), window.StatusLine);
+        viewer.Shell.ClipboardReader = () => Task.FromResult<string?>("copied on the viewer");
+        await window.PasteClipboardCommand.ExecuteAsync(null);
+        Assert.Equal(Localizer.Get("ClipboardSent"), window.StatusLine);
+
         await window.ScreenshotCommand.ExecuteAsync(null);
         Assert.True(File.Exists(window.LastScreenshot));
         File.Delete(window.LastScreenshot!);
