@@ -140,6 +140,9 @@ public sealed class AccountPagesTests
         await using var server = await RunningServer.StartAsync();
         await using var app = await AppHarness.StartAsync(server);
         Assert.Null(await app.RegisterAsync("eda@example.test"));
+        // Home's "Invite to account" leads here.
+        app.Shell.Home.InviteToAccountCommand.Execute(null);
+        Assert.Same(app.Shell.InvitationsPage, app.Shell.CurrentPageModel);
         var page = app.Shell.InvitationsPage;
         string? copied = null;
         page.CopyRequested += text => copied = text;

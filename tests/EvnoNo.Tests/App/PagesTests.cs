@@ -45,6 +45,11 @@ public sealed class PagesTests
         var laptop = Assert.Single(page.Devices, d => !d.IsSelf);
         Assert.Equal(other.Shell.NumericId, laptop.NumericId);
 
+        page.Search = "lap";
+        await page.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal(laptop.NumericId, Assert.Single(page.Devices).NumericId);
+        laptop = page.Devices[0];
+
         page.ToggleFavouriteCommand.Execute(laptop);
         Assert.True(laptop.IsFavourite);
         Assert.True(app.Shell.AddressBook.Find(laptop.NumericId)!.IsFavourite);
@@ -52,6 +57,7 @@ public sealed class PagesTests
         await page.RemoveCommand.ExecuteAsync(laptop);
         Assert.Null(page.Error);
         Assert.DoesNotContain(laptop, page.Devices);
+        page.Search = string.Empty;
         await page.RefreshCommand.ExecuteAsync(null);
         Assert.Single(page.Devices);
     }
