@@ -24,7 +24,7 @@ public sealed class PagesTests
         }
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task MyDevicesListsTheAccountsMachinesAndKeepsFavouritesAndRemovals()
     {
         await using var server = await RunningServer.StartAsync(
@@ -45,6 +45,11 @@ public sealed class PagesTests
         var laptop = Assert.Single(page.Devices, d => !d.IsSelf);
         Assert.Equal(other.Shell.NumericId, laptop.NumericId);
 
+        page.Search = "lap";
+        await page.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal(laptop.NumericId, Assert.Single(page.Devices).NumericId);
+        laptop = page.Devices[0];
+
         page.ToggleFavouriteCommand.Execute(laptop);
         Assert.True(laptop.IsFavourite);
         Assert.True(app.Shell.AddressBook.Find(laptop.NumericId)!.IsFavourite);
@@ -52,11 +57,12 @@ public sealed class PagesTests
         await page.RemoveCommand.ExecuteAsync(laptop);
         Assert.Null(page.Error);
         Assert.DoesNotContain(laptop, page.Devices);
+        page.Search = string.Empty;
         await page.RefreshCommand.ExecuteAsync(null);
         Assert.Single(page.Devices);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task AnnouncementsShowDismissForGoodAndCountAsNotifications()
     {
         var folder = Directory.CreateTempSubdirectory("evnono-announcement-").FullName;
@@ -95,7 +101,7 @@ public sealed class PagesTests
         Directory.Delete(folder, recursive: true);
     }
 
-    [AvaloniaFact]
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task CheckingForUpdatesOffersTheNewerRelease()
     {
         var folder = Directory.CreateTempSubdirectory("evnono-release-").FullName;
