@@ -36,7 +36,7 @@ public sealed partial class IncomingSessionViewModel : ViewModelBase, IDisposabl
     public string DisplayName => string.IsNullOrWhiteSpace(Session.ViewerName) ? "?" : Session.ViewerName;
 
     public string Initials =>
-        string.Concat(DisplayName.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(word => char.ToUpperInvariant(word[0])));
+        string.Concat(DisplayName.Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(word => char.IsLetterOrDigit(word[0])).Take(2).Select(word => char.ToUpperInvariant(word[0])));
 
     public string? RemoteAddress => Session.RemoteAddress;
 
