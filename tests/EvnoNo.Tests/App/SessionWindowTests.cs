@@ -377,7 +377,7 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     }
 
     [AvaloniaFact(Timeout = 60_000)]
-    public async Task ATunnelOnAPortInUseIsRefused()
+    public async Task ATunnelCarriesAServiceAndAPortInUseIsRefused()
     {
         await using var server = await RunningServer.StartAsync();
         await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
@@ -400,6 +400,29 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         window.TunnelRemotePort = "22";
         window.AddTunnelCommand.Execute(null);
         Assert.NotNull(window.TunnelError);
+        Assert.Empty(window.Tunnels);
+
+        // A free port reaches a service on the host's side through the session.
+        using var service = new TcpListener(IPAddress.Loopback, 0);
+        service.Start();
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var free = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        window.TunnelLocalPort = free.ToString();
+        window.TunnelRemoteHost = "127.0.0.1";
+        window.TunnelRemotePort = ((IPEndPoint)service.LocalEndpoint).Port.ToString();
+        window.AddTunnelCommand.Execute(null);
+        Assert.Null(window.TunnelError);
+        Assert.Equal(free, Assert.Single(window.Tunnels).LocalPort);
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, free, TestContext.Current.CancellationToken);
+        using var served = await service.AcceptTcpClientAsync(TestContext.Current.CancellationToken);
+        await client.GetStream().WriteAsync("ping"u8.ToArray(), TestContext.Current.CancellationToken);
+        var buffer = new byte[4];
+        await served.GetStream().ReadExactlyAsync(buffer, TestContext.Current.CancellationToken);
+        Assert.Equal("ping"u8.ToArray(), buffer);
+        window.CloseTunnelCommand.Execute(window.Tunnels[0]);
         Assert.Empty(window.Tunnels);
 
         await window.DisconnectCommand.ExecuteAsync(null);
