@@ -323,6 +323,9 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         // A host without Windows cannot press Ctrl+Alt+Del.
         await window.SendSecureAttentionCommand.ExecuteAsync(null);
         await UntilAsync(() => window.ElevationMessage.Contains("Ctrl+Alt+Del"), "the host's answer");
+        // Privacy: this host cannot blank its screen, and says so.
+        window.BlankRemoteScreen = true;
+        await UntilAsync(() => window.ElevationMessage.Contains("blank"), "the host's privacy answer");
         // Nor can it restart itself with administrator rights.
         var elevation = new TaskCompletionSource<ElevationResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         window.Session.ElevationAnswered += result => elevation.TrySetResult(result);
