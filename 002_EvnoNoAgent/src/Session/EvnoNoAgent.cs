@@ -199,6 +199,12 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
         // place.
         ApplyBlockState(registration.Blocked, registration.BlockedReason ?? "Bu cihaz yönetici tarafından engellendi.");
 
+        // A signed-in connection from before signing out gives way to the anonymous one.
+        if (_signaling is not null)
+        {
+            await _signaling.DisposeAsync().ConfigureAwait(false);
+        }
+
         _signaling = new SignalingClient(_settings.ServerUrl, registration.DeviceId,
             () => _anonymous?.Current?.AccessToken);
         // Signalling is wired before it connects, so no event raised during the first connection

@@ -1,5 +1,6 @@
 using EvnoNo.Server;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace EvnoNo.Tests.Server;
@@ -16,6 +17,8 @@ internal sealed class RunningServer : IAsyncDisposable
     }
 
     public string Url { get; }
+
+    public ServerStore Store => _app.Services.GetRequiredService<ServerStore>();
 
     public static async Task<RunningServer> StartAsync(params string[] settings)
     {

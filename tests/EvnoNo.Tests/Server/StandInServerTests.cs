@@ -62,6 +62,24 @@ public sealed class StandInServerTests : IDisposable
     }
 
     [Fact]
+    public async Task SigningOutClosesTheAccountsHubConnectionWhenTheMachineGoesOnAnonymously()
+    {
+        await using var server = await RunningServer.StartAsync(
+            "--Accounts:0:Email=bo@example.test", "--Accounts:0:Password=correct-horse-6");
+        await using var agent = NewAgent(server, "bo-pc");
+        Assert.Null(await agent.SignInAsync("bo@example.test", "correct-horse-6", null, _cancel));
+        await agent.Api.SignOutAsync(_cancel);
+        Assert.Null(await agent.StartAnonymousAsync(_cancel));
+
+        var device = server.Store.Devices[agent.Device!.Id];
+        for (var wait = 0; wait < 50 && device.Connections.Count > 1; wait++)
+        {
+            await Task.Delay(100, _cancel);
+        }
+        Assert.Single(device.Connections);
+    }
+
+    [Fact]
     public async Task AnExpiredAccessTokenIsRefreshedAndTheCallRetried()
     {
         await using var server = await RunningServer.StartAsync("--AccessTokenLifetime=00:00:01");
