@@ -110,6 +110,10 @@ internal static unsafe class X11Native
     [DllImport(LibX11)]
     private static extern nint XOpenDisplay(string name);
 
+    /// <summary>The pointer's shape (an XFixesCursorImage, freed with XFree), or 0.</summary>
+    [DllImport("libXfixes.so.3")]
+    public static extern nint XFixesGetCursorImage(nint display);
+
     [DllImport(LibX11)]
     private static extern int XCloseDisplay(nint display);
 

@@ -196,7 +196,38 @@ public sealed unsafe class X11ScreenCapture : IScreenCapture
             // False when the pointer is on another screen than the one shown.
             bool sameScreen = X11Native.XQueryPointer(_display, X11Native.XRootWindow(_display, monitor.Index),
                 out _, out _, out int x, out int y, out _, out _, out _) != 0;
-            return new CursorState((float)x / monitor.Width, (float)y / monitor.Height, sameScreen, 0, null, 0, 0, 0, 0);
+            return ReadCursorImage((float)x / monitor.Width, (float)y / monitor.Height, sameScreen);
+        }
+    }
+
+    /// <summary>The position with the pointer's shape through XFixes; the position alone without it.</summary>
+    private CursorState ReadCursorImage(float x, float y, bool visible)
+    {
+        nint image;
+        try { image = X11Native.XFixesGetCursorImage(_display); }
+        catch (DllNotFoundException) { image = 0; }
+        if (image == 0)
+        {
+            return new CursorState(x, y, visible, 0, null, 0, 0, 0, 0);
+        }
+        try
+        {
+            // XFixesCursorImage: x, y (short), width, height, xhot, yhot (ushort), cursor_serial
+            // (unsigned long), pixels (unsigned long *, one premultiplied ARGB pixel each).
+            int width = (ushort)Marshal.ReadInt16(image, 4), height = (ushort)Marshal.ReadInt16(image, 6);
+            int serialAt = nint.Size == 8 ? 16 : 12;
+            var pixels = Marshal.ReadIntPtr(image, serialAt + nint.Size);
+            var bgra = new byte[width * height * 4];
+            for (int i = 0; i < width * height; i++)
+            {
+                System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(bgra.AsSpan(i * 4), (uint)Marshal.ReadIntPtr(pixels, i * nint.Size));
+            }
+            return new CursorState(x, y, visible, Marshal.ReadIntPtr(image, serialAt), bgra, width, height,
+                (ushort)Marshal.ReadInt16(image, 8), (ushort)Marshal.ReadInt16(image, 10));
+        }
+        finally
+        {
+            X11Native.XFree(image);
         }
     }
 
