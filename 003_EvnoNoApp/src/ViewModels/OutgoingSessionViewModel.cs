@@ -34,7 +34,7 @@ public sealed partial class OutgoingSessionViewModel : ViewModelBase, IDisposabl
     public string StatusLine => Session.StatusLine;
 
     public string Initials =>
-        string.Concat(Title.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(word => char.ToUpperInvariant(word[0])));
+        string.Concat(Title.Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(word => char.IsLetterOrDigit(word[0])).Take(2).Select(word => char.ToUpperInvariant(word[0])));
 
     public string Duration => (DateTime.UtcNow - _started).ToString(@"hh\:mm\:ss");
 
