@@ -315,8 +315,9 @@ public sealed partial class HomeViewModel : ViewModelBase
             {
                 _shell.AddressBook.SetSavedPassword(entry.Target, LocalSecret.Protect(_shell.Agent.Identity, typed));
                 RememberPassword = false;
-                OnPropertyChanged(nameof(HasSavedPasswordForTarget));
             }
+            // The password prompt may have saved one too.
+            OnPropertyChanged(nameof(HasSavedPasswordForTarget));
             RebuildAddressBookLists();
             // The typed password is cleared only on success; after a failure it stays in the box
             // for another try.
