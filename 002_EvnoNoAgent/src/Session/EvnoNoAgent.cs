@@ -1180,7 +1180,10 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
                 break;
             }
 
-            return await ConnectToAsync(targetDevice, retry, progress, cancellationToken).ConfigureAwait(false);
+            // The retried password is the one that got in, unless a later retry's was.
+            var joined = await ConnectToAsync(targetDevice, retry, progress, cancellationToken).ConfigureAwait(false);
+            joined.PasswordUsed ??= retry;
+            return joined;
         }
 
         if (failure is not null)

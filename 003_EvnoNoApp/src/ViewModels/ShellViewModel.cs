@@ -23,6 +23,9 @@ public sealed partial class ShellViewModel : ViewModelBase
 {
     private readonly LanDiscovery _discovery = new();
 
+    /// <summary>The target whose prompted password is to be saved once it got in; null for none.</summary>
+    private string? _rememberPasswordFor;
+
     /// <summary>
     /// Not readonly: ShutdownAsync replaces this source after disposing it.
     /// </summary>
@@ -188,6 +191,15 @@ public sealed partial class ShellViewModel : ViewModelBase
         Fingerprint = Agent.Identity.Fingerprint;
 
         Home = new HomeViewModel(this);
+        // A password typed at the prompt is protected with this device's identity before it
+        // reaches the address book.
+        Home.SessionOpened += (viewer, _) =>
+        {
+            if (viewer.PasswordUsed is { } used && Interlocked.Exchange(ref _rememberPasswordFor, null) is { } target)
+            {
+                AddressBook.SetSavedPassword(target, EvnoNo.App.Models.LocalSecret.Protect(Agent.Identity, used));
+            }
+        };
         SignIn = new SignInViewModel(this);
         // A completed sign-in closes the overlay. Readiness itself is handled through
         // OnSignedInAsync.
@@ -235,12 +247,9 @@ public sealed partial class ShellViewModel : ViewModelBase
         using var registration = cancellationToken.Register(() =>
             Avalonia.Threading.Dispatcher.UIThread.Post(prompt.Dismiss));
         var password = await prompt.Answer.ConfigureAwait(false);
-        // The password is only stored when it is non-empty and the user ticked Remember. It is
-        // protected with this device's identity before it reaches the address book.
-        if (password is { Length: > 0 } && prompt.Remember)
-        {
-            AddressBook.SetSavedPassword(request.Target, EvnoNo.App.Models.LocalSecret.Protect(Agent.Identity, password));
-        }
+        // The password is only stored when it is non-empty and the user ticked Remember, and only
+        // once it got in (the session's PasswordUsed, on SessionOpened).
+        _rememberPasswordFor = password is { Length: > 0 } && prompt.Remember ? request.Target : null;
         return password;
     }
 

@@ -91,6 +91,7 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
 
         Assert.Equal([false, true], asked.Select(r => r.Retry));
         Assert.Equal(("host", agents.Host.NumericId), (asked[1].MachineName, asked[1].Target));
+        Assert.Equal("right one", session.PasswordUsed);
         await TwoAgents.UntilAsync(() => agents.Host.ActiveHostSessions.Count == 1, "the host's session");
         await session.EndAsync();
     }
