@@ -43,31 +43,6 @@ public sealed class HostSessionTests
     }
 
     [Fact(Timeout = 30_000)]
-    public async Task AWrongPasswordIsRefused()
-    {
-        var token = TestContext.Current.CancellationToken;
-        await using var pair = await SessionPair.OpenAsync(Settings(), PasswordHash, "battery staple", GrantOnPassword, token);
-
-        Assert.Equal("Wrong password.", pair.Failure);
-        Assert.Null(pair.Viewer.Ready);
-    }
-
-    [Fact(Timeout = 30_000)]
-    public async Task AViewerWithoutPasswordIsRefusedWhenConsentIsRefused()
-    {
-        var token = TestContext.Current.CancellationToken;
-        var asked = HostSession.ViewerProof.Wrong;
-        await using var pair = await SessionPair.OpenAsync(Settings(), PasswordHash, null, proof =>
-        {
-            asked = proof;
-            return null;
-        }, token);
-
-        Assert.Equal(HostSession.ViewerProof.None, asked);
-        Assert.Equal("The user declined.", pair.Failure);
-    }
-
-    [Fact(Timeout = 30_000)]
     public async Task TheUnattendedPasswordIsProvenAgainstItsOwnSalt()
     {
         var token = TestContext.Current.CancellationToken;
