@@ -316,7 +316,8 @@ public sealed partial class HomeViewModel : ViewModelBase
                 _shell.AddressBook.SetSavedPassword(entry.Target, LocalSecret.Protect(_shell.Agent.Identity, typed));
                 RememberPassword = false;
             }
-            // The password prompt may have saved one too.
+            // A password typed at the prompt is saved now that it got in.
+            _shell.SavePasswordUsed(viewer);
             OnPropertyChanged(nameof(HasSavedPasswordForTarget));
             RebuildAddressBookLists();
             // The typed password is cleared only on success; after a failure it stays in the box

@@ -191,15 +191,6 @@ public sealed partial class ShellViewModel : ViewModelBase
         Fingerprint = Agent.Identity.Fingerprint;
 
         Home = new HomeViewModel(this);
-        // A password typed at the prompt is protected with this device's identity before it
-        // reaches the address book.
-        Home.SessionOpened += (viewer, _) =>
-        {
-            if (viewer.PasswordUsed is { } used && Interlocked.Exchange(ref _rememberPasswordFor, null) is { } target)
-            {
-                AddressBook.SetSavedPassword(target, EvnoNo.App.Models.LocalSecret.Protect(Agent.Identity, used));
-            }
-        };
         SignIn = new SignInViewModel(this);
         // A completed sign-in closes the overlay. Readiness itself is handled through
         // OnSignedInAsync.
@@ -248,9 +239,21 @@ public sealed partial class ShellViewModel : ViewModelBase
             Avalonia.Threading.Dispatcher.UIThread.Post(prompt.Dismiss));
         var password = await prompt.Answer.ConfigureAwait(false);
         // The password is only stored when it is non-empty and the user ticked Remember, and only
-        // once it got in (the session's PasswordUsed, on SessionOpened).
+        // once it got in (SavePasswordUsed).
         _rememberPasswordFor = password is { Length: > 0 } && prompt.Remember ? request.Target : null;
         return password;
+    }
+
+    /// <summary>
+    /// Saves the password typed at the prompt once it got in, when Remember was ticked there. It is
+    /// protected with this device's identity before it reaches the address book.
+    /// </summary>
+    internal void SavePasswordUsed(ViewerSession viewer)
+    {
+        if (viewer.PasswordUsed is { } used && Interlocked.Exchange(ref _rememberPasswordFor, null) is { } target)
+        {
+            AddressBook.SetSavedPassword(target, EvnoNo.App.Models.LocalSecret.Protect(Agent.Identity, used));
+        }
     }
 
     private async Task<SessionPermissions?> PromptForConsentAsync(
