@@ -100,11 +100,6 @@ public sealed class FrameChannel : IAsyncDisposable
                 // For example, a 10,000 byte sealed payload adds 10,008.
                 BytesSent += 8 + payload.Length;
             }
-            catch (NotSupportedException exception) when (!_stream.CanWrite)
-            {
-                // A relay's WebSocket stream refuses writes once it has closed: the link is gone.
-                throw new IOException(exception.Message, exception);
-            }
             finally
             {
                 _writeLock.Release();
