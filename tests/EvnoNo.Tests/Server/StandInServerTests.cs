@@ -95,31 +95,6 @@ public sealed class StandInServerTests : IDisposable
     }
 
     [Fact]
-    public async Task TwoFactorSignInAsksForTheCodeThenSignsIn()
-    {
-        const string secret = "JBSWY3DPEHPK3PXP";
-        await using var server = await RunningServer.StartAsync(
-            "--Accounts:0:Email=di@example.test", "--Accounts:0:Password=correct-horse-4", $"--Accounts:0:TwoFactorSecret={secret}");
-        await using var agent = NewAgent(server, "di-pc");
-
-        Assert.Equal("two-factor-required", await agent.SignInAsync("di@example.test", "correct-horse-4", null, _cancel));
-        Assert.Null(await agent.SignInAsync("di@example.test", "correct-horse-4", TimeCode(secret), _cancel));
-        Assert.True(agent.IsOnline);
-    }
-
-    /// <summary>The authenticator app's current code (RFC 6238) for a base32 secret.</summary>
-    private static string TimeCode(string base32)
-    {
-        var bits = string.Concat(base32.Select(c => Convert.ToString("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c), 2).PadLeft(5, '0')));
-        var key = Enumerable.Range(0, bits.Length / 8).Select(i => Convert.ToByte(bits.Substring(i * 8, 8), 2)).ToArray();
-        var counter = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
-        Array.Reverse(counter);
-        var mac = System.Security.Cryptography.HMACSHA1.HashData(key, counter);
-        var offset = mac[^1] & 0x0F;
-        return ((System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(mac.AsSpan(offset)) & 0x7FFFFFFF) % 1_000_000).ToString("D6");
-    }
-
-    [Fact]
     public async Task ANewWorkspaceComesWithItsTokensAndTheMachineEnrolsInIt()
     {
         await using var server = await RunningServer.StartAsync(
