@@ -41,7 +41,7 @@ public sealed class AgentSettings
 
     public bool LanDiscoveryEnabled { get; set; } = true;
 
-    /// <summary>Where LAN discovery announces this machine: the local broadcast address unless set (127.0.0.1 keeps it on this machine).</summary>
+    /// <summary>Where LAN discovery announces this machine: the local broadcast address unless set (127.255.255.255, loopback's broadcast address, keeps it on this machine).</summary>
     public string LanDiscoveryAddress { get; set; } = "255.255.255.255";
     public InteractiveAccess InteractiveAccess { get; set; } = InteractiveAccess.Ask;
     public bool UnattendedAccessEnabled { get; set; }

@@ -25,8 +25,14 @@ public static class AppConverters
     public static readonly IValueConverter OnlineBrush = new FuncValueConverter<bool, IBrush>(online => online ? new SolidColorBrush(Color.Parse("#2FBF71")) : new SolidColorBrush(Color.Parse("#646D84")));
     public static readonly IValueConverter ActivityBrush = new FuncValueConverter<bool, IBrush>(busy => busy ? new SolidColorBrush(Color.Parse("#31C77E")) : new SolidColorBrush(Color.Parse("#5B6478")));
     public static readonly IValueConverter OnlineText = new FuncValueConverter<bool, string>(online => Localizer.Get(online ? "Online" : "Offline"));
-    public static readonly IValueConverter Initials = new FuncValueConverter<string?, string>(name =>
-        string.IsNullOrWhiteSpace(name) ? "?" : new string(name.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(static part => char.ToUpperInvariant(part[0])).ToArray()));
+    public static readonly IValueConverter Initials = new FuncValueConverter<string?, string>(InitialsOf);
+
+    /// <summary>The first letters of a name's first two words that start with a letter or digit ("Hank (vm)" gives H); "?" when there are none.</summary>
+    public static string InitialsOf(string? name)
+    {
+        var initials = new string((name ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(static part => char.IsLetterOrDigit(part[0])).Take(2).Select(static part => char.ToUpperInvariant(part[0])).ToArray());
+        return initials.Length == 0 ? "?" : initials;
+    }
     public static readonly IValueConverter FavouriteGlyph = new FuncValueConverter<bool, string>(favourite => favourite ? "★" : "☆");
     public static readonly IValueConverter FavouriteBrush = new FuncValueConverter<bool, IBrush>(favourite => favourite ? new SolidColorBrush(Color.Parse("#E4B33C")) : new SolidColorBrush(Color.Parse("#646D84")));
 

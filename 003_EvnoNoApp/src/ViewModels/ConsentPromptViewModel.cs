@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvnoNo.Agent.Session;
+using EvnoNo.App.Converters;
 using EvnoNo.App.Localization;
 using EvnoNo.Protocol.Messages;
 
@@ -41,7 +42,7 @@ public sealed partial class ConsentPromptViewModel : ModalViewModel
 
     public string Name => string.IsNullOrWhiteSpace(_connection.ViewerName) ? "?" : _connection.ViewerName;
 
-    public string Initial => Name[..1].ToUpperInvariant();
+    public string Initial => AppConverters.InitialsOf(Name)[..1];
 
     /// <summary>Who is asking and from where: the account it is signed in with, then the address.</summary>
     public string WhoLine

@@ -1,6 +1,7 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using EvnoNo.App.Converters;
 using EvnoNo.Agent.Session;
 using EvnoNo.App.Localization;
 
@@ -35,8 +36,7 @@ public sealed partial class IncomingSessionViewModel : ViewModelBase, IDisposabl
 
     public string DisplayName => string.IsNullOrWhiteSpace(Session.ViewerName) ? "?" : Session.ViewerName;
 
-    public string Initials =>
-        string.Concat(DisplayName.Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(word => char.IsLetterOrDigit(word[0])).Take(2).Select(word => char.ToUpperInvariant(word[0])));
+    public string Initials => AppConverters.InitialsOf(DisplayName);
 
     public string? RemoteAddress => Session.RemoteAddress;
 

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using EvnoNo.App.Converters;
 
 namespace EvnoNo.App.ViewModels;
 
@@ -33,8 +34,7 @@ public sealed partial class OutgoingSessionViewModel : ViewModelBase, IDisposabl
 
     public string StatusLine => Session.StatusLine;
 
-    public string Initials =>
-        string.Concat(Title.Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(word => char.IsLetterOrDigit(word[0])).Take(2).Select(word => char.ToUpperInvariant(word[0])));
+    public string Initials => AppConverters.InitialsOf(Title);
 
     public string Duration => (DateTime.UtcNow - _started).ToString(@"hh\:mm\:ss");
 

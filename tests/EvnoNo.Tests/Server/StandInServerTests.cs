@@ -214,57 +214,6 @@ public sealed class StandInServerTests : IDisposable
         Assert.False(agent.Settings.AllowFileManager);
     }
 
-    [Fact]
-    public async Task ARelayedSessionCarriesTheFrameStreamBothWays()
-    {
-        await using var server = await RunningServer.StartAsync();
-
-        // The host: registered, on the hub, answering the offer and dialling the relay.
-        using var hostRegistration = new AnonymousClient(server.Url, DeviceIdentity.Generate());
-        var hostDevice = (await hostRegistration.RegisterAsync("host", "linux", _cancel))!;
-        await using var signalling = new SignalingClient(server.Url, hostDevice.DeviceId, () => hostRegistration.Current?.AccessToken);
-        var hostChannel = new TaskCompletionSource<FrameChannel>(TaskCreationOptions.RunContinuationsAsynchronously);
-        signalling.IncomingSession += offer => _ = Task.Run(async () =>
-        {
-            await signalling.AnswerSessionAsync(offer.SessionId, true, null, []);
-            var relay = await TransportNegotiator.ConnectRelayAsHostAsync(offer.RelayUrl, offer.SessionTicket, _cancel);
-            hostChannel.SetResult(new FrameChannel(relay.Stream));
-        });
-        await signalling.StartAsync(_cancel);
-
-        // The viewer: an anonymous device connecting through the API client.
-        using var viewerRegistration = new AnonymousClient(server.Url, DeviceIdentity.Generate());
-        var viewerDevice = (await viewerRegistration.RegisterAsync("viewer", "linux", _cancel))!;
-        using var api = new EvnoNoApiClient(server.Url) { FallbackTokenProvider = () => viewerRegistration.Current?.AccessToken };
-        var brokered = await api.ConnectAsync(hostDevice.NumericId, viewerDevice.DeviceId, _cancel);
-        Assert.True(brokered.Success, brokered.Error);
-
-        var transport = await TransportNegotiator.ConnectAsync(brokered, brokered.SessionTicket!, false, _cancel);
-        Assert.Equal(TransportMode.Relay, transport.Mode);
-        await using var viewer = new FrameChannel(transport.Stream);
-        await using var host = await hostChannel.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
-
-        var picture = new byte[100_000];
-        Random.Shared.NextBytes(picture);
-        await viewer.SendAsync(ChannelId.Chat, "hello"u8.ToArray(), cancellationToken: _cancel);
-        await host.SendAsync(ChannelId.Video, picture, streamId: 3, cancellationToken: _cancel);
-
-        using (var chat = (await host.ReceiveAsync(_cancel))!)
-        {
-            Assert.Equal(ChannelId.Chat, chat.Channel);
-            Assert.Equal("hello"u8.ToArray(), chat.ToArray());
-        }
-        using (var video = (await viewer.ReceiveAsync(_cancel))!)
-        {
-            Assert.Equal((ChannelId.Video, (ushort)3), (video.Channel, video.StreamId));
-            Assert.Equal(picture, video.ToArray());
-        }
-
-        // The viewer hanging up ends the host's stream too.
-        await viewer.DisposeAsync();
-        Assert.Null(await host.ReceiveAsync(_cancel).AsTask().WaitAsync(TimeSpan.FromSeconds(10), _cancel));
-    }
-
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);

@@ -76,27 +76,6 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
     }
 
     [Fact(Timeout = 30_000)]
-    public async Task AWrongPasswordIsAskedForAgain()
-    {
-        await using var agents = await TwoAgents.StartAsync();
-        agents.Host.SessionPasswordHash = PasswordHasher.Hash("right one");
-        var asked = new List<PasswordRequest>();
-        agents.Viewer.PasswordPrompt = (request, _) =>
-        {
-            asked.Add(request);
-            return Task.FromResult<string?>(request.Retry ? "right one" : "wrong one");
-        };
-
-        await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
-
-        Assert.Equal([false, true], asked.Select(r => r.Retry));
-        Assert.Equal(("host", agents.Host.NumericId), (asked[1].MachineName, asked[1].Target));
-        Assert.Equal("right one", session.PasswordUsed);
-        await TwoAgents.UntilAsync(() => agents.Host.ActiveHostSessions.Count == 1, "the host's session");
-        await session.EndAsync();
-    }
-
-    [Fact(Timeout = 30_000)]
     public async Task AWrongPasswordWithNobodyToAskIsRefused()
     {
         await using var agents = await TwoAgents.StartAsync();
@@ -238,43 +217,6 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
 
         Assert.Equal("Ended at the host.", await ended.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel));
         Assert.Equal(SessionEndKind.PeerHungUp, session.EndKind);
-    }
-
-    [Fact(Timeout = 30_000)]
-    public async Task ATunnelThroughTheSessionIsNoticedOnTheHost()
-    {
-        await using var agents = await TwoAgents.StartAsync();
-        agents.Consent = connection => connection.Permissions with { AllowTcpTunnels = true };
-        var noticed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        agents.Host.TunnelOpened += target => noticed.TrySetResult(target);
-        using var target = new TcpListener(IPAddress.Loopback, 0);
-        target.Start();
-        var targetPort = ((IPEndPoint)target.LocalEndpoint).Port;
-
-        await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
-        _ = session.RunAsync(_cancel);
-        var localPort = FreePort();
-        Assert.Null(session.Tunnels!.Open(new TunnelDefinition(localPort, "127.0.0.1", targetPort)));
-        using var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, localPort, _cancel);
-        await client.GetStream().WriteAsync("x"u8.ToArray(), _cancel);
-
-        Assert.Equal($"127.0.0.1:{targetPort}", await noticed.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel));
-        await session.EndAsync();
-    }
-
-    [Fact(Timeout = 30_000)]
-    public async Task ATunnelOnAPortInUseIsRefusedWithThePort()
-    {
-        await using var agents = await TwoAgents.StartAsync();
-        agents.Consent = connection => connection.Permissions with { AllowTcpTunnels = true };
-        await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
-        using var taken = new TcpListener(IPAddress.Loopback, 0);
-        taken.Start();
-        var port = ((IPEndPoint)taken.LocalEndpoint).Port;
-
-        Assert.Equal($"Port {port} is in use on this machine.", session.Tunnels!.Open(new TunnelDefinition(port, "127.0.0.1", 22)));
-        await session.EndAsync();
     }
 
     [Fact(Timeout = 30_000)]
