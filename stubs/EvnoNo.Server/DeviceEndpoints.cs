@@ -169,10 +169,11 @@ public static class DeviceEndpoints
                 return Results.Json(new ConnectResponse { Success = false, TargetOnline = false }, statusCode: 409);
             }
 
+            var id = Guid.NewGuid().ToString();
             session = new BrokeredSession
             {
-                Id = Guid.NewGuid().ToString(),
-                Ticket = ServerStore.NewToken(),
+                Id = id,
+                Ticket = store.IssueTicket(id, host, viewer),
                 Viewer = viewer,
                 Host = host,
                 Workspace = caller.Workspace,

@@ -1,8 +1,10 @@
 // Stand-in for the EvnoNo server, which is not part of this repository: everything it knows lives
 // in this in-memory store, and nothing survives a restart.
 
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
+using EvnoNo.Protocol;
 using EvnoNo.Protocol.Contracts;
 using EvnoNo.Protocol.Security;
 
@@ -191,6 +193,16 @@ public sealed class ServerStore
     /// <summary>Remote address → the account whose token was last used from it.</summary>
     public Dictionary<string, Account> LastAccountFrom { get; } = new();
     private long _nextNotificationId;
+
+    /// <summary>Signs the session tickets; made at start, its public key is in api/server/info.</summary>
+    public DeviceIdentity TicketKey { get; } = DeviceIdentity.Generate();
+
+    /// <summary>A <see cref="SessionTicket"/> letting this viewer's identity key open this session to this host's.</summary>
+    public string IssueTicket(string sessionId, Device host, Device viewer)
+    {
+        var body = EvnoNoJson.SerializeToUtf8(new { SessionId = sessionId, HostKey = host.IdentityKey, ViewerKey = viewer.IdentityKey });
+        return $"{Base64Url.EncodeToString(body)}.{Base64Url.EncodeToString(TicketKey.Sign(body))}";
+    }
 
     public static string NewToken() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))
         .TrimEnd('=').Replace('+', '-').Replace('/', '_');

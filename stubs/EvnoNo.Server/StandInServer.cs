@@ -96,7 +96,7 @@ public static class StandInServer
     /// <summary>What the server says about itself and hands every device: info, policy, TURN, updates.</summary>
     private static void MapServerEndpoints(WebApplication app, RouteGroupBuilder api, IConfiguration configuration)
     {
-        api.MapGet("server/info", () => new ServerInfo
+        api.MapGet("server/info", (ServerStore store) => new ServerInfo
         {
             ServerName = configuration["ServerName"] ?? "EvnoNo stand-in server",
             Version = typeof(StandInServer).Assembly.GetName().Version?.ToString(3) ?? "1.0.0",
@@ -104,8 +104,8 @@ public static class StandInServer
             RegistrationOpen = true,
             StunServers = [],
             RelayAvailable = true,
-            // No signed tickets: the hosts leave authorisation to this server's relay.
-            TicketPublicKey = string.Empty,
+            // Hosts let in only a viewer whose session ticket this key signed.
+            TicketPublicKey = Convert.ToBase64String(store.TicketKey.PublicKey),
         });
 
         api.MapGet("policy", (AdminFeed feed) => Results.Text(feed.Policy, "application/json")).RequireAuthorization();

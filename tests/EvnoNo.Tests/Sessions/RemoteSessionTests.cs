@@ -4,6 +4,7 @@ using EvnoNo.Agent.Client;
 using EvnoNo.Agent.Session;
 using EvnoNo.Agent.Transport;
 using EvnoNo.Agent.Tunnels;
+using EvnoNo.Protocol.Framing;
 using EvnoNo.Protocol.Messages;
 using EvnoNo.Protocol.Security;
 using EvnoNo.Tests.Desktop;
@@ -157,6 +158,37 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
             () => agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel));
         Assert.Equal("The person at the remote machine declined.", refused.Message);
         Assert.Empty(agents.Host.ActiveHostSessions);
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task TheHostLetsInOnlyAViewerWithTheServersTicketForThatSessionAndKey()
+    {
+        await using var agents = await TwoAgents.StartAsync();
+        await using (var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel))
+        {
+            Assert.Equal(TransportMode.Relay, session.Statistics.Transport);
+            await session.EndAsync();
+        }
+
+        // Another device, brokered to the host by the server, on that session's relay.
+        var identity = DeviceIdentity.Generate();
+        using var registration = new AnonymousClient(agents.Server.Url, identity);
+        var device = (await registration.RegisterAsync("other", "linux", _cancel))!;
+        using var api = new EvnoNoApiClient(agents.Server.Url) { FallbackTokenProvider = () => registration.Current?.AccessToken };
+        async Task PresentAsync(DeviceIdentity presenting, string? ticket)
+        {
+            var brokered = await api.ConnectAsync(agents.Host.NumericId, device.DeviceId, _cancel);
+            var transport = await TransportNegotiator.ConnectAsync(brokered, brokered.SessionTicket!, false, _cancel);
+            await using var channel = new FrameChannel(transport.Stream);
+            await SessionHandshake.PerformAsViewerAsync(channel, presenting, "other", null, ticket ?? brokered.SessionTicket!, null, _cancel);
+        }
+
+        // A ticket the server signed for this device's session with the viewer's machine.
+        var elsewhere = (await api.ConnectAsync(agents.Viewer.NumericId, device.DeviceId, _cancel)).SessionTicket;
+        await Assert.ThrowsAnyAsync<Exception>(() => PresentAsync(identity, elsewhere));
+        // This session's ticket, presented under another identity key.
+        await Assert.ThrowsAnyAsync<Exception>(() => PresentAsync(DeviceIdentity.Generate(), null));
+        await PresentAsync(identity, null);
     }
 
     [Fact(Timeout = 30_000)]
