@@ -144,11 +144,8 @@ public sealed record ElevationResult : ControlMessage
     public string? Message { get; init; }
 }
 /// <summary>
-/// Viewer asks the host agent to print a file the operator chose to the host's
-/// default printer and then remove it. The operator picked this file with a
-/// real file dialog, so it becomes eligible for printing even though it lies
-/// outside the ordinary per-user printing carve-out; see
-/// <c>PrintSink</c> in the end-to-end tests for the host-side rules.
+/// Viewer asks the host agent to render a document of the host's to a PDF; the host
+/// answers with the same message naming the PDF, or with a "print" notice saying why not.
 /// </summary>
 /// <remarks>
 /// The file itself travels over a transfer stream; this message only announces
@@ -159,7 +156,7 @@ public sealed record ElevationResult : ControlMessage
 /// </remarks>
 public sealed record RequestPrintToPdf : ControlMessage
 {
-    /// <summary>Path of the file on the viewer's disk.</summary>
+    /// <summary>Path of the document on the host's disk; in the answer, of the PDF there.</summary>
     public required string SourcePath { get; init; }
     /// <remarks>
     /// False saves the file beside where it landed rather than printing it.

@@ -107,6 +107,10 @@ public static class RemotePrinting
     public static bool PrintLocally(string pdfPath, bool printDirectly)
     {
         if (!File.Exists(pdfPath)) return false;
+        // Off Windows the shell verbs mean nothing: lp prints where it is installed, and what
+        // fails to print is opened instead, as the "print" verb falls back below.
+        if (!OperatingSystem.IsWindows())
+            return printDirectly && TryRun("lp", pdfPath) || TryRun("xdg-open", pdfPath);
         try
         {
             // The process is not awaited, so true only means the shell started it.
@@ -131,6 +135,23 @@ public static class RemotePrinting
             {
                 return false;
             }
+        }
+    }
+
+    /// <summary>
+    /// Runs a tool on the file. One that fails says so at once; one still running after a few
+    /// seconds (a viewer that stays open) is taken to have the file.
+    /// </summary>
+    static bool TryRun(string tool, string path)
+    {
+        try
+        {
+            using var process = Process.Start(new ProcessStartInfo(tool, [path]));
+            return process is not null && (!process.WaitForExit(5_000) || process.ExitCode == 0);
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            return false;
         }
     }
 }

@@ -1151,7 +1151,11 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
             connection.SessionTicket, expectedKey,
             cancellationToken).ConfigureAwait(false);
 
-        var session = new ViewerSession(channel, transport.Mode) { ShareClipboardFiles = _settings.ClipboardFilesEnabled };
+        var session = new ViewerSession(channel, transport.Mode)
+        {
+            ShareClipboardFiles = _settings.ClipboardFilesEnabled,
+            DownloadDirectory = _settings.ResolveDownloadDirectory(),
+        };
 
         // Send the stored unattended password, if any; otherwise ask for one.
         var wantsPassword = handshake.Challenge.AcceptedMethods.Contains(AuthMethod.SessionPassword);

@@ -26,6 +26,7 @@ public sealed class ViewerSession : IAsyncDisposable
     private FileTransferService? _files;
     private ClipboardSync? _clipboard;
     private TcpTunnelClient? _tunnels;
+    private TaskCompletionSource<RequestPrintToPdf>? _printing;
     private Audio.IAudioPlayback? _audioPlayback;
     private Audio.OpusAudioDecoder? _audioDecoder;
 
@@ -85,6 +86,9 @@ public sealed class ViewerSession : IAsyncDisposable
     /// as text. The text still syncs either way.
     /// </summary>
     public bool ShareClipboardFiles { get; set; } = true;
+
+    /// <summary>Where a PDF printed on the remote machine lands.</summary>
+    public string DownloadDirectory { get; set; } = new Client.AgentSettings().ResolveDownloadDirectory();
 
     public SessionReady? Ready { get; private set; }
 
@@ -403,6 +407,7 @@ public sealed class ViewerSession : IAsyncDisposable
                 await SwallowAsync(heartbeat).ConfigureAwait(false);
                 await SwallowAsync(_inputPump).ConfigureAwait(false);
 
+                _printing?.TrySetException(new IOException(reason));
                 Ended?.Invoke(reason);
             }
         }
@@ -525,7 +530,17 @@ public sealed class ViewerSession : IAsyncDisposable
                 break;
 
             case HostNotice notice:
+                if (notice.Topic is "print" or "print-off")
+                {
+                    _printing?.TrySetException(notice.Topic == "print-off"
+                        ? new UnauthorizedAccessException(notice.Message)
+                        : new IOException(notice.Message));
+                }
                 NoticeReceived?.Invoke(notice);
+                break;
+
+            case RequestPrintToPdf printed:
+                _printing?.TrySetResult(printed);
                 break;
 
             case SessionEnd end:
@@ -664,13 +679,29 @@ public sealed class ViewerSession : IAsyncDisposable
         return SessionHandshake.SendControlAsync(_channel, new RequestKeyFrame(), cancellationToken).AsTask();
     }
 
-    /// <summary>Asks the host to render a document to a PDF instead of sending it.</summary>
-    public Task RequestPrintAsync(string remotePath, bool printOnArrival, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Asks the host to render a document to a PDF instead of sending it, downloads the PDF into
+    /// <see cref="DownloadDirectory"/> and, with <paramref name="printOnArrival"/>, prints it here.
+    /// Returns where the PDF landed; the host's refusal or render error is thrown.
+    /// </summary>
+    public async Task<string> RequestPrintAsync(string remotePath, bool printOnArrival, CancellationToken cancellationToken = default)
     {
-        return SessionHandshake.SendControlAsync(
+        var answer = new TaskCompletionSource<RequestPrintToPdf>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _printing = answer;
+        await SessionHandshake.SendControlAsync(
             _channel,
             new RequestPrintToPdf { SourcePath = remotePath, PrintOnArrival = printOnArrival },
-            cancellationToken).AsTask();
+            cancellationToken).ConfigureAwait(false);
+
+        // The answer names the PDF on the host, whose separator may not be this machine's.
+        var pdf = (await answer.Task.WaitAsync(cancellationToken).ConfigureAwait(false)).SourcePath;
+        var local = Path.Combine(DownloadDirectory, pdf[(pdf.LastIndexOfAny(['/', '\\']) + 1)..]);
+        await Files.DownloadAsync(pdf, local, cancellationToken).ConfigureAwait(false);
+        if (printOnArrival && !await Task.Run(() => RemotePrinting.PrintLocally(local, printDirectly: true), cancellationToken).ConfigureAwait(false))
+        {
+            throw new IOException($"The PDF is in {local}, but nothing on this machine could print or open it.");
+        }
+        return local;
     }
 
     /// <summary>Asks the host for elevation.</summary>

@@ -42,6 +42,11 @@ public sealed partial class FileTransferViewModel : ViewModelBase
     [ObservableProperty]
     private bool _isBusy;
 
+    /// <summary>False once the host said remote printing is off there.</summary>
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(PrintRemoteCommand))]
+    private bool _canPrint = true;
+
     public FileTransferViewModel(ShellViewModel shell)
     {
         _shell = shell;
@@ -69,6 +74,7 @@ public sealed partial class FileTransferViewModel : ViewModelBase
         _session = session;
         SessionName = title;
         HasSession = true;
+        CanPrint = true;
         Error = null;
         session.Files.TransferChanged += OnTransferChanged;
         // Both tasks are discarded, but each catches its own failures into Error.
@@ -504,6 +510,40 @@ public sealed partial class FileTransferViewModel : ViewModelBase
         }
 
         await RefreshLocalAsync();
+    }
+
+    /// <summary>The host renders the remote file to a PDF, which comes back into the download folder.</summary>
+    [RelayCommand(CanExecute = nameof(CanPrint))]
+    private async Task PrintRemoteAsync()
+    {
+        var session = _session;
+        var row = SelectedRemote;
+        if (session == null || row == null || row.IsDirectory)
+        {
+            Error = EvnoNo.App.Localization.Localizer.Get(session == null ? "TransferNoSession" : "TransferPickRemote");
+            return;
+        }
+
+        Error = null;
+        IsBusy = true;
+        try
+        {
+            var pdf = await session.RequestPrintAsync(row.FullPath, _shell.Settings.PrintOnArrival);
+            Error = EvnoNo.App.Localization.Localizer.Format("TransferReceived", pdf);
+        }
+        catch (UnauthorizedAccessException ex)
+        {
+            CanPrint = false;
+            Error = ex.Message;
+        }
+        catch (Exception ex)
+        {
+            Error = ex.Message;
+        }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     /// <summary>ローカルフォルダ直下に置くファイルのフルパスを求める。</summary>

@@ -480,6 +480,29 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
     }
 
     [Fact(Timeout = 30_000)]
+    public async Task APdfPrintedOnTheHostArrivesInTheViewersDownloadsUnlessTheHostTurnedPrintingOff()
+    {
+        AgentSettings host = null!;
+        var downloads = string.Empty;
+        await using var agents = await TwoAgents.StartAsync(settings => host = settings, settings => downloads = settings.DownloadDirectory!);
+        await using var session = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+        _ = session.RunAsync(_cancel);
+        var pdf = Path.Combine(agents.Folder("host-files"), "report.pdf");
+        var content = new byte[300_000];
+        new Random(3).NextBytes(content);
+        await File.WriteAllBytesAsync(pdf, content, _cancel);
+
+        var arrived = await session.RequestPrintAsync(pdf, printOnArrival: false, _cancel);
+        Assert.Equal(Path.Combine(downloads, "report.pdf"), arrived);
+        Assert.Equal(content, await File.ReadAllBytesAsync(arrived, _cancel));
+
+        host.RemotePrintingEnabled = false;
+        var refused = await Assert.ThrowsAsync<UnauthorizedAccessException>(() => session.RequestPrintAsync(pdf, false, _cancel));
+        Assert.Equal("Remote printing is turned off on this machine.", refused.Message);
+        await session.EndAsync();
+    }
+
+    [Fact(Timeout = 30_000)]
     public async Task AClipboardNotGrantedIsNotShared()
     {
         await using var agents = await TwoAgents.StartAsync();
