@@ -145,7 +145,7 @@ public sealed record ElevationResult : ControlMessage
 }
 /// <summary>
 /// Viewer asks the host agent to render a document of the host's to a PDF; the host
-/// answers with the same message naming the PDF, or with a "print" notice saying why not.
+/// answers with the same message naming the PDF, or with a "print" ("print-off") notice saying why not.
 /// </summary>
 /// <remarks>
 /// The file itself travels over a transfer stream; this message only announces
