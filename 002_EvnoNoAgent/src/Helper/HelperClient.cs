@@ -137,24 +137,30 @@ internal sealed class HelperClient : IDisposable
         }
     }
 
-    public void Send(in InputEvent input)
+    public void Send(in InputEvent input) => Write(HelperMessage.Input, JsonSerializer.SerializeToUtf8Bytes(input, EvnoNoJson.Options));
+
+    /// <summary>Asks the helper, which runs as the system account, to raise Ctrl+Alt+Del; false when it cannot be asked.</summary>
+    public bool SendSecureAttention() => Write(HelperMessage.SecureAttention, ReadOnlyMemory<byte>.Empty);
+
+    private bool Write(HelperMessage kind, ReadOnlyMemory<byte> body)
     {
         // The field is read once, so a Disconnect that runs at the same moment cannot null it
         // between the check and the write.
         var pipe = _pipe;
         if (pipe is null || !pipe.IsConnected)
         {
-            return;
+            return false;
         }
         try
         {
-            var body = JsonSerializer.SerializeToUtf8Bytes(input, EvnoNoJson.Options);
-            HelperChannel.WriteAsync(pipe, HelperMessage.Input, body, _lifetime.Token).GetAwaiter().GetResult();
+            HelperChannel.WriteAsync(pipe, kind, body, _lifetime.Token).GetAwaiter().GetResult();
+            return true;
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or OperationCanceledException)
         {
             // Any failed write drops the connection, and a later TryConnect opens a new one.
             Disconnect();
+            return false;
         }
     }
 

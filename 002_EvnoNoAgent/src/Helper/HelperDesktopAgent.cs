@@ -72,7 +72,8 @@ public static class HelperDesktopAgent
     {
         using var connection = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         var inputs = new ConcurrentQueue<InputEvent>();
-        var desk = new Thread(() => DeskLoop(pipe, inputs, connection.Token)) { IsBackground = true, Name = "EvnoNo helper desk" };
+        var injector = new SendInputInjector();
+        var desk = new Thread(() => DeskLoop(pipe, inputs, injector, connection.Token)) { IsBackground = true, Name = "EvnoNo helper desk" };
         desk.Start();
         try
         {
@@ -91,6 +92,11 @@ public static class HelperDesktopAgent
                     try { inputs.Enqueue(JsonSerializer.Deserialize<InputEvent>(message.Value.Body.Span, EvnoNoJson.Options)); }
                     catch (JsonException) { }
                 }
+                else if (message.Value.Kind == HelperMessage.SecureAttention)
+                {
+                    // This process runs as the system account, which SendSAS asks for.
+                    HelperLog.Write(injector.TrySendSecureAttention() ? "desktop: Ctrl+Alt+Del sent" : "desktop: Ctrl+Alt+Del could not be sent");
+                }
             }
         }
         finally
@@ -100,9 +106,8 @@ public static class HelperDesktopAgent
         }
     }
 
-    private static void DeskLoop(NamedPipeServerStream pipe, ConcurrentQueue<InputEvent> inputs, CancellationToken cancellationToken)
+    private static void DeskLoop(NamedPipeServerStream pipe, ConcurrentQueue<InputEvent> inputs, SendInputInjector injector, CancellationToken cancellationToken)
     {
-        var injector = new SendInputInjector();
         string? desktop = null;
         var pixels = Array.Empty<byte>();
         var previous = Array.Empty<byte>();

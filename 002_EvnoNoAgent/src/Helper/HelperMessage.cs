@@ -16,4 +16,5 @@ internal enum HelperMessage : byte
     Input = 2,
     Keepalive = 3,
     Hello = 4,
+    SecureAttention = 5,
 }

@@ -141,6 +141,12 @@ public sealed class SecureDesktopCapture : IScreenCapture
         return true;
     }
 
+    /// <summary>
+    /// Asks the helper to raise Ctrl+Alt+Del, connecting to it first when the picture has not needed
+    /// it yet. False when there is no helper to ask.
+    /// </summary>
+    public bool TrySendSecureAttention() => _helper.TryConnect(400) && _helper.SendSecureAttention();
+
     public void Dispose()
     {
         // The helper connection is closed first, and the local backend, which this class was

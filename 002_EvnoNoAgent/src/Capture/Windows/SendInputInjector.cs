@@ -101,13 +101,13 @@ public sealed class SendInputInjector : IInputInjector
 
     /// <summary>
     /// Windows only lets a service or the system account raise the secure attention sequence, which
-    /// is what the lock-screen helper runs as.
+    /// is what the lock-screen helper runs as; any other process asks the helper to.
     /// </summary>
     public bool TrySendSecureAttention()
     {
         using var identity = WindowsIdentity.GetCurrent();
         if (!identity.IsSystem)
-            return false;
+            return _secure?.TrySendSecureAttention() == true;
         try
         {
             SendSAS(false);
