@@ -930,6 +930,10 @@ public sealed partial class SessionWindowViewModel : ViewModelBase
         // One last frame, for the contact's card.
         SaveThumbnail();
         await StopRecordingAsync().ConfigureAwait(false);
+        // A tab closed while its session runs ends it as Disconnect does, so the host hears an
+        // end rather than a lost link.
+        if (Session.EndKind is SessionEndKind.Unknown)
+            await Session.EndAsync("Closed by the viewer.").ConfigureAwait(false);
         await Session.DisposeAsync().ConfigureAwait(false);
     }
 

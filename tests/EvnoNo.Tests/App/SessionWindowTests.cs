@@ -380,6 +380,28 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     }
 
     [AvaloniaFact(Timeout = 60_000)]
+    public async Task ClosingASessionTabEndsTheSessionOnTheHost()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.AcceptCommand.Execute(null);
+        var ended = new TaskCompletionSource<SessionEndKind>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Shell.Agent.HostSessionEnded += (session, _) => ended.TrySetResult(session.EndKind);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        await UntilAsync(() => host.Shell.Agent.ActiveHostSessions.Count == 1, "the host's session");
+
+        // The tab's × in the session window: the host hears an end, not a lost link.
+        var tabs = new SessionHostViewModel();
+        _ = new EvnoNo.App.Views.SessionWindow { DataContext = tabs };
+        tabs.Add(window);
+        tabs.CloseCommand.Execute(window);
+        Assert.Equal(SessionEndKind.PeerHungUp, await ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task ATunnelCarriesAServiceAndAPortInUseIsRefused()
     {
         await using var server = await RunningServer.StartAsync();
