@@ -148,8 +148,9 @@ public sealed partial class SessionWindowViewModel : ViewModelBase
         // says its condition holds.
         session.NoticeReceived += notice => Dispatcher.UIThread.Post(() =>
             ElevationMessage = notice.Active ? notice.Message ?? string.Empty : string.Empty);
-        // Only an accepted request restarts the host; a refused one leaves the link as it is.
-        session.ElevationAnswered += result => Dispatcher.UIThread.Post(() => _elevating = result.Success);
+        // Only an answer that says the host is restarting drops the link on purpose; a refused
+        // one, or "already elevated", leaves the link as it is.
+        session.ElevationAnswered += result => Dispatcher.UIThread.Post(() => _elevating = result.Reconnecting);
         session.ClipboardFilesReceived += paths => Dispatcher.UIThread.Post(() =>
             ShowToast(Localizer.Format("ClipboardFilesReceived", paths.Count)));
         session.Ended += reason => Dispatcher.UIThread.Post(() => OnEnded(reason ?? string.Empty));
