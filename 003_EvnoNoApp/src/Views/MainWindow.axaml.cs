@@ -433,7 +433,14 @@ public partial class MainWindow : Window
         {
             // An end the user asked for shows no notice; otherwise the text depends on whether the
             // session ever connected.
-            if (!model.IsCancellationRequested)
+            // The host's reason is worded for its own side ("Ended from this machine."): an end
+            // the other side asked for is told in this side's words, as the session's own view does.
+            if (!model.IsCancellationRequested && model.Session.EndKind is SessionEndKind.PeerHungUp)
+            {
+                var (title, text) = SessionEndText.For(SessionEndKind.PeerHungUp, reason ?? string.Empty, model.Session.Ready?.HostName ?? model.Title);
+                NoticeWindow.Show(title, text);
+            }
+            else if (!model.IsCancellationRequested)
             {
                 NoticeWindow.Show(model.Session.Ready is not null
                     ? Localizer.Get("Disconnected")
