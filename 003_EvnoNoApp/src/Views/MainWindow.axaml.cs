@@ -399,11 +399,19 @@ public partial class MainWindow : Window
             _sessions = null;
         };
         model.RetryRequested += target => { _shell?.Connectivity.Nudge(); _shell?.Home.ReconnectAsync(target); };
-        // The session asked for more rights than it has: reconnect with those rights.
-        model.ElevationReconnectRequested += target => Dispatcher.UIThread.Post(() =>
+        // The session asked for more rights than it has: wait for the host's elevated instance,
+        // counting attempts in this window, and say so when it does not come back.
+        model.ElevationReconnectRequested += target => Dispatcher.UIThread.Post(async () =>
         {
             SessionWindow.ArrangeUnlock(model);
-            _shell?.Home.ReconnectAsync(target);
+            if (await _shell!.Home.ReconnectAfterElevationAsync(target, model.ShowElevationWait))
+            {
+                model.CloseAfterElevation();
+            }
+            else
+            {
+                model.ShowElevationFailed();
+            }
         });
         // The link itself was lost: reconnect in the background.
         model.DropReconnectRequested += target => Dispatcher.UIThread.Post(async () =>
