@@ -401,11 +401,19 @@ public partial class MainWindow : Window
             _sessions = null;
         };
         model.RetryRequested += target => { _shell?.Connectivity.Nudge(); _shell?.Home.ReconnectAsync(target); };
-        // The session asked for more rights than it has: reconnect with those rights.
-        model.ElevationReconnectRequested += target => Dispatcher.UIThread.Post(() =>
+        // The session asked for more rights than it has: wait for the host's elevated instance,
+        // counting attempts in this window, and say so when it does not come back.
+        model.ElevationReconnectRequested += target => Dispatcher.UIThread.Post(async () =>
         {
             SessionWindow.ArrangeUnlock(model);
-            _shell?.Home.ReconnectAsync(target);
+            if (await _shell!.Home.ReconnectAfterElevationAsync(target, model.ShowElevationWait))
+            {
+                model.CloseAfterElevation();
+            }
+            else
+            {
+                model.ShowElevationFailed();
+            }
         });
         // The link itself was lost: reconnect in the background.
         model.DropReconnectRequested += target => Dispatcher.UIThread.Post(async () =>
@@ -435,7 +443,14 @@ public partial class MainWindow : Window
         {
             // An end the user asked for shows no notice; otherwise the text depends on whether the
             // session ever connected.
-            if (!model.IsCancellationRequested)
+            // The host's reason is worded for its own side ("Ended from this machine."): an end
+            // the other side asked for is told in this side's words, as the session's own view does.
+            if (!model.IsCancellationRequested && model.Session.EndKind is SessionEndKind.PeerHungUp)
+            {
+                var (title, text) = SessionEndText.For(SessionEndKind.PeerHungUp, reason ?? string.Empty, model.Session.Ready?.HostName ?? model.Title);
+                NoticeWindow.Show(title, text);
+            }
+            else if (!model.IsCancellationRequested)
             {
                 NoticeWindow.Show(model.Session.Ready is not null
                     ? Localizer.Get("Disconnected")
