@@ -58,11 +58,11 @@ public partial class HomeView : UserControl
         };
         row.Classes.Add("row");
 
-        // Columns: thumbnail, text that takes the remaining width, favourite, connect. Only the
+        // Columns: thumbnail, text that takes the remaining width, favourite, wake, connect. Only the
         // star column shrinks, so long names get trimmed instead of pushing the buttons off.
         var grid = new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto"),
+            ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto,Auto"),
             ColumnSpacing = 11
         };
         row.Child = grid;
@@ -163,6 +163,15 @@ public partial class HomeView : UserControl
         favouriteButton.Content = favouriteGlyph;
         grid.Children.Add(favouriteButton);
 
+        // Wake-on-LAN, as My devices' rows show it
+        var wakeButton = new Button { Content = "⏻", VerticalAlignment = VerticalAlignment.Center };
+        wakeButton.Classes.Add("small");
+        Grid.SetColumn(wakeButton, 3);
+        wakeButton.Bind(Button.CommandProperty, ViewModelBinding("WakeCommand"));
+        wakeButton.Bind(Button.CommandParameterProperty, new Binding());
+        ToolTip.SetTip(wakeButton, "Wake-on-LAN");
+        grid.Children.Add(wakeButton);
+
         // Connect
         var connectButton = new Button
         {
@@ -170,7 +179,7 @@ public partial class HomeView : UserControl
         };
         connectButton.Classes.Add("primary");
         connectButton.Classes.Add("small");
-        Grid.SetColumn(connectButton, 3);
+        Grid.SetColumn(connectButton, 4);
         connectButton.Bind(Button.CommandProperty, ViewModelBinding("ConnectToMachineCommand"));
         // Same as the favourite button: the command receives the Host bound to this row.
         connectButton.Bind(Button.CommandParameterProperty, new Binding());
