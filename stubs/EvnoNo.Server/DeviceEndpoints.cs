@@ -276,7 +276,10 @@ public static class DeviceEndpoints
         }
 
         await hub.Clients.Group(SignalingHub.DeviceGroup(host.Id)).SendAsync("SessionInvitation", notice, context.RequestAborted);
-        return Results.Json(new SessionInvitationResponse { Success = true, TargetOnline = true, TargetName = host.Alias ?? host.MachineName });
+        return Results.Json(new SessionInvitationResponse
+        {
+            Success = true, TargetOnline = true, TargetName = host.Alias ?? host.MachineName, TargetIdentityKey = host.IdentityKey,
+        });
     }
 
     /// <summary>Both shapes of the connect body: the account client's and the anonymous device's.</summary>

@@ -23,6 +23,12 @@ public sealed record SessionInvitationResponse
     /// holds instead of only its number.
     /// </summary>
     public string? TargetName { get; init; }
+
+    /// <summary>
+    /// The identity key the other machine registered, so the inviting machine knows that device
+    /// when it connects back.
+    /// </summary>
+    public string? TargetIdentityKey { get; init; }
 }
 
 /// <summary>

@@ -20,6 +20,40 @@ public sealed partial class EvnoNoAgent
     private readonly ConcurrentDictionary<string, (string SessionId, DateTimeOffset At)> _offers = new();
 
     /// <summary>
+    /// The devices this machine invited into a session, by identity key: what each invitation
+    /// named, and until when.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, (SessionPermissions Permissions, DateTimeOffset ExpiresAt)> _invited = new();
+
+    /// <summary>
+    /// Invites a device into a session. Until the invitation expires, that device is let in with the
+    /// permissions it names, without a password or the local user's consent.
+    /// </summary>
+    public async Task<SessionInvitationResponse> InviteAsync(SessionInvitationRequest request, CancellationToken cancellationToken = default)
+    {
+        var expiresAt = DateTimeOffset.UtcNow.AddSeconds(request.ExpiresInSeconds);
+        var response = await Api.InviteAsync(request, cancellationToken).ConfigureAwait(false);
+        if (response.Success && response.TargetIdentityKey is { } invited)
+        {
+            var named = request.Permissions;
+            _invited[invited] = (new SessionPermissions
+            {
+                ControlInput = named.ControlKeyboardAndMouse,
+                TransferFiles = named.TransferFiles,
+                ShareClipboard = named.ShareClipboard,
+                CaptureAudio = named.ShareAudio,
+                RecordSession = named.RecordSession,
+            }, expiresAt);
+        }
+
+        return response;
+    }
+
+    /// <summary>What an invitation still in force grants this viewer, or null.</summary>
+    private SessionPermissions? InvitedGrant(ViewerHello hello) =>
+        _invited.TryGetValue(hello.IdentityKey, out var invited) && invited.ExpiresAt > DateTimeOffset.UtcNow ? invited.Permissions : null;
+
+    /// <summary>
     /// Registers this machine under the signed-in account and comes online: signalling, policy, and
     /// hosting when it starts on launch.
     /// </summary>
@@ -77,9 +111,9 @@ public sealed partial class EvnoNoAgent
 
     /// <summary>
     /// One incoming viewer, on whichever path it came: the handshake, then what it may do — a grant
-    /// carried over from an elevation restart or a dropped link, the unattended or the session
-    /// password, or the saved interactive-access choice and the local user's consent, always within
-    /// what this machine allows — then the session until it ends.
+    /// carried over from an elevation restart or a dropped link, an invitation this machine sent,
+    /// the unattended or the session password, or the saved interactive-access choice and the local
+    /// user's consent, always within what this machine allows — then the session until it ends.
     /// </summary>
     private async Task RunHostSessionAsync(Stream stream, CancellationToken cancellationToken)
     {
@@ -97,7 +131,9 @@ public sealed partial class EvnoNoAgent
                 RemoteAddress = (stream as NetworkStream)?.Socket.RemoteEndPoint?.ToString(),
             };
 
-            var proof = await session.ChallengeAsync(SessionPasswordHash, cancellationToken).ConfigureAwait(false);
+            // A device this machine invited is asked for no password.
+            var proof = await session.ChallengeAsync(
+                SessionPasswordHash, InvitedGrant(handshake.Hello) is null, cancellationToken).ConfigureAwait(false);
             var (granted, refusal) = await GrantAsync(session, handshake, proof, cancellationToken).ConfigureAwait(false);
             if (granted is null)
             {
@@ -162,6 +198,11 @@ public sealed partial class EvnoNoAgent
         if ((ElevationHandoff.TryConsume(fingerprint) ?? ResumeGrants.TryConsume(fingerprint)) is { } carried)
         {
             return (carried, string.Empty);
+        }
+
+        if (InvitedGrant(handshake.Hello) is { } invited)
+        {
+            return (invited, string.Empty);
         }
 
         switch (proof)

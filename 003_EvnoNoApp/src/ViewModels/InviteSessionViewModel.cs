@@ -91,7 +91,7 @@ public sealed partial class InviteSessionViewModel : ModalViewModel
         try
         {
             var target = Target.Trim();
-            var result = await _shell.Agent.Api.InviteAsync(new SessionInvitationRequest
+            var result = await _shell.Agent.InviteAsync(new SessionInvitationRequest
             {
                 TargetDevice = target,
                 SourceDeviceId = sourceDeviceId,

@@ -45,7 +45,7 @@ internal sealed class SessionPair : IAsyncDisposable
             var handshake = await SessionHandshake.PerformAsHostAsync(
                 hostChannel, DeviceIdentity.Generate(), "Host PC", HostSession.DescribePlatform(), _ => true, cancellationToken);
             var host = new HostSession(hostChannel, handshake, settings, "session-1");
-            var proof = await host.ChallengeAsync(sessionPasswordHash, cancellationToken);
+            var proof = await host.ChallengeAsync(sessionPasswordHash, true, cancellationToken);
             if (grant(proof) is { } permissions)
             {
                 await host.AcceptAsync(permissions, cancellationToken);

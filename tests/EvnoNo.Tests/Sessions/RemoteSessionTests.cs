@@ -127,6 +127,33 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
     }
 
     [Fact(Timeout = 30_000)]
+    public async Task AnInvitedDeviceComesInUnaskedWithTheNamedPermissionsAndAnotherIsAsked()
+    {
+        await using var agents = await TwoAgents.StartAsync(serverSettings: ["--Accounts:0:Email=al@example.test", "--Accounts:0:Password=correct-horse-9"]);
+        Assert.Null(await agents.Host.SignInAsync("al@example.test", "correct-horse-9", null, _cancel));
+        agents.Host.SessionPasswordHash = PasswordHasher.Hash("one-time");
+        var asked = new List<string>();
+        agents.Consent = connection => { asked.Add(connection.ViewerName); return connection.Permissions; };
+        agents.Viewer.PasswordPrompt = (_, _) => throw new InvalidOperationException("The invited device should not be asked.");
+        var other = await agents.StartAgentAsync("other");
+
+        var invitation = await agents.Host.InviteAsync(new()
+        {
+            TargetDevice = agents.Viewer.NumericId, SourceDeviceId = agents.Host.Device!.Id,
+            Permissions = new() { ControlKeyboardAndMouse = false, ShareAudio = true, RecordSession = true },
+        }, _cancel);
+        await using var invited = await agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+        await using var uninvited = await other.ConnectToAsync(agents.Host.NumericId, null, null, _cancel);
+
+        Assert.True(invitation.Success);
+        Assert.Equal((false, true, true), (invited.Permissions.ControlInput, invited.Permissions.CaptureAudio, invited.Permissions.RecordSession));
+        Assert.Equal(["other"], asked);
+        Assert.Equal((true, false), (uninvited.Permissions.ControlInput, uninvited.Permissions.CaptureAudio));
+        await invited.EndAsync();
+        await uninvited.EndAsync();
+    }
+
+    [Fact(Timeout = 30_000)]
     public async Task TheConsentPromptSeesTheViewerAndWhatItTicksIsCappedByTheSettings()
     {
         await using var agents = await TwoAgents.StartAsync(host: settings => settings.AllowTcpTunnels = false);
