@@ -1206,9 +1206,14 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
             // this session. The entry removes itself when the session ends.
             var key = sessionId.Replace("-", string.Empty);
             _viewerSessions[key] = session;
-            session.Ended += reason => _viewerSessions.TryRemove(key, out _);
+            // The server records the end too, so every row of the history has its duration.
+            session.Ended += reason =>
+            {
+                _viewerSessions.TryRemove(key, out _);
+                _ = signaling.EndSessionAsync(sessionId, reason ?? "The session ended.", CancellationToken.None);
+            };
 
-            var mode = transport.Mode == TransportMode.Direct ? "p2p" : transport.Mode == TransportMode.Turn ? "turn" : "relay";
+            var mode = transport.Mode == TransportMode.Direct ? "direct-tcp" : transport.Mode == TransportMode.Turn ? "turn" : "relay";
             // An opening report with zero bytes records the transport mode as soon as the session
             // is up.
             _ = signaling.ReportSessionStatsAsync(connection.SessionId, 0, 0, mode, CancellationToken.None);

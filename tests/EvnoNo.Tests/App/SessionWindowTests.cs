@@ -187,6 +187,36 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     }
 
     [AvaloniaFact(Timeout = 60_000)]
+    public async Task ADirectSessionIsInTheHistoryAsDirectWithItsEnd()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", settings =>
+        {
+            AskTheHost(settings);
+            settings.AllowDirectConnections = true;
+        });
+        Assert.Null(await host.RegisterAsync("noa@example.test"));
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.AcceptCommand.Execute(null);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer", settings => settings.AllowDirectConnections = true);
+        var window = await ConnectAsync(viewer, host.Shell.NumericId);
+        Assert.NotNull(window);
+        await UntilAsync(() => !window.IsConnecting, "the first picture");
+
+        await window.DisconnectCommand.ExecuteAsync(null);
+        await window.CleanupAsync();
+        var history = host.Shell.HistoryPage;
+        for (var tries = 0; history.Rows.FirstOrDefault()?.Record.EndedAt is null && tries < 50; tries++)
+        {
+            await Task.Delay(100, TestContext.Current.CancellationToken);
+            await history.RefreshAsync();
+        }
+        var row = Assert.Single(history.Rows);
+        Assert.True(row.IsDirect);
+        Assert.NotNull(row.Record.EndedAt);
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task FilesMoveBothWaysWhileUngrantedToolsSayWhyAndTheHostsCardEndsTheSession()
     {
         await using var server = await RunningServer.StartAsync();
