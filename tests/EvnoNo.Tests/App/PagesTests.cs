@@ -63,6 +63,22 @@ public sealed class PagesTests
     }
 
     [AvaloniaFact(Timeout = 60_000)]
+    public async Task ADeviceRenamedOnMyDevicesIsListedUnderItsNewName()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var app = await AppHarness.StartAsync(server, "desk");
+        Assert.Null(await app.RegisterAsync("lea@example.test"));
+        var page = app.Shell.DevicesPage;
+        app.Shell.NavigateCommand.Execute(ShellPage.Devices);
+        await UntilAsync(() => page.Devices.Count == 1, "this machine");
+
+        await page.RenameCommand.ExecuteAsync((page.Devices[0], "office"));
+        await page.RefreshCommand.ExecuteAsync(null);
+        Assert.Null(page.Error);
+        Assert.Equal("office", Assert.Single(page.Devices).DisplayName);
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
     public async Task AnnouncementsShowDismissForGoodAndCountAsNotifications()
     {
         var folder = Directory.CreateTempSubdirectory("evnono-announcement-").FullName;
