@@ -8,5 +8,7 @@ public partial class RecordingsView : UserControl
     {
         // Loads the XAML; its compiled bindings expect a RecordingsViewModel DataContext.
         InitializeComponent();
+        // The folder button asks through the picker the Settings page uses.
+        SettingsView.ProvideFolderPicker(this);
     }
 }

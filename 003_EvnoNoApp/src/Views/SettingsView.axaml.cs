@@ -9,27 +9,33 @@ namespace EvnoNo.App.Views;
 
 public partial class SettingsView : UserControl
 {
-    private readonly Func<Task<string?>> _picker;
-
     public SettingsView()
     {
         InitializeComponent();
-        // The recording-folder command asks through this picker while the page is shown.
-        _picker = PickFolderAsync;
-        AttachedToVisualTree += (_, _) => SettingsViewModel.FolderPicker = _picker;
-        DetachedFromVisualTree += (_, _) =>
+        ProvideFolderPicker(this);
+    }
+
+    /// <summary>
+    /// The recording-folder command asks through <paramref name="view"/>'s picker while the view
+    /// is shown: this page's, or the Recordings page's.
+    /// </summary>
+    internal static void ProvideFolderPicker(Control view)
+    {
+        Func<Task<string?>> picker = () => PickFolderAsync(view);
+        view.AttachedToVisualTree += (_, _) => SettingsViewModel.FolderPicker = picker;
+        view.DetachedFromVisualTree += (_, _) =>
         {
-            if (SettingsViewModel.FolderPicker == _picker)
+            if (SettingsViewModel.FolderPicker == picker)
             {
                 SettingsViewModel.FolderPicker = null;
             }
         };
     }
 
-    private async Task<string?> PickFolderAsync()
+    private static async Task<string?> PickFolderAsync(Control view)
     {
         // With no storage provider, return null as for a cancelled pick.
-        if (TopLevel.GetTopLevel(this)?.StorageProvider is not { } storage)
+        if (TopLevel.GetTopLevel(view)?.StorageProvider is not { } storage)
         {
             return null;
         }
