@@ -1206,11 +1206,16 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
             // this session. The entry removes itself when the session ends.
             var key = sessionId.Replace("-", string.Empty);
             _viewerSessions[key] = session;
-            // The server records the end too, so every row of the history has its duration.
+            // The server records the end too, so the history has its duration. Only an end one side
+            // said: the server passes it on to the host, which lets a viewer whose link went without
+            // a word back in unasked only while it sees that link as lost.
             session.Ended += reason =>
             {
                 _viewerSessions.TryRemove(key, out _);
-                _ = signaling.EndSessionAsync(sessionId, reason ?? "The session ended.", CancellationToken.None);
+                if (session.EndKind is not (SessionEndKind.Unknown or SessionEndKind.ConnectionLost))
+                {
+                    _ = signaling.EndSessionAsync(sessionId, reason ?? "The session ended.", CancellationToken.None);
+                }
             };
 
             var mode = transport.Mode == TransportMode.Direct ? "direct-tcp" : transport.Mode == TransportMode.Turn ? "turn" : "relay";
