@@ -1210,9 +1210,19 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
             // this session. The entry removes itself when the session ends.
             var key = sessionId.Replace("-", string.Empty);
             _viewerSessions[key] = session;
-            session.Ended += reason => _viewerSessions.TryRemove(key, out _);
+            // The server records the end too, so the history has its duration. Only an end one side
+            // said: the server passes it on to the host, which lets a viewer whose link went without
+            // a word back in unasked only while it sees that link as lost.
+            session.Ended += reason =>
+            {
+                _viewerSessions.TryRemove(key, out _);
+                if (session.EndKind is not (SessionEndKind.Unknown or SessionEndKind.ConnectionLost))
+                {
+                    _ = signaling.EndSessionAsync(sessionId, reason ?? "The session ended.", CancellationToken.None);
+                }
+            };
 
-            var mode = transport.Mode == TransportMode.Direct ? "p2p" : transport.Mode == TransportMode.Turn ? "turn" : "relay";
+            var mode = transport.Mode == TransportMode.Direct ? "direct-tcp" : transport.Mode == TransportMode.Turn ? "turn" : "relay";
             // An opening report with zero bytes records the transport mode as soon as the session
             // is up.
             _ = signaling.ReportSessionStatsAsync(connection.SessionId, 0, 0, mode, CancellationToken.None);
