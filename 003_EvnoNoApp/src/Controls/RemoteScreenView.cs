@@ -137,6 +137,7 @@ public sealed class RemoteScreenView : Decorator
             _frame?.Dispose();
             _frame = null;
             _frameSize = default;
+            _pointer.Source = null;
             _cursor?.Dispose();
             _cursor = null;
             _cursorPixels = null;

@@ -1,9 +1,13 @@
 using System.Net;
 using System.Net.Sockets;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using EvnoNo.Agent.Session;
+using EvnoNo.App.Controls;
 using EvnoNo.App.Localization;
 using EvnoNo.App.ViewModels;
+using EvnoNo.App.Views;
 using EvnoNo.Protocol.Messages;
 using EvnoNo.Tests.Desktop;
 using EvnoNo.Tests.Server;
@@ -22,12 +26,14 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     private static void AskTheHost(EvnoNo.Agent.Client.AgentSettings settings) => settings.SessionPasswordEnabled = false;
 
     /// <summary>Connects from the viewer's Home page; the window model as MainWindow builds it, or null.</summary>
-    private static async Task<SessionWindowViewModel?> ConnectAsync(AppHarness viewer, string target)
+    private static async Task<SessionWindowViewModel?> ConnectAsync(AppHarness viewer, string target, SessionHostViewModel? tabs = null)
     {
         SessionWindowViewModel? window = null;
         void Open(EvnoNo.Agent.Session.ViewerSession session, string title)
         {
             window = new SessionWindowViewModel(session, title, viewer.Shell) { AddressBookTarget = target };
+            // As MainWindow does, a tab in the open session window.
+            tabs?.Add(window);
             // SessionView starts the session's pump when the tab is shown.
             _ = session.RunAsync(CancellationToken.None);
         }
@@ -343,7 +349,7 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     }
 
     [AvaloniaFact(Timeout = 60_000)]
-    public async Task ADroppedLinkIsJoinedAgain()
+    public async Task ADroppedLinkIsJoinedAgainInTheSameWindow()
     {
         await using var server = await RunningServer.StartAsync();
         await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
@@ -353,6 +359,15 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         var first = await ConnectAsync(viewer, host.Shell.NumericId);
         Assert.NotNull(first);
         await UntilAsync(() => host.Shell.Agent.ActiveHostSessions.Count == 1, "the host's session");
+        // The session window as MainWindow opens it, showing the picture with the host's pointer.
+        var tabs = new SessionHostViewModel();
+        tabs.Add(first);
+        var shown = new SessionWindow { DataContext = tabs };
+        shown.Show();
+        var screen = shown.GetVisualDescendants().OfType<RemoteScreenView>().Single();
+        var move = InputEvent.Move(0.5f, 0.5f);
+        first.Session.SendInput(ref move);
+        await UntilAsync(() => !first.IsConnecting && first.Session.Cursor is { Bgra.Length: > 0 }, "the picture and pointer");
         // As MainWindow does: a lost link is joined again from Home.
         string? rejoin = null;
         first.DropReconnectRequested += target => rejoin = target;
@@ -371,12 +386,17 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         Assert.Equal(SessionEndKind.ConnectionLost, first.Session.EndKind);
         Assert.Equal(host.Shell.NumericId, rejoin);
         Assert.Equal(Localizer.Format("ReconnectingAttempt", "1"), first.EndedReason);
-        var second = await ConnectAsync(viewer, rejoin!);
+        await UntilAsync(() => screen.Session is null, "the view letting go");
+        // A tab of its own in the same window, which lays out again with the tab strip.
+        var second = await ConnectAsync(viewer, rejoin!, tabs);
         Assert.NotNull(second);
-        await UntilAsync(() => !second.IsConnecting, "the picture again");
+        shown.UpdateLayout();
+        Assert.Same(second.Session, screen.Session);
+        await UntilAsync(() => screen.GetVisualDescendants().OfType<Image>().First().Source is not null, "the picture again");
         await first.CleanupAsync();
         await second.DisconnectCommand.ExecuteAsync(null);
         await second.CleanupAsync();
+        shown.Close();
     }
 
     [AvaloniaFact(Timeout = 60_000)]
