@@ -383,10 +383,10 @@ public sealed class RemoteScreenView : Decorator
 
         if (!ScaleToFit)
         {
-            // At original size the desktop is centred when smaller than the view and pinned to the
-            // top-left when larger, never shifted to negative offsets.
-            double originalX = Math.Max(0, (bounds.Width - sourceWidth) / 2d);
-            double originalY = Math.Max(0, (bounds.Height - sourceHeight) / 2d);
+            // At original size the picture is drawn centred, so a desktop larger than the view
+            // starts at a negative offset with its middle showing.
+            double originalX = (bounds.Width - sourceWidth) / 2d;
+            double originalY = (bounds.Height - sourceHeight) / 2d;
             return new Rect(originalX, originalY, sourceWidth, sourceHeight);
         }
 
