@@ -457,8 +457,11 @@ public sealed partial class FileTransferViewModel : ViewModelBase
             IsBusy = false;
         }
 
-        // The pane is refreshed even when the upload failed.
+        // The pane is refreshed even when the upload failed; the listing's message does not
+        // replace the upload's outcome (such as the host's reason for refusing it).
+        var outcome = Error;
         await RefreshRemoteAsync();
+        Error = outcome;
     }
 
     [RelayCommand]
