@@ -1141,87 +1141,94 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
                 _ => "Connected through the relay; verifying identity...",
             }));
         var channel = new FrameChannel(transport.Stream, true);
-
-        // The identity key the server reported for the target, which the handshake must match.
-        var expectedKey = connection.TargetIdentityKey is { } encoded ? Convert.FromBase64String(encoded) : null;
-
-        var handshake = await SessionHandshake.PerformAsViewerAsync(
-            channel, _identity, ResolveCallerName(),
-            _api?.Profile?.Email,
-            connection.SessionTicket, expectedKey,
-            cancellationToken).ConfigureAwait(false);
-
         var session = new ViewerSession(channel, transport.Mode) { ShareClipboardFiles = _settings.ClipboardFilesEnabled };
-
-        // Send the stored unattended password, if any; otherwise ask for one.
-        var wantsPassword = handshake.Challenge.AcceptedMethods.Contains(AuthMethod.SessionPassword);
-        var password = unattendedPassword;
-        var asked = false;
-        if (wantsPassword && string.IsNullOrEmpty(password) && PasswordPrompt is not null)
+        try
         {
-            password = await PasswordPrompt(new PasswordRequest(handshake.HostDisplayName, targetDevice, false), cancellationToken).ConfigureAwait(false);
-            asked = true;
-        }
+            // The identity key the server reported for the target, which the handshake must match.
+            var expectedKey = connection.TargetIdentityKey is { } encoded ? Convert.FromBase64String(encoded) : null;
 
-        var failure = await session.AuthenticateAsync(
-            handshake.Challenge, password, handshake.ViewerEphemeralKey, handshake.HostEphemeralKey, cancellationToken).ConfigureAwait(false);
+            var handshake = await SessionHandshake.PerformAsViewerAsync(
+                channel, _identity, ResolveCallerName(),
+                _api?.Profile?.Email,
+                connection.SessionTicket, expectedKey,
+                cancellationToken).ConfigureAwait(false);
 
-        // This loop runs at most once, because each pass either breaks or returns. It is entered
-        // only when a non-empty password was actually sent and refused. A retry starts a whole new
-        // connection through the server, with a new ticket and handshake, rather than
-        // re-authenticating on this channel, which has just been disposed.
-        while (failure is not null && wantsPassword && PasswordPrompt is not null && !string.IsNullOrEmpty(password))
-        {
-            await session.DisposeAsync().ConfigureAwait(false);
-
-            var retry = await PasswordPrompt(new PasswordRequest(handshake.HostDisplayName, targetDevice, Retry: true), cancellationToken).ConfigureAwait(false);
-            if (string.IsNullOrEmpty(retry))
+            // Send the stored unattended password, if any; otherwise ask for one.
+            var wantsPassword = handshake.Challenge.AcceptedMethods.Contains(AuthMethod.SessionPassword);
+            var password = unattendedPassword;
+            var asked = false;
+            if (wantsPassword && string.IsNullOrEmpty(password) && PasswordPrompt is not null)
             {
-                break;
+                password = await PasswordPrompt(new PasswordRequest(handshake.HostDisplayName, targetDevice, false), cancellationToken).ConfigureAwait(false);
+                asked = true;
             }
 
-            // The retried password is the one that got in, unless a later retry's was.
-            var joined = await ConnectToAsync(targetDevice, retry, progress, cancellationToken).ConfigureAwait(false);
-            joined.PasswordUsed ??= retry;
-            return joined;
-        }
+            var failure = await session.AuthenticateAsync(
+                handshake.Challenge, password, handshake.ViewerEphemeralKey, handshake.HostEphemeralKey, cancellationToken).ConfigureAwait(false);
 
-        if (failure is not null)
-        {
-            progress?.Report(new ConnectProgress(ConnectPhase.Failed, failure));
-            await session.DisposeAsync().ConfigureAwait(false);
-            throw new InvalidOperationException(failure);
-        }
-
-        // Remembered only when the user typed it in just now.
-        session.PasswordUsed = asked ? password : null;
-
-        progress?.Report(new ConnectProgress(ConnectPhase.Connected, $"Connected to {handshake.HostDisplayName}."));
-
-        // Keyed by the session id without dashes, as it is matched when the server calls the
-        // session off.
-        if (_signaling is { } signaling && connection.SessionId is { } sessionId)
-        {
-            // The key is the session id with dashes removed, so EndSessionFromServerAsync can find
-            // this session. The entry removes itself when the session ends.
-            var key = sessionId.Replace("-", string.Empty);
-            _viewerSessions[key] = session;
-            session.Ended += reason => _viewerSessions.TryRemove(key, out _);
-
-            var mode = transport.Mode == TransportMode.Direct ? "p2p" : transport.Mode == TransportMode.Turn ? "turn" : "relay";
-            // An opening report with zero bytes records the transport mode as soon as the session
-            // is up.
-            _ = signaling.ReportSessionStatsAsync(connection.SessionId, 0, 0, mode, CancellationToken.None);
-
-            // A relayed connection is counted by the relay itself; the others are reported from
-            // here while they stay open.
-            if (transport.Mode != TransportMode.Relay)
+            // This loop runs at most once, because each pass either breaks or returns. It is entered
+            // only when a non-empty password was actually sent and refused. A retry starts a whole new
+            // connection through the server, with a new ticket and handshake, rather than
+            // re-authenticating on this channel, which has just been disposed.
+            while (failure is not null && wantsPassword && PasswordPrompt is not null && !string.IsNullOrEmpty(password))
             {
-                _ = ReportTrafficAsync(connection.SessionId, session, mode);
-            }
-        }
+                await session.DisposeAsync().ConfigureAwait(false);
 
-        return session;
+                var retry = await PasswordPrompt(new PasswordRequest(handshake.HostDisplayName, targetDevice, Retry: true), cancellationToken).ConfigureAwait(false);
+                if (string.IsNullOrEmpty(retry))
+                {
+                    break;
+                }
+
+                // The retried password is the one that got in, unless a later retry's was.
+                var joined = await ConnectToAsync(targetDevice, retry, progress, cancellationToken).ConfigureAwait(false);
+                joined.PasswordUsed ??= retry;
+                return joined;
+            }
+
+            if (failure is not null)
+            {
+                progress?.Report(new ConnectProgress(ConnectPhase.Failed, failure));
+                await session.DisposeAsync().ConfigureAwait(false);
+                throw new InvalidOperationException(failure);
+            }
+
+            // Remembered only when the user typed it in just now.
+            session.PasswordUsed = asked ? password : null;
+
+            progress?.Report(new ConnectProgress(ConnectPhase.Connected, $"Connected to {handshake.HostDisplayName}."));
+
+            // Keyed by the session id without dashes, as it is matched when the server calls the
+            // session off.
+            if (_signaling is { } signaling && connection.SessionId is { } sessionId)
+            {
+                // The key is the session id with dashes removed, so EndSessionFromServerAsync can find
+                // this session. The entry removes itself when the session ends.
+                var key = sessionId.Replace("-", string.Empty);
+                _viewerSessions[key] = session;
+                session.Ended += reason => _viewerSessions.TryRemove(key, out _);
+
+                var mode = transport.Mode == TransportMode.Direct ? "p2p" : transport.Mode == TransportMode.Turn ? "turn" : "relay";
+                // An opening report with zero bytes records the transport mode as soon as the session
+                // is up.
+                _ = signaling.ReportSessionStatsAsync(connection.SessionId, 0, 0, mode, CancellationToken.None);
+
+                // A relayed connection is counted by the relay itself; the others are reported from
+                // here while they stay open.
+                if (transport.Mode != TransportMode.Relay)
+                {
+                    _ = ReportTrafficAsync(connection.SessionId, session, mode);
+                }
+            }
+
+            return session;
+        }
+        catch
+        {
+            // A cancelled or failed connect closes what it opened, so the host sees the viewer go.
+            await session.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
     }
 
     /// <summary>

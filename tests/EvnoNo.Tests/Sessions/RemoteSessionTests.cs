@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using EvnoNo.Agent.Client;
 using EvnoNo.Agent.Session;
 using EvnoNo.Agent.Transport;
@@ -314,23 +315,28 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
     }
 
     [Fact(Timeout = 30_000)]
-    public async Task CancellingWhileTheHostIsAskedStopsTheConnect()
+    public async Task CancellingWhileTheHostIsAskedStopsTheConnectAndTheHostSeesTheViewerGo()
     {
         await using var agents = await TwoAgents.StartAsync();
         var shown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        agents.Host.ConsentPrompt = async (_, token) =>
+        var answer = new TaskCompletionSource<SessionPermissions?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        agents.Host.ConsentPrompt = (_, _) =>
         {
             shown.TrySetResult();
-            await Task.Delay(Timeout.Infinite, token);
-            return null;
+            return answer.Task;
         };
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(_cancel);
 
         var connecting = agents.Viewer.ConnectToAsync(agents.Host.NumericId, null, null, cancel.Token);
         await shown.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
         await cancel.CancelAsync();
-
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => connecting);
+        // The person at the host accepts after the viewer gave up: its end of the relay is closed
+        // and no session runs.
+        answer.SetResult(new SessionPermissions());
+
+        var hostEnd = agents.Server.Store.Sessions.Values.Single().RelayHost.Task.Result.Socket;
+        await TwoAgents.UntilAsync(() => hostEnd.State != WebSocketState.Open && agents.Host.ActiveHostSessions.Count == 0, "the host to see the viewer go");
     }
 
     [Fact(Timeout = 30_000)]
