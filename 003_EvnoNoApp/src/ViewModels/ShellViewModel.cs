@@ -515,9 +515,10 @@ public sealed partial class ShellViewModel : ViewModelBase
         // password nobody can type. Regenerating it on the next policy change restores it.
         if (policy.AllowSessionPassword is false)
         {
-            // This returns before RegenerateSessionPassword, so the password stays hidden until a
-            // later policy allows it again.
+            // The hidden password stops letting viewers in at once, and stays hidden until a later
+            // policy allows it again.
             SessionPassword = null;
+            Agent.SessionPasswordHash = null;
             return;
         }
 
