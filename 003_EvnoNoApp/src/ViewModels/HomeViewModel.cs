@@ -296,8 +296,9 @@ public sealed partial class HomeViewModel : ViewModelBase
                 await WakeOnLan.SendAsync(macAddress, saved?.WakeOnLanBroadcast).ConfigureAwait(true);
             }
 
-            // Progress reports are posted to the UI thread before they touch the bound message.
-            var progress = new Progress<ConnectProgress>(p => Avalonia.Threading.Dispatcher.UIThread.Post(() => ProgressMessage = p.Message));
+            // Progress made here posts each report to the UI thread itself, in order with the
+            // awaits below, so a report never lands after the message was cleared.
+            var progress = new Progress<ConnectProgress>(p => ProgressMessage = p.Message);
             // A typed password always wins over a saved one. Blank or whitespace-only input counts
             // as none, and only then is the saved password unprotected with the agent identity.
             var typed = string.IsNullOrWhiteSpace(ConnectPassword) ? null : ConnectPassword;
