@@ -287,11 +287,13 @@ public sealed class ServerStore
         return device;
     }
 
-    /// <summary>Derived from the key, so the same machine gets the same id after a restart too.</summary>
+    /// <summary>
+    /// The id the device derives from its key and shows until it registers, so the same machine
+    /// keeps one id before and after registering and after a restart too (the next free one if taken).
+    /// </summary>
     private string NumericIdFor(string identityKey)
     {
-        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(identityKey));
-        var value = BitConverter.ToUInt64(hash, 0) % 900_000_000UL;
+        var value = ulong.Parse(DeviceIdentity.FromPublicKey(Convert.FromBase64String(identityKey)).NumericId) - 100_000_000UL;
         while (Devices.Values.Any(d => d.NumericId == (100_000_000UL + value).ToString()))
         {
             value = (value + 1) % 900_000_000UL;
