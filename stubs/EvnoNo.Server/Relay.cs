@@ -131,7 +131,12 @@ public sealed class RelaySide(WebSocket socket)
         await _sending.WaitAsync();
         try
         {
-            await Socket.SendAsync(data, type, endOfMessage, CancellationToken.None);
+            // A side already sent a close takes no more: what the other side still sends is dropped,
+            // rather than failing the copy and cutting that other side off.
+            if (Socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
+            {
+                await Socket.SendAsync(data, type, endOfMessage, CancellationToken.None);
+            }
         }
         finally
         {
