@@ -1193,7 +1193,6 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
             if (failure is not null)
             {
                 progress?.Report(new ConnectProgress(ConnectPhase.Failed, failure));
-                await session.DisposeAsync().ConfigureAwait(false);
                 throw new InvalidOperationException(failure);
             }
 
