@@ -72,7 +72,7 @@ public sealed class StandInServerTests : IDisposable
         Assert.Null(await agent.StartAnonymousAsync(_cancel));
 
         var device = server.Store.Devices[agent.Device!.Id];
-        for (var wait = 0; wait < 50 && device.Connections.Count > 1; wait++)
+        for (var wait = 0; wait < 50 && device.Connections.Count != 1; wait++)
         {
             await Task.Delay(100, _cancel);
         }
