@@ -131,10 +131,13 @@ public sealed partial class EvnoNoAgent
                 RemoteAddress = (stream as NetworkStream)?.Socket.RemoteEndPoint?.ToString(),
             };
 
-            // A device this machine invited is asked for no password.
+            // A device this machine invited, or a viewer it holds a carried grant for, is asked for no
+            // password. The grant is taken here, so it is used once.
+            var fingerprint = handshake.ViewerFingerprint;
+            var carried = ElevationHandoff.TryConsume(fingerprint) ?? ResumeGrants.TryConsume(fingerprint);
             var proof = await session.ChallengeAsync(
-                SessionPasswordHash, InvitedGrant(handshake.Hello) is null, cancellationToken).ConfigureAwait(false);
-            var (granted, refusal) = await GrantAsync(session, handshake, proof, cancellationToken).ConfigureAwait(false);
+                SessionPasswordHash, carried is null && InvitedGrant(handshake.Hello) is null, cancellationToken).ConfigureAwait(false);
+            var (granted, refusal) = await GrantAsync(session, handshake, proof, carried, cancellationToken).ConfigureAwait(false);
             if (granted is null)
             {
                 await session.RefuseAsync(refusal, cancellationToken).ConfigureAwait(false);
@@ -182,7 +185,8 @@ public sealed partial class EvnoNoAgent
 
     /// <summary>What the viewer may do, or null with the reason it is turned away.</summary>
     private async Task<(SessionPermissions? Granted, string Refusal)> GrantAsync(
-        HostSession session, HostHandshakeResult handshake, HostSession.ViewerProof proof, CancellationToken cancellationToken)
+        HostSession session, HostHandshakeResult handshake, HostSession.ViewerProof proof, SessionPermissions? carried,
+        CancellationToken cancellationToken)
     {
         if (BlockedReason is { } blocked)
         {
@@ -195,7 +199,7 @@ public sealed partial class EvnoNoAgent
         }
 
         var fingerprint = handshake.ViewerFingerprint;
-        if ((ElevationHandoff.TryConsume(fingerprint) ?? ResumeGrants.TryConsume(fingerprint)) is { } carried)
+        if (carried is not null)
         {
             return (carried, string.Empty);
         }
@@ -230,7 +234,9 @@ public sealed partial class EvnoNoAgent
         var connection = new IncomingConnection(
             session.ViewerName, fingerprint, handshake.Hello.AccountEmail, session.RemoteAddress,
             CapToSettings(new SessionPermissions()));
-        var consent = await ConsentPromptAsync(connection, cancellationToken).ConfigureAwait(false);
+        // A viewer that goes while the person here is asked dismisses the prompt.
+        using var asking = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, session.WatchWhileAsking());
+        var consent = await ConsentPromptAsync(connection, asking.Token).ConfigureAwait(false);
         return (consent, "The person at the remote machine declined.");
     }
 }

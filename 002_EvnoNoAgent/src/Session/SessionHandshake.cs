@@ -217,7 +217,14 @@ public static class SessionHandshake
         {
             // The payload is read before the finally disposes the frame, and the frame is disposed
             // even when parsing throws.
-            return EvnoNoJson.Deserialize<T>(frame.Payload, () => $"a {typeof(T).Name}");
+            // An error the other side sends instead is its reason for ending the handshake, and is
+            // thrown with its own message.
+            return EvnoNoJson.Deserialize<ControlMessage>(frame.Payload, () => $"a {typeof(T).Name}") switch
+            {
+                T expected => expected,
+                ProtocolError error => throw new InvalidOperationException(error.Message),
+                var other => throw new System.Text.Json.JsonException($"Expected a {typeof(T).Name}, got a {other.GetType().Name}."),
+            };
         }
         finally
         {

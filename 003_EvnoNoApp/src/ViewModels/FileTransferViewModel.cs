@@ -66,6 +66,9 @@ public sealed partial class FileTransferViewModel : ViewModelBase
 
     public string LocalName => _shell.Settings.ResolveDisplayName();
 
+    /// <summary>The session the page follows, or null.</summary>
+    public ViewerSession? Session => _session;
+
     public void Attach(ViewerSession session, string title)
     {
         // Detach first so a handler is never left on the previous session's Files when attaching

@@ -191,8 +191,9 @@ public sealed partial class SessionWindowViewModel : ViewModelBase
         _statsTimer.Stop();
         IsConnecting = false;
         var target = AddressBookTarget;
-        // An elevation restart drops the link on purpose: the host comes back elevated.
-        if (_elevating && !string.IsNullOrWhiteSpace(target))
+        // An elevation restart drops the link on purpose: the host comes back elevated. An end the
+        // user asked for while the answer was pending does not reconnect.
+        if (_elevating && !IsCancellationRequested && !string.IsNullOrWhiteSpace(target))
         {
             ShowElevationWait("1");
             ElevationReconnectRequested?.Invoke(target);

@@ -283,7 +283,8 @@ public partial class MainWindow : Window
     /// <summary>The Transfers page stops following a session that has ended.</summary>
     private void StopUnderstandingTransfers(SessionWindowViewModel model)
     {
-        _shell?.TransfersPage.Detach();
+        // Only the session the page follows lets it go; another tab's session keeps its file pane.
+        if (_shell is { } shell && shell.TransfersPage.Session == model.Session) shell.TransfersPage.Detach();
     }
 
     /// <summary>In debug builds, writes where the session window was placed, for layout work.</summary>
@@ -357,49 +358,8 @@ public partial class MainWindow : Window
             AddressBookTarget = _shell.Home.LastConnectedTarget
         };
 
-        // Reuse the one session window if it is already open: a second connection lands as
-        // another tab there rather than as a window of its own.
-        if (_sessions is { } existing && existing.DataContext is SessionHostViewModel existingHost)
-        {
-            existingHost.Add(model);
-            existing.Activate();
-            return;
-        }
-
-        var host = new SessionHostViewModel();
-        host.Add(model);
-        var window = new SessionWindow { DataContext = host };
-        _sessions = window;
-        window.Opened += (_, _) =>
-        {
-            OpenArrangeDebug(window);
-        };
-        if (window.IsVisible)
-        {
-            if (window.WindowState == WindowState.Minimized)
-            {
-                window.WindowState = WindowState.Normal;
-            }
-            window.Activate();
-        }
-        window.NewConnectionRequested += () =>
-        {
-            // The connect picker is Home, in this window.
-            Show();
-            Activate();
-            _shell?.Navigate(ShellPage.Home);
-        };
-        window.Closed += (_, _) =>
-        {
-            // The console process stays alive (minimize to tray) after these windows
-            // close, so anything those sessions or their streams built up has to be
-            // released again rather than waiting for a garbage collection that may
-            // never come while the user is still in the app.
-            _ = ReleaseWhenSettledAsync(CancellationToken.None);
-            // Cleared so the next connection builds a fresh window and tile requests in between do
-            // nothing.
-            _sessions = null;
-        };
+        // What belongs to the session itself is wired for every session, whether it opens the
+        // window or lands as another tab there.
         model.RetryRequested += target => { _shell?.Connectivity.Nudge(); _shell?.Home.ReconnectAsync(target); };
         // The session asked for more rights than it has: wait for the host's elevated instance,
         // counting attempts in this window, and say so when it does not come back.
@@ -457,6 +417,50 @@ public partial class MainWindow : Window
                     : Localizer.Get("CouldNotConnect"), reason);
             }
         });
+
+        // Reuse the one session window if it is already open: a second connection lands as
+        // another tab there rather than as a window of its own.
+        if (_sessions is { } existing && existing.DataContext is SessionHostViewModel existingHost)
+        {
+            existingHost.Add(model);
+            existing.Activate();
+            return;
+        }
+
+        var host = new SessionHostViewModel();
+        host.Add(model);
+        var window = new SessionWindow { DataContext = host };
+        _sessions = window;
+        window.Opened += (_, _) =>
+        {
+            OpenArrangeDebug(window);
+        };
+        if (window.IsVisible)
+        {
+            if (window.WindowState == WindowState.Minimized)
+            {
+                window.WindowState = WindowState.Normal;
+            }
+            window.Activate();
+        }
+        window.NewConnectionRequested += () =>
+        {
+            // The connect picker is Home, in this window.
+            Show();
+            Activate();
+            _shell?.Navigate(ShellPage.Home);
+        };
+        window.Closed += (_, _) =>
+        {
+            // The console process stays alive (minimize to tray) after these windows
+            // close, so anything those sessions or their streams built up has to be
+            // released again rather than waiting for a garbage collection that may
+            // never come while the user is still in the app.
+            _ = ReleaseWhenSettledAsync(CancellationToken.None);
+            // Cleared so the next connection builds a fresh window and tile requests in between do
+            // nothing.
+            _sessions = null;
+        };
 
         // Only a newly created window starts full screen; a reused one keeps its state.
         if (_shell.Settings.StartSessionsFullScreen)

@@ -382,10 +382,18 @@ public sealed class SessionWindowTests(DesktopDisplay display)
     public async Task ADroppedLinkIsJoinedAgainInTheSameWindow()
     {
         await using var server = await RunningServer.StartAsync();
-        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await using var host = await AppHarness.StartAsync(server, "host");
         await host.Shell.ToggleHostingAsync();
         host.Shell.ConsentPromptRequested += request => request.AcceptCommand.Execute(null);
         await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        // The viewer has no password: it dismisses the host's prompt and is let in by consent.
+        var asked = 0;
+        viewer.Shell.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(ShellViewModel.Modal) || viewer.Shell.Modal is not RemotePasswordViewModel prompt) return;
+            asked++;
+            prompt.CancelCommand.Execute(null);
+        };
         var first = await ConnectAsync(viewer, host.Shell.NumericId);
         Assert.NotNull(first);
         await UntilAsync(() => host.Shell.Agent.ActiveHostSessions.Count == 1, "the host's session");
@@ -402,15 +410,10 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         string? rejoin = null;
         first.DropReconnectRequested += target => rejoin = target;
 
-        // The host's end of the link goes away without a word. (The agent disposes the session
-        // as well once its loop ends; whichever of the two comes second may find it disposed.)
-        try
-        {
-            await host.Shell.Agent.ActiveHostSessions.Single().DisposeAsync();
-        }
-        catch (ObjectDisposedException)
-        {
-        }
+        // The link goes away without a word on either side, as when its sockets are killed.
+        var relay = server.Store.Sessions.Values.Single();
+        (await relay.RelayHost.Task).Socket.Abort();
+        (await relay.RelayViewer.Task).Socket.Abort();
 
         await UntilAsync(() => first.IsEnded, "the drop");
         Assert.Equal(SessionEndKind.ConnectionLost, first.Session.EndKind);
@@ -420,6 +423,8 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         // A tab of its own in the same window, which lays out again with the tab strip.
         var second = await ConnectAsync(viewer, rejoin!, tabs);
         Assert.NotNull(second);
+        // The host's grant for the returning viewer lets it in without asking for a password.
+        Assert.Equal(1, asked);
         shown.UpdateLayout();
         Assert.Same(second.Session, screen.Session);
         await UntilAsync(() => screen.GetVisualDescendants().OfType<Image>().First().Source is not null, "the picture again");
@@ -427,6 +432,46 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         await second.DisconnectCommand.ExecuteAsync(null);
         await second.CleanupAsync();
         shown.Close();
+    }
+
+    [AvaloniaFact(Timeout = 60_000)]
+    public async Task ASessionThatLandsAsATabIsWiredAsTheWindowsFirstIs()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await using var host = await AppHarness.StartAsync(server, "host", AskTheHost);
+        await host.Shell.ToggleHostingAsync();
+        host.Shell.ConsentPromptRequested += request => request.AcceptCommand.Execute(null);
+        await using var viewer = await AppHarness.StartAsync(server, "viewer");
+        var main = new MainWindow { DataContext = viewer.Shell };
+        async Task<SessionWindowViewModel> ConnectFromHomeAsync()
+        {
+            viewer.Shell.Home.TargetId = host.Shell.NumericId;
+            await viewer.Shell.Home.ConnectToTypedCommand.ExecuteAsync(null);
+            return viewer.Shell.OutgoingSessions[^1].Session;
+        }
+
+        // The first connection opens the session window; the second lands as its tab.
+        var first = await ConnectFromHomeAsync();
+        var tab = await ConnectFromHomeAsync();
+        Assert.Equal(2, viewer.Shell.OutgoingSessions.Count);
+        Assert.Same(tab.Session, viewer.Shell.TransfersPage.Session);
+        await UntilAsync(() => host.Shell.Agent.ActiveHostSessions.Count == 2, "both host sessions");
+
+        // The host ends the tab's session; "Try again" on that tab opens a new one.
+        await host.Shell.Agent.ActiveHostSessions.Single(s => s.SessionId == tab.Session.Ready!.SessionId).EndAsync("Ended at the host.");
+        await UntilAsync(() => tab.IsEnded && viewer.Shell.OutgoingSessions.Count == 1, "the tab's end");
+        Assert.Same(first, viewer.Shell.OutgoingSessions[0].Session);
+        tab.RetryCommand.Execute(null);
+        await UntilAsync(() => viewer.Shell.OutgoingSessions.Count == 2, "the new session");
+        var again = viewer.Shell.OutgoingSessions[^1].Session;
+        await UntilAsync(() => again.IsConnected, "the new session to connect");
+        foreach (var session in new[] { first, again })
+        {
+            await session.DisconnectCommand.ExecuteAsync(null);
+            await session.CleanupAsync();
+        }
+        main.AllowClose();
+        main.Close();
     }
 
     [AvaloniaFact(Timeout = 60_000)]

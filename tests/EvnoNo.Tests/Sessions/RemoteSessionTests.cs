@@ -192,9 +192,10 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
 
         // A ticket the server signed for this device's session with the viewer's machine.
         var elsewhere = (await api.ConnectAsync(agents.Viewer.NumericId, device.DeviceId, _cancel)).SessionTicket;
-        await Assert.ThrowsAnyAsync<Exception>(() => PresentAsync(identity, elsewhere));
+        const string refusal = "This machine did not receive an authorisation for your connection.";
+        Assert.Equal(refusal, (await Assert.ThrowsAsync<InvalidOperationException>(() => PresentAsync(identity, elsewhere))).Message);
         // This session's ticket, presented under another identity key.
-        await Assert.ThrowsAnyAsync<Exception>(() => PresentAsync(DeviceIdentity.Generate(), null));
+        Assert.Equal(refusal, (await Assert.ThrowsAsync<InvalidOperationException>(() => PresentAsync(DeviceIdentity.Generate(), null))).Message);
         await PresentAsync(identity, null);
     }
 
@@ -321,8 +322,10 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
         await using var agents = await TwoAgents.StartAsync();
         var shown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var answer = new TaskCompletionSource<SessionPermissions?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        agents.Host.ConsentPrompt = (_, _) =>
+        var prompt = CancellationToken.None;
+        agents.Host.ConsentPrompt = (_, token) =>
         {
+            prompt = token;
             shown.TrySetResult();
             return answer.Task;
         };
@@ -332,6 +335,8 @@ public sealed class RemoteSessionTests(DesktopDisplay display)
         await shown.Task.WaitAsync(TimeSpan.FromSeconds(10), _cancel);
         await cancel.CancelAsync();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => connecting);
+        // The host notices the viewer go while it asks, which dismisses its prompt.
+        await TwoAgents.UntilAsync(() => prompt.IsCancellationRequested, "the prompt's token");
         // The person at the host accepts after the viewer gave up: its end of the relay is closed
         // and no session runs.
         answer.SetResult(new SessionPermissions());
