@@ -107,8 +107,10 @@ public readonly record struct InputEvent
                 return 7;
             case InputEventType.Text:
                 // Text goes straight after the 3-byte header so its byte count is known before the
-                // prefix is written; a null Text encodes as zero bytes.
-                var utf8Length = Encoding.UTF8.GetBytes((Text ?? string.Empty).AsSpan(), destination.Slice(3));
+                // prefix is written; a null Text encodes as zero bytes. Only whole characters up to
+                // the 65535 bytes the prefix can hold are written; the rest of a longer text is cut.
+                Encoding.UTF8.GetEncoder().Convert((Text ?? string.Empty).AsSpan(),
+                    destination.Slice(3, Math.Min(destination.Length - 3, ushort.MaxValue)), true, out _, out var utf8Length, out _);
                 // The UTF-8 byte count, not the character count, is the prefix; "héllo" is 6
                 // bytes, so 9 are returned.
                 BinaryPrimitives.WriteUInt16LittleEndian(destination.Slice(1), (ushort)utf8Length);

@@ -34,7 +34,23 @@ public sealed class MessageTests
             InputEvent.Key(0x41, down: true, KeyModifiers.Shift | KeyModifiers.Control),
             InputEvent.TypeText("héllo"),
         ];
+        Assert.Equal(batch, RoundTrip(batch));
+    }
 
+    [Fact]
+    public void A_text_past_its_length_prefix_is_cut_at_a_character_and_the_batch_stays_whole()
+    {
+        // 20,000 four-byte characters are 80,000 bytes; 65,535 holds 16,383 of them and 3 bytes more.
+        var text = string.Concat(Enumerable.Repeat("😀", 20_000));
+        var decoded = RoundTrip([InputEvent.TypeText(text), InputEvent.Key(0x41, down: true, KeyModifiers.None)]);
+
+        Assert.Equal(2, decoded.Count);
+        Assert.Equal(text[..(16_383 * 2)], decoded[0].Text);
+        Assert.Equal(InputEvent.Key(0x41, down: true, KeyModifiers.None), decoded[1]);
+    }
+
+    private static List<InputEvent> RoundTrip(InputEvent[] batch)
+    {
         // Encoded back to back into one buffer, as the viewer's input pump sends a batch.
         var buffer = new byte[batch.Sum(e => e.MaxEncodedSize)];
         var length = 0;
@@ -47,6 +63,6 @@ public sealed class MessageTests
             decoded.Add(InputEvent.Parse(buffer.AsSpan(offset, length - offset), out var consumed));
             offset += consumed;
         }
-        Assert.Equal(batch, decoded);
+        return decoded;
     }
 }
