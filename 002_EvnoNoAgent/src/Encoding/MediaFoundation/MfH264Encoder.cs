@@ -325,8 +325,12 @@ public sealed class MfH264Encoder : IDisposable
                 // The MFT picked a new format; adopt it and keep going.
                 using var again = _transform.GetOutputAvailableType(0, 0);
                 _transform.SetOutputType(0, again, 0);
-                // Returning null after a format change also ends Drain for this frame.
-                return null;
+                // The new format may carry new parameter sets; without one the old header stays.
+                try { _sequenceHeader = again.GetBlob(Mf.MpegSequenceHeader); }
+                catch (SharpGen.Runtime.SharpGenException) { }
+                // The output held back by the change is pulled now: an async MFT sends no second
+                // have-output event for it.
+                return TakeOutput();
             }
             hr.CheckError();
             return buffer.Sample is null ? null : Mf.ReadSample(buffer.Sample);
