@@ -98,10 +98,11 @@ public sealed class MfH264Encoder : IDisposable
             if (result is not null) { activate.Dispose(); continue; }
             var name = Mf.FriendlyName(activate);
             IMFTransform? transform = null;
+            MfH264Encoder? e = null;
             try
             {
                 transform = activate.ActivateObject<IMFTransform>();
-                var e = new MfH264Encoder(Configure(transform, width, height, fps,
+                e = new MfH264Encoder(Configure(transform, width, height, fps,
                                                    bitrate, hardware), name, hardware, fps)
                     { Width = width, Height = height };
                 e.Start();
@@ -114,7 +115,9 @@ public sealed class MfH264Encoder : IDisposable
                                          or InvalidOperationException)
             {
                 failures.Add($"{name}: {ex.Message}");
-                transform?.Dispose();
+                // An encoder that failed to start releases its event generator along with the
+                // transform.
+                if (e is not null) e.Dispose(); else transform?.Dispose();
                 // Shutting the activation down releases a half-opened MFT; a failure here is
                 // ignored so the next candidate is still tried.
                 try { activate.ShutdownObject(); } catch (SharpGen.Runtime.SharpGenException) { }
