@@ -66,7 +66,7 @@ public sealed class MfH264Decoder : IDisposable
                         result = new MfH264Decoder(activate.ActivateObject<IMFTransform>());
                         result.Configure();
                     }
-                    catch (SharpGen.Runtime.SharpGenException ex)
+                    catch (Exception ex) when (ex is SharpGen.Runtime.SharpGenException or InvalidOperationException)
                     { error = ex.Message; result?.Dispose(); result = null; }
                 }
                 activate.Dispose();
