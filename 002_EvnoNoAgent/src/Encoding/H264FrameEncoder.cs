@@ -32,6 +32,7 @@ public sealed class H264FrameEncoder : IVideoEncoder
     private int _width;
     private int _height;
     private int _bitrate;
+    private int _fps;
     private bool _preferHardware;
     private EncoderSettings _settings = new();
     private byte[] _nv12 = Array.Empty<byte>();
@@ -134,7 +135,8 @@ public sealed class H264FrameEncoder : IVideoEncoder
         int bitrate = BitrateFor(width, height, _settings);
 
         // A quality, frame-rate or resolution change recreates the encoder.
-        if (_encoder is null || width != _width || height != _height || bitrate != _bitrate)
+        if (_encoder is null || width != _width || height != _height || bitrate != _bitrate
+            || Math.Clamp(_settings.TargetFps, 5, 60) != _fps)
         {
             Restart(width, height, bitrate);
         }
@@ -210,6 +212,7 @@ public sealed class H264FrameEncoder : IVideoEncoder
         _width = width;
         _height = height;
         _bitrate = bitrate;
+        _fps = Math.Clamp(_settings.TargetFps, 5, 60);
         // Sized for the encoded dimensions, so it must be reallocated whenever width or height
         // changes.
         _nv12 = new byte[Nv12.Size(width, height)];
