@@ -147,9 +147,11 @@ public sealed class EvnoNoApiClient : IDisposable
             try
             {
                 // The logout request goes through the refresh-and-retry path, so an expired access
-                // token can still revoke the refresh token.
-                await SendAsync<RefreshRequest>(HttpMethod.Post, "api/auth/logout",
-                    new RefreshRequest { RefreshToken = RefreshToken }, cancellationToken).ConfigureAwait(false);
+                // token can still revoke the refresh token. The body is built per attempt, so the
+                // retry names the refresh token that the refresh just issued, not the spent one.
+                await SendContentAsync(HttpMethod.Post, "api/auth/logout",
+                    () => JsonContent.Create(new RefreshRequest { RefreshToken = RefreshToken }, options: EvnoNoJson.Options),
+                    cancellationToken).ConfigureAwait(false);
             }
             catch (Exception exception) when (exception is HttpRequestException or SessionExpiredException or TaskCanceledException)
             {

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using EvnoNo.Agent.Client;
+using EvnoNo.Tests.Server;
 using Xunit;
 
 namespace EvnoNo.Tests.Agent;
@@ -44,5 +45,25 @@ public sealed class ApiClientTests
         Assert.True(expired);
         Assert.False(api.LastRefreshWasUnreachable);
         Assert.Equal(["/api/auth/refresh", "/api/auth/me", "/api/devices", "/api/auth/refresh"], handler.Paths);
+    }
+
+    [Fact(Timeout = 10_000)]
+    public async Task SigningOutWithAnExpiredAccessTokenRevokesTheRefreshTokenTheRetryGot()
+    {
+        await using var server = await RunningServer.StartAsync();
+        using var api = new EvnoNoApiClient(server.Url);
+        Assert.True((await api.RegisterAsync("bo@example.test", "correct-horse-2", "Bo", null!, TestContext.Current.CancellationToken)).Success);
+        lock (server.Store.Gate)
+        {
+            Assert.Single(server.Store.SignIns).AccessTokenExpiresAt = DateTimeOffset.UtcNow;
+        }
+
+        // The logout is refused, the pair is rotated, and the retried logout must end the new sign-in.
+        await api.SignOutAsync(TestContext.Current.CancellationToken);
+
+        lock (server.Store.Gate)
+        {
+            Assert.Empty(server.Store.SignIns);
+        }
     }
 }
