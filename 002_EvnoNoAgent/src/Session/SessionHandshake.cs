@@ -209,12 +209,13 @@ public static class SessionHandshake
     {
         var frame = await channel.ReceiveAsync(cancellationToken).ConfigureAwait(false)
             ?? throw new IOException("The connection closed during the handshake.");
-        // During the handshake, any frame outside the control channel is refused.
-        if (frame.Channel != ChannelId.Control)
-            throw new InvalidOperationException($"Expected the control channel, got {frame.Channel}.");
 
         try
         {
+            // During the handshake, any frame outside the control channel is refused.
+            if (frame.Channel != ChannelId.Control)
+                throw new InvalidOperationException($"Expected the control channel, got {frame.Channel}.");
+
             // The payload is read before the finally disposes the frame, and the frame is disposed
             // even when parsing throws.
             // An error the other side sends instead is its reason for ending the handshake, and is
