@@ -257,7 +257,9 @@ public sealed class ViewerSession : IAsyncDisposable
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             // Any failure while starting audio leaves both fields null, so HandleAudio drops audio
-            // frames instead of half-using a broken pipeline.
+            // frames instead of half-using a broken pipeline. What was created is released first.
+            _audioPlayback?.Dispose();
+            _audioDecoder?.Dispose();
             _audioPlayback = null;
             _audioDecoder = null;
         }
