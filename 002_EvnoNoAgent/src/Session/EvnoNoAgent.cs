@@ -227,8 +227,8 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
     /// </summary>
     private async Task RefreshPublicAddressAsync(string[]? stunServers)
     {
-        // One probe at a time.
-        if (_publicAddressProbe is not null)
+        // One probe at a time. A probe that finished before its task was stored counts as done.
+        if (_publicAddressProbe is { IsCompleted: false })
         {
             return;
         }
@@ -672,7 +672,7 @@ public sealed partial class EvnoNoAgent : IAsyncDisposable
         // reads Device!.Id, which is only valid again once enrolment has set it.
         if (_signaling is not null)
         {
-            await _signaling.StopAsync(cancellationToken).ConfigureAwait(false);
+            await _signaling.DisposeAsync().ConfigureAwait(false);
             _signaling = null;
         }
 
