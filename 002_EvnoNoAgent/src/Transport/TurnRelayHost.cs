@@ -73,7 +73,9 @@ public sealed class TurnRelayHost : IAsyncDisposable
         {
             TurnCredential[] servers;
             try { servers = await _fetchServers(cancellationToken).ConfigureAwait(false); }
-            catch (Exception ex) when (ex is not OperationCanceledException) { servers = Array.Empty<TurnCredential>(); }
+            // A fetch that timed out on its own (an HttpClient timeout is a TaskCanceledException) is
+            // a failed round like any other; only the host's own cancellation ends the loop.
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested) { servers = Array.Empty<TurnCredential>(); }
             if (servers.Length == 0)
             {
                 // With no servers, wait a fixed 5 minutes and leave the backoff unchanged.

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using EvnoNo.Agent.Transport;
 using EvnoNo.Protocol.Contracts;
 using Xunit;
@@ -45,5 +46,23 @@ public sealed class DirectTransportTests
         await hostSide.WriteAsync(new byte[] { 4 }, token);
         Assert.Equal(4, transport.Stream.ReadByte());
         await transport.Stream.DisposeAsync();
+    }
+
+    [Fact(Timeout = 30_000)]
+    public async Task TheTurnRelayKeepsTryingAfterTheServerListTimesOut()
+    {
+        var asked = 0;
+        // An HttpClient whose own timeout ran out throws TaskCanceledException, with the relay's token still live.
+        await using var relay = new TurnRelayHost(_ =>
+        {
+            asked++;
+            return Task.FromException<TurnCredential[]>(new TaskCanceledException("The request timed out."));
+        });
+        relay.Start();
+
+        // The round counts as failed and the loop waits for the next one rather than having ended.
+        var loop = (Task)typeof(TurnRelayHost).GetField("_loop", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(relay)!;
+        Assert.Equal(1, asked);
+        Assert.False(loop.IsCompleted);
     }
 }
