@@ -88,9 +88,13 @@ public sealed class SignalingClient : IAsyncDisposable
         _connection.Closed += _ =>
         {
             StateChanged?.Invoke(HubConnectionState.Disconnected);
-            // ??= keeps a single reconnect loop alive; the loop clears the field once connected,
-            // which lets a later close start a new one.
-            _reconnect ??= ReconnectAsync(_lifetime.Token);
+            // A running reconnect loop is kept, so only one runs; the loop clears the field once
+            // connected, and one that finished without clearing it (KeepTrying on a live link) is
+            // replaced, which lets a later close start a new one.
+            if (_reconnect is null || _reconnect.IsCompleted)
+            {
+                _reconnect = ReconnectAsync(_lifetime.Token);
+            }
             return Task.CompletedTask;
         };
     }
@@ -115,7 +119,11 @@ public sealed class SignalingClient : IAsyncDisposable
     /// </summary>
     public void KeepTrying()
     {
-        _reconnect ??= ReconnectAsync(_lifetime.Token);
+        // As in the closed handler, a loop that already finished (the link was up) is replaced.
+        if (_reconnect is null || _reconnect.IsCompleted)
+        {
+            _reconnect = ReconnectAsync(_lifetime.Token);
+        }
     }
 
     /// <summary>
