@@ -159,7 +159,7 @@ internal sealed class HelperClient : IDisposable
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or OperationCanceledException)
         {
             // Any failed write drops the connection, and a later TryConnect opens a new one.
-            Disconnect();
+            Disconnect(pipe);
             return false;
         }
     }
@@ -213,7 +213,7 @@ internal sealed class HelperClient : IDisposable
         {
             // However the loop ends, the pipe is dropped, so IsConnected becomes false and
             // TryConnect will make a new connection.
-            Disconnect();
+            Disconnect(pipe);
         }
     }
 
@@ -245,10 +245,16 @@ internal sealed class HelperClient : IDisposable
         }
     }
 
-    private void Disconnect()
+    private void Disconnect(NamedPipeClientStream? only = null)
     {
         lock (_gate)
         {
+            // Given a pipe, only that one is dropped: a newer pipe TryConnect opened meanwhile stays.
+            if (only is not null && only != _pipe)
+            {
+                only.Dispose();
+                return;
+            }
             _pipe?.Dispose();
             _pipe = null;
             Desktop = null;
