@@ -22,6 +22,8 @@ public sealed class TcpTunnelClient : IAsyncDisposable
     private readonly CancellationTokenSource _lifetime = new();
     private readonly ConcurrentDictionary<uint, Stream> _streams = new();
     private readonly ConcurrentDictionary<int, Listener> _listeners = new();
+    // Counters that several streams' tasks change at once are changed under this.
+    private readonly Lock _counters = new();
     private uint _nextStreamId;
 
     public TcpTunnelClient(FrameChannel channel) => _channel = channel;
@@ -106,7 +108,7 @@ public sealed class TcpTunnelClient : IAsyncDisposable
             var stream = new Stream(id, accepted, entry.Status.Definition.LocalPort, entry.Status);
             _streams[id] = stream;
             entry.Status.TotalConnections++;
-            entry.Status.ActiveConnections++;
+            lock (_counters) entry.Status.ActiveConnections++;
             Changed?.Invoke();
 
             try
@@ -162,7 +164,7 @@ public sealed class TcpTunnelClient : IAsyncDisposable
                 var received = await stream.Socket.ReceiveAsync(buffer.AsMemory(), SocketFlags.None, cancellationToken)
                     .ConfigureAwait(false);
                 if (received <= 0) break;
-                stream.Status.BytesOut += received;
+                lock (_counters) stream.Status.BytesOut += received;
                 await SendAsync(TunnelFrame.Encode(TunnelOpcode.Data, stream.Id, buffer.AsSpan(0, received)), cancellationToken)
                     .ConfigureAwait(false);
             }
@@ -193,7 +195,7 @@ public sealed class TcpTunnelClient : IAsyncDisposable
             return;
         }
 
-        stream.Status.ActiveConnections = Math.Max(0, stream.Status.ActiveConnections - 1);
+        lock (_counters) stream.Status.ActiveConnections = Math.Max(0, stream.Status.ActiveConnections - 1);
         Changed?.Invoke();
 
         try { stream.Socket.Close(); } catch (Exception exception) when (exception is SocketException or ObjectDisposedException) { }
