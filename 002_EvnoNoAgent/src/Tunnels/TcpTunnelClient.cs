@@ -287,6 +287,8 @@ public sealed class TcpTunnelHost : IAsyncDisposable
             }
 
             var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
+            // Registered before connecting, so a Close that arrives while the connect is under way closes it.
+            _streams[id] = socket;
             try
             {
                 // A dual-mode IPv6 socket also reaches IPv4 targets as mapped addresses, so one socket and one
@@ -296,12 +298,12 @@ public sealed class TcpTunnelHost : IAsyncDisposable
             }
             catch
             {
+                _streams.TryRemove(id, out _);
                 socket.Close();
                 throw;
             }
 
             socket.NoDelay = true;
-            _streams[id] = socket;
             await _channel.SendAsync(ChannelId.TcpTunnel, TunnelFrame.Encode(TunnelOpcode.Accepted, id, ReadOnlySpan<byte>.Empty), flushHint: true,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             _ = PumpAsync(id, socket, cancellationToken);
