@@ -330,13 +330,17 @@ public sealed partial class HomeViewModel : ViewModelBase
             ProgressMessage = string.Empty;
         }
         // Cancelled by the user: the progress is cleared and nothing is reported as an error.
-        catch (OperationCanceledException) when (_connecting?.IsCancellationRequested == true) { ProgressMessage = string.Empty; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { ProgressMessage = string.Empty; }
         catch (Exception ex) { Error = ex.Message; ProgressMessage = string.Empty; }
         finally
         {
-            _connecting?.Dispose();
-            _connecting = null;
-            IsConnecting = false;
+            // A newer connect that cancelled this one owns the source and the busy state now.
+            if (_connecting?.Token == ct)
+            {
+                _connecting.Dispose();
+                _connecting = null;
+                IsConnecting = false;
+            }
         }
     }
 

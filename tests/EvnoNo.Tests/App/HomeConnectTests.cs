@@ -15,20 +15,27 @@ public sealed class HomeConnectTests
         await using var server = await RunningServer.StartAsync();
         await using var host = await AppHarness.StartAsync(server, "host", settings => settings.SessionPasswordEnabled = false);
         await host.Shell.ToggleHostingAsync();
-        var asked = new TaskCompletionSource<ConsentPromptViewModel>(TaskCreationOptions.RunContinuationsAsynchronously);
-        host.Shell.ConsentPromptRequested += prompt => asked.TrySetResult(prompt);
+        var prompts = new System.Collections.Concurrent.ConcurrentQueue<ConsentPromptViewModel>();
+        host.Shell.ConsentPromptRequested += prompts.Enqueue;
         await using var viewer = await AppHarness.StartAsync(server, "viewer");
 
         var home = viewer.Shell.Home;
         home.TargetId = host.Shell.NumericId;
-        var connecting = home.ConnectToTypedCommand.ExecuteAsync(null);
-        var prompt = await asked.Task.WaitAsync(TimeSpan.FromSeconds(20), TestContext.Current.CancellationToken);
+        var first = home.ConnectToTypedCommand.ExecuteAsync(null);
+        await AppScope.WaitForAsync(() => prompts.Count == 1);
+        // A second connect (a machine's row, a reconnect) replaces the first, which unwinds
+        // without touching the second's busy state or its cancel.
+        var connecting = home.ReconnectAsync(home.TargetId);
+        await first;
+        Assert.True(home.IsConnecting);
+        Assert.Null(home.Error);
+        await AppScope.WaitForAsync(() => prompts.Count == 2);
         home.CancelConnectCommand.Execute(null);
-        await connecting;
+        await connecting.WaitAsync(TimeSpan.FromSeconds(20), TestContext.Current.CancellationToken);
 
         Assert.Null(home.Error);
         Assert.Equal(string.Empty, home.ProgressMessage);
         Assert.False(home.IsConnecting);
-        prompt.DeclineCommand.Execute(null);
+        foreach (var prompt in prompts) prompt.DeclineCommand.Execute(null);
     }
 }
