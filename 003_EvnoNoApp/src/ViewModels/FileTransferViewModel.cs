@@ -395,7 +395,10 @@ public sealed partial class FileTransferViewModel : ViewModelBase
             Error = ex.Message;
         }
 
+        // A failure is not replaced by the listing's message, which is usually none.
+        var outcome = Error;
         await RefreshRemoteAsync();
+        Error = outcome ?? Error;
     }
 
     [RelayCommand]
@@ -418,7 +421,10 @@ public sealed partial class FileTransferViewModel : ViewModelBase
             Error = ex.Message;
         }
 
+        // A failure is not replaced by the listing's message, which is usually none.
+        var outcome = Error;
         await RefreshRemoteAsync();
+        Error = outcome ?? Error;
     }
 
     // ---------------- transfer ----------------

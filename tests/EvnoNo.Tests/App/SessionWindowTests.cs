@@ -272,6 +272,17 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         Assert.Equal(Localizer.Format("TransferReceived", "notes.txt"), files.Error);
         Assert.True(File.Exists(Path.Combine(files.LocalPath, "notes.txt")));
 
+        // A new folder or a delete the host fails keeps its reason after the listing that follows.
+        var blocker = Path.Combine(remote, Localizer.Get("NewFolder"));
+        await File.WriteAllTextAsync(blocker, "a file in the way", TestContext.Current.CancellationToken);
+        await files.NewRemoteFolderCommand.ExecuteAsync(null);
+        Assert.Contains(blocker, files.Error);
+        files.SelectedRemote = files.RemoteFiles.Single(f => f.Name == Localizer.Get("NewFolder"));
+        File.Delete(blocker);
+        Directory.CreateDirectory(Path.Combine(blocker, "inside"));
+        await files.DeleteRemoteCommand.ExecuteAsync(null);
+        Assert.Contains(blocker, files.Error);
+
         await window.PasteClipboardCommand.ExecuteAsync(null);
         Assert.Equal(Localizer.Get("ClipboardNotShared"), window.StatusLine);
         window.ToggleTunnelsCommand.Execute(null);
