@@ -45,18 +45,24 @@ public partial class MainWindow : Window
             model.Receive(message);
             ShowChat(session, model);
         });
-        shell.Agent.HostSessionEnded += (ended, reason) => Dispatcher.UIThread.Post(() =>
+        void OnEnded(HostSession ended, string reason) => Dispatcher.UIThread.Post(() =>
         {
             // Every started host session adds its own handler to this one shared event, so each
-            // handler sees every end and acts only for its own session.
+            // handler sees every end and acts only for its own session, then removes itself.
             if (!ReferenceEquals(ended, session))
             {
                 return;
             }
 
+            shell.Agent.HostSessionEnded -= OnEnded;
             shell.UntrackIncoming(session);
             model.Close(reason);
             _chatModels.Remove(session);
+            // A hidden chat window goes now; an open one stays to show the reason until closed.
+            if (_chats.Remove(session, out var chat) && !chat.IsVisible)
+            {
+                chat.Close();
+            }
 
             // A user-initiated end (the viewer hung up, or this machine did) needs no comment.
             if (session.EndKind is SessionEndKind.PeerHungUp or SessionEndKind.LocalHungUp)
@@ -66,18 +72,26 @@ public partial class MainWindow : Window
             var (title, text) = SessionEndText.For(session.EndKind, reason, session.ViewerName);
             NoticeWindow.Show(title, text);
         });
+        shell.Agent.HostSessionEnded += OnEnded;
     }
 
     private void ShowChat(HostSession session, ChatWindowViewModel model)
     {
         // One chat window per session, created on the first message or request. Closing it only
-        // hides it, so it stays in _chats and the same window and model are shown again later.
+        // hides it while the session lasts, so it stays in _chats and the same window and model
+        // are shown again later.
         if (!_chats.TryGetValue(session, out var window))
         {
             window = new ChatWindow(model);
             _chats[session] = window;
             window.Closing += (_, e) =>
             {
+                // Once the session has ended and left _chats, the window really closes.
+                if (!_chats.ContainsKey(session))
+                {
+                    return;
+                }
+
                 e.Cancel = true;
                 window.Hide();
             };
