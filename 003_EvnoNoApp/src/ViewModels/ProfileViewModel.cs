@@ -170,7 +170,12 @@ public sealed partial class ProfileViewModel : ModalViewModel
     /// </summary>
     partial void OnDisplayNameChanged(string value) => OnPropertyChanged(nameof(Initials));
 
-    partial void OnEmailChanged(string value) => OnPropertyChanged(nameof(EmailChanged));
+    partial void OnEmailChanged(string value)
+    {
+        OnPropertyChanged(nameof(EmailChanged));
+        // Initials come from the email while the display name is blank.
+        OnPropertyChanged(nameof(Initials));
+    }
 
     [RelayCommand]
     private async Task SaveAsync()

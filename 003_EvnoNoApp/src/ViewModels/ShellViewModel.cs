@@ -852,7 +852,15 @@ public sealed partial class ShellViewModel : ViewModelBase
             {
                 if (Settings.CheckForUpdates)
                 {
-                    await CheckForUpdateAsync().ConfigureAwait(true);
+                    // One failed check waits for the next tick instead of ending the timer.
+                    try
+                    {
+                        await CheckForUpdateAsync().ConfigureAwait(true);
+                    }
+                    catch (Exception exception) when (exception is System.Text.Json.JsonException
+                        or HttpRequestException or OperationCanceledException or NotSupportedException)
+                    {
+                    }
                 }
             }
         }

@@ -190,7 +190,7 @@ public sealed partial class SignInViewModel : ViewModelBase
         {
             return Localizer.Get("PasswordMinLength");
         }
-        var api = new EvnoNoApiClient(_shell.Settings.ServerUrl);
+        using var api = new EvnoNoApiClient(_shell.Settings.ServerUrl);
         LoginResponse result = await api.RegisterAsync(
             Email.Trim(),
             Password,
