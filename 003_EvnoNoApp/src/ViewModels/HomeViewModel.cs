@@ -329,8 +329,9 @@ public sealed partial class HomeViewModel : ViewModelBase
             SessionOpened?.Invoke(viewer, name);
             ProgressMessage = string.Empty;
         }
-        // Cancelled by the user: the progress is cleared and nothing is reported as an error.
-        catch (OperationCanceledException) when (ct.IsCancellationRequested) { ProgressMessage = string.Empty; }
+        // Cancelled by the user: the progress is cleared and nothing is reported as an error. A
+        // connect that a newer one cancelled leaves the newer one's progress alone.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { if (_connecting?.Token == ct) ProgressMessage = string.Empty; }
         catch (Exception ex) { Error = ex.Message; ProgressMessage = string.Empty; }
         finally
         {
