@@ -531,6 +531,11 @@ public sealed class FileTransferService : IAsyncDisposable
     {
         try
         {
+            if (!Enabled)
+            {
+                throw new UnauthorizedAccessException("File browsing is turned off.");
+            }
+
             if (!IsPathAllowed(path))
             {
                 throw new UnauthorizedAccessException($"{path} is outside the folder this agent is allowed to browse.");

@@ -58,6 +58,24 @@ public sealed class FileTransferTests : IDisposable
     }
 
     [Fact(Timeout = 30_000)]
+    public async Task WithFileTransfersOffTheHostChangesNoFiles()
+    {
+        var token = TestContext.Current.CancellationToken;
+        await using var pair = await SessionPair.OpenAsync(
+            new AgentSettings(), PasswordHasher.Hash("pw"), "pw", _ => new SessionPermissions { TransferFiles = false }, token);
+        pair.Run(token);
+
+        var kept = Path.Combine(_root, "kept.txt");
+        await File.WriteAllTextAsync(kept, "kept", token);
+
+        Assert.False((await pair.Viewer.Files.DeleteAsync(kept, recursive: false, token)).Success);
+        Assert.False((await pair.Viewer.Files.RenameAsync(kept, kept + ".moved", token)).Success);
+        Assert.False((await pair.Viewer.Files.CreateDirectoryAsync(Path.Combine(_root, "made"), token)).Success);
+        Assert.True(File.Exists(kept));
+        Assert.False(Directory.Exists(Path.Combine(_root, "made")));
+    }
+
+    [Fact(Timeout = 30_000)]
     public async Task RequestsFromBothEndsAtOnceGetTheirOwnReplies()
     {
         var token = TestContext.Current.CancellationToken;
