@@ -432,7 +432,8 @@ public sealed class FileTransferService : IAsyncDisposable
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
-            _uploads.TryRemove(request.RequestId, out _);
+            _uploads.TryRemove(request.RequestId, out ActiveUpload? opened);
+            opened?.Writer?.Dispose();
             await SendAsync(new TransferFailed { RequestId = request.RequestId, Reason = ex.Message }, cancellationToken).ConfigureAwait(false);
         }
     }
@@ -486,8 +487,10 @@ public sealed class FileTransferService : IAsyncDisposable
             download.Completion.TrySetException(new IOException(failed.Reason));
         }
 
-        if (_uploads.TryGetValue(failed.RequestId, out ActiveUpload? upload))
+        // The partial file is closed, so the sender's retry can open it and resume.
+        if (_uploads.TryRemove(failed.RequestId, out ActiveUpload? upload))
         {
+            upload.Writer?.Dispose();
             upload.Status.Error = failed.Reason;
             TransferChanged?.Invoke(upload.Status);
         }

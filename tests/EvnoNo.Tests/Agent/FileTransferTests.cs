@@ -28,6 +28,10 @@ public sealed class FileTransferTests : IDisposable
         await File.WriteAllBytesAsync(original, content, token);
 
         var onHost = Path.Combine(_root, "host", "uploaded.bin");
+        // A first try given up after its first chunk leaves a partial file that the next try resumes.
+        using var cut = CancellationTokenSource.CreateLinkedTokenSource(token);
+        pair.Viewer.Files.TransferChanged += status => { if (status.BytesTransferred > 0) cut.Cancel(); };
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => pair.Viewer.Files.UploadAsync(original, onHost, cut.Token));
         await pair.Viewer.Files.UploadAsync(original, onHost, token);
         // The upload is committed on the host once its last chunk and completion have arrived.
         while (!File.Exists(onHost)) await Task.Delay(20, token);
