@@ -630,8 +630,15 @@ public sealed class FileTransferService : IAsyncDisposable
         uint id = NextRequestId();
         _pending[id] = new TaskCompletionSource<FileMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        await SendAsync(build(id), cancellationToken).ConfigureAwait(false);
-        return (T)await AwaitReplyAsync(id, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await SendAsync(build(id), cancellationToken).ConfigureAwait(false);
+            return (T)await AwaitReplyAsync(id, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _pending.TryRemove(id, out _);
+        }
     }
 
     private async Task<FileMessage> AwaitReplyAsync(uint id, CancellationToken cancellationToken)

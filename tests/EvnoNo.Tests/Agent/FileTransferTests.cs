@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using EvnoNo.Agent.Client;
 using EvnoNo.Agent.FileSystem;
 using EvnoNo.Agent.Session;
@@ -95,6 +97,23 @@ public sealed class FileTransferTests : IDisposable
 
         Assert.EndsWith("a", (await fromViewer).Path);
         Assert.EndsWith("b", (await fromHost).Path);
+
+        // A download one way and an upload the other way at once keep their chunks apart.
+        var content = new byte[600_000];
+        new Random(7).NextBytes(content);
+        var down = Path.Combine(_root, "a", "down.bin");
+        var up = Path.Combine(_root, "b", "up.bin");
+        await File.WriteAllBytesAsync(down, content, token);
+        await File.WriteAllBytesAsync(up, [.. content.Reverse()], token);
+        await Task.WhenAll(viewer.DownloadAsync(down, down + ".copy", token), host.UploadAsync(up, up + ".copy", token));
+        while (!File.Exists(up + ".copy")) await Task.Delay(20, token);
+        Assert.Equal(content, await File.ReadAllBytesAsync(down + ".copy", token));
+        Assert.Equal(content.Reverse(), await File.ReadAllBytesAsync(up + ".copy", token));
+
+        // Answered requests are not kept waiting for another reply.
+        var pending = typeof(FileTransferService).GetField("_pending", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.Empty((IEnumerable)pending.GetValue(viewer)!);
+        Assert.Empty((IEnumerable)pending.GetValue(host)!);
 
         await viewerChannel.DisposeAsync();
         await hostChannel.DisposeAsync();
