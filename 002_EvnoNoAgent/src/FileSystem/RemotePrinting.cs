@@ -66,8 +66,9 @@ public static class RemotePrinting
     static PrintRenderResult RenderWithMicrosoftPrintToPdf(string sourcePath, string directory)
     {
         // Success is judged only by this name existing after the process exits: "rapor.txt" is
-        // expected as "print/rapor.pdf".
+        // expected as "print/rapor.pdf", so a PDF of that name left by an earlier print goes first.
         var expected = Path.Combine(directory, Path.GetFileNameWithoutExtension(sourcePath) + ".pdf");
+        File.Delete(expected);
 
         // The "printto" verb needs shell execute, and the printer name is quoted because it
         // contains spaces.
