@@ -75,10 +75,10 @@ public sealed partial class RichTextBlock : ContentControl
     {
         var paragraph = Paragraph(text);
         paragraph.HorizontalAlignment = HorizontalAlignment.Stretch;
-        return new StackPanel
+        // The paragraph fills what the bullet leaves, so a long item wraps at the control's width.
+        return new DockPanel
         {
-            Orientation = Orientation.Horizontal,
-            Spacing = 9,
+            HorizontalSpacing = 9,
             Children =
             {
                 new TextBlock
@@ -126,9 +126,17 @@ public sealed partial class RichTextBlock : ContentControl
                 {
                     accent = value as IBrush;
                 }
+                // The link's characters within the paragraph: a press opens this link only when it
+                // lands on one of them.
+                var start = block.Inlines?.Text?.Length ?? 0;
                 block.Inlines?.Add(new Run(label) { Foreground = accent ?? Brushes.RoyalBlue, TextDecorations = TextDecorations.Underline });
                 block.Cursor = new Cursor(StandardCursorType.Hand);
-                block.PointerPressed += (_, _) => LinkHandler?.Invoke(url);
+                block.PointerPressed += (_, e) =>
+                {
+                    var hit = block.TextLayout.HitTestPoint(e.GetPosition(block));
+                    var index = hit.CharacterHit.FirstCharacterIndex;
+                    if (hit.IsInside && index >= start && index < start + label.Length) LinkHandler?.Invoke(url);
+                };
             }
             // For "a **b** c", the match starts at 2 with length 5, so the cursor moves to 7.
             cursor = match.Index + match.Length;

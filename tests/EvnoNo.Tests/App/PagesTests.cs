@@ -1,6 +1,12 @@
 using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.VisualTree;
 using EvnoNo.Agent.Session;
+using EvnoNo.App.Controls;
 using EvnoNo.App.Localization;
 using EvnoNo.App.ViewModels;
 using EvnoNo.Protocol;
@@ -115,6 +121,36 @@ public sealed class PagesTests
         await app.Shell.RefreshNotificationsAsync();
         Assert.Equal(0, app.Shell.UnreadNotifications);
         Directory.Delete(folder, recursive: true);
+    }
+
+    [AvaloniaFact]
+    public void AnAnnouncementsTextOpensTheLinkClickedAndWrapsItsLongBullets()
+    {
+        var opened = new List<string>();
+        var body = new RichTextBlock
+        {
+            Markup = "See [one](https://one.example) or [two](https://two.example) today.\n- " + string.Join(' ', Enumerable.Repeat("word", 40)),
+            LinkHandler = opened.Add,
+        };
+        var window = new Window { Width = 300, Height = 400, Content = body };
+        window.Show();
+        var blocks = body.GetVisualDescendants().OfType<TextBlock>().ToList();
+        var links = blocks[0];
+        // The headless renderer draws no glyphs to hit, so a background takes the press as the text would.
+        links.Background = Brushes.Transparent;
+
+        // "See one or two today.": a press on "two", then one on "See".
+        foreach (var index in new[] { 12, 1 })
+        {
+            var at = links.TranslatePoint(links.TextLayout.HitTestTextPosition(index).Center, window)!.Value;
+            window.MouseDown(at, Avalonia.Input.MouseButton.Left);
+            window.MouseUp(at, Avalonia.Input.MouseButton.Left);
+        }
+        Assert.Equal(["https://two.example"], opened);
+        // The bullet's text breaks into lines within the window.
+        Assert.True(blocks[^1].TextLayout.TextLines.Count > 1);
+        Assert.True(blocks[^1].Bounds.Right <= body.Bounds.Width);
+        window.Close();
     }
 
     [AvaloniaFact(Timeout = 60_000)]
