@@ -47,6 +47,9 @@ public sealed class RemoteScreenView : Decorator
     private KeyModifiers _lastModifiers;
     private int _refreshPending;
     private Rect _contentRect;
+    // Guards _frame and _frameSize, which the decoder thread fills and the UI thread shows,
+    // replaces and disposes.
+    private readonly Lock _frameGate = new();
 
     public RemoteScreenView()
     {
@@ -123,6 +126,7 @@ public sealed class RemoteScreenView : Decorator
 
     private void OnSessionChanged(ViewerSession? previous, ViewerSession? current)
     {
+        using var frameScope = _frameGate.EnterScope();
         if (previous is not null)
         {
             previous.FrameArrived -= OnFrameArrived;
@@ -174,7 +178,9 @@ public sealed class RemoteScreenView : Decorator
     private void OnFrameArrived()
     {
         // Runs on the decoder's thread; reads Decoder here rather than on the UI thread so a
-        // cleared decoder ends the work before any copy starts.
+        // cleared decoder ends the work before any copy starts. The gate is held through the copy,
+        // so a session cleared meanwhile waits for it rather than disposing the bitmap under it.
+        using var frameScope = _frameGate.EnterScope();
         var decoder = Decoder;
         if (decoder is null || decoder.Width <= 0)
         {
@@ -199,6 +205,7 @@ public sealed class RemoteScreenView : Decorator
 
         Dispatcher.UIThread.Post(() =>
         {
+            using var presentScope = _frameGate.EnterScope();
             // Cleared before Present so a frame arriving during presentation is converted rather
             // than dropped.
             Interlocked.Exchange(ref _refreshPending, 0);
@@ -216,7 +223,14 @@ public sealed class RemoteScreenView : Decorator
     {
         _contentRect = ComputeContentRect(bitmap.PixelSize.Width, bitmap.PixelSize.Height);
         _picture.Stretch = ScaleToFit ? Stretch.Uniform : Stretch.None;
+        var shown = _picture.Source;
         _picture.Source = bitmap;
+        // A bitmap replaced after a desktop size change is shown no longer, and copies only reach
+        // _frame, so it is let go here.
+        if (shown is WriteableBitmap previous && !ReferenceEquals(previous, bitmap))
+        {
+            previous.Dispose();
+        }
         _picture.InvalidateMeasure();
         _picture.InvalidateVisual();
         UpdateCursor();
@@ -251,6 +265,7 @@ public sealed class RemoteScreenView : Decorator
 
     private void UpdatePicture()
     {
+        using var frameScope = _frameGate.EnterScope();
         var decoder = Decoder;
         if (decoder is null || decoder.Width <= 0)
         {
