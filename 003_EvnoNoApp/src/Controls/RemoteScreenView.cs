@@ -50,6 +50,8 @@ public sealed class RemoteScreenView : Decorator
     // Guards _frame and _frameSize, which the decoder thread fills and the UI thread shows,
     // replaces and disposes.
     private readonly Lock _frameGate = new();
+    // Buttons whose press was sent, so a release off the picture still lets them go.
+    private readonly HashSet<MouseButton> _held = [];
 
     public RemoteScreenView()
     {
@@ -451,6 +453,7 @@ public sealed class RemoteScreenView : Decorator
         {
             var input = InputEvent.MouseDown(button.Value, x, y);
             session.SendInput(ref input);
+            _held.Add(button.Value);
         }
         e.Handled = true;
     }
@@ -459,7 +462,12 @@ public sealed class RemoteScreenView : Decorator
     {
         base.OnPointerReleased(e);
 
-        if (!TryNormalise(e.GetPosition(this), out float x, out float y))
+        // A release off the picture still ends a press sent from it, at the picture's nearest edge,
+        // so the remote button does not stay down.
+        var point = e.GetPosition(this);
+        bool inside = TryNormalise(point, out float x, out float y);
+        if (!inside && !TryNormalise(new Point(Math.Clamp(point.X, _contentRect.Left, _contentRect.Right),
+                Math.Clamp(point.Y, _contentRect.Top, _contentRect.Bottom)), out x, out y))
         {
             return;
         }
@@ -476,7 +484,7 @@ public sealed class RemoteScreenView : Decorator
             _ => null,
         };
 
-        if (button is null)
+        if (button is null || (!_held.Remove(button.Value) && !inside))
         {
             return;
         }

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using EvnoNo.Agent.Session;
@@ -406,6 +408,12 @@ public sealed class SessionWindowTests(DesktopDisplay display)
         var move = InputEvent.Move(0.5f, 0.5f);
         first.Session.SendInput(ref move);
         await UntilAsync(() => !first.IsConnecting && first.Session.Cursor is { Bgra.Length: > 0 }, "the picture and pointer");
+        // A press on the picture let go off the view is let go on the host too.
+        await UntilAsync(() => screen.GetVisualDescendants().OfType<Image>().First().Source is not null, "the picture");
+        shown.MouseDown(screen.TranslatePoint(new Point(screen.Bounds.Width / 2, screen.Bounds.Height / 2), shown)!.Value, Avalonia.Input.MouseButton.Left);
+        await UntilAsync(() => (display.X.QueryPointer().Buttons & 0x100) != 0, "the host's button down");
+        shown.MouseUp(new Point(-10, -10), Avalonia.Input.MouseButton.Left);
+        await UntilAsync(() => (display.X.QueryPointer().Buttons & 0x100) == 0, "the host's button up");
         // As MainWindow does: a lost link is joined again from Home.
         string? rejoin = null;
         first.DropReconnectRequested += target => rejoin = target;
