@@ -146,6 +146,11 @@ public sealed class StandInServerTests : IDisposable
         var typed = $"{host.NumericId[..3]} {host.NumericId[3..6]} {host.NumericId[6..]}";
         var session = await viewer.ConnectToAsync(typed, null, null, _cancel);
         Assert.Equal(TransportMode.Relay, session.Statistics.Transport);
+        // The host lists the session just after sending its acceptance, so the viewer may be first.
+        for (var wait = 0; wait < 100 && host.ActiveHostSessions.Count == 0; wait++)
+        {
+            await Task.Delay(100, _cancel);
+        }
         Assert.Single(host.ActiveHostSessions);
 
         // Hanging up ends the host's side as well.
