@@ -88,13 +88,9 @@ public sealed class SignalingClient : IAsyncDisposable
         _connection.Closed += _ =>
         {
             StateChanged?.Invoke(HubConnectionState.Disconnected);
-            // A running reconnect loop is kept, so only one runs; the loop clears the field once
-            // connected, and one that finished without clearing it (KeepTrying on a live link) is
-            // replaced, which lets a later close start a new one.
-            if (_reconnect is null || _reconnect.IsCompleted)
-            {
-                _reconnect = ReconnectAsync(_lifetime.Token);
-            }
+            // KeepTrying keeps a running reconnect loop, so only one runs, and replaces one that
+            // has finished, which lets a later close start a new one.
+            KeepTrying();
             return Task.CompletedTask;
         };
     }
@@ -119,7 +115,8 @@ public sealed class SignalingClient : IAsyncDisposable
     /// </summary>
     public void KeepTrying()
     {
-        // As in the closed handler, a loop that already finished (the link was up) is replaced.
+        // The loop clears the field once connected; one that finished without clearing it (the
+        // link was already up) is replaced.
         if (_reconnect is null || _reconnect.IsCompleted)
         {
             _reconnect = ReconnectAsync(_lifetime.Token);

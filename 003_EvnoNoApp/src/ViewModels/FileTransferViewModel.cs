@@ -273,6 +273,17 @@ public sealed partial class FileTransferViewModel : ViewModelBase
 
     // ---------------- remote pane ----------------
 
+    /// <summary>
+    /// Refreshes the remote pane after an action without the listing's message, usually none,
+    /// replacing the action's outcome (such as the host's reason for refusing it).
+    /// </summary>
+    private async Task RefreshRemoteKeepingOutcomeAsync()
+    {
+        var outcome = Error;
+        await RefreshRemoteAsync();
+        Error = outcome ?? Error;
+    }
+
     [RelayCommand]
     private async Task RefreshRemoteAsync()
     {
@@ -395,10 +406,7 @@ public sealed partial class FileTransferViewModel : ViewModelBase
             Error = ex.Message;
         }
 
-        // A failure is not replaced by the listing's message, which is usually none.
-        var outcome = Error;
-        await RefreshRemoteAsync();
-        Error = outcome ?? Error;
+        await RefreshRemoteKeepingOutcomeAsync();
     }
 
     [RelayCommand]
@@ -421,10 +429,7 @@ public sealed partial class FileTransferViewModel : ViewModelBase
             Error = ex.Message;
         }
 
-        // A failure is not replaced by the listing's message, which is usually none.
-        var outcome = Error;
-        await RefreshRemoteAsync();
-        Error = outcome ?? Error;
+        await RefreshRemoteKeepingOutcomeAsync();
     }
 
     // ---------------- transfer ----------------
@@ -472,11 +477,8 @@ public sealed partial class FileTransferViewModel : ViewModelBase
             IsBusy = false;
         }
 
-        // The pane is refreshed even when the upload failed; the listing's message does not
-        // replace the upload's outcome (such as the host's reason for refusing it).
-        var outcome = Error;
-        await RefreshRemoteAsync();
-        Error = outcome;
+        // The pane is refreshed even when the upload failed.
+        await RefreshRemoteKeepingOutcomeAsync();
     }
 
     [RelayCommand]
